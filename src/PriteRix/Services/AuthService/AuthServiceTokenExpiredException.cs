@@ -1,0 +1,9 @@
+namespace PriteRix.Services.AuthService
+{
+    /// <summary>
+    /// A distinct type, so callers can catch an expired token apart from other auth failures.
+    /// </summary>
+    public class AuthServiceTokenExpiredException : AuthServiceException
+    {
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Threading;
+
+namespace PriteRix.Updating.Algorithms
+{
+    public class BsDiffPatchAlgorithm : IPatchAlgorithm
+    {
+        /// <summary>
+        /// Files above this size make IsApplicableFor return false, because CreatePatch holds both
+        /// whole files in memory.
+        /// </summary>
+        public static long MaxFileSize = 100 * 1024 * 1024; //100 MiB
+
+        public byte Id => 1;
+
+        public string Name => nameof(BsDiffPatchAlgorithm);
+
+        public void ApplyPatch(Stream originalFileStream, Stream patchStream, Stream resultFileStream, Action<long, long> onProgress)
+        {
+            Func<Stream> oldDataProvider = null;
+
+            if (patchStream is MemoryStream memoryStream)
+            {
+                // Each call returns a new stream over the same underlying buffer, so the engine
+                // can open several independent readers.
+                oldDataProvider = () => new MemoryStream(memoryStream.GetBuffer());
+            }
+            else if (patchStream is FileStream fileStream)
+            {
+                // Each call wraps the same file handle in a new FileStream, so every reader shares
+                // one handle.
+                oldDataProvider = () => new FileStream(fileStream.SafeFileHandle, FileAccess.Read);
+            }
+            
+            // Only MemoryStream and FileStream patch streams can be given a provider; any other
+            // stream type throws.
+            if (oldDataProvider == null)
+                throw new NotSupportedException();
+            
+            
+            BsDiffEngine.Apply(originalFileStream, oldDataProvider, resultFileStream);
+        }
+
+        public void CreatePatch(Stream oldFileStream, Stream newFileStream, Stream patchOutputStream)
+        {
+            // Both files are buffered whole: two 100 MiB inputs need about 200 MiB before the
+            // engine starts.
+            var oldBuffer = new byte[oldFileStream.Length];
+            oldFileStream.Read(oldBuffer, 0, oldBuffer.Length);
+            var newBuffer = new byte[newFileStream.Length];
+            newFileStream.Read(newBuffer, 0, newBuffer.Length);
+            
+            // When the timeout elapses the token cancels, and the OperationCanceledException is
+            // mapped to BsDiffOutOfTime below.
+            var timeout = TimeSpan.FromMinutes(10);
+            try
+            {
+                using var cancellationTokenSource = new CancellationTokenSource(timeout);
+                BsDiffEngine.Create(oldBuffer, newBuffer, patchOutputStream, cancellationTokenSource.Token);
+            }
+            catch (StackOverflowException ex)
+            {
+                // Engine failures are rethrown carrying both file sizes, so the report shows which
+                // inputs caused them.
+                throw PatchAlgorithmException.BsDiffStackOverflow(oldFileStream.Length, newFileStream.Length, ex);
+            }
+            catch (OutOfMemoryException ex)
+            {
+                throw PatchAlgorithmException.BsDiffOutOfMemory(oldFileStream.Length, newFileStream.Length, ex);
+            }
+            catch (OperationCanceledException ex)
+            {
+                throw PatchAlgorithmException.BsDiffOutOfTime(oldFileStream.Length, newFileStream.Length, timeout, ex);
+            }
+        }
+
+        public bool IsApplicableFor(long oldFileSize, long newFileSize)
+        {
+            // The bound is inclusive: a file of exactly 100 MiB still qualifies.
+            return oldFileSize <= MaxFileSize && newFileSize <= MaxFileSize;
+        }
+
+        public override string ToString() => Name + ":";
+    }
+}
