@@ -424,7 +424,7 @@ namespace Eft.Launcher.Services.AuthService
         EpicGameStore = 1,
         Steam = 2
     }
-    public delegate void AuthorizationErrorEventHandler(global::PriteRix.Services.AuthService.AuthServiceException exception);
+    public delegate void AuthorizationErrorEventHandler(global::Eft.Launcher.Services.AuthService.AuthServiceException exception);
     public interface IExternalAuthService
     {
         event global::System.Action OnLogIn;

@@ -8,7 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+#if DRYIOC
 using DryIoc;
+#endif
 using Jalmetra.Network.MultichannelDownloading;
 
 /// <summary>
@@ -638,6 +640,7 @@ namespace Jalmetra.Network.MultichannelDownloading {
     }
 }
 
+#if DRYIOC // Extensions1 bridges to DryIoc, which is not used (the container is Microsoft.Extensions.DependencyInjection); nothing calls it.
 namespace Eft.Launcher {
     public static class Extensions1
     {
@@ -705,6 +708,7 @@ namespace Eft.Launcher {
         }
     }
 }
+#endif
 
 // very dumb parsing
 public static class EgsArgs 

@@ -1,3 +1,6 @@
+using Eft.Launcher;
+using Eft.Launcher.Services.AuthService;
+
 namespace PriteRix.Services.AuthService
 {
     /// <summary>
@@ -5,5 +8,8 @@ namespace PriteRix.Services.AuthService
     /// </summary>
     public class AuthServiceTokenExpiredException : AuthServiceException
     {
+        public AuthServiceTokenExpiredException() : base(JalmetraExceptionCode.AccessTokenExpired)
+        {
+        }
     }
 }

@@ -1,0 +1,37 @@
+using System;
+using System.Linq;
+using Eft.Launcher.Services;
+
+// ReSharper disable once CheckNamespace
+namespace Microsoft.Extensions.DependencyInjection {
+    /// <summary>
+    /// The composition root: the program (and every test) builds its container through these two methods.
+    /// </summary>
+    public static class LauncherDiExtensions {
+        public static IServiceCollection AddLauncherServices(this IServiceCollection services, string settingsFilePath) {
+            services.AddLogging();
+            services.AddTransient(typeof(Lazy<>), typeof(LazyService<>));
+            return services;
+        }
+
+        /// <summary>
+        /// Builds the provider and wakes every IService; <see cref="StopLauncherServices"/> stops them at exit.
+        /// </summary>
+        public static ServiceProvider BuildLauncherServiceProvider(this IServiceCollection services) {
+            var serviceProvider = services.BuildServiceProvider();
+            foreach (var service in serviceProvider.GetServices<IService>().ToList())
+                service.OnAwake();
+            return serviceProvider;
+        }
+
+        public static void StopLauncherServices(this IServiceProvider serviceProvider) {
+            foreach (var service in serviceProvider.GetServices<IService>().ToList())
+                service.OnStop();
+        }
+
+        private sealed class LazyService<T> : Lazy<T> {
+            public LazyService(IServiceProvider serviceProvider) : base(() => serviceProvider.GetRequiredService<T>()) {
+            }
+        }
+    }
+}
