@@ -12,7 +12,7 @@ using Eft.Launcher.Services.AccessService;
 using Eft.Launcher.Services.BackendService;
 using Eft.Launcher.Services.BugReportService;
 using Eft.Launcher.Services.GameService;
-using Eft.Launcher.Services.SiteCommunication;
+using Eft.Launcher.Services.SiteCommunicationService;
 using Eft.Launcher.Services.UpdateServices;
 using Newtonsoft.Json;
 using Microsoft.Win32;
@@ -24,7 +24,7 @@ namespace Eft.Launcher.Services.SettingsService
     /// MatchingVersion, LogsUri, RunAsAdmin and the services are never serialized.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
-    public class Branch : IDisposable, IEquatable<Branch>
+    public class Branch : IDisposable, IEquatable<Branch>, IBranch
     {
         #region Fields
 

@@ -1,0 +1,8 @@
+using System;
+
+namespace Eft.Launcher.Services.BackendService
+{
+    public interface IGameBackendService : IDisposable
+    {
+    }
+}

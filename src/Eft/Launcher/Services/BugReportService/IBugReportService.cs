@@ -1,0 +1,8 @@
+using System;
+
+namespace Eft.Launcher.Services.BugReportService
+{
+    public interface IBugReportService : IDisposable
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Eft.Launcher.Services.GameService
+{
+    public class GameServiceException : JalmetraException
+    {
+        public GameServiceException(JalmetraExceptionCode code, params string[] args) : base(code, args)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Eft.Launcher.Services.GameService
+{
+    public enum GameState
+    {
+        NotInstalled,
+        ReadyToGame,
+        Starting,
+        InGame
+    }
+}

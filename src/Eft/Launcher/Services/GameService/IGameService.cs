@@ -1,0 +1,13 @@
+using System;
+
+namespace Eft.Launcher.Services.GameService
+{
+    public interface IGameService : IDisposable
+    {
+        GameState GameState { get; }
+
+        JalmetraVersion GameVersion { get; }
+
+        event Action OnLicenseAgreementAccepted;
+    }
+}

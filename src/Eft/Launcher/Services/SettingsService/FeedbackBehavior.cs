@@ -1,0 +1,9 @@
+namespace Eft.Launcher.Services.SettingsService
+{
+    public enum FeedbackBehavior
+    {
+        None,
+        Optional,
+        Required
+    }
+}

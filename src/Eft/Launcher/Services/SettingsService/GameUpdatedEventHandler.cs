@@ -1,0 +1,4 @@
+namespace Eft.Launcher.Services.SettingsService
+{
+    public delegate void GameUpdatedEventHandler(Game game);
+}

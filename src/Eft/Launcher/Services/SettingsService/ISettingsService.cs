@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using Jalmetra.Network.MultichannelDownloading;
+
+namespace Eft.Launcher.Services.SettingsService
+{
+    public interface ISettingsService
+    {
+        event EventHandler OnUserProfileLoaded;
+
+        event EventHandler<OnBranchChangedEventArgs> OnBranchChanged;
+
+        IReadOnlyCollection<Game> Games { get; }
+
+        Game SelectedGame { get; }
+
+        Branch SelectedBranch { get; }
+
+        bool TryGetSelectedBranch(out Branch branch);
+
+        void ChangeGame(string gameName);
+
+        void Save();
+
+        string GamesRootDir { get; set; }
+
+        string LauncherTempDir { get; set; }
+
+        string Language { get; }
+
+        string SystemInfoChecksum { get; set; }
+
+        Account Account { get; }
+
+        string LoginOrEmail { get; }
+
+        Uri LauncherBackendUri { get; }
+
+        IReadOnlyList<Uri> LauncherBackendUris { get; }
+
+        IReadOnlyList<Uri> AuthCenterUris { get; }
+
+        IReadOnlyCollection<ChannelSettings> ChannelSettings { get; }
+
+        long MaxBugReportSize { get; }
+
+        long MaxCrashReportSize { get; }
+
+        int PingTimeout { get; }
+
+        Uri InstallationPageUri { get; }
+
+        Uri LicenseAgreementPageUri { get; }
+
+        Uri MatchingConfigurationPageUri { get; }
+
+        Uri ProgressBarPageUri { get; }
+
+        Uri RequestRestartPageUri { get; }
+
+        Uri SelectLanguagePageUri { get; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Eft.Launcher.Services.SiteCommunicationService
+{
+    public interface ISiteCommunicationService : IDisposable
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Eft.Launcher.Services.UpdateServices
+{
+    public class Progress
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Jalmetra.Steam.Sdk
+{
+    public interface ISteamSdk
+    {
+        string GetGameFolder(int appId);
+    }
+}

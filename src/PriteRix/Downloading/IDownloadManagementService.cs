@@ -1,0 +1,6 @@
+namespace PriteRix.Downloading
+{
+    public interface IDownloadManagementService
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace PriteRix.Services.BackendService.Utils
+{
+}
