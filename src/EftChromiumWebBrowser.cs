@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows;
 using CefSharp;
-using CefSharp.DevTools.Network;
 using CefSharp.Wpf;
 
 internal static class WindowHookExtensions

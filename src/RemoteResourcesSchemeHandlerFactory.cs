@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using CefSharp;
-using CefSharp.ResponseFilter;
 using Eft.Launcher.Network.Http;
 using Microsoft.Extensions.Logging;
 
