@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Eft.Launcher.Services.DialogService
+{
+    public interface IDialogWindow
+    {
+        Task<DialogResult> ShowDialogAsync();
+    }
+}
