@@ -135,5 +135,5 @@ internal class ConsoleLogFormatter : ITextFormatter
 		return flag2;
 	}
 
-	private static readonly Regex Newlines = new Regex("\\w+", RegexOptions.Multiline | RegexOptions.CultureInvariant | RegexOptions.Compiled);
+	private static readonly Regex Newlines = new Regex("^[ \\t]*\\r?\\n|\\r?\\n\\z", RegexOptions.Multiline | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 }

@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using Eft.Launcher.Base.Services.UpdateServices;
+using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
 
 // ReSharper disable once CheckNamespace
@@ -9,7 +12,9 @@ namespace Microsoft.Extensions.DependencyInjection {
     /// </summary>
     public static class LauncherDiExtensions {
         public static IServiceCollection AddLauncherServices(this IServiceCollection services, string settingsFilePath) {
+            var settingsDirectory = Path.GetDirectoryName(Path.GetFullPath(settingsFilePath ?? "settings.json"));
             services.AddLogging();
+            services.AddSingleton<ILauncherMetadata, LauncherMetadata>();
             services.AddTransient(typeof(Lazy<>), typeof(LazyService<>));
             return services;
         }
