@@ -223,8 +223,9 @@ public partial class StandInServer : IDisposable
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             var connection = typeof(HttpListenerContext).GetField("cnc", flags).GetValue(ctx);
-            var stream = (Stream)connection.GetType().GetField("stream", flags).GetValue(connection);
             socket = (Socket)connection.GetType().GetField("sock", flags).GetValue(connection);
+            // Owning the socket lets WebSocket.Abort/Dispose drop the connection.
+            var stream = new NetworkStream(socket, true);
             string accept;
             using (var sha1 = SHA1.Create())
                 accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(ctx.Request.Headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));

@@ -248,14 +248,14 @@ namespace PriteRix.WebSockets
             {
                 var jObject = JObject.Parse(messageString);
 
-                // Only fires when no top-level "action" exists; SelectToken with this path then
-                // also finds nothing, so the block changes nothing.
-                if (!jObject.ContainsKey("action")) 
+                // A message that names its type in "action" instead of "$type" gets it moved into a
+                // leading "$type", where the serializer reads it.
+                if (!jObject.ContainsKey("$type")) 
                 {
                     var jActionObject = jObject.SelectToken("action");
                     if(jActionObject != null)
                     {
-                        jObject.AddFirst(new JProperty("action", jActionObject));
+                        jObject.AddFirst(new JProperty("$type", jActionObject));
                         jObject.Remove("action");
                     }
                 }
@@ -289,7 +289,7 @@ namespace PriteRix.WebSockets
                     }
                     catch (Exception e)
                     {
-                        _logger.LogError(e, "WebSocket channel {WebSocketChannelName} encountered an exception during message callback for message of type {TypeName} by subscriber called \"{SubscriberName}\"", Name, ws.SubscriberName, ws.MessageType.Name);
+                        _logger.LogError(e, "WebSocket channel {WebSocketChannelName} encountered an exception during message callback for message of type {TypeName} by subscriber called \"{SubscriberName}\"", Name, ws.MessageType.Name, ws.SubscriberName);
                     }
             }
         }
