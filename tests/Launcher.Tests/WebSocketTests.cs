@@ -18,14 +18,17 @@ namespace Launcher.Tests
 		private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
 		private readonly StandInServerFixture _server = new StandInServerFixture();
 		private IWebSocketChannel _channel;
+		private ServiceProvider _provider;
 
+		/// <summary>The channel factory from the composition root; given delays replace its reconnection delays.</summary>
 		private IWebSocketChannel Open(params int[] reconnectionDelays)
 		{
-			var services = new ServiceCollection().AddLogging();
-			services.AddWebSockets(b => b.WithNamespaces(typeof(QueueWaitingCompletedWsMessage).Namespace).WithPostfix("WsMessage")
-				.WithReconnectionAttempts(reconnectionDelays));
-			var factory = services.BuildServiceProvider().GetRequiredService<IWebSocketClientFactory>();
-			return _channel = factory.CreateChannel(_server.Server.QueueUri);
+			var services = new ServiceCollection().AddLauncherServices(null);
+			if (reconnectionDelays.Length > 0)
+				services.AddWebSockets(b => b.WithNamespaces(typeof(QueueWaitingCompletedWsMessage).Namespace).WithPostfix("WsMessage")
+					.WithReconnectionAttempts(reconnectionDelays));
+			_provider = services.BuildLauncherServiceProvider();
+			return _channel = _provider.GetRequiredService<IWebSocketClientFactory>().CreateChannel(_server.Server.QueueUri);
 		}
 
 		private static async Task<T> Within<T>(Task<T> task)
@@ -37,6 +40,7 @@ namespace Launcher.Tests
 		public void Dispose()
 		{
 			_channel?.Dispose();
+			_provider?.Dispose();
 			_server.Dispose();
 		}
 

@@ -4,6 +4,8 @@ using System.Linq;
 using Eft.Launcher.Base.Services.UpdateServices;
 using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
+using PriteRix.Models.WsMessages;
+using PriteRix.WebSockets;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection {
@@ -16,6 +18,9 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddLogging();
             services.AddSingleton<ILauncherMetadata, LauncherMetadata>();
             services.AddTransient(typeof(Lazy<>), typeof(LazyService<>));
+            // Queue messages name their type without the "WsMessage" postfix; one retry after 3 s, as the older stack's defaults.
+            services.AddWebSockets(b => b.WithNamespaces(typeof(QueueWaitingCompletedWsMessage).Namespace).WithPostfix("WsMessage")
+                .WithReconnectionAttempts(new[] { 3000 }));
             return services;
         }
 
