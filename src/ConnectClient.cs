@@ -85,7 +85,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
             Utf8Sizing.WriteUtf8(localUserId, localUserIdPtr, localUserIdLength);
             return ConnectNative.GetLoginStatus(
                 _handle,
-                localUserIdPtr
+                (byte*) ProductUserIdNative.FromString(localUserIdPtr)
             );
         }, cancellationToken);
     }
@@ -143,7 +143,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
                 var localUserIdLength = localUserId.GetUtf8BufferSize();
                 byte* localUserIdPtr = stackalloc byte[localUserIdLength];
                 Utf8Sizing.WriteUtf8(localUserId, localUserIdPtr, localUserIdLength);
-                options.LocalUserId = localUserIdPtr;
+                options.LocalUserId = (byte*) ProductUserIdNative.FromString(localUserIdPtr);
             }
 
             options.AccountIdType = accountType;

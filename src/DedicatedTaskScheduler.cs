@@ -60,9 +60,9 @@ internal class DedicatedTaskScheduler : TaskScheduler, IDisposable
 
 	protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued)
 	{
-		// Inlining is refused on the worker thread itself; a queued task runs inline only if it
-		// can still be pulled from the queue, so it never runs twice.
-		return Environment.CurrentManagedThreadId != staThread.ManagedThreadId
+		// Inlining is allowed only on the worker thread itself; a queued task runs inline only if
+		// it can still be pulled from the queue, so it never runs twice.
+		return Environment.CurrentManagedThreadId == staThread.ManagedThreadId
 		       && (!taskWasPreviouslyQueued || this.TryDequeue(task))
 		       && this.TryExecuteTask(task);
 	}

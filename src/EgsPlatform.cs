@@ -9,6 +9,7 @@ using Jalmetra.Egs.Sdk.Ecom;
 using Jalmetra.Egs.Sdk.Platform;
 using Jalmetra.Egs.Sdk.Stats;
 using JetBrains.Annotations;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 
 [UsedImplicitly(ImplicitUseTargetFlags.WithMembers)]
 [SuppressMessage("ReSharper", "PossibleNullReferenceException")]

@@ -62,8 +62,8 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
 
     private unsafe void InitializeSdk()
     {
-        // The placeholders in this message get no arguments.
-        _logger.LogInformation("Call egs::Initialize() for {ProductName}/{ProductVersion}");
+        _logger.LogInformation("Call egs::Initialize() for {ProductName}/{ProductVersion}", _options.ProductName,
+            _options.ProductVersion);
 
         // The options and strings are on the stack, so they are valid only during this call.
         SdkLifecycleNative.InitializeOptions* nativeOptions = stackalloc SdkLifecycleNative.InitializeOptions[1];
@@ -92,7 +92,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
 
         // Registering the callback after the levels are set means native logs arrive already
         // filtered.
-        LoggingNative.SetCallback(_loggingCallbackInstance).EnsureSuccess("EGS_SetCategoryLevel");
+        LoggingNative.SetCallback(_loggingCallbackInstance).EnsureSuccess("EGS_SetCallback");
     }
 
     private unsafe void InitializeLogging(LoggingNative.EgsLogMessage* log)
@@ -169,7 +169,6 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
 
             return sdkPlatform;
         });
-        // Each call creates a new platform; the _platforms cache is never filled.
         return task.ConfigureAwait(false).GetAwaiter().GetResult();
     }
 
@@ -194,8 +193,8 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
     private IEgsPlatform InitPlatform(string pn)
     {
         // First throws when no configured platform has this product name; the match is
-        // case-sensitive.
-        return InitPlatform(_options.Platforms.First(po => pn.Equals(po.ProductName)));
+        // case-sensitive. A product's platform is created once and then reused.
+        return _platforms.GetOrAdd(pn, n => InitPlatform(_options.Platforms.First(po => n.Equals(po.ProductName))));
     }
 
     private void InitializeOnce()
@@ -222,8 +221,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
     }
 
     /// <summary>
-    /// Each Current read creates a platform through the indexer, so reading Current twice creates
-    /// it twice.
+    /// Each Current read goes through the indexer, which creates the platform on its first use.
     /// </summary>
     public struct PlatformEnumerator : IEnumerator<IEgsPlatform>
     {

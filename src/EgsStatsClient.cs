@@ -138,6 +138,42 @@ internal class EgsStatsClient : IEgsStats
 	#region Callback implementations
 
 	/// <summary>
+	/// Completes the ingest task; OperationWillRetry means the callback comes again.
+	/// </summary>
+	private unsafe void EOS_Stats_GetStatCount(EosSdkNative.StatsNative.IngestStatCallbackInfo* data)
+	{
+		if (data->ResultCode == ResultCode.OperationWillRetry)
+			return;
+
+		IngestResult result = AsyncPinner.FromClientData<IngestResult>(data->ClientData);
+		if (data->ResultCode == ResultCode.Success)
+			result.SetResult(true);
+		else
+			result.SetException(new EgsSdkException(data->ResultCode, "EOS_Stats_IngestStat"));
+	}
+
+	/// <summary>
+	/// Completes the query task with the stats the query cached for the target user.
+	/// </summary>
+	private unsafe void EOS_Stats_GetStatCount(EosSdkNative.StatsNative.QueryStatsCallbackInfo* data)
+	{
+		if (data->ResultCode == ResultCode.OperationWillRetry)
+			return;
+
+		QueryResult<EgsStat[]> result = AsyncPinner.FromClientData<QueryResult<EgsStat[]>>(data->ClientData);
+		try
+		{
+			data->ResultCode.EnsureSuccess("EOS_Stats_QueryStats");
+			uint statsCount = this.EOS_Stats_GetStatCount(data->TargetUserId);
+			result.SetResult(this.EOS_Stats_GetStatCount(statsCount, data->TargetUserId));
+		}
+		catch (Exception e)
+		{
+			result.SetException(e);
+		}
+	}
+
+	/// <summary>
 	/// Counts the stats cached for the given user; used as the first step of the query callback.
 	/// </summary>
 	private unsafe uint EOS_Stats_GetStatCount(void* targetUserId)

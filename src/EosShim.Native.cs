@@ -866,8 +866,8 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct RtcOptions
         {
-            public unsafe Byte* Reserved;
-            public unsafe Byte* BackgroundMode;
+            public unsafe Byte* ClientId;
+            public unsafe Byte* ClientSecret;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]

@@ -1,0 +1,6 @@
+namespace Jalmetra.Egs.Sdk.Achievements
+{
+    public interface IEgsAchievements
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Jalmetra.Egs.Sdk
+{
+    public interface IAsyncCleanup : IDisposable, IAsyncDisposable
+    {
+    }
+}

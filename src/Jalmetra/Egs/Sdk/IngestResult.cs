@@ -1,0 +1,11 @@
+using System.Threading;
+
+namespace Jalmetra.Egs.Sdk
+{
+    internal class IngestResult : CompletionPromise<bool>
+    {
+        public IngestResult(CancellationToken cancellationToken) : base(cancellationToken)
+        {
+        }
+    }
+}
