@@ -82,7 +82,10 @@ internal class EgsStatsClient : IEgsStats
 			opts->TargetUserId = EosSdkNative.ProductUserIdNative.FromString(targetUserIdStr);
 
 			IngestResult pStr = AsyncPinner.Create(cancellationToken);
-			EosSdkNative.StatsNative.IngestStat(this.handle, opts, (void*)pStr.Handle, this.onIngestStatCallback);
+			ResultCode submitted = EosSdkNative.StatsNative.IngestStat(this.handle, opts, (void*)pStr.Handle, this.onIngestStatCallback);
+			// A refused submission gets no callback, so the task is failed here.
+			if (submitted != ResultCode.Success)
+				AsyncPinner.FromClientData<IngestResult>((void*)pStr.Handle).SetException(new EgsSdkException(submitted, "EOS_Stats_IngestStat"));
 			return pStr;
 		}
 	}

@@ -9,7 +9,6 @@ namespace Jalmetra.Egs.Sdk
         Success = 0,
         InvalidParameters = 2,
         InvalidUser = 3,
-        InvalidProductUserID = 10,
         AlreadyConfigured = 15,
         NotFound = 18,
         OperationWillRetry = 19,
