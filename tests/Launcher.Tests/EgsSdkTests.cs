@@ -25,7 +25,8 @@ namespace Launcher.Tests
 
 		private ServiceProvider BuildServices()
 		{
-			var services = new ServiceCollection();
+			// The composition root adds the store SDK when the launcher runs in store mode (EgsArgs).
+			var services = new ServiceCollection().AddLauncherServices(null);
 			services.AddLogging(b => b.AddProvider(new ListLoggerProvider(this.log)).SetMinimumLevel(LogLevel.Trace));
 			services.AddEgsSdk()
 				.WithPlatform(new EgsSdkPlatformOptions
@@ -34,7 +35,7 @@ namespace Launcher.Tests
 					DeploymentId = "deployment-id", ClientId = "client-id", ClientSecret = "client-secret",
 				})
 				.Configure(o => o.Logging[EgsLogCategory.AllCategories] = EgsLogLevel.Info);
-			return services.BuildServiceProvider();
+			return services.BuildLauncherServiceProvider();
 		}
 
 		private static async Task<IEgsPlatform> StartAsync(ServiceProvider provider)
