@@ -63,8 +63,17 @@ internal class WindowProcHook : IDisposable
         return CallWindowProc(_oldWndProc, hWnd, msg, wParam, lParam);
     }
 
-    [DllImport("user32")]
-    static extern IntPtr SetWindowLong(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
+    // The window procedure is pointer-sized: a 64-bit process must use SetWindowLongPtr, or the pointer is cut to 32 bits.
+    static IntPtr SetWindowLong(IntPtr hWnd, int nIndex, IntPtr dwNewLong)
+    {
+        return IntPtr.Size == 8 ? SetWindowLongPtr64(hWnd, nIndex, dwNewLong) : SetWindowLong32(hWnd, nIndex, dwNewLong);
+    }
+
+    [DllImport("user32", EntryPoint = "SetWindowLong")]
+    static extern IntPtr SetWindowLong32(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
+
+    [DllImport("user32", EntryPoint = "SetWindowLongPtrW")]
+    static extern IntPtr SetWindowLongPtr64(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
 
     [DllImport("user32", SetLastError = true)]
     static extern IntPtr CallWindowProc(IntPtr lpPrevWndFunc, IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);

@@ -43,9 +43,9 @@ internal class HttpResourceHandler : ResourceHandler
     {
         Task.Run(async () =>
         {
-            try
+            using (callback)
             {
-                using (callback)
+                try
                 {
                     var httpResponse = await _httpClient.GetAsync(request.Url);
                     var bytes = await httpResponse.Content.ReadAsByteArrayAsync();
@@ -54,10 +54,10 @@ internal class HttpResourceHandler : ResourceHandler
                     StatusCode = (int)httpResponse.StatusCode;
                     callback.Continue();
                 }
-            }
-            catch
-            {
-                callback.Cancel();
+                catch
+                {
+                    callback.Cancel();
+                }
             }
         });
 

@@ -502,6 +502,7 @@ namespace Eft.Launcher.Services.DialogService
     {
         Cancelled = 0,
         Positive = 1,
-        Negative = 2
+        Negative = 2,
+        Ok = Positive
     }
 }

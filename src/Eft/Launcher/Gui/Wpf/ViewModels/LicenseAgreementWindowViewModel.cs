@@ -33,7 +33,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
             // Uses & when the URI already has a query, else ?, for example page?a=1 becomes
             // page?a=1&idata=... .
-            await _windowDelegate.LoadAsync($@"{licenseAgreementPageUri}{(licenseAgreementPageUri.Contains(@"?") ? @"&" : @"?")}idata={_windowDelegate.Document}");
+            await _windowDelegate.LoadAsync($@"{licenseAgreementPageUri}{(licenseAgreementPageUri.Contains(@"?") ? @"&" : @"?")}idata={Uri.EscapeDataString(_windowDelegate.Document ?? "")}");
         }
 
         public void Ok()

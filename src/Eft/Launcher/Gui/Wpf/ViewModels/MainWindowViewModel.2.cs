@@ -110,7 +110,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                         // First throws if the game is absent. Single throws unless exactly one
                         // branch is default.
                         var selectedBranch = _settingsService.Games
-                            .First(x => x.Name == "EscapeFromTarkov")
+                            .First(x => x.Name == Game.DefaultGameName)
                             .Branches.Where(x => x.IsDefault)
                             .Single();
 
@@ -160,7 +160,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                             });
                         }
 
-                        return System.Threading.Tasks.Task.Run(() => { ShowInstallationWindow(); });
+                        return Application.Current.Dispatcher.InvokeAsync(ShowInstallationWindow).Task;
                     },
                     "update game if required");
             }

@@ -47,20 +47,20 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
       Eft.Launcher.Services.SettingsService.Branch newBranch)
     {
       // The null-conditional means a selection with no previous branch shows no revocation dialog.
-      if (oldBranch?.BranchParticipationStatus == PriteRix.Services.BackendService.BranchParticipationStatus.Suspended)
+      if (oldBranch?.BranchParticipationStatus == BranchParticipationStatus.Suspended)
       {
         await this.Dialogs.ShowDialog(DialogWindowMessage.YourParticipationInBranchHasBeenRevoked, new string[1]
         {
           oldBranch.Name
         });
       }
-      if (oldBranch.GameUpdateService.IsInitialized)
+      if (oldBranch?.GameUpdateService.IsInitialized == true)
       {
         try
         {
           // The new branch is initialised only when the old branch's update service had been
           // initialised.
-          await this.InitBranch(newBranch, true);
+          await this.InitAsync(newBranch, true);
         }
         catch (OperationCanceledException)
         {

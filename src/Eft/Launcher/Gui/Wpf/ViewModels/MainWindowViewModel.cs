@@ -1,6 +1,7 @@
 using Eft.Launcher.Gui.Wpf.ViewModels;
 using Eft.Launcher.Gui.Wpf.Views;
 using Eft.Launcher.Services;
+using DialogService = Eft.Launcher.Services.DialogService;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
@@ -53,7 +54,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                         return;
 
                     branch.GameService.CloseGame();
-                    await SelectGameRootDir(branch);
+                    await SelectGameDirectory(branch);
                 }, "Отмена выбора папки игры");
             }
             catch (Exception ex)
@@ -117,7 +118,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                         continue;
                     }
 
-                    // Access is checked before SelectAnotherDirectory runs, so a folder that fails
+                    // Access is checked before ClearTempDirectory runs, so a folder that fails
                     // here is rejected without that call being made.
                     if (!Permissions.CheckPermissions(selectedTempDir))
                     {
@@ -125,7 +126,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                         continue;
                     }
 
-                    await SelectAnotherDirectory(true);
+                    await ClearTempDirectory(true);
 
                     // Full permissions are assigned and then checked again, and the setting is
                     // saved only if the check passes. Otherwise the player is told and asked to

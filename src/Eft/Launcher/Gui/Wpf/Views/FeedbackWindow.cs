@@ -27,9 +27,8 @@ namespace Eft.Launcher.Gui.Wpf.Views
         protected override async Task OnBrowserInitialized()
         {
             await base.OnBrowserInitialized();
-            // Spliced in as raw script, so the value must already be a JavaScript expression
-            // yielding JSON text, such as a quoted string literal.
-            ExecuteJavaScript("window.dispatchEvent(new CustomEvent('crashReportData', { detail: JSON.parse(" + _feedbackFormData + ") }));",
+            // The JSON text is spliced in as a quoted string literal for JSON.parse.
+            ExecuteJavaScript("window.dispatchEvent(new CustomEvent('crashReportData', { detail: JSON.parse(" + Newtonsoft.Json.JsonConvert.ToString(_feedbackFormData) + ") }));",
                 "Dispatch feedback form data", LogLevel.Debug);
         }
 

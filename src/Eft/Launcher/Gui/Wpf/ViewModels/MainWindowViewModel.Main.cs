@@ -1,0 +1,129 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using Eft.Launcher.Gui.Wpf.CefEngine;
+using Eft.Launcher.Gui.Wpf.Views;
+using Eft.Launcher.Services.AccessService;
+using Eft.Launcher.Services.AuthService;
+using Eft.Launcher.Services.DialogService;
+using Eft.Launcher.Services.SettingsService;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Forms = System.Windows.Forms;
+
+namespace Eft.Launcher.Gui.Wpf.ViewModels
+{
+    /// <summary>
+    /// The main window's view model: its services, the page commands and the service events, each attached to the
+    /// handler written for it in the other parts of this class.
+    /// </summary>
+    public partial class MainWindowViewModel : WindowViewModelBase
+    {
+        private readonly ISettingsService _settingsService;
+
+        // The install and matching windows build their own view models from the service provider.
+        private readonly IServiceProvider _distribVersionsProvider;
+
+        public MainWindowViewModel(IServiceProvider serviceProvider)
+            : base(serviceProvider)
+        {
+            _settingsService = serviceProvider.GetRequiredService<ISettingsService>();
+            _distribVersionsProvider = serviceProvider;
+            Dialogs = serviceProvider.GetRequiredService<IDialogService>();
+            Permissions = serviceProvider.GetRequiredService<IAccessService>();
+            Authentication = serviceProvider.GetRequiredService<IAuthService>();
+
+            CefAjaxCommandHandler = new CefAjaxCommandHandler();
+            CefAjaxCommandHandler.OnRepairFiles += RepairFilesAsync;
+            CefAjaxCommandHandler.OnVerifyGamesFolder += VerifyGamesFolderAsync;
+            CefAjaxCommandHandler.OnChangeGamesRootDirectory += UpdateGamesRootDirectoryAsync;
+            CefAjaxCommandHandler.OnChangeTempDirectory += SetValidTempDirAsync;
+            CefAjaxCommandHandler.OnCreateExfilsFile += CreateExfilsFileAsync;
+            CefAjaxCommandHandler.OnCancelGameUpdate += CancelGameUpdate;
+            CefAjaxCommandHandler.OnStartGameUpdate += StartGameUpdate;
+            CefAjaxCommandHandler.OnCheckForUpdates += HandleUpdateChecking;
+            CefAjaxCommandHandler.OnShowLicenseAgreement += ShowLicenseAgreement;
+            CefAjaxCommandHandler.OnChangeGameLanguage += CefAjaxCommandHandlerOnChangeGameLanguage;
+            CefAjaxCommandHandler.OnLogOut += LogOutWithConfirmation;
+            CefAjaxCommandHandler.OnDownloadInstall += DownloadInstallButton_OnClick;
+
+            _settingsService.OnBranchChanged += (sender, e) => OnSelectedBranchChanged((Branch)e.OldBranch, (Branch)e.NewBranch);
+        }
+
+        internal CefAjaxCommandHandler CefAjaxCommandHandler { get; }
+
+        private IDialogService Dialogs { get; }
+
+        private IAccessService Permissions { get; }
+
+        private IAuthService Authentication { get; }
+
+        private IMainWindowDelegate Window2 { get; set; } = null!;
+
+        private IServiceProvider GameBackend => ServiceProvider;
+
+        /// <summary>
+        /// Seconds the play button counts down after each failed start in a row.
+        /// </summary>
+        private int[] GameServiceExceptionCooldownLevels { get; } = { 10, 30, 60 };
+
+        private int GameServiceExceptionCooldownCounts { get; set; }
+
+        internal override async Task InitializeAsync(IWindowDelegate windowDelegate)
+        {
+            Window2 = (IMainWindowDelegate)windowDelegate;
+            await base.InitializeAsync(windowDelegate);
+            await Window2.LoadAsync(LocalPages.Main.ToString());
+
+            foreach (var game in _settingsService.Games)
+            {
+                foreach (var branch in game.Branches)
+                {
+                    branch.GameUpdateService.OnConsistencyCheckingDone += OnConsistencyCheckingDone;
+                    branch.GameUpdateService.OnFileInUse += OnFileInUse;
+                }
+            }
+
+            try
+            {
+                if (_settingsService.TryGetSelectedBranch(out var branch))
+                    await InitAsync(branch, true);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogError(exception, "Branch loading failed");
+                await Dialogs.ShowException(exception);
+            }
+        }
+
+        private static string GetLauncherDirectory()
+        {
+            return Extensions.NormalizePath(AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        /// <summary>
+        /// A folder picker on the UI thread; on OK the chosen folder is written back to <paramref name="path"/>.
+        /// </summary>
+        private bool? ShowSelectFolderDialog(ref string path, string description)
+        {
+            string selectedPath = path;
+            bool? result = Application.Current.Dispatcher.Invoke(() =>
+            {
+                using (var dialog = new Forms.FolderBrowserDialog { SelectedPath = selectedPath, Description = description, ShowNewFolderButton = true })
+                {
+                    if (dialog.ShowDialog() != Forms.DialogResult.OK)
+                        return false;
+                    selectedPath = dialog.SelectedPath;
+                    return true;
+                }
+            });
+            path = selectedPath;
+            return result;
+        }
+
+        private Task ShowSteamRepairDialog(DialogWindowMessage message)
+        {
+            return Dialogs.ShowDialog(message);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Eft.Launcher.Gui.Wpf.Views
+{
+    public interface ISelectLanguageWindowDelegate : IWindowDelegate
+    {
+    }
+}
