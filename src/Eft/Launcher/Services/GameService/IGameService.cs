@@ -9,5 +9,11 @@ namespace Eft.Launcher.Services.GameService
         JalmetraVersion GameVersion { get; }
 
         event Action OnLicenseAgreementAccepted;
+
+        void CloseGame();
+
+        void AcceptLicenseAgreement();
+
+        void Init();
     }
 }

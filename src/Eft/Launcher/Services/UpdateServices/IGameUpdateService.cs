@@ -1,4 +1,7 @@
 using System;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using Eft.Launcher.Services.BackendService;
 using Eft.Launcher.Services.SettingsService;
 
 namespace Eft.Launcher.Services.UpdateServices
@@ -12,5 +15,23 @@ namespace Eft.Launcher.Services.UpdateServices
         Progress Progress { get; }
 
         event Action<Branch, GameUpdateState> OnStateChanged;
+
+        bool IsInitialized { get; }
+
+        event Action<string, HandledEventArgs> OnFileInUse;
+
+        Task InitAsync();
+
+        Task DownloadAndInstallGame(string installationPath, GamePackageInfo package);
+
+        Task ResumeInstallation();
+
+        Task Repair();
+
+        void CancelCurrentOperation();
+
+        void UpdateInstallationInfo();
+
+        Task UpdateFirewallRulesAsync();
     }
 }

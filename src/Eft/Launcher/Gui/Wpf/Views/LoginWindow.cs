@@ -42,7 +42,7 @@ namespace Eft.Launcher.Gui.Wpf.Views
 
         public void DisplayEpicGamesForm()
         {
-            CallPage("displayEpicGamesForm");
+            CallPage("displayStoreForm");
         }
     }
 }
