@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Eft.Launcher.Services.BackendService;
 using Eft.Launcher.Services.SettingsService;
+using PriteRix.Services.UpdateServices;
 
 namespace Eft.Launcher.Services.UpdateServices
 {
@@ -20,11 +22,19 @@ namespace Eft.Launcher.Services.UpdateServices
 
         event Action<string, HandledEventArgs> OnFileInUse;
 
+        event Action<Branch, ConsistencyCheckingResult> OnConsistencyCheckingDone;
+
         Task InitAsync();
 
         Task DownloadAndInstallGame(string installationPath, GamePackageInfo package);
 
         Task ResumeInstallation();
+
+        Task<IReadOnlyCollection<GameUpdateInfo>> CheckForGameUpdate(bool force);
+
+        Task UpdateGameIfRequired(IReadOnlyCollection<GameUpdateInfo> updateSet);
+
+        void CheckConsistency(ConsistencyCheckingMode mode, bool force);
 
         Task Repair();
 

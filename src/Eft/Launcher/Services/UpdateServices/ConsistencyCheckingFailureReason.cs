@@ -1,0 +1,7 @@
+namespace Eft.Launcher.Services.UpdateServices
+{
+    public enum ConsistencyCheckingFailureReason
+    {
+        FailedToReadConsistencyFile
+    }
+}
