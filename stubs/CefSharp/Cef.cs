@@ -61,10 +61,6 @@ namespace CefSharp
 
         public IEnumerable<CefCustomScheme> CefCustomSchemes => _customSchemes;
 
-        public string CachePath { get; set; }
-
-        public string Locale { get; set; }
-
         public void RegisterScheme(CefCustomScheme scheme)
         {
             _customSchemes.Add(scheme);
@@ -78,14 +74,6 @@ namespace CefSharp
     public class CefCustomScheme
     {
         public string SchemeName { get; set; }
-
-        public string DomainName { get; set; }
-
-        public bool IsStandard { get; set; } = true;
-
-        public bool IsSecure { get; set; } = true;
-
-        public bool IsCorsEnabled { get; set; } = true;
 
         public ISchemeHandlerFactory SchemeHandlerFactory { get; set; }
     }

@@ -10,20 +10,13 @@ namespace CefSharp
 
     public enum TransitionType
     {
-        LinkClicked = 0,
-        Explicit = 1,
-        AutoSubFrame = 3,
-        ManualSubFrame = 4,
-        FormSubmit = 7
+        LinkClicked = 0
     }
 
     public enum ResourceType
     {
         MainFrame = 0,
-        SubFrame = 1,
-        Stylesheet = 2,
-        Script = 3,
-        Image = 4
+        SubFrame = 1
     }
 
     public enum CefMenuCommand
@@ -38,12 +31,7 @@ namespace CefSharp
 
     public enum WindowOpenDisposition
     {
-        Unknown = 0,
-        CurrentTab = 1,
-        NewForegroundTab = 3,
-        NewBackgroundTab = 4,
-        NewPopup = 5,
-        NewWindow = 6
+        Unknown = 0
     }
 
     public enum PermissionRequestType : uint
@@ -53,16 +41,11 @@ namespace CefSharp
 
     public enum PermissionRequestResult
     {
-        Accept = 0,
-        Deny = 1,
-        Dismiss = 2,
-        Ignore = 3
+        Accept = 0
     }
 
     public enum MediaAccessPermissionType
     {
-        None = 0,
-        AudioCapture = 1,
-        VideoCapture = 2
+        None = 0
     }
 }

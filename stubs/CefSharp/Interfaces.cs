@@ -7,15 +7,6 @@ namespace CefSharp
 {
     public interface IWebBrowser : IDisposable
     {
-        IContextMenuHandler MenuHandler { get; set; }
-        ILifeSpanHandler LifeSpanHandler { get; set; }
-        IPermissionHandler PermissionHandler { get; set; }
-        IRequestHandler RequestHandler { get; set; }
-        IJavascriptObjectRepository JavascriptObjectRepository { get; }
-        bool IsBrowserInitialized { get; }
-        Task<LoadUrlAsyncResponse> LoadUrlAsync(string url);
-        void ExecuteScriptAsync(string script);
-        IBrowser GetBrowser();
     }
 
     public interface IBrowser : IDisposable
@@ -47,8 +38,6 @@ namespace CefSharp
 
     public interface IRequestCallback : IDisposable
     {
-        void Continue(bool allow);
-        void Cancel();
     }
 
     public interface IMenuModel
@@ -135,6 +124,5 @@ namespace CefSharp
     public interface IJavascriptObjectRepository : IDisposable
     {
         void Register(string name, object objectToBind, BindingOptions options = null);
-        bool IsBound(string name);
     }
 }

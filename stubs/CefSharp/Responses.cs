@@ -3,11 +3,6 @@ namespace CefSharp
 {
     public class JavascriptResponse
     {
-        public bool Success { get; set; }
-
-        public string Message { get; set; }
-
-        public object Result { get; set; }
     }
 
     public class LoadUrlAsyncResponse
@@ -27,8 +22,5 @@ namespace CefSharp
 
     public class BindingOptions
     {
-        public static BindingOptions DefaultBinder => new BindingOptions();
-
-        public bool CamelCaseJavascriptNames { get; set; } = true;
     }
 }

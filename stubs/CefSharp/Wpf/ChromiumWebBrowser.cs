@@ -27,11 +27,8 @@ namespace CefSharp.Wpf
 
         public bool IsBrowserInitialized { get; private set; }
 
-        public string Address { get; private set; }
-
         public Task<LoadUrlAsyncResponse> LoadUrlAsync(string url)
         {
-            Address = url;
             ThrowIfBrowserNotInitialized();
             return Task.FromResult<LoadUrlAsyncResponse>(null);
         }
@@ -72,11 +69,6 @@ namespace CefSharp.Wpf
                     throw new ArgumentException("Object already bound with name: " + name, nameof(name));
                 }
                 _objects.Add(name, objectToBind);
-            }
-
-            public bool IsBound(string name)
-            {
-                return _objects.ContainsKey(name);
             }
 
             public void Dispose()

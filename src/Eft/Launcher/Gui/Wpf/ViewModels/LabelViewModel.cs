@@ -33,6 +33,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         public LabelViewModel(ISettingsService settingsService)
         {
             _settingsService = settingsService;
+            _settingsService.OnBranchChanged += (sender, e) => LabelPropertyChanged();
+            LabelPropertyChanged();
         }
 
         private void LabelPropertyChanged()

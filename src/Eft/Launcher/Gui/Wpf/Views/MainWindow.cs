@@ -21,6 +21,7 @@ namespace Eft.Launcher.Gui.Wpf.Views
             InitializeComponent();
             Initialize(Browser, LoadingAnimation);
             RegisterScriptObject(CommandsObjectName, ((MainWindowViewModel)ViewModel!).CefAjaxCommandHandler);
+            BackendLabel.DataContext = new LabelViewModel(serviceProvider.GetRequiredService<ISettingsService>());
         }
 
         public void DrawMainButtonCountdown(int seconds, bool flag)
