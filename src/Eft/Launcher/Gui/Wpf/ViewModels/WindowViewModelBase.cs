@@ -22,8 +22,9 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
     /// </summary>
     public abstract class WindowViewModelBase
     {
-        // One queue for the whole program: the main window and its dialogs never run two operations at once.
-        private static readonly SingleOperationQueue s_operationQueue = new SingleOperationQueue();
+        // One queue per view model: a dialog's operations must not wait for the main window's operation that opened
+        // the dialog.
+        private readonly SingleOperationQueue _operationQueue = new SingleOperationQueue();
 
         private IWindowDelegate? _windowDelegate;
 
@@ -119,7 +120,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         protected Task ExecuteSingleQueueOperation(Func<QueueOperationToken, Task> operation, string operationName)
         {
             Logger.LogDebug("Queue operation: {OperationName}", operationName);
-            return s_operationQueue.Execute(operation);
+            return _operationQueue.Execute(operation);
         }
     }
 }
