@@ -67,14 +67,17 @@ namespace CefSharp
         }
     }
 
-    public class CefSettings : CefSettingsBase
-    {
-    }
-
     public class CefCustomScheme
     {
         public string SchemeName { get; set; }
 
         public ISchemeHandlerFactory SchemeHandlerFactory { get; set; }
+    }
+}
+
+namespace CefSharp.Wpf
+{
+    public class CefSettings : CefSettingsBase
+    {
     }
 }

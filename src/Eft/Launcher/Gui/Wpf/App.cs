@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using CefSharp;
+using CefSharp.Wpf;
 using Eft.Launcher.Gui.Wpf.Views;
 using Eft.Launcher.Services.DialogService;
 using Eft.Launcher.Services.SettingsService;
