@@ -4,16 +4,16 @@ namespace Eft.Launcher.Services.GameService
 {
     public interface IGameService : IDisposable
     {
-        GameState GameState { get; }
-
-        JalmetraVersion GameVersion { get; }
-
-        event Action OnLicenseAgreementAccepted;
-
         void CloseGame();
 
         void AcceptLicenseAgreement();
 
         void Init();
+
+        GameState GameState { get; }
+
+        JalmetraVersion GameVersion { get; }
+
+        event Action OnLicenseAgreementAccepted;
     }
 }

@@ -10,14 +10,6 @@ namespace Eft.Launcher.Services.UpdateServices
 {
     public interface IGameUpdateService : IDisposable
     {
-        GameUpdateState State { get; }
-
-        JalmetraVersion VersionToUpdate { get; }
-
-        Progress Progress { get; }
-
-        event Action<Branch, GameUpdateState> OnStateChanged;
-
         bool IsInitialized { get; }
 
         event Action<string, HandledEventArgs> OnFileInUse;
@@ -43,5 +35,13 @@ namespace Eft.Launcher.Services.UpdateServices
         void UpdateInstallationInfo();
 
         Task UpdateFirewallRulesAsync();
+
+        GameUpdateState State { get; }
+
+        JalmetraVersion VersionToUpdate { get; }
+
+        Progress Progress { get; }
+
+        event Action<Branch, GameUpdateState> OnStateChanged;
     }
 }
