@@ -63,7 +63,11 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         protected void LogJsDotNetCall(params object[] args)
         {
-            string method = new StackFrame(1).GetMethod()?.Name ?? "?";
+            // An async caller runs in its state machine's MoveNext; its type is named "<Method>d__N".
+            var caller = new StackFrame(1).GetMethod();
+            string method = caller?.Name == "MoveNext" && caller.DeclaringType != null
+                ? caller.DeclaringType.Name.Split('<', '>')[1]
+                : caller?.Name ?? "?";
             Logger.LogDebug("JS -> .NET {ViewModel}.{Method}({Arguments})", GetType().Name, method, JsonConvert.SerializeObject(args));
         }
 
