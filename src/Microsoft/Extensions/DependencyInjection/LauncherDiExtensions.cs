@@ -21,6 +21,7 @@ namespace Microsoft.Extensions.DependencyInjection {
             // Queue messages name their type without the "WsMessage" postfix; one retry after 3 s, as the older stack's defaults.
             services.AddWebSockets(b => b.WithNamespaces(typeof(QueueWaitingCompletedWsMessage).Namespace).WithPostfix("WsMessage")
                 .WithReconnectionAttempts(new[] { 3000 }));
+            services.AddSettingsService(settingsFilePath ?? "settings.json");
             return services;
         }
 

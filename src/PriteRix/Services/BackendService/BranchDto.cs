@@ -35,6 +35,9 @@ namespace PriteRix.Services.BackendService
         [JsonProperty("logsUri")]
         public Uri LogsUri { get; set; }
 
+        [JsonProperty("tradingBackendUri")]
+        public Uri TradingBackendUri { get; set; }
+
         [JsonProperty("feedbackBehavior")]
         public FeedbackBehavior FeedbackBehavior { get; set; }
 

@@ -42,7 +42,7 @@ namespace Eft.Launcher.Services.InformationCollectionService
             // brackets, or the bare address if there is no hostname. Timed-out hops show text
             // instead of a time.
             return $"{HopID,3}: " +
-                        $"{(string.IsNullOrEmpty(Hostname) ? Address : Hostname + " [" + Address + "]")}" +
+                        $"{(string.IsNullOrEmpty(Hostname) ? Address : Hostname + " [" + Address + "]")} " +
                         $"{(ReplyStatus == IPStatus.TimedOut ? "Request Timed Out" : ReplyTime + "ms")}";
         }
     }

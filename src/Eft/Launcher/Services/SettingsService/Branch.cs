@@ -108,6 +108,12 @@ namespace Eft.Launcher.Services.SettingsService
 
         public Uri LogsUri { get; private set; }
 
+        public Uri TradingBackendUri { get; private set; }
+
+        public string GameRootDir => this.GetGameRootDir();
+
+        public string GameScreenshotsDir => this.GetGameScreenshotsDir();
+
         public bool RunAsAdmin { get; private set; }
 
         public IGameBackendService GameBackendService { get; }
@@ -184,6 +190,7 @@ namespace Eft.Launcher.Services.SettingsService
             this.GameBackendUri = branchDto.GameBackendUri;
             this.MatchingVersion = branchDto.MatchingTag;
             this.LogsUri = branchDto.LogsUri;
+            this.TradingBackendUri = branchDto.TradingBackendUri;
             this.RunAsAdmin = branchDto.RunAsAdmin;
 
             // A null flag leaves the current value alone, so a DTO without it does not clear an

@@ -62,7 +62,7 @@ namespace Eft.Launcher.Services.SettingsService
         public bool IsBought { get; private set; }
 
         /// <summary>
-        /// Path to storage folder located in user directory
+        /// Path of the main executable, relative to the game root directory
         /// </summary>
         public string Path { get; private set; }
 
@@ -191,9 +191,9 @@ namespace Eft.Launcher.Services.SettingsService
 
             var isDefaultGame = gameDto.Name == DefaultGameName;
 
-            // For example, "eft_arena" gives Path "/data/games/eft_arena", ShortName "ARENA" and
+            // For example, "eft_arena" gives Path "data/games/eft_arena/<game executable>", ShortName "ARENA" and
             // FullName "Escape from Tarkov ARENA".
-            Path = isDefaultGame ? "/" : "/data/games/" + gameDto.Name;
+            Path = System.IO.Path.Combine((isDefaultGame ? "/" : "/data/games/" + gameDto.Name).TrimStart('/'), _settingsService.GameExecutable);
             ShortName = isDefaultGame ? "EFT" : gameDto.Name.Split('_').Last().ToUpper();
             FullName = isDefaultGame ? "Escape from Tarkov" : "Escape from Tarkov " + ShortName;
 
@@ -319,7 +319,7 @@ namespace Eft.Launcher.Services.SettingsService
 
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(Name);
         }
 
         public override string ToString()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Jalmetra.Network.MultichannelDownloading;
+using PriteRix.Services.BackendService;
 
 namespace Eft.Launcher.Services.SettingsService
 {
@@ -21,6 +22,8 @@ namespace Eft.Launcher.Services.SettingsService
         void ChangeGame(string gameName);
 
         void Save();
+
+        IReadOnlyCollection<Branch> ApplyGames(IEnumerable<GameDto> gameDtos);
 
         string GamesRootDir { get; set; }
 
@@ -47,6 +50,11 @@ namespace Eft.Launcher.Services.SettingsService
         long MaxCrashReportSize { get; }
 
         int PingTimeout { get; }
+
+        /// <summary>
+        /// The main executable's file name, relative to a game's folder under its root.
+        /// </summary>
+        string GameExecutable { get; }
 
         Uri InstallationPageUri { get; }
 

@@ -1,0 +1,3 @@
+namespace Eft.Launcher.Base.Services.SettingsMigration
+{
+}
