@@ -1,9 +1,9 @@
-// A stand-in for the Steam client wrapper (Jalmetra.Steam.Sdk): finds an installed app the way the client lays it
-// out, in a library folder holding steamapps/appmanifest_<appId>.acf whose "installdir" names the folder under
-// steamapps/common. The library folder is HKCU\Software\Valve\Steam\SteamPath (file-backed under Mono).
+// A stand-in for the Steam client wrapper (Jalmetra.Steam.Sdk): finds an installed app the way the client lays out a
+// library folder, steamapps/appmanifest_<appId>.acf whose "installdir" names the app's folder under steamapps/common.
+// The library folder is the one named by the STEAM_LIBRARY environment variable.
+using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace Jalmetra.Steam.Sdk
 {
@@ -11,13 +11,8 @@ namespace Jalmetra.Steam.Sdk
     {
         public string GetGameFolder(int appId)
         {
-            string libraryDir;
-            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
-            {
-                libraryDir = key?.GetValue("SteamPath") as string;
-            }
-
-            var manifest = libraryDir == null ? null : Path.Combine(libraryDir, "steamapps", $"appmanifest_{appId}.acf");
+            var libraryDir = Environment.GetEnvironmentVariable("STEAM_LIBRARY");
+            var manifest = string.IsNullOrEmpty(libraryDir) ? null : Path.Combine(libraryDir, "steamapps", $"appmanifest_{appId}.acf");
             if (manifest == null || !File.Exists(manifest))
             {
                 return null;
