@@ -29,6 +29,7 @@ namespace Eft.Launcher.Base.Services.SettingsService
         private readonly JObject _json;
         private readonly List<Game> _games = new List<Game>();
         private bool _gamesLoaded;
+        private bool _gamesLoading;
         private string _selectedGameName;
         private string _gamesRootDir;
         private string _launcherTempDir;
@@ -278,28 +279,37 @@ namespace Eft.Launcher.Base.Services.SettingsService
         {
             lock (_sync)
             {
-                if (_gamesLoaded)
+                if (_gamesLoaded || _gamesLoading)
                 {
                     return;
                 }
 
-                _gamesLoaded = true;
-                var gameDtos = _json["games"]?.ToObject<GameDto[]>() ?? new GameDto[0];
-                foreach (var gameDto in gameDtos.Where(g => g.Branches?.Length > 0))
+                // A Save during loading keeps the saved games as they are in the file.
+                _gamesLoading = true;
+                try
                 {
-                    foreach (var branchDto in gameDto.Branches)
+                    var gameDtos = _json["games"]?.ToObject<GameDto[]>() ?? new GameDto[0];
+                    foreach (var gameDto in gameDtos.Where(g => g.Branches?.Length > 0))
                     {
-                        branchDto.GameName = gameDto.Name;
-                    }
+                        foreach (var branchDto in gameDto.Branches)
+                        {
+                            branchDto.GameName = gameDto.Name;
+                        }
 
-                    var game = new Game(gameDto, _serviceProvider);
-                    var savedBranch = game.Branches.FirstOrDefault(b => b.Name == gameDto.SelectedBranchName);
-                    if (savedBranch != null)
-                    {
-                        game.SelectedBranch = savedBranch;
-                    }
+                        var game = new Game(gameDto, _serviceProvider);
+                        var savedBranch = game.Branches.FirstOrDefault(b => b.Name == gameDto.SelectedBranchName);
+                        if (savedBranch != null)
+                        {
+                            game.SelectedBranch = savedBranch;
+                        }
 
-                    _games.Add(game);
+                        _games.Add(game);
+                    }
+                }
+                finally
+                {
+                    _gamesLoading = false;
+                    _gamesLoaded = true;
                 }
             }
         }
