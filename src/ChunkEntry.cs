@@ -1,26 +1,26 @@
 /// <summary>
-/// Completion only goes one way: nothing in this class ever sets IsCompleted back to false.
+/// Completion only goes one way: nothing in this class ever sets IsFilled back to false.
 /// </summary>
 class ChunkEntry
 {
-    public int Number { get; }
+    public int ChunkIndex { get; }
     
     public long Offset { get; }
 
-    public int Size { get; }
+    public int ChunkSize { get; }
     
-    public bool IsCompleted { get; private set; }
+    public bool IsFilled { get; private set; }
 
     public ChunkEntry(int number, long offset, int size, bool isCompleted)
     {
-        Number = number;
+        ChunkIndex = number;
         Offset = offset;
-        Size = size;
-        IsCompleted = isCompleted;
+        ChunkSize = size;
+        IsFilled = isCompleted;
     }
 
     public void MarkCompleted()
     {
-        IsCompleted = true;
+        IsFilled = true;
     }
 }

@@ -177,7 +177,7 @@ internal class DownloadChunkMap
 	}
 	public void MarkChunkDone(Jalmetra.Network.MultichannelDownloading.IChunk chunk, System.IO.Stream destinationStream)
 	{
-		this.chunks[chunk.Number].eum();
+		this.chunks[chunk.Number].MarkCompleted();
 		this.RemainingChunks = this.RemainingChunks - 1;
 		// A flag byte is shared by eight chunks, so the whole byte is rebuilt from the in-memory
 		// state of all eight. For example, chunk 10 maps to byte 42, bit 2, and the byte covers
@@ -189,7 +189,7 @@ internal class DownloadChunkMap
 		{
 			int num4 = chunk.Number + j - num3;
 			// The last flag byte may cover positions beyond the final chunk; those bits stay zero.
-			if (num4 < this.chunks.Length && this.chunks[num4].guw)
+			if (num4 < this.chunks.Length && this.chunks[num4].IsFilled)
 			{
 				b |= (byte)(1 << j);
 			}
@@ -251,7 +251,8 @@ internal class DownloadChunkMap
 		System.Buffers.ArrayPool<byte> shared = System.Buffers.ArrayPool<byte>.Shared;
 		DownloadChunkMap.BufferPool = shared;
 		TextEncoding = System.Text.Encoding.UTF8;
-		SignatureChars = "#multichannel-downloading-bitmask#".ToCharArray();
+		// Exactly SignatureSize (32) bytes in UTF-8, the room the record keeps for it.
+		SignatureChars = "multichannel-downloading-bitmask".ToCharArray();
 		HeaderSize = 41;
 	}
 }

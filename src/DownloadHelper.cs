@@ -70,7 +70,7 @@ internal class DownloadHelper
     public bool TryReadMetadata(string relativeUri, int chunkSize, long expectedFileSize,
         out MultichannelFileMetadata metadata, CancellationToken cancellationToken)
     {
-        this.logger.LogTrace("Attempting to query file size of: {RelativeUri}", relativeUri);
+        this.logger.LogTrace("Attempting to read metadata of: {RelativeUri}", relativeUri);
         using (var memStream = new MemoryStream())
         {
             string relativePath = null;
@@ -139,6 +139,8 @@ internal class DownloadHelper
             if (metadata.ChunkSize != chunkSize)
             {
                 this.logger.LogWarning("Downloaded file metadata chunk size is different then metadata");
+                // Rejected metadata must not be used by the caller.
+                metadata = null;
                 return false;
             }
             
@@ -206,6 +208,7 @@ internal class DownloadHelper
             return new ChannelRevokationReason(LogLevel.Warning, "Chunk checksum verification failed");
 
         return new ChannelRevokationReason(LogLevel.Error, exception,
-            "An unkown exception of type {Exception has occured with HRESULT {Result} and message '{Message}'");
+            "An unkown exception of type {Exception} has occured with HRESULT {Result} and message '{Message}'",
+            exception.GetType().Name, exception.HResult, exception.Message);
     }
 }

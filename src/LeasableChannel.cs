@@ -33,7 +33,10 @@ internal class LeasableChannel : IChannel
 		private set => _busyTenant = value;
 	}
 
-	public bool IsOwned => _ownershipFlag != 0 && Tenant != null;
+	public bool IsLeased => _ownershipFlag != 0 && Tenant != null;
+
+	// True between the flag drop in Dispose(reason) and the tenant reset, while the revoke handlers run.
+	public bool IsRevoking => _ownershipFlag == 0 && Tenant != null;
 
 	public bool IsImportant
 	{
@@ -59,7 +62,7 @@ internal class LeasableChannel : IChannel
 		remove => _rawChannel.OnDataReadingCompleted -= value;
 	}
 
-	public event Action<LeasableChannel> Acquired
+	public event Action<LeasableChannel> OnLeased
 	{
 		add
 		{
@@ -87,7 +90,7 @@ internal class LeasableChannel : IChannel
 		}
 	}
 
-	public event Action<LeasableChannel, ChannelRevokationReason> Released
+	public event Action<LeasableChannel, ChannelRevokationReason> OnLeaseRevoked
 	{
 		add
 		{
@@ -126,7 +129,7 @@ internal class LeasableChannel : IChannel
 
 	// Methods
 
-	public bool Reserve(object tenant, bool isImportant = false)
+	public bool TryLease(object tenant, bool isImportant = false)
 	{
 		if (Interlocked.Exchange(ref _ownershipFlag, 1) == 0)
 		{
@@ -141,7 +144,7 @@ internal class LeasableChannel : IChannel
 		return false;
 	}
 
-	public void Release(ChannelRevokationReason reason)
+	public void Dispose(ChannelRevokationReason reason)
 	{
 		if (Interlocked.Exchange(ref _ownershipFlag, 0) != 0)
 		{
@@ -185,7 +188,7 @@ internal class LeasableChannel : IChannel
 
 	public void Dispose()
 	{
-		Release(ChannelRevokationReason.ChannelDestruction);
+		Dispose(ChannelRevokationReason.ChannelDestruction);
 
 		_rawChannel.Dispose();
 	}

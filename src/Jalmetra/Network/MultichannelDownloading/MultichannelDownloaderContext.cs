@@ -3,7 +3,8 @@ using Microsoft.Extensions.Logging;
 namespace Jalmetra.Network.MultichannelDownloading
 {
     /// <summary>
-    /// One per downloader; its parts log through ContextLogger.
+    /// One per downloader; its parts log through ContextLogger, which adds this context to the
+    /// scope of every entry.
     /// </summary>
     public class MultichannelDownloaderContext
     {
@@ -13,7 +14,7 @@ namespace Jalmetra.Network.MultichannelDownloading
         public MultichannelDownloaderContext(int id, ILogger logger)
         {
             Id = id;
-            ContextLogger = logger;
+            ContextLogger = new ContextualLogger(this, logger);
         }
 
         public override string ToString()

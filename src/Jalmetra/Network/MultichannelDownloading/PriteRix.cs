@@ -91,13 +91,13 @@ internal class FileDownloadSession : IDisposable {
         this._logger.LogDebug("({ThreadId}) prepares the output stream for {RelativeUrl}", this.Id, this._relativeUrl);
         // The server-reported size is the default; metadata, when present and different, replaces
         // it.
-        var fileSize = await this._exceptionHelper.FileSizeAsync(
+        var fileSize = await this._exceptionHelper.GetFileSizeAsync(
                 this._relativeUrl,
                 this._cancellationTokenSource.Token);
         MultichannelFileMetadata? metadata = null;
         if (this._tryUseMetadata)
         {
-            if (this._exceptionHelper.ReadUrlToFileAsMetadata(
+            if (this._exceptionHelper.TryReadMetadata(
                     this._relativeUrl,
                     this._defaultChunkSize,
                     fileSize,
@@ -166,8 +166,8 @@ internal class FileDownloadSession : IDisposable {
 
         this._logger.LogInformation(
             "({ThreadId}) Preparing download queue of the file \"{DestinationFilePath}\"",
-            this._relativeUrl,
-            this.Id);
+            this.Id,
+            this._destinationFilePath);
         this._chunksQueue = new ConcurrentQueue<IChunk>();
         var completedChunksNumber = 0;
         var totallyCompletedBytes = 0L;
@@ -184,7 +184,7 @@ internal class FileDownloadSession : IDisposable {
                 continue;
             }
             int? checksum = null;
-            if (metadata != null)
+            if (metadata?.Checksums != null)
             {
                 // If the index is outside the checksum array, the chunk is still queued, just with
                 // no checksum.
@@ -214,6 +214,16 @@ internal class FileDownloadSession : IDisposable {
             totallyCompletedBytes.ToHumanReadableSize(),
             toDownloadChunksCount,
             toDownloadChunksSize.ToHumanReadableSize());
+        // With no chunk left to fetch (an empty file, or a resumed one already complete) no worker
+        // would ever finish the session, so it is finished here.
+        if (_buffer.RemainingChunks == 0)
+        {
+            _buffer.TrimToFileSize(_outputStream);
+            _progressWatcher.ReportProgress();
+            _finishedEvent.Set();
+            _unnecessaryWorkerShouldStopFlagEvent.Set();
+            return;
+        }
         // Subscribing only after the queue is filled keeps a channel event from starting workers
         // on an empty or half-built queue.
         this._channelProvider.OnChannelForLeaseAppeared += OnChannelForLeaseAppearedHandler;
@@ -309,7 +319,9 @@ internal class FileDownloadSession : IDisposable {
         var channel = state as ILeasedChannel;
         try
         {
-            Thread.CurrentThread.Name = "DownloadingThread for: " + channel.Endpoint.Host;
+            // A pool thread can be named only once on .NET Framework; a second set throws.
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "DownloadingThread for: " + channel.Endpoint.Host;
 
             _cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
@@ -352,8 +364,8 @@ internal class FileDownloadSession : IDisposable {
                         _logger.LogError(
                             "{Channel} has failed to provide a correct chunk {Chunk} related to {Uri} ({ThreadId})",
                             channel,
-                            _relativeUrl,
                             chunkToDownload,
+                            _relativeUrl,
                             Id);
                     }
                     // Rethrowing ends this worker; the outer handler decides, through
@@ -400,7 +412,7 @@ internal class FileDownloadSession : IDisposable {
         }
         catch (Exception ex)
         {
-            var revocationReason = _exceptionHelper.HandleException(ex);
+            var revocationReason = _exceptionHelper.ClassifyException(ex);
             DoChannelRevokation(channel, revocationReason);
             // Lower-severity reasons just drop this channel, and the remaining workers or future
             // leases carry on; UriIsRevoked and above fail the session.
