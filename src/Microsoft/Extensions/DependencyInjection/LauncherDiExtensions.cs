@@ -22,6 +22,8 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddWebSockets(b => b.WithNamespaces(typeof(QueueWaitingCompletedWsMessage).Namespace).WithPostfix("WsMessage")
                 .WithReconnectionAttempts(new[] { 3000 }));
             services.AddSettingsService(settingsFilePath ?? "settings.json");
+            Jalmetra.Network.MultichannelDownloading.DiExtensions.AddMultichannelDownloading(services);
+            services.AddSingleton<PriteRix.Utils.IFileManager, PriteRix.Utils.FileManager>();
             return services;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using Eft.Launcher.Services.SettingsService;
 
 namespace Eft.Launcher.Services.GameService
 {
@@ -15,5 +16,7 @@ namespace Eft.Launcher.Services.GameService
         JalmetraVersion GameVersion { get; }
 
         event Action OnLicenseAgreementAccepted;
+
+        event Action<Branch, GameState, GameState> OnGameStateChanged;
     }
 }

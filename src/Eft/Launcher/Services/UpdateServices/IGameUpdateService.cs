@@ -43,5 +43,11 @@ namespace Eft.Launcher.Services.UpdateServices
         Progress Progress { get; }
 
         event Action<Branch, GameUpdateState> OnStateChanged;
+
+        event Action<JalmetraVersion> OnInstallationStarted;
+
+        event Action<Branch, JalmetraVersion, InstallationResult> OnInstallationCompleted;
+
+        event Action<Branch, JalmetraVersion, JalmetraVersion, InstallationResult> OnUpdateCompleted;
     }
 }

@@ -1,0 +1,10 @@
+namespace Eft.Launcher.Services.UpdateServices
+{
+    public enum InstallationResult
+    {
+        Success,
+        NothingChanged,
+        ConsistencyError,
+        HasSkippedFiles
+    }
+}

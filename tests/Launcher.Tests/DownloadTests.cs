@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Jalmetra.Network.MultichannelDownloading;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn;
+using Xunit;
+
+namespace Launcher.Tests
+{
+	/// <summary>
+	/// The multichannel downloader as the composition root builds it, against stand-in mirrors on loopback.
+	/// </summary>
+	public sealed class DownloadTests : IDisposable
+	{
+		private const int ChunkSize = 64 * 1024;
+
+		private readonly StandInServerFixture _mirror = new StandInServerFixture();
+		private readonly StandInServer _secondMirror;
+		private readonly ServiceProvider _services;
+		private readonly string _workDir = Path.Combine(Path.GetTempPath(), "dl-" + Guid.NewGuid().ToString("N"));
+		private readonly ConcurrentQueue<string> _ranges = new ConcurrentQueue<string>();
+
+		public DownloadTests()
+		{
+			Directory.CreateDirectory(_workDir);
+			_secondMirror = new StandInServer(0, _mirror.FilesDirectory);
+			_secondMirror.Start();
+			foreach (var server in new[] { _mirror.Server, _secondMirror })
+				server.RequestReceived += r => { if (r.Headers["Range"] != null) _ranges.Enqueue(r.Headers["Range"]); };
+			_services = new ServiceCollection().AddLauncherServices(Path.Combine(_workDir, "settings.json")).BuildLauncherServiceProvider();
+			var options = _services.GetRequiredService<MultichannelDownloaderOptions>();
+			options.ChunkSize = ChunkSize;
+			options.ProgressIntervalMs = 20;
+		}
+
+		public void Dispose()
+		{
+			_services.Dispose();
+			_secondMirror.Dispose();
+			_mirror.Dispose();
+			try { Directory.Delete(_workDir, true); } catch (IOException) { }
+		}
+
+		/// <summary>The accepted channel scheme (the token StringTable gives) in front of a mirror's host and port.</summary>
+		private static ChannelSettings Channel(Uri mirror) =>
+			new ChannelSettings { Endpoint = new Uri(StringTable.grq(6284) + "://" + mirror.Authority + "/") };
+
+		private IMultichannelDownloader Downloader(params Uri[] mirrors) =>
+			_services.GetRequiredService<IMultichannelDownloaderFactory>().Create(mirrors.Select(Channel).ToArray());
+
+		private byte[] AddFile(string name, int length)
+		{
+			var data = new byte[length];
+			new Random(length).NextBytes(data);
+			_mirror.AddFile(name, data);
+			return data;
+		}
+
+		private static Uri DeadMirror()
+		{
+			var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return new Uri($"http://127.0.0.1:{port}/");
+		}
+
+		[Fact]
+		public async Task FileOverTwoMirrorsArrivesWholeWithProgressReachingItsTotal()
+		{
+			var data = AddFile("game/package.bin", 10 * ChunkSize + 123);
+			var destination = Path.Combine(_workDir, "package.bin");
+			long done = 0, total = 0;
+
+			using (var downloader = Downloader(_mirror.BaseUri, _secondMirror.BaseUri))
+			{
+				Assert.Equal(data.Length, await downloader.GetFileSizeAsync("game/package.bin"));
+				await downloader.DownloadAsync("game/package.bin", destination, (d, t) => { done = d; total = t; }, tryUseMetadata: true);
+			}
+
+			Assert.Equal(data, File.ReadAllBytes(destination));
+			Assert.Equal(data.Length, done);
+			Assert.Equal(data.Length, total);
+			Assert.Equal(11, _ranges.Count);
+		}
+
+		[Fact]
+		public async Task StoppedDownloadResumesWithOnlyTheMissingChunks()
+		{
+			var data = AddFile("resume.bin", 16 * ChunkSize);
+			var destination = Path.Combine(_workDir, "resume.bin");
+			_services.GetRequiredService<MultichannelDownloaderOptions>().SimultaneouslyUsedChannelsLimit = 1;
+			var stop = new CancellationTokenSource();
+			_mirror.Server.RequestReceived += r => { if (_ranges.Count >= 8) stop.Cancel(); };
+			using (var downloader = Downloader(_mirror.BaseUri))
+				await Assert.ThrowsAnyAsync<OperationCanceledException>(() => downloader.DownloadAsync("resume.bin", destination, null, false, stop.Token));
+
+			// The resume record after the payload: one flag bit per chunk from byte 41.
+			var partial = File.ReadAllBytes(destination);
+			Assert.Equal(data.Length + 41 + 2, partial.Length);
+			var flagged = partial.Skip(data.Length + 41).Sum(b => Convert.ToString(b, 2).Count(c => c == '1'));
+			Assert.InRange(flagged, 1, 15);
+
+			while (_ranges.TryDequeue(out _)) { }
+			using (var downloader = Downloader(_mirror.BaseUri))
+				await downloader.DownloadAsync("resume.bin", destination);
+
+			Assert.Equal(16 - flagged, _ranges.Count);
+			Assert.Equal(data, File.ReadAllBytes(destination));
+		}
+
+		[Fact]
+		public async Task FailingMirrorIsDroppedAndTheOtherFinishes()
+		{
+			var data = AddFile("failover.bin", 6 * ChunkSize);
+			var destination = Path.Combine(_workDir, "failover.bin");
+
+			using (var downloader = Downloader(DeadMirror(), _mirror.BaseUri))
+				await downloader.DownloadAsync("failover.bin", destination);
+
+			Assert.Equal(data, File.ReadAllBytes(destination));
+		}
+
+		[Fact]
+		public async Task FileNoMirrorHasFailsWithTheDownloadersException()
+		{
+			using (var downloader = Downloader(_mirror.BaseUri, _secondMirror.BaseUri))
+			{
+				await Assert.ThrowsAnyAsync<MultichannelDownloaderException>(() => downloader.DownloadAsync("missing.bin", Path.Combine(_workDir, "missing.bin")));
+				await Assert.ThrowsAnyAsync<MultichannelDownloaderException>(() => downloader.GetFileSizeAsync("missing.bin"));
+			}
+		}
+
+		[Fact]
+		public async Task EmptyFilesAndUnusableMetadataStillDownload()
+		{
+			_mirror.AddFile("empty.bin", new byte[0]);
+			var data = AddFile("odd.bin", 3 * ChunkSize);
+			// Metadata for another chunk size, and one without checksums: neither may be used.
+			_mirror.AddFile($"odd.bin.v4.metadata.{ChunkSize}", System.Text.Encoding.UTF8.GetBytes($"{{\"FleSize\":{data.Length},\"ChunkSize\":1000,\"Checksums\":[1]}}"));
+			var other = AddFile("other.bin", 2 * ChunkSize);
+			_mirror.AddFile($"other.bin.v4.metadata.{ChunkSize}", System.Text.Encoding.UTF8.GetBytes($"{{\"FleSize\":{other.Length},\"ChunkSize\":{ChunkSize}}}"));
+
+			using (var downloader = Downloader(_mirror.BaseUri))
+			using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+			{
+				await downloader.DownloadAsync("empty.bin", Path.Combine(_workDir, "empty.bin"), null, true, timeout.Token);
+				await downloader.DownloadAsync("odd.bin", Path.Combine(_workDir, "odd.bin"), null, true, timeout.Token);
+				await downloader.DownloadAsync("other.bin", Path.Combine(_workDir, "other.bin"), null, true, timeout.Token);
+			}
+
+			Assert.Equal(0, new FileInfo(Path.Combine(_workDir, "empty.bin")).Length);
+			Assert.Equal(data, File.ReadAllBytes(Path.Combine(_workDir, "odd.bin")));
+			Assert.Equal(other, File.ReadAllBytes(Path.Combine(_workDir, "other.bin")));
+		}
+	}
+}
