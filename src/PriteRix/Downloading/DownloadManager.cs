@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PriteRix.Utils;
-using Jalmetra.Network.ChannelSettings;
 using Jalmetra.Network.MultichannelDownloading;
 using Eft.Launcher;
 using Eft.Launcher.Services.BackendService;
@@ -186,6 +185,14 @@ namespace PriteRix.Downloading
             // The inner download ends by moving the temp file to this ".mcd" path. Only after that
             // does the file move to destinationPath.
             string temporaryFilePath = destinationPath + McdExtension;
+
+            // The inner download checks the ".mcd" path, so an existing destination is checked here.
+            if (!redownloadIfExist && File.Exists(destinationPath))
+            {
+                long length = new FileInfo(destinationPath).Length;
+                onProgress?.Invoke(length, length);
+                return;
+            }
 
             using (var downloader = _multichannelDownloaderFactory
                 .Create(_settingsService.ChannelSettings))
@@ -385,7 +392,7 @@ namespace PriteRix.Downloading
         private bool IsCurrentGame(string f)
         {
             return Path.GetFileName(f)
-                .StartsWith(_branch.Game.Name + "." + _branch.Name);
+                .StartsWith(_branch.Game.Name + "." + _branch.Name + ".");
         }
     }    
 }

@@ -24,6 +24,8 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSettingsService(settingsFilePath ?? "settings.json");
             Jalmetra.Network.MultichannelDownloading.DiExtensions.AddMultichannelDownloading(services);
             services.AddSingleton<PriteRix.Utils.IFileManager, PriteRix.Utils.FileManager>();
+            services.AddSingleton<PriteRix.Downloading.IDownloadManagementServiceFactory, PriteRix.Downloading.DownloadManagementServiceFactory>();
+            services.AddSingleton<Eft.Launcher.Utils>();
             return services;
         }
 
