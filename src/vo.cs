@@ -182,6 +182,19 @@ internal class vo : IChannel
 
     private Exception ToChannelException(string relativeUri, Exception exception, CancellationToken cancellationToken)
     {
+        // The body of an error answer is closed so its connection goes back to the pool; the
+        // response stays readable for the status checks (404 here, 503 in DownloadHelper).
+        if (exception is WebException { Response: { } errorResponse })
+        {
+            try
+            {
+                errorResponse.GetResponseStream()?.Close();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         if (cancellationToken.IsCancellationRequested)
             return new OperationCanceledException(cancellationToken);
 
