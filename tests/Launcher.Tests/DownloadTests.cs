@@ -5,8 +5,22 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Eft.Launcher;
+using Eft.Launcher.Services.BackendService;
+using Eft.Launcher.Services.BugReportService;
+using Eft.Launcher.Services.GameService;
+using Eft.Launcher.Services.SettingsService;
+using Eft.Launcher.Services.SiteCommunicationService;
+using Eft.Launcher.Services.UpdateServices;
 using Jalmetra.Network.MultichannelDownloading;
 using Microsoft.Extensions.DependencyInjection;
+using Moq;
+using PriteRix.Downloading;
+using PriteRix.Services.BackendService;
+using PriteRix.Services.BugReportService;
+using PriteRix.Services.GameService;
+using PriteRix.Services.SiteCommunication;
+using PriteRix.Services.UpdateServices;
 using StandIn;
 using Xunit;
 
@@ -17,6 +31,8 @@ namespace Launcher.Tests
 	/// </summary>
 	public sealed class DownloadTests : IDisposable
 	{
+		private delegate void OnDownloadError(Exception exception, ref bool retry);
+
 		private const int ChunkSize = 64 * 1024;
 
 		private readonly StandInServerFixture _mirror = new StandInServerFixture();
@@ -24,6 +40,8 @@ namespace Launcher.Tests
 		private readonly ServiceProvider _services;
 		private readonly string _workDir = Path.Combine(Path.GetTempPath(), "dl-" + Guid.NewGuid().ToString("N"));
 		private readonly ConcurrentQueue<string> _ranges = new ConcurrentQueue<string>();
+		private readonly Mock<IGameService> _gameService = new Mock<IGameService>();
+		private int _retryQuestions;
 
 		public DownloadTests()
 		{
@@ -32,7 +50,20 @@ namespace Launcher.Tests
 			_secondMirror.Start();
 			foreach (var server in new[] { _mirror.Server, _secondMirror })
 				server.RequestReceived += r => { if (r.Headers["Range"] != null) _ranges.Enqueue(r.Headers["Range"]); };
-			_services = new ServiceCollection().AddLauncherServices(Path.Combine(_workDir, "settings.json")).BuildLauncherServiceProvider();
+			var settingsFile = Path.Combine(_workDir, "settings.json");
+			File.WriteAllText(settingsFile, "{\"schemaVersion\": 1, \"launcherTempDir\": \"Temp\", \"gamesRootDir\": \"Games\", \"gameExecutable\": \"Game.exe\", \"channels\": [" +
+				string.Join(",", new[] { _mirror.BaseUri, _secondMirror.BaseUri }.Select(m => $"{{\"endpoint\": \"{Channel(m).Endpoint}\"}}")) + "]}");
+			var services = new ServiceCollection().AddLauncherServices(settingsFile);
+			// The branch's own services other than downloads are fakes; its update service answers the retry question once with yes.
+			var updateService = new Mock<IGameUpdateService>();
+			updateService.As<IDownloadManagementHandler>().Setup(h => h.OnDownloadError(It.IsAny<Exception>(), ref It.Ref<bool>.IsAny))
+				.Callback(new OnDownloadError((Exception e, ref bool retry) => retry = ++_retryQuestions == 1));
+			Fake<IGameUpdateServiceFactory>(services, f => f.CreateGameUpdateService(It.IsAny<Branch>()) == updateService.Object);
+			Fake<IGameServiceFactory>(services, f => f.CreateGameService(It.IsAny<Branch>()) == _gameService.Object);
+			Fake<IGameBackendServiceFactory>(services, f => f.CreateGameBackendService(It.IsAny<Branch>()) == Mock.Of<IGameBackendService>());
+			Fake<IBugReportServiceFactory>(services, f => f.CreateBugReportService(It.IsAny<Branch>()) == Mock.Of<IBugReportService>());
+			Fake<ISiteCommunicationServiceFactory>(services, f => f.CreateSiteCommunicationService(It.IsAny<Branch>()) == Mock.Of<ISiteCommunicationService>());
+			_services = services.BuildLauncherServiceProvider();
 			var options = _services.GetRequiredService<MultichannelDownloaderOptions>();
 			options.ChunkSize = ChunkSize;
 			options.ProgressIntervalMs = 20;
@@ -44,6 +75,16 @@ namespace Launcher.Tests
 			_secondMirror.Dispose();
 			_mirror.Dispose();
 			try { Directory.Delete(_workDir, true); } catch (IOException) { }
+		}
+
+		private static void Fake<T>(IServiceCollection services, System.Linq.Expressions.Expression<Func<T, bool>> setup) where T : class =>
+			services.AddSingleton(Mock.Of(setup));
+
+		private Branch Branch(string name = "live")
+		{
+			var settings = _services.GetRequiredService<ISettingsService>();
+			settings.ApplyGames(new[] { new GameDto { Name = "g1", Branches = new[] { new BranchDto { GameName = "g1", Name = name, IsDefault = true, IsActive = true, SiteUri = _mirror.BaseUri } } } });
+			return settings.Games.Single().Branches.Single(b => b.Name == name);
 		}
 
 		/// <summary>The accepted channel scheme (the token StringTable gives) in front of a mirror's host and port.</summary>
@@ -157,6 +198,53 @@ namespace Launcher.Tests
 			Assert.Equal(0, new FileInfo(Path.Combine(_workDir, "empty.bin")).Length);
 			Assert.Equal(data, File.ReadAllBytes(Path.Combine(_workDir, "odd.bin")));
 			Assert.Equal(other, File.ReadAllBytes(Path.Combine(_workDir, "other.bin")));
+		}
+
+		[Fact]
+		public async Task GamePackageAndUpdateChainLandUnderTheManagersNames()
+		{
+			var package = AddFile("dist/package.bin", 3 * ChunkSize + 1);
+			var first = AddFile("dist/u1.bin", ChunkSize / 2);
+			var second = AddFile("dist/u2.bin", 2 * ChunkSize);
+			var branch = Branch();
+			var temp = _services.GetRequiredService<ISettingsService>().LauncherTempDir;
+			Func<string, JalmetraVersion> v = text => { JalmetraVersion.TryParse(text, out var version); return version; };
+			long done = 0, total = 0;
+
+			var packagePath = await branch.DownloadManagementService.DownloadTheGamePackageAsync(
+				new GamePackageInfo { Version = v("1.2"), DownloadUri = "dist/package.bin" }, null, CancellationToken.None);
+			var updatePaths = await branch.DownloadManagementService.DownloadTheGameUpdatesAsync(new[]
+			{
+				new GameUpdateInfo { FromVersion = v("1.2"), Version = v("1.3"), DownloadUri = "dist/u1.bin" },
+				new GameUpdateInfo { FromVersion = v("1.3"), Version = v("1.4"), DownloadUri = "dist/u2.bin" }
+			}, (d, t) => { done = d; total = t; }, CancellationToken.None);
+
+			Assert.Equal(Path.Combine(temp, "g1.live.1.2.bsgp"), packagePath);
+			Assert.Equal(new[] { Path.Combine(temp, "g1.live.1.2-1.3.bsgu"), Path.Combine(temp, "g1.live.1.3-1.4.bsgu") }, updatePaths);
+			Assert.Equal(package, File.ReadAllBytes(packagePath));
+			Assert.Equal(first, File.ReadAllBytes(updatePaths[0]));
+			Assert.Equal(second, File.ReadAllBytes(updatePaths[1]));
+			Assert.Equal(first.Length + second.Length, done);
+			Assert.Equal(done, total);
+			Assert.Equal(3, Directory.GetFiles(temp).Length);
+
+			// Ready to play: this branch's downloads go, another branch's ("live2") stay.
+			File.WriteAllText(Path.Combine(temp, "g1.live2.1.0.bsgp"), "other");
+			_gameService.Raise(g => g.OnGameStateChanged += null, branch, GameState.NotInstalled, GameState.ReadyToGame);
+			Assert.Equal(new[] { Path.Combine(temp, "g1.live2.1.0.bsgp") }, Directory.GetFiles(temp));
+		}
+
+		[Fact]
+		public async Task FileNoMirrorHasAsksTheHandlerAndFailsWithTheDownloadersException()
+		{
+			var destination = Path.Combine(_workDir, "out", "missing.bin");
+			Directory.CreateDirectory(Path.GetDirectoryName(destination));
+
+			await Assert.ThrowsAnyAsync<MultichannelDownloaderException>(() =>
+				Branch().DownloadManagementService.DownloadFileAsync("missing.bin", destination, null));
+
+			Assert.Equal(2, _retryQuestions);
+			Assert.False(File.Exists(destination));
 		}
 	}
 }
