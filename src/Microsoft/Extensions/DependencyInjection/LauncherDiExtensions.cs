@@ -26,6 +26,8 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<PriteRix.Utils.IFileManager, PriteRix.Utils.FileManager>();
             services.AddSingleton<PriteRix.Downloading.IDownloadManagementServiceFactory, PriteRix.Downloading.DownloadManagementServiceFactory>();
             services.AddSingleton<Eft.Launcher.Utils>();
+            if (EgsArgs.IsEnabled)
+                services.AddEgsSdk();
             return services;
         }
 
