@@ -116,6 +116,12 @@ class HttpClientBuilder : IHttpClientBuilder
         return this;
     }
 
+    public IHttpClientBuilder AddApiResponses(string apiCodeKey, string apiMessageKey, string apiDataKey,
+        bool throwIfParsingFailed)
+    {
+        return AddApiResponses(apiCodeKey, apiMessageKey, apiDataKey, null, throwIfParsingFailed);
+    }
+
     public IHttpClientBuilder AddJsonResponses()
     {
         _handlerFunctions.Add(inner => new JsonResponseHandler(inner));
@@ -136,7 +142,7 @@ class HttpClientBuilder : IHttpClientBuilder
     
     public IHttpClientBuilder AddEtag(IFileCache fileCache)
     {
-        _handlerFunctions.Add(inner => new EtagMessageHandler(inner, fileCache, _loggerFactory.CreateLogger<EtagMessageHandler>()));
+        _handlerFunctions.Add(inner => new ETagMessageHandler(inner, fileCache, _loggerFactory.CreateLogger<ETagMessageHandler>()));
         return this;
     }
 
@@ -172,7 +178,7 @@ class HttpClientBuilder : IHttpClientBuilder
         if (_cookieContainer != null)
             httpClientHandler.CookieContainer = _cookieContainer;
 
-        HttpMessageHandler handler = new HttpClientCloudflareRetryHandler(_captchaHandler, _serviceProvider, httpClientHandler);
+        HttpMessageHandler handler = new CaptchaHandler(_captchaHandler, _serviceProvider, httpClientHandler);
         // The first registered function is applied last, so the first Add call becomes the
         // outermost handler and sees requests first; the Cloudflare retry handler always sits
         // innermost, just above the HttpClientHandler.
