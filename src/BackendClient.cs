@@ -50,7 +50,7 @@ internal class BackendClient : IGameBackendService, IDisposable
 			.AddRequestMetadata(false, false, false, false, false)
 			.AddAuthentication()
 			.AddLogging<BackendClient>()
-			.AddApiResponses("Backend response:", "Backend response:", "[Li", "│LI: |", true)
+			.AddApiResponses(StringTable.grq(49995), StringTable.grq(49991), StringTable.grq(44454), StringTable.grq(44509), true)
 			.AddJsonResponses()
 			.AddCompression()
 			.WithCookieContainer(cookieContainer);
@@ -146,7 +146,7 @@ internal class BackendClient : IGameBackendService, IDisposable
 
 	public async Task SetMatchingConfiguration(string matchingConfiguration)
 	{
-		await _logger.WithExceptionsHandling("Failed to get list of servers from backend", () =>
+		await _logger.WithExceptionsHandling("Failed to save the matching configuration", () =>
 		{
 			return GetData(HttpMethod.Post, "/launcher/data/matching_configuration", new StringContent(matchingConfiguration));
 		});
@@ -169,7 +169,7 @@ internal class BackendClient : IGameBackendService, IDisposable
 			},
 			["HwId"] = hwId,
 			["SystemInfo"] = JObject.FromObject(systemInfo, _jsonSerializer),
-			["AuthProvider"] = _externalAuthServiceProvider.Get()?.AuthServiceType.ToBackendProviderString() ?? AuthServiceType.None.ToBackendProviderString(),
+			["AuthProvider"] = _externalAuthServiceProvider.Get()?.AuthServiceType.ToBackendProviderString() ?? AuthServiceType.Unknown.ToBackendProviderString(),
 		});
 
 		return await _logger.WithExceptionsHandling("Failed to get game session info from backend", async () =>

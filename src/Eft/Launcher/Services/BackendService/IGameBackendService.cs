@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -6,9 +7,17 @@ namespace Eft.Launcher.Services.BackendService
 {
     public interface IGameBackendService : IDisposable
     {
+        event BusyStateChangedEventHandler OnBusyStateChanged;
+
+        Task<IListOfServersResponseData> GetListOfServers();
+
         Task<DatacenterDto[]> GetDatacentersAsync(bool useCache);
 
         Task SetMatchingConfiguration(string matchingConfiguration);
+
+        Task<GameSessionInfo> GetGameSessionAsync(JalmetraVersion gameVersion, string branchName, CancellationToken cancellationToken);
+
+        Task CancelQueueWaiting();
 
         Task<JToken> ActivateCode(string activationCode);
     }
