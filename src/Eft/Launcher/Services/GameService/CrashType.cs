@@ -8,6 +8,12 @@ namespace Eft.Launcher.Services.GameService
     NotCrash,
     GameCrash,
     LauncherCrash,
-    GameCrashWithDump
+    GameCrashWithDump,
+    /// <summary>
+    /// The names the bug report service uses: a report the user sends is not a crash.
+    /// </summary>
+    BugReport = NotCrash,
+    Crash = GameCrash,
+    CrashWithDump = GameCrashWithDump
   }
 }

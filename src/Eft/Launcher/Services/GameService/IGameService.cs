@@ -1,5 +1,6 @@
 using System;
 using Eft.Launcher.Services.SettingsService;
+using System.Threading.Tasks;
 
 namespace Eft.Launcher.Services.GameService
 {
@@ -18,5 +19,8 @@ namespace Eft.Launcher.Services.GameService
         event Action OnLicenseAgreementAccepted;
 
         event Action<Branch, GameState, GameState> OnGameStateChanged;
+        event Func<ProcessLifecycleInformation, Task> OnGameClosedAsync;
+
+        bool CheckGameIsInstalled();
     }
 }

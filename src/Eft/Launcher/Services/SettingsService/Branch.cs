@@ -154,8 +154,9 @@ namespace Eft.Launcher.Services.SettingsService
             this.GameUpdateService = gameUpdateServiceFactory.CreateGameUpdateService(this);
             this.GameService = gameServiceFactory.CreateGameService(this);
             this.DownloadManagementService = downloadManagementServiceFactory.CreateDownloadManagementService(this);
-            this.BugReportService = bugReportServiceFactory.CreateBugReportService(this);
+            // The bug report service sends through the branch's site service, so that one is created first.
             this.SiteCommunicationService = siteCommunicationServiceFactory.CreateSiteCommunicationService(this);
+            this.BugReportService = bugReportServiceFactory.CreateBugReportService(this);
 
             this._settingsService = settingsService;
             this._steamSdk = steamSdk;

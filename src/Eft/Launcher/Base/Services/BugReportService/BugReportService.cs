@@ -22,6 +22,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 {
 	public sealed class BugReportService : IBugReportService, IService
 	{
+		private readonly Branch _branch;
 		private readonly ILogger _logger;
 		private readonly LogOptions _logOptions;
 		private readonly AppConfig _appConfig;
@@ -125,8 +126,9 @@ namespace Eft.Launcher.Base.Services.BugReportService
 			}
 		}
 
-		public BugReportService(ILogger<BugReportService> logger, LogOptions logOptions, AppConfig appConfig, ISettingsService settingsService, ICompressionService compressionService, ISiteCommunicationService siteCommunicationService, IInformationCollectionService statisticsService, IGameService gameService, IDialogService dialogService, Utils utils, JsonSerializerSettings jsonSerializerSettings)
+		public BugReportService(Branch branch, ILogger<BugReportService> logger, LogOptions logOptions, AppConfig appConfig, ISettingsService settingsService, ICompressionService compressionService, ISiteCommunicationService siteCommunicationService, IInformationCollectionService statisticsService, IGameService gameService, IDialogService dialogService, Utils utils, JsonSerializerSettings jsonSerializerSettings)
 		{
+			_branch = branch;
 			_logger = logger;
 			_logOptions = logOptions;
 			_appConfig = appConfig;
@@ -148,6 +150,11 @@ namespace Eft.Launcher.Base.Services.BugReportService
 		public void OnStop()
 		{
 			_gameService.OnGameClosedAsync -= SendScreenshotsDirDataIfGameCrashedAsync;
+		}
+
+		public void Dispose()
+		{
+			OnStop();
 		}
 
 		/// <summary>
@@ -354,7 +361,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 				// The archive path is the staging path plus a suffix, which places it next to the
 				// staging dir rather than inside it. That way it survives the deletion in finally.
 				string text4 = text2 + "uIiKGg==";
-				await _compressionService.CreateZipFromDir(text2, text4);
+				await _compressionService.CreateZipFromDir(text2, text4, CancellationToken.None);
 				_logger.LogDebug("ArchivingComplete");
 				return text4;
 			}
@@ -382,17 +389,17 @@ namespace Eft.Launcher.Base.Services.BugReportService
 				_logger.LogDebug("NotGameInstalled");
 				yield break;
 			}
-			if (!Directory.Exists(_settingsService.SelectedBranch.GameRootDir))
+			if (!Directory.Exists(_branch.GetGameRootDir()))
 			{
-				_logger.LogDebug("GameRootNotExist", _settingsService.SelectedBranch.GameRootDir);
+				_logger.LogDebug("GameRootNotExist", _branch.GetGameRootDir());
 				yield break;
 			}
-			string text = Path.Combine(_settingsService.SelectedBranch.GameRootDir, "ICg/IyklMiw1JjYkJTAnISI1IA==", "LyUgJCM=");
+			string text = Path.Combine(_branch.GetGameRootDir(), "ICg/IyklMiw1JjYkJTAnISI1IA==", "LyUgJCM=");
 			if (File.Exists(text))
 			{
 				yield return text;
 			}
-			string text2 = Path.Combine(_settingsService.SelectedBranch.GameRootDir, "Logs");
+			string text2 = Path.Combine(_branch.GetGameRootDir(), "Logs");
 			if (!Directory.Exists(text2))
 			{
 				yield break;
@@ -437,13 +444,13 @@ namespace Eft.Launcher.Base.Services.BugReportService
 		{
 			try
 			{
-				if (!Directory.Exists(_settingsService.SelectedBranch.GameScreenshotsDir))
+				if (!Directory.Exists(_branch.GetGameScreenshotsDir()))
 				{
-					_logger.LogWarning("GameScreenshotsDirIsNotExistLog, OtherDataLogKey", _settingsService.SelectedBranch.GameScreenshotsDir);
+					_logger.LogWarning("GameScreenshotsDirIsNotExistLog, OtherDataLogKey", _branch.GetGameScreenshotsDir());
 					// A missing screenshot dir yields an empty list rather than an error.
 					return new string[0];
 				}
-				return Directory.EnumerateFiles(_settingsService.SelectedBranch.GameScreenshotsDir);
+				return Directory.EnumerateFiles(_branch.GetGameScreenshotsDir());
 			}
 			catch (Exception inner)
 			{

@@ -20,6 +20,7 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
     {
         private event Action<SiteNetworkState> _onNetworkStateChanged;
 
+        private readonly Branch _branch;
         private readonly ILogger _logger;
         private readonly ISettingsService _settingsService;
         private readonly IInformationCollectionService _informationCollectionService;
@@ -40,8 +41,9 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
             }
         }
 
-        public SiteCommunicationService(IHttpClientBuilder httpClientBuilder, ILogger<SiteCommunicationService> logger, ISettingsService settingsService, IInformationCollectionService informationCollectionService, JsonSerializer jsonSerializer)
+        public SiteCommunicationService(Branch branch, IHttpClientBuilder httpClientBuilder, ILogger<SiteCommunicationService> logger, ISettingsService settingsService, IInformationCollectionService informationCollectionService, JsonSerializer jsonSerializer)
         {
+            _branch = branch;
             _logger = logger;
             _settingsService = settingsService;
             _informationCollectionService = informationCollectionService;
@@ -50,16 +52,20 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
             // through the built client passes through them, so each request is counted when sent
             // and uncounted when its response arrives.
             _httpClientBuilder = httpClientBuilder.AddExceptionHandling(true).AddRequestMetadata(true, true, true).AddAuthentication().AddLogging<SiteCommunicationService>().AddApiResponses(StringEncryptor.GetStringFromHash(45910L), StringEncryptor.GetStringFromHash(45915L), StringEncryptor.GetStringFromHash(45919L), true).AddJsonResponses().AddCallback(new Func<HttpRequestMessage, Task>(this.IncreaseRequestsCounter), new Func<HttpResponseMessage, Task>(this.DecreaseRequestsCounter));
-            // Both handlers rebuild the HTTP client so requests follow the site address of the
-            // currently selected branch.
-            this._settingsService.OnUserProfileLoaded += delegate(object s, EventArgs eArgs)
-            {
-                this.SwitchToBaseAddress(settingsService.SelectedBranch.SiteUri);
-            };
-            this._settingsService.OnBranchChanged += delegate(object s, OnBranchChangedEventArgs eArgs)
-            {
-                this.SwitchToBaseAddress(eArgs.NewBranch.SiteUri);
-            };
+            // One service per branch: each update of the branch rebuilds the HTTP client so requests
+            // follow the branch's site address.
+            this._branch.OnUpdated += this.OnBranchUpdated;
+        }
+
+        private void OnBranchUpdated(Branch branch)
+        {
+            this.SwitchToBaseAddress(branch.SiteUri);
+        }
+
+        public void Dispose()
+        {
+            this._branch.OnUpdated -= this.OnBranchUpdated;
+            this._httpClient?.Dispose();
         }
 
         /// <summary>
