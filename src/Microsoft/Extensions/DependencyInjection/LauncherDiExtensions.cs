@@ -6,6 +6,20 @@ using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
 using PriteRix.Models.WsMessages;
 using PriteRix.WebSockets;
+using System.Net;
+using Eft.Launcher;
+using Eft.Launcher.Base.Network.Http;
+using Eft.Launcher.Base.Services.CompressionService;
+using Eft.Launcher.Base.Services.InformationCollectionService;
+using Eft.Launcher.Network.Http;
+using Eft.Launcher.Services.BackendService;
+using Eft.Launcher.Services.CompressionService;
+using Eft.Launcher.Services.InformationCollectionService;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using PriteRix.Json;
+using PriteRix.Services.BackendService;
+using PriteRix.Services.BugReportService;
+using PriteRix.Services.SiteCommunication;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection {
@@ -28,6 +42,21 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<Eft.Launcher.Utils>();
             if (EgsArgs.IsEnabled)
                 services.AddEgsSdk();
+            services.AddJsonSettings();
+            services.AddFileCache();
+            services.AddExtendedAddressesSwitcher();
+            services.AddSingleton(new HttpClientBuilderOptions());
+            services.AddTransient<IHttpClientBuilder, HttpClientBuilder>();
+            services.TryAddSingleton<CookieContainer>();
+            services.AddSingleton<ICaptchaHandler, UnsolvableCaptchaHandler>();
+            services.AddSingleton<ILauncherBackendService, LauncherBackendService>();
+            services.AddSingleton<IGameBackendServiceFactory, GameBackendServiceFactory>();
+            services.AddSingleton<IInformationCollectionService, InformationCollectionService>();
+            services.AddSingleton<ICompressionService, CompressionService>();
+            services.AddSingleton<AppConfig>();
+            // AddSiteCommunication and AddBugReporting (MiscDiExtensions) take over these two once that file builds.
+            services.AddSingleton<ISiteCommunicationServiceFactory, SiteCommunicationServiceFactory>();
+            services.AddSingleton<IBugReportServiceFactory, BugReportServiceFactory>();
             return services;
         }
 
