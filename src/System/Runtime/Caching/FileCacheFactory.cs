@@ -4,7 +4,7 @@ using Eft.Launcher.Services.SettingsService;
 // ReSharper disable once CheckNamespace
 namespace System.Runtime.Caching {
     /// <summary>
-    /// The HTTP cache lives in the launcher's temp folder.
+    /// The HTTP cache lives in the launcher's temp folder (the system's when the settings name none).
     /// </summary>
     public class FileCacheFactory : IFileCacheFactory {
         private readonly ISettingsService _settingsService;
@@ -14,7 +14,7 @@ namespace System.Runtime.Caching {
         }
 
         public IFileCache Create() {
-            return new BasicFileCache(Path.Combine(_settingsService.LauncherTempDir, "HttpCache"));
+            return new BasicFileCache(Path.Combine(_settingsService.LauncherTempDir ?? Path.GetTempPath(), "HttpCache"));
         }
     }
 }
