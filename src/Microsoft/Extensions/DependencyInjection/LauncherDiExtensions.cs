@@ -9,6 +9,7 @@ using PriteRix.WebSockets;
 using System.Net;
 using Eft.Launcher;
 using Eft.Launcher.Base.Network.Http;
+using Eft.Launcher.Base.Services.ClientLogs;
 using Eft.Launcher.Base.Services.CompressionService;
 using Eft.Launcher.Base.Services.InformationCollectionService;
 using Eft.Launcher.Network.Http;
@@ -57,6 +58,7 @@ namespace Microsoft.Extensions.DependencyInjection {
             // AddSiteCommunication and AddBugReporting (MiscDiExtensions) take over these two once that file builds.
             services.AddSingleton<ISiteCommunicationServiceFactory, SiteCommunicationServiceFactory>();
             services.AddSingleton<IBugReportServiceFactory, BugReportServiceFactory>();
+            services.AddClientLogService();
             return services;
         }
 

@@ -1,4 +1,3 @@
-using Eft.Core.Extensions;
 using Eft.Launcher.Services.ClientLogs;
 using Microsoft.Extensions.DependencyInjection;
 
