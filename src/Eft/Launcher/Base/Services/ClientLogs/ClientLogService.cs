@@ -15,18 +15,18 @@ namespace Eft.Launcher.Base.Services.ClientLogs
 {
     /// <summary>
     /// Sends the launcher's log files of the last day and the branch's latest game log folder, zipped, to the
-    /// branch's logs address.
+    /// branch's logs address. The log options are read when logs are sent (the logging setup registers them).
     /// </summary>
     public class ClientLogService : IClientLogService, IService
     {
         public const string LogsFilePart = "logs";
         private static readonly TimeSpan Freshness = TimeSpan.FromDays(1);
 
-        private readonly LogOptions _logOptions;
+        private readonly Lazy<LogOptions> _logOptions;
         private readonly ILogger _logger;
         private readonly HttpClient _httpClient;
 
-        public ClientLogService(IHttpClientBuilder httpClientBuilder, LogOptions logOptions, ILogger<ClientLogService> logger)
+        public ClientLogService(IHttpClientBuilder httpClientBuilder, Lazy<LogOptions> logOptions, ILogger<ClientLogService> logger)
         {
             _logOptions = logOptions;
             _logger = logger;
@@ -54,7 +54,7 @@ namespace Eft.Launcher.Base.Services.ClientLogs
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             {
-                AddFiles(archive, _logOptions.FileLogOptions.LogsDirectory, "launcher");
+                AddFiles(archive, _logOptions.Value.FileLogOptions.LogsDirectory, "launcher");
                 var gameLogs = Path.Combine(branch.GetGameRootDir(), "Logs");
                 var latest = Directory.Exists(gameLogs) ? Directory.EnumerateDirectories(gameLogs).OrderBy(Directory.GetCreationTimeUtc).LastOrDefault() : null;
                 if (latest != null)
