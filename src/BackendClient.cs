@@ -79,7 +79,7 @@ internal class BackendClient : IGameBackendService, IDisposable
 		IListOfServersResponseData data;
 		try
 		{
-			data = await _logger.WithExceptionsHandling("Failed to get list of servers from backend", GetListOfServersData);
+			data = await _logger.WithExceptionsHandling("Failed to get list of servers from backend", GetListOfServersData) ?? new ListOfServersResponseData();
 		}
 		catch
 		{

@@ -1,7 +1,8 @@
 // A stand-in for the per-branch site: bug report uploads (multipart, kept with their fields and file, counted
 // against a number of reports left), system info, the licence agreement state (not accepted until a test accepts
-// it), the feedback form, and site resources served with an ETag (304 on If-None-Match). Paths and keys are the
-// StringEncryptor tokens the launcher computes; answers are the API envelope.
+// it), the feedback form, and site resources served with an ETag (304 on If-None-Match) or, when a test turns it
+// on, behind the front's challenge (403 with CF-Mitigated). Also the per-branch logs address, keeping the uploads.
+// Paths and keys are the StringEncryptor tokens the launcher computes; answers are the API envelope.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,7 @@ public partial class StandInServer
     public const string BugReportFilePart = "h45311";
     public const string SiteResourcesPath = "/site/resources/";
     public const int NoBugReportsLeftCode = 200001;
+    public const string LogsPath = "/logs/";
 
     private readonly object _siteLock = new object();
     private bool _licenseAccepted;
@@ -43,6 +45,12 @@ public partial class StandInServer
 
     /// <summary>The feedback categories the form offers.</summary>
     public List<string> FeedbackCategories { get; } = new List<string>();
+
+    /// <summary>Site resources answer with the front's challenge, whose site key this is.</summary>
+    public string FrontChallengeSitekey { get; set; }
+
+    /// <summary>Uploaded log archives (the multipart file parts sent to the logs address).</summary>
+    public List<byte[]> ReceivedLogs { get; } = new List<byte[]>();
 
     /// <summary>Only a test accepts the licence agreement.</summary>
     public void AcceptLicense()
@@ -74,6 +82,15 @@ public partial class StandInServer
                 return WriteSiteAsync(ctx, new JObject { ["categories"] = new JArray(FeedbackCategories.Select((c, i) => new JObject { ["id"] = i + 1, ["name"] = c })) });
         });
         Map("GET", SiteResourcesPath + "*", ServeSiteResource);
+        Map("POST", LogsPath + "*", async ctx =>
+        {
+            var body = new MemoryStream();
+            await ctx.Request.InputStream.CopyToAsync(body);
+            var boundary = ctx.Request.ContentType?.Split(';').Select(p => p.Trim()).FirstOrDefault(p => p.StartsWith("boundary="))?.Substring(9).Trim('"');
+            var files = ReadMultipart(body.ToArray(), boundary).Where(p => HeaderParameter(p.Headers, "filename") != null).Select(p => p.Content).ToList();
+            lock (_siteLock) ReceivedLogs.AddRange(files);
+            await WriteTextAsync(ctx, files.Count + " file(s)", status: files.Count > 0 ? 200 : 400);
+        });
     }
 
     private async Task ReceiveBugReport(HttpListenerContext ctx)
@@ -118,6 +135,13 @@ public partial class StandInServer
     /// <summary>Files under the site's resources, with an ETag made from their content; 304 when it matches.</summary>
     private async Task ServeSiteResource(HttpListenerContext ctx)
     {
+        if (FrontChallengeSitekey != null)
+        {
+            ctx.Response.AddHeader("CF-Mitigated", "challenge");
+            ctx.Response.AddHeader("cf-chl-out-s", FrontChallengeSitekey);
+            await WriteTextAsync(ctx, "challenge", "text/html", 403);
+            return;
+        }
         var relative = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath.Substring(SiteResourcesPath.Length));
         var file = Path.GetFullPath(Path.Combine(FilesDirectory, relative));
         if (!file.StartsWith(FilesDirectory + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file))

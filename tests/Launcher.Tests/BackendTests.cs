@@ -12,6 +12,7 @@ using Eft.Launcher.Logging;
 using Eft.Launcher.Network.Http;
 using Eft.Launcher.Services.BackendService;
 using Eft.Launcher.Services.BugReportService;
+using Eft.Launcher.Services.ClientLogs;
 using Eft.Launcher.Services.DialogService;
 using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
@@ -78,7 +79,7 @@ namespace Launcher.Tests
 						new BranchDto
 						{
 							GameName = Game.DefaultGameName, Name = Branch.DefaultBranchName, IsDefault = true, IsActive = true,
-							GameBackendUri = Stand.BaseUri, SiteUri = Stand.BaseUri,
+							GameBackendUri = Stand.BaseUri, SiteUri = Stand.BaseUri, LogsUri = new Uri(Stand.BaseUri, StandInServer.LogsPath + "upload"),
 						},
 					},
 				},
@@ -246,6 +247,18 @@ namespace Launcher.Tests
 				}
 				Assert.Equal(0, progress.First());
 				Assert.Empty(Directory.GetFileSystemEntries(h.Settings.LauncherTempDir));
+			}
+		}
+
+		[Fact]
+		public async Task ClientLogsAreZippedAndSentToTheBranchLogsAddress()
+		{
+			using (var h = new LauncherHarness())
+			{
+				File.WriteAllText(Path.Combine(h.Dir, "launcher.log"), "launcher log");
+				await h.Provider.GetRequiredService<IClientLogService>().SendLastLogsAsync(h.Branch);
+				using (var zip = new ZipArchive(new MemoryStream(h.Server.ReceivedLogs.Single())))
+					Assert.Equal("launcher log", new StreamReader(zip.GetEntry("launcher/launcher.log").Open()).ReadToEnd());
 			}
 		}
 	}

@@ -84,5 +84,17 @@ namespace Launcher.Tests
 				Assert.True(unreachable.IsConnectionError);
 			}
 		}
+
+		[Fact]
+		public async Task AChallengeTheLauncherCannotPassFailsTheRequest()
+		{
+			using (var h = new LauncherHarness())
+			{
+				h.Server.FrontChallengeSitekey = "site-key";
+				var client = h.Provider.GetRequiredService<IHttpClientBuilder>().WithBaseAddress(h.Stand.BaseUri).Build();
+				var e = await Assert.ThrowsAsync<CloudflareCaptchaException>(() => client.GetAsync(StandInServer.SiteResourcesPath.TrimStart('/') + "a"));
+				Assert.Equal("site-key", e.Sitekey);
+			}
+		}
 	}
 }

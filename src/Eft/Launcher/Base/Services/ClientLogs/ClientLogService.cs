@@ -55,8 +55,10 @@ namespace Eft.Launcher.Base.Services.ClientLogs
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             {
                 AddFiles(archive, _logOptions.Value.FileLogOptions.LogsDirectory, "launcher");
-                var gameLogs = Path.Combine(branch.GetGameRootDir(), "Logs");
-                var latest = Directory.Exists(gameLogs) ? Directory.EnumerateDirectories(gameLogs).OrderBy(Directory.GetCreationTimeUtc).LastOrDefault() : null;
+                // A game that is not installed has no root folder and no logs.
+                var gameRoot = branch.GetGameRootDir();
+                var gameLogs = gameRoot == null ? null : Path.Combine(gameRoot, "Logs");
+                var latest = gameLogs != null && Directory.Exists(gameLogs) ? Directory.EnumerateDirectories(gameLogs).OrderBy(Directory.GetCreationTimeUtc).LastOrDefault() : null;
                 if (latest != null)
                     AddFiles(archive, latest, "game");
             }
