@@ -22,15 +22,15 @@ namespace PriteRix.Updating.Algorithms
 
             if (patchStream is MemoryStream memoryStream)
             {
-                // Each call returns a new stream over the same underlying buffer, so the engine
-                // can open several independent readers.
-                oldDataProvider = () => new MemoryStream(memoryStream.GetBuffer());
+                // Each call returns a new stream over the same copy of the written bytes, so the
+                // engine can open several independent readers.
+                var patchBytes = memoryStream.ToArray();
+                oldDataProvider = () => new MemoryStream(patchBytes, false);
             }
             else if (patchStream is FileStream fileStream)
             {
-                // Each call wraps the same file handle in a new FileStream, so every reader shares
-                // one handle.
-                oldDataProvider = () => new FileStream(fileStream.SafeFileHandle, FileAccess.Read);
+                // Each call opens the file again, so every reader has its own handle and position.
+                oldDataProvider = () => new FileStream(fileStream.Name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             
             // Only MemoryStream and FileStream patch streams can be given a provider; any other
@@ -47,9 +47,9 @@ namespace PriteRix.Updating.Algorithms
             // Both files are buffered whole: two 100 MiB inputs need about 200 MiB before the
             // engine starts.
             var oldBuffer = new byte[oldFileStream.Length];
-            oldFileStream.Read(oldBuffer, 0, oldBuffer.Length);
+            ReadWhole(oldFileStream, oldBuffer);
             var newBuffer = new byte[newFileStream.Length];
-            newFileStream.Read(newBuffer, 0, newBuffer.Length);
+            ReadWhole(newFileStream, newBuffer);
             
             // When the timeout elapses the token cancels, and the OperationCanceledException is
             // mapped to BsDiffOutOfTime below.
@@ -73,6 +73,15 @@ namespace PriteRix.Updating.Algorithms
             {
                 throw PatchAlgorithmException.BsDiffOutOfTime(oldFileStream.Length, newFileStream.Length, timeout, ex);
             }
+        }
+
+        private static void ReadWhole(Stream stream, byte[] buffer)
+        {
+            // The buffer is sized by Length, so the whole stream is read from its start until it is full.
+            stream.Position = 0;
+            int read;
+            for (var total = 0; total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0;)
+                total += read;
         }
 
         public bool IsApplicableFor(long oldFileSize, long newFileSize)
