@@ -136,7 +136,7 @@ internal class FileConsistencyService : IConsistencyControlService {
                             onProgress(totalBytesRead, stream.Length);
                         }
                     }
-                } while (totalBytesRead < currentPosition);
+                } while (bytesRead != 0 && totalBytesRead < currentPosition);
 
                 md5.TransformFinalBlock(buffer, 0, 0);
 

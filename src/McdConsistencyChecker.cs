@@ -40,7 +40,7 @@ internal class McdConsistencyChecker : IMcdConsistencyChecker
 		var bytesRead = 0;
 		var chunk = ChunkSize;
 		var i = 0;
-		while (i < metadata.Checksums.Length && chunk == ChunkSize)
+		while (i < metadata.Checksums.Length)
 		{
 			chunk = file.Read(buffer, bytesRead, buffer.Length);
 			var checksum = metadata.Checksums[i];
@@ -62,7 +62,7 @@ internal class McdConsistencyChecker : IMcdConsistencyChecker
 			try
 			{
 				var relativeUri = new Uri(channel.Endpoint, metadataRelativeUri);
-				var metadataStream = await httpClient.GetStreamAsync(relativeUri);
+				var metadataStream = await httpClient.GetStreamAsync(relativeUri).ConfigureAwait(false);
 				using var streamReader = new StreamReader(metadataStream, Encoding.UTF8, true, 8192, true);
 				using var jsonReader = new JsonTextReader(streamReader);
 				return new JsonSerializer().Deserialize<MultichannelFileMetadata>(jsonReader);

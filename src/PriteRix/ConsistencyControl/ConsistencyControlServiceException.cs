@@ -10,7 +10,7 @@ namespace PriteRix.ConsistencyControl
     {
         public string FilePath { get; }
         
-        private ConsistencyControlServiceException(JalmetraExceptionCode code, string filePath, System.Exception innerException = null) : base(code, filePath)
+        private ConsistencyControlServiceException(JalmetraExceptionCode code, string filePath, System.Exception innerException = null) : base(code, innerException, filePath)
         {
             FilePath = filePath;
         }
