@@ -6,6 +6,8 @@ using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
 using PriteRix.Models.WsMessages;
 using PriteRix.WebSockets;
+using PriteRix.Updating;
+using PriteRix.Updating.Algorithms;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection {
@@ -28,6 +30,7 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<Eft.Launcher.Utils>();
             if (EgsArgs.IsEnabled)
                 services.AddEgsSdk();
+            services.AddSingleton<IPatchAlgorithm, FastRsyncPatchAlgorithm>().AddSingleton<IPatchAlgorithm, BsDiffPatchAlgorithm>();
             return services;
         }
 
