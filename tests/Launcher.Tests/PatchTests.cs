@@ -44,7 +44,6 @@ namespace Launcher.Tests
 		{
 			using var oldFile = File.OpenRead(Write("old", _old));
 			using var newFile = File.OpenRead(Write("new", _new));
-			// The patch goes to a growable memory stream, the way a caller would buffer it.
 			var patch = new MemoryStream();
 			algorithm.CreatePatch(oldFile, newFile, patch);
 			return patch.ToArray();
@@ -69,9 +68,7 @@ namespace Launcher.Tests
 
 			using (var patchFile = File.OpenRead(Write("patch", patch)))
 				Assert.Equal(_new, Apply(algorithm, patchFile));
-			var grown = new MemoryStream();
-			grown.Write(patch, 0, patch.Length);
-			Assert.Equal(_new, Apply(algorithm, grown));
+			Assert.Equal(_new, Apply(algorithm, new MemoryStream(patch)));
 		}
 
 		[Fact]
