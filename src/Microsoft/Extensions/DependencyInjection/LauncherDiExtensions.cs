@@ -6,6 +6,7 @@ using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
 using PriteRix.Models.WsMessages;
 using PriteRix.WebSockets;
+using PriteRix.Services.UpdateServices;
 using PriteRix.Updating;
 using PriteRix.Updating.Algorithms;
 
@@ -31,6 +32,8 @@ namespace Microsoft.Extensions.DependencyInjection {
             if (EgsArgs.IsEnabled)
                 services.AddEgsSdk();
             services.AddSingleton<IPatchAlgorithm, FastRsyncPatchAlgorithm>().AddSingleton<IPatchAlgorithm, BsDiffPatchAlgorithm>();
+            // The consistency part of AddUpdateServices (MiscDiExtensions), until that file compiles.
+            services.AddSingleton<IConsistencyChecker, ConsistencyChecker>().AddResourceInjector();
             return services;
         }
 
