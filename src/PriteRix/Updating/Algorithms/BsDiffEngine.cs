@@ -38,6 +38,7 @@ namespace PriteRix.Updating.Algorithms
                     int scsc;
                     for (scsc = scan += length; scan < newSize; scan++)
                     {
+                        cancellationToken.ThrowIfCancellationRequested();
                         length = Search(suffixes, oldData, newData, scan, 0, oldSize, out pos);
                         for (; scsc < scan + length; scsc++)
                             if (scsc + lastOffset < oldSize && oldData[scsc + lastOffset] == newData[scsc])
