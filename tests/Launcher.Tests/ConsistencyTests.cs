@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading;
+using Eft.Launcher.Services.BackendService;
+using Eft.Launcher.Services.BugReportService;
+using Eft.Launcher.Services.GameService;
+using Eft.Launcher.Services.SettingsService;
+using Eft.Launcher.Services.SiteCommunicationService;
+using Eft.Launcher.Services.UpdateServices;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Win32;
+using Moq;
+using Newtonsoft.Json.Linq;
+using PriteRix.Downloading;
+using PriteRix.Services.BackendService;
+using PriteRix.Services.BugReportService;
+using PriteRix.Services.GameService;
+using PriteRix.Services.SiteCommunication;
+using PriteRix.Services.UpdateServices;
+using Xunit;
+
+namespace Launcher.Tests
+{
+	/// <summary>
+	/// The consistency checks as the composition root joins them: installed files, downloaded packages (MD5) and
+	/// downloaded chunks (metadata from a stand-in mirror). The per-branch services are mocks.
+	/// </summary>
+	public sealed class ConsistencyTests : IDisposable
+	{
+		private readonly string _dir = Path.Combine(Path.GetTempPath(), "consistency-" + Guid.NewGuid().ToString("N"));
+		private readonly ServiceProvider _services;
+
+		public ConsistencyTests()
+		{
+			Directory.CreateDirectory(_dir);
+			var settingsFile = Write("settings.json", new JObject { ["schemaVersion"] = 1, ["gameExecutable"] = "Game.exe" }.ToString());
+			var services = new ServiceCollection().AddLauncherServices(settingsFile);
+			Fake<IGameBackendServiceFactory, IGameBackendService>(services, f => f.CreateGameBackendService(It.IsAny<Branch>()));
+			Fake<IGameUpdateServiceFactory, IGameUpdateService>(services, f => f.CreateGameUpdateService(It.IsAny<Branch>()));
+			Fake<IGameServiceFactory, IGameService>(services, f => f.CreateGameService(It.IsAny<Branch>()));
+			Fake<IDownloadManagementServiceFactory, IDownloadManagementService>(services, f => f.CreateDownloadManagementService(It.IsAny<Branch>()));
+			Fake<IBugReportServiceFactory, IBugReportService>(services, f => f.CreateBugReportService(It.IsAny<Branch>()));
+			Fake<ISiteCommunicationServiceFactory, ISiteCommunicationService>(services, f => f.CreateSiteCommunicationService(It.IsAny<Branch>()));
+			_services = services.BuildLauncherServiceProvider();
+		}
+
+		public void Dispose()
+		{
+			_services.Dispose();
+			try { Directory.Delete(_dir, true); } catch (IOException) { }
+		}
+
+		private static void Fake<TFactory, TService>(IServiceCollection services, Expression<Func<TFactory, TService>> create)
+			where TFactory : class where TService : class
+		{
+			var factory = new Mock<TFactory>();
+			factory.Setup(create).Returns(() => new Mock<TService>().Object);
+			services.AddSingleton(factory.Object);
+		}
+
+		private string Write(string name, object content)
+		{
+			var path = Path.Combine(_dir, name);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			if (content is byte[] bytes)
+				File.WriteAllBytes(path, bytes);
+			else
+				File.WriteAllText(path, (string)content);
+			return path;
+		}
+
+		private static byte[] Random(int length, int seed)
+		{
+			var bytes = new byte[length];
+			new Random(seed).NextBytes(bytes);
+			return bytes;
+		}
+
+		private static int Sum(byte[] bytes) => bytes.Aggregate(0, (sum, b) => unchecked(sum + b));
+
+		[Fact]
+		public void A_quick_and_a_full_check_of_an_installed_game_report_changed_and_missing_files()
+		{
+			var settings = _services.GetRequiredService<ISettingsService>();
+			var branchName = "b" + Guid.NewGuid().ToString("N");
+			settings.ApplyGames(new[]
+			{
+				new GameDto
+				{
+					Name = Game.DefaultGameName, SelectedBranchName = branchName,
+					Branches = new[] { new BranchDto { GameName = Game.DefaultGameName, Name = branchName, IsDefault = true, IsActive = true, SiteUri = new Uri("http://127.0.0.1/") } }
+				}
+			});
+			var branch = settings.SelectedBranch;
+			var checker = _services.GetRequiredService<IConsistencyChecker>();
+			var normal = Random(5000, 1);
+			var critical = Random(3000, 2);
+			Write("game/Game.exe", "a plain stand-in for the game executable");
+			Write("game/data/normal.bin", normal);
+			Write("game/data/critical.bin", critical);
+			Write("game/readme.txt", "not summed");
+			Write("game/" + ConsistencyInfo.FileName, new JObject
+			{
+				["Entries"] = new JArray(
+					new JObject { ["Path"] = "data/normal.bin", ["Size"] = normal.Length, ["Checksum"] = Sum(normal) },
+					new JObject { ["Path"] = "data/critical.bin", ["Size"] = critical.Length, ["IsCritical"] = true, ["Checksum"] = Sum(critical) },
+					new JObject { ["Path"] = "readme.txt", ["Size"] = 10, ["Checksum"] = 0 })
+			}.ToString());
+			branch.SetGameRootDir(Path.Combine(_dir, "game"));
+			try
+			{
+				Assert.Equal(3, checker.ReadConsistencyInfo(branch).Entries.Length);
+				Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
+				var progress = new System.Collections.Generic.List<(int, int)>();
+				var full = checker.Check(branch, ConsistencyCheckingMode.Full, p => progress.Add(p));
+				Assert.True(full.IsSuccess && full.IsFullCheck);
+				Assert.Equal(new[] { (0, 3), (1, 3), (2, 3) }, progress);
+
+				// A changed byte of the same size: only the full check sums a non-critical file.
+				normal[100] ^= 0x01;
+				Write("game/data/normal.bin", normal);
+				Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
+				Assert.Equal(new[] { "data/normal.bin" }, checker.Check(branch, ConsistencyCheckingMode.FullChecking, null).BrokenFiles);
+
+				critical[0] ^= 0x01;
+				Write("game/data/critical.bin", critical);
+				File.Delete(Path.Combine(_dir, "game/readme.txt"));
+				var quick = checker.Check(branch, ConsistencyCheckingMode.Quick, null);
+				Assert.False(quick.IsSuccess);
+				Assert.Equal(new[] { "data/critical.bin", "readme.txt" }, quick.BrokenFiles);
+				Assert.True(checker.Check(branch, ConsistencyCheckingMode.SkipChecking, null).IsSuccess);
+
+				// Neither a resource in the executable nor the file: a failure without broken files.
+				File.Delete(Path.Combine(_dir, "game", ConsistencyInfo.FileName));
+				var unreadable = checker.Check(branch, ConsistencyCheckingMode.Full, null);
+				Assert.False(unreadable.IsSuccess);
+				Assert.Empty(unreadable.BrokenFiles);
+			}
+			finally
+			{
+				Registry.LocalMachine.DeleteSubKeyTree(branch.GetGameUninstallSubKey(), false);
+			}
+		}
+	}
+}
