@@ -48,6 +48,8 @@ namespace Launcher.Tests
 
 		public void Dispose()
 		{
+			if (_branch != null)
+				Registry.LocalMachine.DeleteSubKeyTree(_branch.GetGameUninstallSubKey(), false);
 			_services.Dispose();
 			try { Directory.Delete(_dir, true); } catch (IOException) { }
 		}
@@ -80,8 +82,10 @@ namespace Launcher.Tests
 
 		private static int Sum(byte[] bytes) => bytes.Aggregate(0, (sum, b) => unchecked(sum + b));
 
-		[Fact]
-		public void A_quick_and_a_full_check_of_an_installed_game_report_changed_and_missing_files()
+		private Branch _branch;
+
+		/// <summary>The selected branch, installed in the folder "game".</summary>
+		private Branch InstalledBranch()
 		{
 			var settings = _services.GetRequiredService<ISettingsService>();
 			var branchName = "b" + Guid.NewGuid().ToString("N");
@@ -93,10 +97,19 @@ namespace Launcher.Tests
 					Branches = new[] { new BranchDto { GameName = Game.DefaultGameName, Name = branchName, IsDefault = true, IsActive = true, SiteUri = new Uri("http://127.0.0.1/") } }
 				}
 			});
-			var branch = settings.SelectedBranch;
+			_branch = settings.SelectedBranch;
+			_branch.SetGameRootDir(Path.Combine(_dir, "game"));
+			return _branch;
+		}
+
+		[Fact]
+		public void A_quick_and_a_full_check_of_an_installed_game_report_changed_and_missing_files()
+		{
+			var branch = InstalledBranch();
 			var checker = _services.GetRequiredService<IConsistencyChecker>();
 			var normal = Random(5000, 1);
 			var critical = Random(3000, 2);
+			// A game executable without the resource: the info comes from the file beside it.
 			Write("game/Game.exe", "a plain stand-in for the game executable");
 			Write("game/data/normal.bin", normal);
 			Write("game/data/critical.bin", critical);
@@ -108,40 +121,49 @@ namespace Launcher.Tests
 					new JObject { ["Path"] = "data/critical.bin", ["Size"] = critical.Length, ["IsCritical"] = true, ["Checksum"] = Sum(critical) },
 					new JObject { ["Path"] = "readme.txt", ["Size"] = 10, ["Checksum"] = 0 })
 			}.ToString());
-			branch.SetGameRootDir(Path.Combine(_dir, "game"));
-			try
-			{
-				Assert.Equal(3, checker.ReadConsistencyInfo(branch).Entries.Length);
-				Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
-				var progress = new System.Collections.Generic.List<(int, int)>();
-				var full = checker.Check(branch, ConsistencyCheckingMode.Full, p => progress.Add(p));
-				Assert.True(full.IsSuccess && full.IsFullCheck);
-				Assert.Equal(new[] { (0, 3), (1, 3), (2, 3) }, progress);
 
-				// A changed byte of the same size: only the full check sums a non-critical file.
-				normal[100] ^= 0x01;
-				Write("game/data/normal.bin", normal);
-				Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
-				Assert.Equal(new[] { "data/normal.bin" }, checker.Check(branch, ConsistencyCheckingMode.FullChecking, null).BrokenFiles);
+			Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
+			var progress = new System.Collections.Generic.List<(int, int)>();
+			var full = checker.Check(branch, ConsistencyCheckingMode.Full, p => progress.Add(p));
+			Assert.True(full.IsSuccess && full.IsFullCheck);
+			Assert.Equal(new[] { (0, 3), (1, 3), (2, 3) }, progress);
 
-				critical[0] ^= 0x01;
-				Write("game/data/critical.bin", critical);
-				File.Delete(Path.Combine(_dir, "game/readme.txt"));
-				var quick = checker.Check(branch, ConsistencyCheckingMode.Quick, null);
-				Assert.False(quick.IsSuccess);
-				Assert.Equal(new[] { "data/critical.bin", "readme.txt" }, quick.BrokenFiles);
-				Assert.True(checker.Check(branch, ConsistencyCheckingMode.SkipChecking, null).IsSuccess);
+			// A changed byte of the same size: only the full check sums a non-critical file.
+			normal[100] ^= 0x01;
+			Write("game/data/normal.bin", normal);
+			Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
+			Assert.Equal(new[] { "data/normal.bin" }, checker.Check(branch, ConsistencyCheckingMode.FullChecking, null).BrokenFiles);
 
-				// Neither a resource in the executable nor the file: a failure without broken files.
-				File.Delete(Path.Combine(_dir, "game", ConsistencyInfo.FileName));
-				var unreadable = checker.Check(branch, ConsistencyCheckingMode.Full, null);
-				Assert.False(unreadable.IsSuccess);
-				Assert.Empty(unreadable.BrokenFiles);
-			}
-			finally
-			{
-				Registry.LocalMachine.DeleteSubKeyTree(branch.GetGameUninstallSubKey(), false);
-			}
+			critical[0] ^= 0x01;
+			Write("game/data/critical.bin", critical);
+			File.Delete(Path.Combine(_dir, "game/readme.txt"));
+			var quick = checker.Check(branch, ConsistencyCheckingMode.Quick, null);
+			Assert.False(quick.IsSuccess);
+			Assert.Equal(new[] { "data/critical.bin", "readme.txt" }, quick.BrokenFiles);
+			Assert.True(checker.Check(branch, ConsistencyCheckingMode.SkipChecking, null).IsSuccess);
+
+			// Neither a resource in the executable nor the file: a failure without broken files.
+			File.Delete(Path.Combine(_dir, "game", ConsistencyInfo.FileName));
+			var unreadable = checker.Check(branch, ConsistencyCheckingMode.Full, null);
+			Assert.False(unreadable.IsSuccess);
+			Assert.Empty(unreadable.BrokenFiles);
+		}
+
+		[Fact]
+		public void The_consistency_info_is_read_from_the_executables_resource_first()
+		{
+			var branch = InstalledBranch();
+			var checker = _services.GetRequiredService<IConsistencyChecker>();
+			// Data/Consistency/make_game_exe.py made this executable: version 1.2.3.4, its info lists readme.txt.
+			Directory.CreateDirectory(Path.Combine(_dir, "game"));
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Consistency", "Game.exe"), Path.Combine(_dir, "game", "Game.exe"));
+			Write("game/readme.txt", "installed game file\n");
+			Write("game/" + ConsistencyInfo.FileName, "{\"Entries\":[]}");
+
+			Assert.Equal("readme.txt", checker.ReadConsistencyInfo(branch).Entries.Single().Path);
+			Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
+			Write("game/readme.txt", "installed game File\n");
+			Assert.Equal(new[] { "readme.txt" }, checker.Check(branch, ConsistencyCheckingMode.Quick, null).BrokenFiles);
 		}
 	}
 }
