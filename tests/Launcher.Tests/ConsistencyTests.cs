@@ -9,10 +9,12 @@ using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
 using Eft.Launcher.Services.SiteCommunicationService;
 using Eft.Launcher.Services.UpdateServices;
+using Jalmetra.Network.MultichannelDownloading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Moq;
 using Newtonsoft.Json.Linq;
+using PriteRix.ConsistencyControl;
 using PriteRix.Downloading;
 using PriteRix.Services.BackendService;
 using PriteRix.Services.BugReportService;
@@ -164,6 +166,51 @@ namespace Launcher.Tests
 			Assert.True(checker.Check(branch, ConsistencyCheckingMode.Quick, null).IsSuccess);
 			Write("game/readme.txt", "installed game File\n");
 			Assert.Equal(new[] { "readme.txt" }, checker.Check(branch, ConsistencyCheckingMode.Quick, null).BrokenFiles);
+		}
+
+		[Fact]
+		public void A_downloaded_package_is_checked_against_its_MD5()
+		{
+			var package = Random(100000, 3);
+			var path = Write("package.bsgp", package);
+			var md5 = BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(package)).Replace("-", "");
+			var service = _services.GetRequiredService<IConsistencyControlService>();
+
+			service.EnsureConsistencyByHash(path, md5, null, CancellationToken.None);
+			Assert.True(service.CheckHash(path, md5.ToLowerInvariant(), null, CancellationToken.None));
+
+			package[5000] ^= 1;
+			Write("package.bsgp", package);
+			var error = Assert.Throws<ConsistencyControlServiceException>(() => service.EnsureConsistencyByHash(path, md5, null, CancellationToken.None));
+			Assert.Equal(path, error.FilePath);
+		}
+
+		[Fact]
+		public void The_chunks_of_a_downloaded_file_are_checked_against_its_metadata()
+		{
+			const int chunkSize = 4096;
+			_services.GetRequiredService<MultichannelDownloaderOptions>().ChunkSize = chunkSize;
+			var checker = _services.GetRequiredService<IMcdConsistencyChecker>();
+			using var mirror = new StandInServerFixture();
+			var content = Random(chunkSize * 5 + 100, 4);
+			mirror.AddFile("files/game.bin", content);
+			// The first mirror is down; the checker goes on to the next.
+			var channels = new[]
+			{
+				new ChannelSettings { Endpoint = new Uri("http://127.0.0.1:1/") },
+				new ChannelSettings { Endpoint = mirror.BaseUri }
+			};
+
+			var downloaded = Write("game.bin", content);
+			Assert.Empty(checker.GetCorruptedChunks(downloaded, "files/game.bin", channels));
+
+			content[chunkSize * 2 + 7] ^= 0x10;
+			Write("game.bin", content);
+			Assert.Equal(new[] { 2 }, checker.GetCorruptedChunks(downloaded, "files/game.bin", channels));
+
+			// A truncated file reports every chunk it lacks, not only the first.
+			Write("game.bin", content.Take(chunkSize + 10).ToArray());
+			Assert.Equal(new[] { 1, 2, 3, 4, 5 }, checker.GetCorruptedChunks(downloaded, "files/game.bin", channels));
 		}
 	}
 }

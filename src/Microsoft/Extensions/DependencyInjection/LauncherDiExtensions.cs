@@ -34,6 +34,7 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<IPatchAlgorithm, FastRsyncPatchAlgorithm>().AddSingleton<IPatchAlgorithm, BsDiffPatchAlgorithm>();
             // The consistency part of AddUpdateServices (MiscDiExtensions), until that file compiles.
             services.AddSingleton<IConsistencyChecker, ConsistencyChecker>().AddResourceInjector();
+            PriteRix.ConsistencyControl.DiExtensions.AddConsistencyControl(services);
             return services;
         }
 
