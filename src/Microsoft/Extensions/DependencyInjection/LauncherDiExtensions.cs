@@ -21,6 +21,9 @@ using PriteRix.Json;
 using PriteRix.Services.BackendService;
 using PriteRix.Services.BugReportService;
 using PriteRix.Services.SiteCommunication;
+using PriteRix.Services.UpdateServices;
+using PriteRix.Updating;
+using PriteRix.Updating.Algorithms;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection {
@@ -59,6 +62,10 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<ISiteCommunicationServiceFactory, SiteCommunicationServiceFactory>();
             services.AddSingleton<IBugReportServiceFactory, BugReportServiceFactory>();
             services.AddClientLogService();
+            services.AddSingleton<IPatchAlgorithm, FastRsyncPatchAlgorithm>().AddSingleton<IPatchAlgorithm, BsDiffPatchAlgorithm>();
+            // The consistency part of AddUpdateServices (MiscDiExtensions), until that file compiles.
+            services.AddSingleton<IConsistencyChecker, ConsistencyChecker>().AddResourceInjector();
+            PriteRix.ConsistencyControl.DiExtensions.AddConsistencyControl(services);
             return services;
         }
 
