@@ -4,7 +4,6 @@ using Eft.Launcher.Logging;
 using Eft.Launcher.Services.SettingsService;
 using Eft.Launcher.Services.UpdateServices;
 using Microsoft.Extensions.Logging;
-using PriteRix.Logging;
 using Serilog;
 using Serilog.Extensions.Logging;
 
@@ -37,7 +36,7 @@ namespace Microsoft.Extensions.DependencyInjection {
                 .Enrich.With(new BranchEnricher(sp.GetRequiredService<Lazy<ISettingsService>>()))
                 .Enrich.With(new AccountEnricher(sp.GetRequiredService<Lazy<ISettingsService>>()))
                 .WriteTo.Logger(console => console
-                    .Filter.ByExcluding(e => e.Properties.ContainsKey(LoggingExtensions.FileOnlyProperty))
+                    .Filter.ByExcluding(e => e.Properties.ContainsKey(PriteRix.Logging.LoggingExtensions.FileOnlyProperty))
                     .WriteTo.Console(new ConsoleLogFormatter()))
                 .WriteTo.File(Path.Combine(logOptions.FileLogOptions.LogsDirectory, LogFileName),
                     outputTemplate: FileOutputTemplate, shared: true, flushToDiskInterval: TimeSpan.FromSeconds(1))
