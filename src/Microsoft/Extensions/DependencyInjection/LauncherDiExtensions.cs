@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Eft.Launcher.Base.Services.AuthService;
 using Eft.Launcher.Base.Services.UpdateServices;
 using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
@@ -66,6 +67,7 @@ namespace Microsoft.Extensions.DependencyInjection {
             // The consistency part of AddUpdateServices (MiscDiExtensions), until that file compiles.
             services.AddSingleton<IConsistencyChecker, ConsistencyChecker>().AddResourceInjector();
             PriteRix.ConsistencyControl.DiExtensions.AddConsistencyControl(services);
+            services.AddAuthService();
             return services;
         }
 

@@ -1,12 +1,17 @@
 using System;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
+using Eft.Launcher.Network.Http;
 using Eft.Launcher.Services.AuthService;
 
 namespace Eft.Launcher.Base.Network.Http;
 
 /// <summary>
-/// The auth step of the pipeline. Declared here only so the builder compiles: its work (the access token and the
-/// refresh on an auth error) belongs to the auth service, which is not written yet, so requests pass without a token.
+/// Puts the session's access token on every request not marked SkipAuth. When the answer's API code is
+/// <see cref="AuthResponseCode.AuthError"/>, the token is renewed once and the request sent again; a refused renewal
+/// throws (the auth service raises its authorization error first).
 /// </summary>
 internal class AuthMessageHandler : DelegatingHandler
 {
@@ -15,5 +20,27 @@ internal class AuthMessageHandler : DelegatingHandler
     public AuthMessageHandler(Lazy<IAuthService> authService, HttpMessageHandler innerHandler) : base(innerHandler)
     {
         _authService = authService;
+    }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        if (request.IsAuthSkipped())
+            return await base.SendAsync(request, cancellationToken);
+
+        SetToken(request);
+        var response = await base.SendAsync(request, cancellationToken);
+        if (!(response.Content is ApiContent content) || content.Code != AuthResponseCode.AuthError)
+            return response;
+
+        response.Dispose();
+        await _authService.Value.RefreshTokenAsync(cancellationToken);
+        SetToken(request);
+        return await base.SendAsync(request, cancellationToken);
+    }
+
+    private void SetToken(HttpRequestMessage request)
+    {
+        var accessToken = _authService.Value.Token?.AccessToken;
+        request.Headers.Authorization = accessToken == null ? null : new AuthenticationHeaderValue("Bearer", accessToken);
     }
 }
