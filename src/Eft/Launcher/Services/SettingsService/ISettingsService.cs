@@ -33,9 +33,9 @@ namespace Eft.Launcher.Services.SettingsService
 
         string SystemInfoChecksum { get; set; }
 
-        Account Account { get; }
+        Account Account { get; set; }
 
-        string LoginOrEmail { get; }
+        string LoginOrEmail { get; set; }
 
         Uri LauncherBackendUri { get; }
 

@@ -139,9 +139,9 @@ namespace Eft.Launcher.Base.Services.SettingsService
 
         public string Language { get; }
 
-        public Account Account { get; }
+        public Account Account { get; set; }
 
-        public string LoginOrEmail { get; }
+        public string LoginOrEmail { get; set; }
 
         public Uri LauncherBackendUri => LauncherBackendUris.FirstOrDefault();
 
@@ -242,6 +242,8 @@ namespace Eft.Launcher.Base.Services.SettingsService
                 _json["gamesRootDir"] = _gamesRootDir;
                 _json["launcherTempDir"] = _launcherTempDir;
                 _json["systemInfoChecksum"] = _systemInfoChecksum;
+                _json["account"] = Account == null ? null : JObject.FromObject(Account);
+                _json["loginOrEmail"] = LoginOrEmail;
                 if (_gamesLoaded)
                 {
                     _json["selectedGame"] = _selectedGameName;
