@@ -147,26 +147,31 @@ namespace Eft.Launcher.Base.Services.AuthService
                 if (Token != null && Token != expiredToken)
                     return;
 
+                JToken data = null;
                 try
                 {
-                    if (expiredToken == null)
-                        throw new InvalidOperationException("Not signed in");
-
-                    var data = await RequestAsync(HttpPaths.AuthenticationRefreshPath, new JObject
-                    {
-                        ["refreshToken"] = expiredToken.RefreshToken,
-                        ["hwId"] = _informationCollectionService.GetHwIdV1()
-                    }, cancellationToken);
-                    Token = data.ToObject<JalmetraToken>(_serializer);
+                    // Signed out: there is no session to renew.
+                    if (expiredToken != null)
+                        data = await RequestAsync(HttpPaths.AuthenticationRefreshPath, new JObject
+                        {
+                            ["refreshToken"] = expiredToken.RefreshToken,
+                            ["hwId"] = _informationCollectionService.GetHwIdV1()
+                        }, cancellationToken);
                 }
-                catch (Exception e) when (e is ApiNetworkException || e is InvalidOperationException)
+                catch (ApiNetworkException e)
                 {
                     _logger.LogWarning(e, "The session could not be renewed");
+                }
+
+                if (data == null)
+                {
                     Token = null;
                     var exception = new AuthServiceTokenExpiredException();
                     OnAuthorizationError?.Invoke(exception);
                     throw exception;
                 }
+
+                Token = data.ToObject<JalmetraToken>(_serializer);
             }
             finally
             {
