@@ -40,16 +40,17 @@ namespace Launcher.Tests
 
 		public void Dispose() => Directory.Delete(_dir, true);
 
-		private ServiceProvider Build()
+		private ServiceProvider Build() => FakeBranchServices(new ServiceCollection().AddLauncherServices(File)).BuildLauncherServiceProvider();
+
+		internal static IServiceCollection FakeBranchServices(IServiceCollection services)
 		{
-			var services = new ServiceCollection().AddLauncherServices(File);
 			Fake<IGameBackendServiceFactory, IGameBackendService>(services, f => f.CreateGameBackendService(It.IsAny<Branch>()));
 			Fake<IGameUpdateServiceFactory, IGameUpdateService>(services, f => f.CreateGameUpdateService(It.IsAny<Branch>()));
 			Fake<IGameServiceFactory, IGameService>(services, f => f.CreateGameService(It.IsAny<Branch>()));
 			Fake<IDownloadManagementServiceFactory, IDownloadManagementService>(services, f => f.CreateDownloadManagementService(It.IsAny<Branch>()));
 			Fake<IBugReportServiceFactory, IBugReportService>(services, f => f.CreateBugReportService(It.IsAny<Branch>()));
 			Fake<ISiteCommunicationServiceFactory, ISiteCommunicationService>(services, f => f.CreateSiteCommunicationService(It.IsAny<Branch>()));
-			return services.BuildLauncherServiceProvider();
+			return services;
 		}
 
 		private static void Fake<TFactory, TService>(IServiceCollection services, Expression<Func<TFactory, TService>> create)
@@ -60,14 +61,14 @@ namespace Launcher.Tests
 			services.AddSingleton(factory.Object);
 		}
 
-		private static GameDto GameDto(string name, string selected, params BranchDto[] branches) =>
+		internal static GameDto GameDto(string name, string selected, params BranchDto[] branches) =>
 			new GameDto { Name = name, SelectedBranchName = selected, Branches = branches };
 
-		private static BranchDto BranchDto(string game, string name, bool isDefault = false,
+		internal static BranchDto BranchDto(string game, string name, bool isDefault = false,
 			BranchParticipationStatus status = BranchParticipationStatus.Approved, string site = "http://127.0.0.1/") =>
 			new BranchDto { GameName = game, Name = name, IsDefault = isDefault, IsActive = true, BranchParticipationStatus = status, SiteUri = new Uri(site) };
 
-		private static GameDto Default(string selected, params BranchDto[] extra) =>
+		internal static GameDto Default(string selected, params BranchDto[] extra) =>
 			GameDto(Game.DefaultGameName, selected, new[] { BranchDto(Game.DefaultGameName, Branch.DefaultBranchName, true) }.Concat(extra).ToArray());
 
 		[Fact]
