@@ -22,5 +22,7 @@ namespace Eft.Launcher.Services.GameService
         event Func<ProcessLifecycleInformation, Task> OnGameClosedAsync;
 
         bool CheckGameIsInstalled();
+
+        Task StartGameAsync();
     }
 }
