@@ -25,6 +25,7 @@ using PriteRix.Services.SiteCommunication;
 using PriteRix.Services.UpdateServices;
 using PriteRix.Updating;
 using PriteRix.Updating.Algorithms;
+using PriteRix.Services.GameService;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection {
@@ -68,6 +69,10 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<IConsistencyChecker, ConsistencyChecker>().AddResourceInjector();
             PriteRix.ConsistencyControl.DiExtensions.AddConsistencyControl(services);
             services.AddAuthService();
+            // AddUpdateServices (MiscDiExtensions) takes over the update factory and the launcher update service once that file builds.
+            services.AddSingleton<IGameUpdateServiceFactory, GameUpdateServiceFactory>();
+            services.AddSingleton<ILauncherUpdateService, LauncherUpdateService>();
+            services.AddSingleton<IGameServiceFactory, GameServiceFactory>();
             return services;
         }
 
