@@ -267,7 +267,7 @@ namespace Launcher.Tests
 		}
 
 		[Fact]
-		public async Task PlayStartsTheGameAfterTheSessionAndTheExitCodeReachesTheClosedEvent()
+		public async Task PlayStartsTheGameAfterTheSessionAndQueueAndTheExitCodeReachesTheClosedEvent()
 		{
 			Publish("1.0.0.1");
 			await Install();
@@ -284,9 +284,11 @@ namespace Launcher.Tests
 			Assert.Equal(Eft.Launcher.Services.GameService.GameState.ReadyToGame, _branch.GameState);
 			Assert.False(File.Exists(Path.Combine(ExeDir, "LastRun")));
 
+			// The session is queued behind other players: the game starts once the queue channel says so.
 			_server.Server.GrantGame();
 			await Updates.ResumeInstallation();
 
+			Assert.Equal(1, _server.Server.QueueConnections);
 			Assert.Equal(3, await Within(closed.Task));
 			Assert.StartsWith("-token=", File.ReadAllLines(Path.Combine(ExeDir, "LastRun")).Single());
 		}

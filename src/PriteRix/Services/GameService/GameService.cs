@@ -4,9 +4,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Eft.Launcher;
+using Eft.Launcher.Services.BackendService;
 using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
 using Microsoft.Extensions.Logging;
+using PriteRix.Models.WsMessages;
+using PriteRix.WebSockets;
 
 namespace PriteRix.Services.GameService
 {
@@ -17,14 +20,16 @@ namespace PriteRix.Services.GameService
     internal class GameService : IGameService
     {
         private readonly Branch _branch;
+        private readonly IWebSocketClientFactory _webSocketClientFactory;
         private readonly ILogger<GameService> _logger;
 
         private GameState _gameState;
         private Process _process;
 
-        public GameService(Branch branch, ILogger<GameService> logger)
+        public GameService(Branch branch, IWebSocketClientFactory webSocketClientFactory, ILogger<GameService> logger)
         {
             _branch = branch;
+            _webSocketClientFactory = webSocketClientFactory;
             _logger = logger;
         }
 
@@ -84,6 +89,11 @@ namespace PriteRix.Services.GameService
             try
             {
                 var session = await _branch.GameBackendService.GetGameSessionAsync(GameVersion, _branch.Name, CancellationToken.None);
+                if (session.Queued)
+                {
+                    await WaitInQueueAsync(session);
+                }
+
                 var filePath = (_branch.TryGetGameAnticheatFilePath(out var anticheatFilePath) ? anticheatFilePath : mainExeFilePath)
                     .WithoutLongPathPrefix();
                 var startInfo = new ProcessStartInfo(filePath, $"-token={session.Session}")
@@ -132,6 +142,30 @@ namespace PriteRix.Services.GameService
         public void Dispose()
         {
             _process?.Dispose();
+        }
+
+        /// <summary>
+        /// A queued session may start the game once the game backend's queue channel says the waiting is over.
+        /// </summary>
+        private async Task WaitInQueueAsync(GameSessionInfo session)
+        {
+            _logger.LogInformation("The game session is queued at {Position}, about {Estimate} s", session.Position, session.Estimate);
+            Uri channelUri;
+            try
+            {
+                channelUri = await _branch.GameBackendService.GetWsQueueChannel();
+            }
+            catch (Exception e)
+            {
+                _logger.LogError(e, "Getting the queue channel failed");
+                throw new GameServiceException(JalmetraExceptionCode.ErrorGettingWsChannel, e.Message);
+            }
+
+            using (var channel = _webSocketClientFactory.CreateChannel(channelUri))
+            {
+                var completed = await channel.WaitForMessageAsync<QueueWaitingCompletedWsMessage>();
+                _logger.LogInformation("The queue waiting is completed; the game starts within {Seconds} s", completed.TimeToStartGameSec);
+            }
         }
 
         private void Watch(Process process)

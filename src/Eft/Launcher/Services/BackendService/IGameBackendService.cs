@@ -19,6 +19,8 @@ namespace Eft.Launcher.Services.BackendService
 
         Task CancelQueueWaiting();
 
+        Task<Uri> GetWsQueueChannel();
+
         Task<JToken> ActivateCode(string activationCode);
     }
 }
