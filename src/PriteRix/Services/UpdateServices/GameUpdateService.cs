@@ -144,6 +144,8 @@ namespace PriteRix.Services.UpdateServices
                 return;
             }
 
+            if (_branch.IsInInstallationProgress)
+                SetState(GameUpdateState.NoAction);
             await _branch.GameService.StartGameAsync();
         }
 
@@ -401,13 +403,13 @@ namespace PriteRix.Services.UpdateServices
         }
 
         /// <summary>
-        /// Runs one operation at a time under its own token. Whatever way it ends, the state returns to NoAction,
+        /// Runs an operation under its own token, which CancelCurrentOperation cancels. Whatever way it ends, the state returns to NoAction,
         /// except after a failed download or update, which stays marked for ResumeInstallation.
         /// </summary>
         private async Task RunOperationAsync(Func<CancellationToken, Task> operation)
         {
             var cancellationTokenSource = new CancellationTokenSource();
-            Interlocked.Exchange(ref _cancellationTokenSource, cancellationTokenSource)?.Cancel();
+            _cancellationTokenSource = cancellationTokenSource;
             try
             {
                 await operation(cancellationTokenSource.Token);
