@@ -403,8 +403,8 @@ namespace PriteRix.Services.UpdateServices
         }
 
         /// <summary>
-        /// Runs an operation under its own token, which CancelCurrentOperation cancels. Whatever way it ends, the state returns to NoAction,
-        /// except after a failed download or update, which stays marked for ResumeInstallation.
+        /// Runs an operation under its own token, which CancelCurrentOperation cancels. Whatever way it ends, the state
+        /// returns to NoAction, except after a failed download or update, which stays marked for ResumeInstallation.
         /// </summary>
         private async Task RunOperationAsync(Func<CancellationToken, Task> operation)
         {
