@@ -175,8 +175,11 @@ namespace Launcher.Tests
 			await Install();
 			var v2 = Files("1.0.0.2");
 			var v3 = Files("1.0.0.3");
-			PublishUpdate(v1, v2, "1.0.0.1", "1.0.0.2", 0);
 			PublishUpdate(v2, v3, "1.0.0.2", "1.0.0.3", 1);
+			// A newer version that no chain from the installed one reaches is a wrong answer.
+			var wrong = await Assert.ThrowsAsync<UpdateServiceException>(() => Updates.CheckForGameUpdate(false));
+			Assert.Equal(Eft.Launcher.JalmetraExceptionCode.WrongResponseWhenCheckingTheGameUpdates, wrong.JalmetraExceptionCode);
+			PublishUpdate(v1, v2, "1.0.0.1", "1.0.0.2", 0);
 			InstallationResult? result = null;
 			Updates.OnUpdateCompleted += (b, from, to, r) => result = r;
 
