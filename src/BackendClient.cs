@@ -186,6 +186,15 @@ internal class BackendClient : IGameBackendService, IDisposable
 		}).ContinueWith(t => Task.CompletedTask);
 	}
 
+	public Task<Uri> GetWsQueueChannel()
+	{
+		return _logger.WithExceptionsHandling("Failed to get the queue channel from backend", async () =>
+		{
+			// Throws if "ws_url" is missing or not an absolute URI.
+			return new Uri((await GetData(HttpMethod.Post, "queueManager/getWsQueueChannelUrl")).Value<string>("ws_url"));
+		});
+	}
+
 	public Task<JToken> ActivateCode(string activationCode)
 	{
 		return _logger.WithExceptionsHandling("Failed to activate code", async () =>

@@ -34,7 +34,12 @@ public partial class StandInServer
     /// <summary>Queue connections accepted so far.</summary>
     public int QueueConnections => Volatile.Read(ref _queueConnections);
 
-    partial void RegisterQueue() => MapWebSocket(QueuePath, ServeQueue);
+    partial void RegisterQueue()
+    {
+        MapWebSocket(QueuePath, ServeQueue);
+        // The game backend names the channel a queued game session waits on.
+        Map("POST", "/queueManager/getWsQueueChannelUrl", ctx => WriteBackendAsync(ctx, new JObject { ["ws_url"] = QueueUri.ToString() }));
+    }
 
     private async Task ServeQueue(WebSocket ws)
     {

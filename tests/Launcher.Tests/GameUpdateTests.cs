@@ -7,10 +7,12 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Eft.Launcher.Services.BackendService;
+using Eft.Launcher.Services.DialogService;
 using Eft.Launcher.Services.SettingsService;
 using Eft.Launcher.Services.UpdateServices;
 using Jalmetra.Network.MultichannelDownloading;
 using Microsoft.Extensions.DependencyInjection;
+using Moq;
 using Newtonsoft.Json.Linq;
 using PriteRix.Services.BackendService;
 using PriteRix.Services.UpdateServices;
@@ -47,7 +49,8 @@ namespace Launcher.Tests
 				["launcherBackendUris"] = new JArray(_server.BaseUri.ToString()),
 				["channels"] = new JArray(new JObject { ["endpoint"] = StringTable.grq(6284) + "://" + _server.BaseUri.Authority + "/" }),
 			}.ToString());
-			_services = new ServiceCollection().AddLauncherServices(settingsFile).BuildLauncherServiceProvider();
+			// The dialog service comes with the GUI program; the bug report service asks it only after a game crash.
+			_services = new ServiceCollection().AddLauncherServices(settingsFile).AddSingleton(Mock.Of<IDialogService>()).BuildLauncherServiceProvider();
 			_services.GetRequiredService<MultichannelDownloaderOptions>().ChunkSize = 64 * 1024;
 			var settings = _services.GetRequiredService<ISettingsService>();
 			settings.ApplyGames(new[]
