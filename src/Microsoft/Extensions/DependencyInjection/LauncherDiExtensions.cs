@@ -60,18 +60,13 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<IInformationCollectionService, InformationCollectionService>();
             services.AddSingleton<ICompressionService, CompressionService>();
             services.AddSingleton<AppConfig>();
-            // AddSiteCommunication and AddBugReporting (MiscDiExtensions) take over these two once that file builds.
-            services.AddSingleton<ISiteCommunicationServiceFactory, SiteCommunicationServiceFactory>();
-            services.AddSingleton<IBugReportServiceFactory, BugReportServiceFactory>();
+            services.AddSiteCommunication();
+            services.AddBugReporting();
             services.AddClientLogService();
             services.AddSingleton<IPatchAlgorithm, FastRsyncPatchAlgorithm>().AddSingleton<IPatchAlgorithm, BsDiffPatchAlgorithm>();
-            // The consistency part of AddUpdateServices (MiscDiExtensions), until that file compiles.
-            services.AddSingleton<IConsistencyChecker, ConsistencyChecker>().AddResourceInjector();
             PriteRix.ConsistencyControl.DiExtensions.AddConsistencyControl(services);
             services.AddAuthService();
-            // AddUpdateServices (MiscDiExtensions) takes over the update factory and the launcher update service once that file builds.
-            services.AddSingleton<IGameUpdateServiceFactory, GameUpdateServiceFactory>();
-            services.AddSingleton<ILauncherUpdateService, LauncherUpdateService>();
+            services.AddUpdateServices();
             services.AddSingleton<IGameServiceFactory, GameServiceFactory>();
             return services;
         }
