@@ -41,7 +41,7 @@ namespace Launcher.Tests
 			var hostCommands = Path.Combine(RepositoryRoot(), "stubs", "HostCommands");
 			if (!Environment.GetEnvironmentVariable("PATH").Contains(hostCommands))
 				Environment.SetEnvironmentVariable("PATH", hostCommands + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-			Environment.SetEnvironmentVariable("NETSH_RULES", Path.Combine(Path.GetTempPath(), "netsh-rules"));
+			Environment.SetEnvironmentVariable("NETSH_RULES", Path.Combine(_dir, "netsh-rules"));
 			var settingsFile = Path.Combine(_dir, "settings.json");
 			File.WriteAllText(settingsFile, new JObject
 			{
