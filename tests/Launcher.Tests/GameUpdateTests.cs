@@ -68,6 +68,7 @@ namespace Launcher.Tests
 
 		public void Dispose()
 		{
+			Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(_branch.GetGameUninstallSubKey(), false);
 			_services.Dispose();
 			_server.Dispose();
 			try { Directory.Delete(_dir, true); } catch (IOException) { }
