@@ -80,6 +80,7 @@ namespace Launcher.Tests
 				settings.ApplyGames(new[] { Default("beta", BranchDto(Game.DefaultGameName, "beta")) });
 				var beta = settings.SelectedBranch;
 				Mock.Get(beta.GameUpdateService).Raise(u => u.OnStateChanged += null, beta, GameUpdateState.Updating);
+				settings.Language = "ru";
 			}
 
 			using (var sp = Build())
@@ -91,6 +92,7 @@ namespace Launcher.Tests
 				Assert.Equal("beta", settings.SelectedBranch.Name);
 				Assert.True(settings.SelectedBranch.IsInInstallationProgress);
 				Assert.Equal(Path.Combine(_dir, "Games"), settings.GamesRootDir);
+				Assert.Equal("ru", settings.Language);
 			}
 		}
 

@@ -29,7 +29,7 @@ namespace Eft.Launcher.Services.SettingsService
 
         string LauncherTempDir { get; set; }
 
-        string Language { get; }
+        string Language { get; set; }
 
         string SystemInfoChecksum { get; set; }
 

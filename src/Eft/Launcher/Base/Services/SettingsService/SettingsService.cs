@@ -34,6 +34,7 @@ namespace Eft.Launcher.Base.Services.SettingsService
         private string _gamesRootDir;
         private string _launcherTempDir;
         private string _systemInfoChecksum;
+        private string _language;
 
         public event EventHandler OnUserProfileLoaded;
 
@@ -66,7 +67,7 @@ namespace Eft.Launcher.Base.Services.SettingsService
             _systemInfoChecksum = _json.Value<string>("systemInfoChecksum");
             _selectedGameName = _json.Value<string>("selectedGame") ?? Game.DefaultGameName;
 
-            Language = _json.Value<string>("language");
+            _language = _json.Value<string>("language");
             Account = _json["account"]?.ToObject<Account>();
             LoginOrEmail = _json.Value<string>("loginOrEmail");
             LauncherBackendUris = ReadUris("launcherBackendUris");
@@ -137,7 +138,15 @@ namespace Eft.Launcher.Base.Services.SettingsService
             set => _systemInfoChecksum = value;
         }
 
-        public string Language { get; }
+        public string Language
+        {
+            get => _language;
+            set
+            {
+                _language = value;
+                Save();
+            }
+        }
 
         public Account Account { get; set; }
 
@@ -242,6 +251,7 @@ namespace Eft.Launcher.Base.Services.SettingsService
                 _json["gamesRootDir"] = _gamesRootDir;
                 _json["launcherTempDir"] = _launcherTempDir;
                 _json["systemInfoChecksum"] = _systemInfoChecksum;
+                _json["language"] = _language;
                 _json["account"] = Account == null ? null : JObject.FromObject(Account);
                 _json["loginOrEmail"] = LoginOrEmail;
                 if (_gamesLoaded)

@@ -34,9 +34,12 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             await _windowDelegate.LoadAsync(_settingsService.SelectLanguagePageUri.ToString());
         }
 
-        public void Ok()
+        public void Ok(string language)
         {
-            LogJsDotNetCall();
+            LogJsDotNetCall(language);
+
+            // Stored, so the next start opens the login window directly.
+            _settingsService.Language = language;
 
             // Ok is called from page script, which may not be on the UI thread; BeginInvoke queues
             // the window switch without blocking that caller.
