@@ -128,6 +128,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 if (result != DialogResult.Positive)
                 {
                     await this.Authentication.LogOut();
+                    this.ReturnToLogin();
                     return;
                 }
 

@@ -29,10 +29,16 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
           // Only a positive answer logs out. Any other answer leaves the session and the
           // installation running.
           if (await this.Dialogs.ShowDialog(DialogWindowMessage.AbortTheInstallationProcess, Array.Empty<string>()) == DialogResult.Positive)
+          {
             await this.Authentication.LogOut();
+            this.ReturnToLogin();
+          }
         }
         else
+        {
           await this.Authentication.LogOut();
+          this.ReturnToLogin();
+        }
       }
       catch (Exception ex)
       {

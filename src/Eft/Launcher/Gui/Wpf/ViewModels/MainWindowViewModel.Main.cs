@@ -47,7 +47,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             CefAjaxCommandHandler.OnLogOut += LogOutWithConfirmation;
             CefAjaxCommandHandler.OnDownloadInstall += DownloadInstallButton_OnClick;
 
-            _settingsService.OnBranchChanged += (sender, e) => OnSelectedBranchChanged((Branch)e.OldBranch, (Branch)e.NewBranch);
+            _settingsService.OnBranchChanged += OnBranchChanged;
+            Authentication.OnAuthorizationError += OnAuthorizationError;
         }
 
         internal CefAjaxCommandHandler CefAjaxCommandHandler { get; }
@@ -94,6 +95,54 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 Logger.LogError(exception, "Branch loading failed");
                 await Dialogs.ShowException(exception);
             }
+        }
+
+        /// <summary>
+        /// A closed main window's view model stops handling the services' events (a new one is built after sign-in).
+        /// </summary>
+        protected override void OnClosing()
+        {
+            _settingsService.OnBranchChanged -= OnBranchChanged;
+            Authentication.OnAuthorizationError -= OnAuthorizationError;
+            foreach (var game in _settingsService.Games)
+            {
+                foreach (var branch in game.Branches)
+                {
+                    branch.GameUpdateService.OnConsistencyCheckingDone -= OnConsistencyCheckingDone;
+                    branch.GameUpdateService.OnFileInUse -= OnFileInUse;
+                }
+            }
+        }
+
+        private void OnBranchChanged(object sender, OnBranchChangedEventArgs e)
+        {
+            OnSelectedBranchChanged((Branch)e.OldBranch, (Branch)e.NewBranch);
+        }
+
+        /// <summary>
+        /// The session could not be renewed: the user signs in again.
+        /// </summary>
+        private void OnAuthorizationError(AuthServiceException exception)
+        {
+            Logger.LogWarning(exception, "The session has ended");
+            ReturnToLogin();
+        }
+
+        /// <summary>
+        /// After sign-out the sign-in window replaces this one; it is shown and made the main window before this one
+        /// closes, so the application always has one open. Only the window that is still the main window switches.
+        /// </summary>
+        private void ReturnToLogin()
+        {
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (!ReferenceEquals(Application.Current.MainWindow, Window2))
+                    return;
+                var loginWindow = new LoginWindow(ServiceProvider, true);
+                loginWindow.Show();
+                Application.Current.MainWindow = loginWindow;
+                Window2.Close();
+            }));
         }
 
         private static string GetLauncherDirectory()
