@@ -133,12 +133,15 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
     private async void OnFileInUse(string fileName, HandledEventArgs args)
     {
-      // An event already handled elsewhere is skipped. A positive answer marks it handled.
-      if (!args.Handled && await this.Dialogs.ShowDialog(DialogWindowMessage.FileUsedByAnotherProcessAndCannotBeUpdated, new string[1]
+      // An event already handled elsewhere is skipped. It is marked handled before the dialog, while the raiser still
+      // waits (a mark set after the first await reaches nobody); the update stops with its error whatever the answer.
+      if (args.Handled)
+        return;
+      args.Handled = true;
+      await this.Dialogs.ShowDialog(DialogWindowMessage.FileUsedByAnotherProcessAndCannotBeUpdated, new string[1]
       {
         fileName
-      }) == DialogResult.Positive)
-        args.Handled = true;
+      });
     }
 
     private async Task SendFeedback()
