@@ -6,6 +6,7 @@ using Eft.Launcher.Gui.Wpf.Views;
 using Eft.Launcher.Services.AccessService;
 using Eft.Launcher.Services.AuthService;
 using Eft.Launcher.Services.DialogService;
+using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -82,6 +83,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 {
                     branch.GameUpdateService.OnConsistencyCheckingDone += OnConsistencyCheckingDone;
                     branch.GameUpdateService.OnFileInUse += OnFileInUse;
+                    branch.GameService.OnGameStateChanged += OnGameStateChanged;
+                    branch.GameService.OnGameClosedAsync += OnGameClosedAsync;
                 }
             }
 
@@ -110,6 +113,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 {
                     branch.GameUpdateService.OnConsistencyCheckingDone -= OnConsistencyCheckingDone;
                     branch.GameUpdateService.OnFileInUse -= OnFileInUse;
+                    branch.GameService.OnGameStateChanged -= OnGameStateChanged;
+                    branch.GameService.OnGameClosedAsync -= OnGameClosedAsync;
                 }
             }
         }
@@ -117,6 +122,23 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         private void OnBranchChanged(object sender, OnBranchChangedEventArgs e)
         {
             OnSelectedBranchChanged((Branch)e.OldBranch, (Branch)e.NewBranch);
+        }
+
+        /// <summary>
+        /// A start that ends anywhere but in the game failed (the checks before the start throw without a state change).
+        /// </summary>
+        private void OnGameStateChanged(Branch branch, GameState oldState, GameState newState)
+        {
+            if (oldState == GameState.Starting && newState != GameState.InGame)
+                ShowGameStartCooldown();
+        }
+
+        /// <summary>
+        /// After the game exits the branch may ask for feedback.
+        /// </summary>
+        private Task OnGameClosedAsync(ProcessLifecycleInformation information)
+        {
+            return SendFeedback();
         }
 
         /// <summary>
