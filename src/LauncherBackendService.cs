@@ -163,6 +163,14 @@ internal partial class LauncherBackendService : ILauncherBackendService
             () => Request(HttpMethod.Post, HttpPaths.LauncherAnalytics, new JsonContent(json)));
     }
 
+    /// <inheritdoc />
+    public Task<UserProfile> GetUserProfile()
+    {
+        // The user's games and branches; the settings apply them (ISettingsService.ApplyGames).
+        return _logger.WithExceptionsHandling("Failed to get the user profile",
+            () => Request<UserProfile>(HttpMethod.Post, HttpPaths.UserProfile));
+    }
+
     #endregion
 
     #region Private Methods

@@ -65,8 +65,12 @@ public partial class StandInServer
         lock (_backendLock) _gameOwned = true;
     }
 
+    /// <summary>The games (GameDto JSON) the user profile lists.</summary>
+    public JArray ProfileGames { get; } = new JArray();
+
     partial void RegisterLauncherBackend()
     {
+        Map("POST", "/launcher/profile", ctx => WriteBackendAsync(ctx, new JObject { ["games"] = ProfileGames }));
         Map("GET", "/launcher/package", ctx => WriteBackendAsync(ctx, LauncherPackageData()));
         Map("POST", "/launcher/distrib", ctx => WriteBackendAsync(ctx, LauncherPackageData()));
         Map("GET", "/launcher/configuration", ctx => WriteBackendAsync(ctx, LauncherConfiguration));

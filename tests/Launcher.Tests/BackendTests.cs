@@ -69,21 +69,20 @@ namespace Launcher.Tests
 			services.AddSingleton(new LogOptions { FileLogOptions = { LogsDirectory = Dir } });
 			Provider = services.BuildLauncherServiceProvider();
 			Settings = Provider.GetRequiredService<ISettingsService>();
-			Settings.ApplyGames(new[]
+			// The games come from the user profile, as the main window loads them after sign-in.
+			Server.ProfileGames.Add(JObject.FromObject(new GameDto
 			{
-				new GameDto
+				Name = Game.DefaultGameName, SelectedBranchName = Branch.DefaultBranchName,
+				Branches = new[]
 				{
-					Name = Game.DefaultGameName, SelectedBranchName = Branch.DefaultBranchName,
-					Branches = new[]
+					new BranchDto
 					{
-						new BranchDto
-						{
-							GameName = Game.DefaultGameName, Name = Branch.DefaultBranchName, IsDefault = true, IsActive = true,
-							GameBackendUri = Stand.BaseUri, SiteUri = Stand.BaseUri, LogsUri = new Uri(Stand.BaseUri, StandInServer.LogsPath + "upload"),
-						},
+						GameName = Game.DefaultGameName, Name = Branch.DefaultBranchName, IsDefault = true, IsActive = true,
+						GameBackendUri = Stand.BaseUri, SiteUri = Stand.BaseUri, LogsUri = new Uri(Stand.BaseUri, StandInServer.LogsPath + "upload"),
 					},
 				},
-			});
+			}));
+			Settings.ApplyGames(Provider.GetRequiredService<ILauncherBackendService>().GetUserProfile().Result.Games);
 			Branch = Settings.SelectedBranch;
 		}
 

@@ -12,6 +12,7 @@ namespace Eft.Launcher.Network.Http
 		public const string LauncherPackageInfoPath = "/launcher/package";
 		public const string LauncherDistribInfo = "/launcher/distrib";
 		public const string LauncherConfiguration = "/launcher/configuration";
+		public const string UserProfile = "/launcher/profile";
 
 		// The auth center's paths (ISettingsService.AuthCenterUris).
 		public const string AuthenticationExternalLoginPath = "/launcher/login/external";

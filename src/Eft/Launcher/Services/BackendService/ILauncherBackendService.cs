@@ -21,5 +21,7 @@ namespace Eft.Launcher.Services.BackendService
         Task<LauncherConfiguration> GetLauncerConfiguration();
 
         Task SendAnalytics(JContainer json);
+
+        Task<UserProfile> GetUserProfile();
     }
 }

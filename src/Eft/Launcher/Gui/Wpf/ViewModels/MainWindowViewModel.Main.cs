@@ -5,11 +5,13 @@ using Eft.Launcher.Gui.Wpf.CefEngine;
 using Eft.Launcher.Gui.Wpf.Views;
 using Eft.Launcher.Services.AccessService;
 using Eft.Launcher.Services.AuthService;
+using Eft.Launcher.Services.BackendService;
 using Eft.Launcher.Services.DialogService;
 using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using PriteRix.Services.BackendService;
 using Forms = System.Windows.Forms;
 
 namespace Eft.Launcher.Gui.Wpf.ViewModels
@@ -76,6 +78,17 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             Window2 = (IMainWindowDelegate)windowDelegate;
             await base.InitializeAsync(windowDelegate);
             await Window2.LoadAsync(LocalPages.Main.ToString());
+
+            try
+            {
+                var profile = await _distribVersionsProvider.GetRequiredService<ILauncherBackendService>().GetUserProfile();
+                foreach (var obsoleteBranch in _settingsService.ApplyGames(profile?.Games ?? new GameDto[0]))
+                    UninstallBranch(obsoleteBranch);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogError(exception, "User profile loading failed");
+            }
 
             foreach (var game in _settingsService.Games)
             {
