@@ -1,13 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading;
 using Eft.Launcher.Services.BackendService;
-using Eft.Launcher.Services.BugReportService;
 using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
-using Eft.Launcher.Services.SiteCommunicationService;
 using Eft.Launcher.Services.UpdateServices;
 using Jalmetra.Network.MultichannelDownloading;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,9 +14,7 @@ using Newtonsoft.Json.Linq;
 using PriteRix.ConsistencyControl;
 using PriteRix.Downloading;
 using PriteRix.Services.BackendService;
-using PriteRix.Services.BugReportService;
 using PriteRix.Services.GameService;
-using PriteRix.Services.SiteCommunication;
 using PriteRix.Services.UpdateServices;
 using Xunit;
 
@@ -38,14 +33,7 @@ namespace Launcher.Tests
 		{
 			Directory.CreateDirectory(_dir);
 			var settingsFile = Write("settings.json", new JObject { ["schemaVersion"] = 1, ["gameExecutable"] = "Game.exe" }.ToString());
-			var services = new ServiceCollection().AddLauncherServices(settingsFile);
-			Fake<IGameBackendServiceFactory, IGameBackendService>(services, f => f.CreateGameBackendService(It.IsAny<Branch>()));
-			Fake<IGameUpdateServiceFactory, IGameUpdateService>(services, f => f.CreateGameUpdateService(It.IsAny<Branch>()));
-			Fake<IGameServiceFactory, IGameService>(services, f => f.CreateGameService(It.IsAny<Branch>()));
-			Fake<IDownloadManagementServiceFactory, IDownloadManagementService>(services, f => f.CreateDownloadManagementService(It.IsAny<Branch>()));
-			Fake<IBugReportServiceFactory, IBugReportService>(services, f => f.CreateBugReportService(It.IsAny<Branch>()));
-			Fake<ISiteCommunicationServiceFactory, ISiteCommunicationService>(services, f => f.CreateSiteCommunicationService(It.IsAny<Branch>()));
-			_services = services.BuildLauncherServiceProvider();
+			_services = SettingsTests.FakeBranchServices(new ServiceCollection().AddLauncherServices(settingsFile)).BuildLauncherServiceProvider();
 		}
 
 		public void Dispose()
@@ -54,14 +42,6 @@ namespace Launcher.Tests
 				Registry.LocalMachine.DeleteSubKeyTree(_branch.GetGameUninstallSubKey(), false);
 			_services.Dispose();
 			try { Directory.Delete(_dir, true); } catch (IOException) { }
-		}
-
-		private static void Fake<TFactory, TService>(IServiceCollection services, Expression<Func<TFactory, TService>> create)
-			where TFactory : class where TService : class
-		{
-			var factory = new Mock<TFactory>();
-			factory.Setup(create).Returns(() => new Mock<TService>().Object);
-			services.AddSingleton(factory.Object);
 		}
 
 		private string Write(string name, object content)
