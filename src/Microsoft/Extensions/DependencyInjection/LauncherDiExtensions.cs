@@ -36,7 +36,6 @@ namespace Microsoft.Extensions.DependencyInjection {
         public static IServiceCollection AddLauncherServices(this IServiceCollection services, string settingsFilePath) {
             var settingsDirectory = Path.GetDirectoryName(Path.GetFullPath(settingsFilePath ?? "settings.json"));
             services.AddLauncherLogging(Path.Combine(settingsDirectory, "Logs"));
-            services.AddSingleton<ILauncherMetadata, LauncherMetadata>();
             services.AddTransient(typeof(Lazy<>), typeof(LazyService<>));
             // Queue messages name their type without the "WsMessage" postfix; one retry after 3 s, as the older stack's defaults.
             services.AddWebSockets(b => b.WithNamespaces(typeof(QueueWaitingCompletedWsMessage).Namespace).WithPostfix("WsMessage")
