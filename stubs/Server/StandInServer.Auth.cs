@@ -1,10 +1,10 @@
-// A stand-in for the auth center: accounts a test adds, sign-in that checks the password and the device (a new device
+// A stand-in for the auth center: accounts a test (or the start option --account) adds, sign-in that checks the password and the device (a new device
 // of an account that asks for it gets the activation-required code and an activation code, kept here as the mail the
 // user would receive), access tokens that expire after TokenLifetime, refresh, sign-out, phone binding with a
 // verification code, store sign-in (the store's token is taken as it comes), account linking and the store's
 // ownership token, whose items are granted only when the token says they are owned.
-// Routes registered before this hook (launcher backend, game backend, site) answer the auth error code to a request
-// whose bearer token is not live; a request without a token passes, as other areas' tests call them signed out.
+// Routes registered before this hook (launcher backend, game backend, site) answer the auth error code, in their own
+// area's envelope, to a request whose bearer token is not live; a request without a token passes, as other areas' tests call them signed out.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -97,12 +97,17 @@ public partial class StandInServer
 
     partial void RegisterAuth()
     {
+        // The site's routes (and the logs address beside them) answer in the site's envelope.
+        var sitePaths = new[] { BugReportPath, SystemInfoPath, LicensePath, FeedbackFormPath, SiteResourcesPath + "*", LogsPath + "*" };
         lock (_routes)
         {
             foreach (var route in _routes.ToList())
+            {
+                var site = sitePaths.Contains(route.Key.Substring(route.Key.IndexOf(' ') + 1));
                 _routes[route.Key] = ctx => BearerToken(ctx) is string token && TokenOwner(token) == null
-                    ? WriteBackendAsync(ctx, null, AuthErrorCode, "The token is not valid")
+                    ? site ? WriteSiteAsync(ctx, null, AuthErrorCode, "The token is not valid") : WriteBackendAsync(ctx, null, AuthErrorCode, "The token is not valid")
                     : route.Value(ctx);
+            }
         }
 
         MapAuth("/launcher/login", (body, _) =>
@@ -160,6 +165,7 @@ public partial class StandInServer
                 return Refuse(WrongCredentialsCode, "Unknown account");
             account.Phone = (string)body["phone"];
             account.PhoneCode = new Random().Next(100000, 1000000).ToString();
+            Console.WriteLine($"Phone code for {body["email"]}: {account.PhoneCode}");
             return (0, null, new JObject { ["codeExpire"] = DateTime.UtcNow.AddMinutes(5).ToString("o") });
         });
         MapAuth("/launcher/phone/verify", (body, _) =>
@@ -217,6 +223,7 @@ public partial class StandInServer
         if (account.NewDevicesNeedActivation && !account.Devices.Contains(hwId))
         {
             account.PendingActivations[hwId] = new Random().Next(100000, 1000000).ToString();
+            Console.WriteLine($"Activation code for {login}: {account.PendingActivations[hwId]}");
             return Refuse(HardwareActivationRequiredCode, "The device must be activated");
         }
         account.Devices.Add(hwId);

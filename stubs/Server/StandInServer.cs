@@ -259,12 +259,17 @@ public partial class StandInServer : IDisposable
     {
         int port = 0;
         string files = null;
+        var accounts = new List<string[]>();
         for (var i = 0; i + 1 < args.Length; i += 2)
         {
             if (args[i] == "--port") port = int.Parse(args[i + 1]);
             else if (args[i] == "--files") files = args[i + 1];
+            else if (args[i] == "--account") accounts.Add(args[i + 1].Split(':'));
         }
         var server = new StandInServer(port, files);
+        // --account login:password[:activate] — "activate": the account's new devices need the activation code.
+        foreach (var account in accounts)
+            server.AddAccount(account[0], account[1], account.Length > 2 && account[2] == "activate");
         server.Start();
         Console.WriteLine(server.BaseUri);
         Thread.Sleep(Timeout.Infinite);
