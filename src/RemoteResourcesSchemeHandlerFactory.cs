@@ -18,6 +18,7 @@ internal class HttpSchemeHandlerFactory : ISchemeHandlerFactory
             .AddCacheControl(fileCache)
             .AddEtag(fileCache)
             .WithCookieContainer(cookieContainer)
+            .WithoutCaptcha()
             .Build();
     }
 

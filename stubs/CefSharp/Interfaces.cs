@@ -123,6 +123,6 @@ namespace CefSharp
 
     public interface IJavascriptObjectRepository : IDisposable
     {
-        void Register(string name, object objectToBind, BindingOptions options = null);
+        void Register(string name, object objectToBind, bool isAsync, BindingOptions options = null);
     }
 }

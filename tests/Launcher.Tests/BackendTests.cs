@@ -148,6 +148,9 @@ namespace Launcher.Tests
 				Assert.Equal(new[] { IPAddress.Parse("127.0.0.2") }, datacenters[0].IpAddresses);
 				Assert.Equal((40, 120, -1, 250), (datacenters[0].AvgWaitTime, datacenters[0].MaxPingTime, datacenters[1].AvgWaitTime, datacenters[1].MaxPingTime));
 				Assert.DoesNotContain(datacenters, d => d.IsSelected);
+				// The matching page gets them written with the container's serializer settings.
+				var page = JArray.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(datacenters, h.Provider.GetRequiredService<Newtonsoft.Json.JsonSerializerSettings>()));
+				Assert.Equal(("DC-1", false, "127.0.0.2"), ((string)page[0]["name"], (bool)page[0]["isSelected"], (string)page[0]["ipAddresses"][0]));
 
 				await backend.SetMatchingConfiguration("{\"sel\":[\"DC-2\"]}");
 				Assert.Equal(new[] { "DC-2" }, h.Server.SelectedDatacenters);

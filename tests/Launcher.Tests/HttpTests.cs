@@ -94,6 +94,9 @@ namespace Launcher.Tests
 				var client = h.Provider.GetRequiredService<IHttpClientBuilder>().WithBaseAddress(h.Stand.BaseUri).Build();
 				var e = await Assert.ThrowsAsync<CloudflareCaptchaException>(() => client.GetAsync(StandInServer.SiteResourcesPath.TrimStart('/') + "a"));
 				Assert.Equal("site-key", e.Sitekey);
+				// The browser's own client (the scheme handler's) gets the challenge page itself.
+				var browser = h.Provider.GetRequiredService<IHttpClientBuilder>().WithBaseAddress(h.Stand.BaseUri).WithoutCaptcha().Build();
+				Assert.Equal(HttpStatusCode.Forbidden, (await browser.GetAsync(StandInServer.SiteResourcesPath.TrimStart('/') + "a")).StatusCode);
 			}
 		}
 	}

@@ -62,7 +62,7 @@ namespace CefSharp.Wpf
         {
             private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
 
-            public void Register(string name, object objectToBind, BindingOptions options = null)
+            public void Register(string name, object objectToBind, bool isAsync, BindingOptions options = null)
             {
                 if (_objects.ContainsKey(name))
                 {

@@ -27,6 +27,8 @@ namespace Eft.Launcher.Network.Http
 		IHttpClientBuilder WithBaseAddress(Uri baseAddress);
 		IHttpClientBuilder WithTimeout(TimeSpan timeout);
 		IHttpClientBuilder WithCookieContainer(CookieContainer cookieContainer);
+		/// <summary>The client passes a challenge answer on as it is, without the captcha step (the browser's own requests).</summary>
+		IHttpClientBuilder WithoutCaptcha();
 		HttpClient Build();
 	}
 }

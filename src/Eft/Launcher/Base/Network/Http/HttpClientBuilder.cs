@@ -40,6 +40,7 @@ class HttpClientBuilder : IHttpClientBuilder
     private Uri? _baseAddress;
     private TimeSpan? _timeout;
     private CookieContainer? _cookieContainer;
+    private bool _withoutCaptcha;
 
     public HttpClientBuilder(IServiceProvider serviceProvider, HttpClientBuilderOptions httpClientBuilderOptions,
         ICaptchaHandler captchaHandler, Lazy<IAuthService> authServiceLazy, ISettingsService settingsService,
@@ -170,6 +171,12 @@ class HttpClientBuilder : IHttpClientBuilder
         return this;
     }
 
+    public IHttpClientBuilder WithoutCaptcha()
+    {
+        _withoutCaptcha = true;
+        return this;
+    }
+
     public HttpClient Build()
     {
         // The factory runs once per Build, so each client gets its own HttpClientHandler and
@@ -178,9 +185,9 @@ class HttpClientBuilder : IHttpClientBuilder
         if (_cookieContainer != null)
             httpClientHandler.CookieContainer = _cookieContainer;
 
-        HttpMessageHandler handler = new CaptchaHandler(_captchaHandler, _serviceProvider, httpClientHandler);
+        HttpMessageHandler handler = _withoutCaptcha ? httpClientHandler : new CaptchaHandler(_captchaHandler, _serviceProvider, httpClientHandler);
         // The first registered function is applied last, so the first Add call becomes the
-        // outermost handler and sees requests first; the Cloudflare retry handler always sits
+        // outermost handler and sees requests first; the Cloudflare retry handler (unless WithoutCaptcha) sits
         // innermost, just above the HttpClientHandler.
         for (var i = _handlerFunctions.Count - 1; i >= 0; i--)
             handler = _handlerFunctions[i].Invoke(handler);

@@ -107,12 +107,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 await ExecuteSingleQueueOperation(
                     token =>
                     {
-                        // First throws if the game is absent. Single throws unless exactly one
-                        // branch is default.
-                        var selectedBranch = _settingsService.Games
-                            .First(x => x.Name == Game.DefaultGameName)
-                            .Branches.Where(x => x.IsDefault)
-                            .Single();
+                        // The branch whose package, size and folder the installation window shows.
+                        var selectedBranch = _settingsService.SelectedGame.SelectedBranch;
 
                         void OnStateChange(object updateSender, GameUpdateState state)
                         {

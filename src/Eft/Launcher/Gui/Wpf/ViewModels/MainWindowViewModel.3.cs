@@ -53,7 +53,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 finally
                 {
                     // The page is called back whether or not the game change succeeded, so it can
-                    // refresh its state either way.
+                    // refresh its state either way; the games are drawn again first.
+                    Window2.RedrawGames(false);
                     if (callback.CanExecute)
                         await callback?.ExecuteAsync();
                 }

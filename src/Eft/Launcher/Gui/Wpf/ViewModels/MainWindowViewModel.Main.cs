@@ -6,6 +6,7 @@ using Eft.Launcher.Gui.Wpf.Views;
 using Eft.Launcher.Services.AccessService;
 using Eft.Launcher.Services.AuthService;
 using Eft.Launcher.Services.BackendService;
+using Eft.Launcher.Services.BugReportService;
 using Eft.Launcher.Services.DialogService;
 using Eft.Launcher.Services.GameService;
 using Eft.Launcher.Services.SettingsService;
@@ -26,6 +27,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         // The install and matching windows build their own view models from the service provider.
         private readonly IServiceProvider _distribVersionsProvider;
+
+        private IProgressWindowDelegate? _bugReportProgressWindow;
 
         public MainWindowViewModel(IServiceProvider serviceProvider)
             : base(serviceProvider)
@@ -94,10 +97,14 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             {
                 foreach (var branch in game.Branches)
                 {
+                    branch.GameUpdateService.OnStateChanged += OnGameUpdateStateChanged;
                     branch.GameUpdateService.OnConsistencyCheckingDone += OnConsistencyCheckingDone;
                     branch.GameUpdateService.OnFileInUse += OnFileInUse;
                     branch.GameService.OnGameStateChanged += OnGameStateChanged;
                     branch.GameService.OnGameClosedAsync += OnGameClosedAsync;
+                    branch.BugReportService.OnBugReportSendingStarted += OnBugReportSendingStarted;
+                    branch.BugReportService.OnBugReportSendingProgress += OnBugReportSendingProgress;
+                    branch.BugReportService.OnBugReportSendingCompleted += OnBugReportSendingCompleted;
                 }
             }
 
@@ -124,10 +131,14 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             {
                 foreach (var branch in game.Branches)
                 {
+                    branch.GameUpdateService.OnStateChanged -= OnGameUpdateStateChanged;
                     branch.GameUpdateService.OnConsistencyCheckingDone -= OnConsistencyCheckingDone;
                     branch.GameUpdateService.OnFileInUse -= OnFileInUse;
                     branch.GameService.OnGameStateChanged -= OnGameStateChanged;
                     branch.GameService.OnGameClosedAsync -= OnGameClosedAsync;
+                    branch.BugReportService.OnBugReportSendingStarted -= OnBugReportSendingStarted;
+                    branch.BugReportService.OnBugReportSendingProgress -= OnBugReportSendingProgress;
+                    branch.BugReportService.OnBugReportSendingCompleted -= OnBugReportSendingCompleted;
                 }
             }
         }
@@ -135,6 +146,14 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         private void OnBranchChanged(object sender, OnBranchChangedEventArgs e)
         {
             OnSelectedBranchChanged((Branch)e.OldBranch, (Branch)e.NewBranch);
+        }
+
+        /// <summary>
+        /// An install, update, check or repair reaches the page: the games are drawn again with their state and progress.
+        /// </summary>
+        private void OnGameUpdateStateChanged(Branch branch, GameUpdateState state)
+        {
+            Window2.RedrawGames(false);
         }
 
         /// <summary>
@@ -152,6 +171,33 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         private Task OnGameClosedAsync(ProcessLifecycleInformation information)
         {
             return SendFeedback();
+        }
+
+        /// <summary>
+        /// While a branch's bug report is sent (the crash report after the game closes) the progress window shows the
+        /// step and its progress, and closes when the sending ends.
+        /// </summary>
+        private void OnBugReportSendingStarted(object sender, EventArgs e)
+        {
+            _bugReportProgressWindow = Application.Current.Dispatcher.Invoke(() =>
+            {
+                var window = new ProgressWindow(ServiceProvider) { Owner = Application.Current.MainWindow };
+                window.Show();
+                return window;
+            });
+        }
+
+        private void OnBugReportSendingProgress(object sender, BugReportSendingProgressArgs e)
+        {
+            // The message goes with each step: what the page missed while it loaded is drawn by the next one.
+            _bugReportProgressWindow?.SetMessage(e.State == BugReportSendingState.SendingReport ? ProgressWindowMessage.UploadingBugReport : ProgressWindowMessage.CollectingServerAvailabilityInfo);
+            _bugReportProgressWindow?.SetProgress(e.Progress);
+        }
+
+        private void OnBugReportSendingCompleted(object sender, BugReportSendingArgs e)
+        {
+            _bugReportProgressWindow?.Close();
+            _bugReportProgressWindow = null;
         }
 
         /// <summary>

@@ -86,8 +86,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         }
 
         /// <summary>
-        /// A folder can take a game when it is a rooted path outside the launcher's own and temporary folders and the
-        /// nearest existing folder on its path gives full access.
+        /// A folder can take a game when it is a rooted path outside the temporary folder and the nearest existing
+        /// folder on its path gives full access.
         /// </summary>
         protected async Task<bool> CanInstallToDirectory(string path, bool showDialogs)
         {
@@ -105,7 +105,6 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             }
 
             bool allowed = Path.IsPathRooted(path)
-                && !isInside(AppDomain.CurrentDomain.BaseDirectory)
                 && !isInside(settingsService.LauncherTempDir)
                 && existing != null
                 && accessService.CheckPermissions(existing);

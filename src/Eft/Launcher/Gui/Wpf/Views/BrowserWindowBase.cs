@@ -57,7 +57,7 @@ namespace Eft.Launcher.Gui.Wpf.Views
             ViewModel = CreateViewModel();
             if (ViewModel != null)
             {
-                browser.JavascriptObjectRepository.Register(ViewModelObjectName, ViewModel);
+                browser.JavascriptObjectRepository.Register(ViewModelObjectName, ViewModel, isAsync: true);
             }
 
             browser.IsBrowserInitializedChanged += async (s, e) =>
@@ -93,15 +93,15 @@ namespace Eft.Launcher.Gui.Wpf.Views
 
         protected void RegisterScriptObject(string name, object obj)
         {
-            _browser!.JavascriptObjectRepository.Register(name, obj);
+            _browser!.JavascriptObjectRepository.Register(name, obj, isAsync: true);
         }
 
         /// <summary>
-        /// Calls a function of the page with the arguments as JSON.
+        /// Calls a function of the page with the arguments as JSON, written with the container's serializer settings.
         /// </summary>
         protected void CallPage(string function, params object?[] args)
         {
-            ExecuteJavaScript(function + "(" + string.Join(",", args.Select(a => JsonConvert.SerializeObject(a))) + ");", function, LogLevel.Trace);
+            ExecuteJavaScript(function + "(" + string.Join(",", args.Select(a => JsonConvert.SerializeObject(a, ServiceProvider.GetRequiredService<JsonSerializerSettings>()))) + ");", function, LogLevel.Trace);
         }
 
         protected void ExecuteJavaScript(string script, string description, LogLevel level)

@@ -37,7 +37,8 @@ namespace Eft.Launcher.Gui.Wpf.Views
                 name = game.Name,
                 selected = game == settingsService.SelectedGame,
                 branch = game.SelectedBranch?.Name,
-                state = game.SelectedBranch?.GameUpdateState.ToString()
+                state = game.SelectedBranch?.GameUpdateState.ToString(),
+                progress = game.SelectedBranch?.Progress
             }).ToArray();
             CallPage("redrawGames", games, flag);
         }
