@@ -196,8 +196,9 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         private void OnBugReportSendingCompleted(object sender, BugReportSendingArgs e)
         {
-            _bugReportProgressWindow?.Close();
+            var window = _bugReportProgressWindow;
             _bugReportProgressWindow = null;
+            Application.Current.Dispatcher.Invoke(() => window?.Close());
         }
 
         /// <summary>
