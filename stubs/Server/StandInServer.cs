@@ -265,6 +265,8 @@ public partial class StandInServer : IDisposable
             else if (args[i] == "--files") files = args[i + 1];
         }
         var server = new StandInServer(port, files);
+        var distrib = Array.IndexOf(args, "--launcher-distrib") + 1; // VERSION:FILE, FILE in the files folder
+        if (distrib > 0 && distrib < args.Length) server.LauncherPackage = (args[distrib].Split(':')[0], args[distrib].Split(':')[1]);
         server.Start();
         Console.WriteLine(server.BaseUri);
         Thread.Sleep(Timeout.Infinite);

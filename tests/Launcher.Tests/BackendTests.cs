@@ -57,6 +57,7 @@ namespace Launcher.Tests
 				["maxBugReportSize"] = 1 << 20,
 				["maxCrashReportSize"] = 1 << 20,
 				["launcherBackendUris"] = new JArray(launcherBackendUris.DefaultIfEmpty(Stand.BaseUri).Select(u => u.ToString())),
+				["channels"] = new JArray(new JObject { ["endpoint"] = StringTable.grq(6284) + "://" + Stand.BaseUri.Authority + "/" }),
 			}.ToString());
 			var services = new ServiceCollection().AddLauncherServices(file);
 			Fake<IGameUpdateServiceFactory, IGameUpdateService>(services, f => f.CreateGameUpdateService(It.IsAny<Branch>()));

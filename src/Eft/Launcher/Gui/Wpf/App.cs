@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using CefSharp;
@@ -7,6 +8,7 @@ using CefSharp.Wpf;
 using Eft.Launcher.Gui.Wpf.Views;
 using Eft.Launcher.Services.DialogService;
 using Eft.Launcher.Services.SettingsService;
+using Eft.Launcher.Services.UpdateServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -37,7 +39,7 @@ namespace Eft.Launcher.Gui.Wpf
             app.Run();
         }
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
 
@@ -52,12 +54,64 @@ namespace Eft.Launcher.Gui.Wpf
 
             InitializeCef(_serviceProvider);
 
+            // The launcher's own update windows close before the first window opens.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            if (await UpdateLauncherAsync(_serviceProvider))
+            {
+                Shutdown();
+                return;
+            }
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
+
             var settingsService = _serviceProvider.GetRequiredService<ISettingsService>();
             Window firstWindow = string.IsNullOrEmpty(settingsService.Language)
                 ? new SelectLanguageWindow(_serviceProvider)
                 : new LoginWindow(_serviceProvider, false);
             MainWindow = firstWindow;
             firstWindow.Show();
+        }
+
+        /// <summary>
+        /// The launcher's own update: a newer distrib is downloaded under the progress window, then the restart dialog
+        /// asks; its Ok starts the distrib (true: the program ends). A failed check or download is logged and the
+        /// program goes on.
+        /// </summary>
+        private static async Task<bool> UpdateLauncherAsync(IServiceProvider serviceProvider)
+        {
+            var updateService = serviceProvider.GetRequiredService<ILauncherUpdateService>();
+            try
+            {
+                var distrib = await updateService.CheckForUpdate();
+                if (distrib == null)
+                    return false;
+
+                var progressWindow = new ProgressWindow(serviceProvider);
+                progressWindow.Show();
+                string distribFile;
+                try
+                {
+                    // The page may still be loading at the first reports, so the message goes with each of them.
+                    distribFile = await updateService.DownloadUpdate(distrib, (done, total) =>
+                    {
+                        progressWindow.SetMessage(ProgressWindowMessage.DownloadingLauncher);
+                        progressWindow.SetProgress(total == 0 ? 0 : (int)(done * 100 / total));
+                    });
+                }
+                finally
+                {
+                    progressWindow.Close();
+                }
+
+                if (await new RequestRestartDialogWindow(serviceProvider).ShowDialogAsync() != DialogResult.Positive)
+                    return false;
+                updateService.StartUpdate(distribFile);
+                return true;
+            }
+            catch (Exception exception)
+            {
+                serviceProvider.GetRequiredService<ILogger<App>>().LogError(exception, "The launcher update failed");
+                return false;
+            }
         }
 
         private static void InitializeCef(IServiceProvider serviceProvider)
