@@ -270,6 +270,8 @@ public partial class StandInServer : IDisposable
         // --account login:password[:activate] — "activate": the account's new devices need the activation code.
         foreach (var account in accounts)
             server.AddAccount(account[0], account[1], account.Length > 2 && account[2] == "activate");
+        var distrib = Array.IndexOf(args, "--launcher-distrib") + 1; // VERSION:FILE, FILE in the files folder
+        if (distrib > 0 && distrib < args.Length) server.LauncherPackage = (args[distrib].Split(':')[0], args[distrib].Split(':')[1]);
         server.Start();
         Console.WriteLine(server.BaseUri);
         Thread.Sleep(Timeout.Infinite);
