@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Eft.Launcher;
+using Eft.Launcher.Base.Services.AuthService;
 using Eft.Launcher.Network.Http;
 using Eft.Launcher.Services.AuthService;
 using Eft.Launcher.Services.BackendService;
@@ -153,6 +155,35 @@ namespace Launcher.Tests
 			Assert.Equal("Steam:010fffff2587fc01", Server.TokenOwner(_auth.Token.AccessToken));
 			Assert.Equal(0, granted);
 			Assert.Equal("Steam", (string)Server.StoreRequests.Last()["provider"]);
+		}
+
+		[Fact]
+		public async Task StoreSignInUnderEgs_RunsThroughTheNativeStandIn_PurchasesStayNotOwned()
+		{
+			// The store's command line (-egs, sandbox, deployment, exchange code), which EgsArgs read at start.
+			var args = (Dictionary<string, string>)typeof(EgsArgs).GetField("_dict", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			var storeArgs = new Dictionary<string, string> { ["egs"] = null, ["epic_sandboxid"] = "sandbox-id", ["epic_deploymentid"] = "deployment-id", ["AUTH_PASSWORD"] = "exchange-code" };
+			foreach (var arg in storeArgs)
+				args[arg.Key] = arg.Value;
+			try
+			{
+				using (var provider = new ServiceCollection().AddLauncherServices(Path.Combine(_dir, "settings.json")).BuildLauncherServiceProvider())
+				{
+					var store = provider.GetRequiredService<IExternalAuthServiceProvider>().Get();
+
+					await store.LoginAsync();
+					var granted = await store.SendOwnershipOffersAsync(await store.GetOwnershipOffersAsync());
+
+					var owner = Server.TokenOwner(provider.GetRequiredService<IAuthService>().Token.AccessToken);
+					Assert.StartsWith(AuthServiceType.EpicGameStore.ToBackendProviderString() + ":", owner);
+					Assert.Equal(0, granted);
+				}
+			}
+			finally
+			{
+				foreach (var arg in storeArgs)
+					args.Remove(arg.Key);
+			}
 		}
 
 		[Fact]

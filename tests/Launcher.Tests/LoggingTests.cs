@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using Eft.Launcher.Logging;
 using Eft.Launcher.Services.SettingsService;
+using Jalmetra.Network.MultichannelDownloading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
@@ -45,6 +46,7 @@ namespace Launcher.Tests
 					logger.Exception(new InvalidOperationException("broken part"), "Caught {What}", "it");
 					using (logger.FileOnlyScope())
 						logger.LogInformation("Only in the file");
+					new MultichannelDownloaderContext(42, logger).ContextLogger.LogInformation("Chunk line");
 					logFile = Path.Combine(sp.GetRequiredService<LogOptions>().FileLogOptions.LogsDirectory, LoggingDiExtensions.LogFileName);
 				}
 			}
@@ -65,6 +67,7 @@ namespace Launcher.Tests
 			Assert.Contains("[" + Thread.CurrentThread.Name + "]", fileText);
 			Assert.Contains("[" + Game.DefaultGameName + " " + Branch.DefaultBranchName + "]", fileText);
 			Assert.Contains("[4242 p****************g]", fileText);
+			Assert.Contains("[Downloader #42] Launcher.Tests.LoggingTests: Chunk line", fileText);
 			Assert.Contains("System.InvalidOperationException: broken part", fileText);
 		}
 	}

@@ -77,7 +77,8 @@ namespace Launcher.Tests
 			using (var sp = Build())
 			{
 				var settings = sp.GetRequiredService<ISettingsService>();
-				settings.ApplyGames(new[] { Default("beta", BranchDto(Game.DefaultGameName, "beta")) });
+				// The other game's branches come without a default one.
+				settings.ApplyGames(new[] { Default("beta", BranchDto(Game.DefaultGameName, "beta")), GameDto(Other, null, BranchDto(Other, "test")) });
 				var beta = settings.SelectedBranch;
 				Mock.Get(beta.GameUpdateService).Raise(u => u.OnStateChanged += null, beta, GameUpdateState.Updating);
 				settings.Language = "ru";
@@ -86,8 +87,9 @@ namespace Launcher.Tests
 			using (var sp = Build())
 			{
 				var settings = sp.GetRequiredService<ISettingsService>();
-				var game = Assert.Single(settings.Games);
+				var game = settings.Games.First();
 				Assert.Equal(new[] { Branch.DefaultBranchName, "beta" }, game.Branches.Select(b => b.Name));
+				Assert.Equal("test", settings.Games.Last().SelectedBranch.Name);
 				Assert.Same(game, settings.SelectedGame);
 				Assert.Equal("beta", settings.SelectedBranch.Name);
 				Assert.True(settings.SelectedBranch.IsInInstallationProgress);
@@ -100,8 +102,10 @@ namespace Launcher.Tests
 		public void OldSettingsFileIsMigrated()
 		{
 			System.IO.File.WriteAllText(File, @"{""oldGameSettings"": ""\\\\?\\C:\\Game"", ""ip"": ""127.0.0.1"", ""port"": ""80""}");
-			using (Build())
+			using (var sp = Build())
 			{
+				// The configuration values the migration drops come with the program: the profile's games can be built.
+				sp.GetRequiredService<ISettingsService>().ApplyGames(new[] { Default(null) });
 			}
 
 			var json = JObject.Parse(System.IO.File.ReadAllText(File));
@@ -109,6 +113,7 @@ namespace Launcher.Tests
 			Assert.Equal(@"C:\Game", (string)json["profileInfo"][0]["profileLocation"]);
 			Assert.Equal("127.0.0.1", (string)json["ip"]);
 			Assert.Null(json["oldGameSettings"]);
+			Assert.NotEmpty(json["launcherBackendUris"]);
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Eft.Launcher.Base.Services.AuthService;
+using Eft.Launcher.Base.Services.SettingsService;
 using Eft.Launcher.Base.Services.UpdateServices;
 using Eft.Launcher.Services.UpdateServices;
 using Eft.Launcher.Services;
@@ -26,6 +27,7 @@ using PriteRix.Services.UpdateServices;
 using PriteRix.Updating;
 using PriteRix.Updating.Algorithms;
 using PriteRix.Services.GameService;
+using Jalmetra.Egs.Sdk.Platform;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection {
@@ -45,8 +47,13 @@ namespace Microsoft.Extensions.DependencyInjection {
             services.AddSingleton<PriteRix.Utils.IFileManager, PriteRix.Utils.FileManager>();
             services.AddSingleton<PriteRix.Downloading.IDownloadManagementServiceFactory, PriteRix.Downloading.DownloadManagementServiceFactory>();
             services.AddSingleton<Eft.Launcher.Utils>();
-            if (EgsArgs.IsEnabled)
-                services.AddEgsSdk();
+            if (EgsArgs.IsEnabled) {
+                // The store's sandbox and deployment come with the command line, the product and client with the shipped settings.
+                var platform = SettingsService.ReadShippedSettings()["egsPlatform"].ToObject<EgsSdkPlatformOptions>();
+                platform.SandboxId = EgsArgs.SandboxId;
+                platform.DeploymentId = EgsArgs.DeploymentId;
+                services.AddEgsSdk().WithPlatform(platform);
+            }
             services.AddJsonSettings();
             services.AddFileCache();
             services.AddExtendedAddressesSwitcher();

@@ -13,7 +13,7 @@ namespace Microsoft.Extensions.DependencyInjection {
         public const string LogFileName = "launcher.log";
 
         private const string FileOutputTemplate =
-            "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] [{ThreadName}] [{Version}] [{AuthProvider}] [{ProductId} {Branch}] [{AccountId} {AccountEmail}] {SourceContext}: {Message:lj}{NewLine}{Exception}";
+            "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] [{ThreadName}] [{Version}] [{AuthProvider}] [{ProductId} {Branch}] [{AccountId} {AccountEmail}] [{MultichannelDownloaderContext}] {SourceContext}: {Message:lj}{NewLine}{Exception}";
 
         /// <summary>
         /// Microsoft.Extensions.Logging over Serilog: the console (without file-only entries) and a file in the logs

@@ -56,7 +56,7 @@ namespace Eft.Launcher.Services.SettingsService
         [JsonProperty("isDefault")]
         public bool IsDefault { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag("ForGUI", "ForSave")]
         [JsonProperty("isActive")]
         public bool IsActive { get; private set; }
 

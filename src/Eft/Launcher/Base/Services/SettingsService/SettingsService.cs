@@ -61,6 +61,16 @@ namespace Eft.Launcher.Base.Services.SettingsService
                 version = _json.Value<int?>("schemaVersion") ?? version + 1;
             }
 
+            // The configuration values ship with the program: a value the file lacks (a migrated older file keeps none)
+            // comes from the shipped settings.
+            foreach (var shipped in ReadShippedSettings())
+            {
+                if (_json[shipped.Key] == null)
+                {
+                    _json[shipped.Key] = shipped.Value;
+                }
+            }
+
             var settingsDir = Path.GetDirectoryName(_settingsFilePath);
             _gamesRootDir = ReadDir(settingsDir, "gamesRootDir");
             _launcherTempDir = ReadDir(settingsDir, "launcherTempDir");
@@ -323,6 +333,17 @@ namespace Eft.Launcher.Base.Services.SettingsService
                     _gamesLoading = false;
                     _gamesLoaded = true;
                 }
+            }
+        }
+
+        /// <summary>
+        /// The settings shipped with the program (settings.json, built into this assembly).
+        /// </summary>
+        public static JObject ReadShippedSettings()
+        {
+            using (var reader = new StreamReader(typeof(SettingsService).Assembly.GetManifestResourceStream("settings.json")))
+            {
+                return JObject.Parse(reader.ReadToEnd());
             }
         }
 
