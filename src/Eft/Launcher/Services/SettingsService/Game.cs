@@ -131,8 +131,8 @@ namespace Eft.Launcher.Services.SettingsService
 
                 return b;
             }
-            // Null falls back to the default branch; First throws if no branch is marked default.
-            set => _selectedBranchName = value?.Name ?? _branches.First(b => b.IsDefault).Name;
+            // Null falls back to the default branch; with none marked default, the getter's lookup takes the first.
+            set => _selectedBranchName = value?.Name ?? _branches.FirstOrDefault(b => b.IsDefault)?.Name;
         }
 
         private readonly ISettingsService _settingsService;
@@ -250,8 +250,8 @@ namespace Eft.Launcher.Services.SettingsService
                 b.Dispose();
             }
 
-            // An unknown, inactive or suspended selection resets to the default branch. With no
-            // branches at all, the setter throws.
+            // An unknown, inactive or suspended selection resets to the default branch (or the first).
+            // With no branches at all, the getter throws.
             if (!TryGetSelectedBranch(out Branch selectedBranch) || !selectedBranch.IsActive || selectedBranch.BranchParticipationStatus == BranchParticipationStatus.Suspended)
             {
                 SelectedBranch = null;
