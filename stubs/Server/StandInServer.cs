@@ -260,18 +260,19 @@ public partial class StandInServer : IDisposable
         int port = 0;
         string files = null;
         var accounts = new List<string[]>();
+        string[] distrib = null;
         for (var i = 0; i + 1 < args.Length; i += 2)
         {
             if (args[i] == "--port") port = int.Parse(args[i + 1]);
             else if (args[i] == "--files") files = args[i + 1];
             else if (args[i] == "--account") accounts.Add(args[i + 1].Split(':'));
+            else if (args[i] == "--launcher-distrib") distrib = args[i + 1].Split(':'); // VERSION:FILE, FILE in the files folder
         }
         var server = new StandInServer(port, files);
         // --account login:password[:activate] — "activate": the account's new devices need the activation code.
         foreach (var account in accounts)
             server.AddAccount(account[0], account[1], account.Length > 2 && account[2] == "activate");
-        var distrib = Array.IndexOf(args, "--launcher-distrib") + 1; // VERSION:FILE, FILE in the files folder
-        if (distrib > 0 && distrib < args.Length) server.LauncherPackage = (args[distrib].Split(':')[0], args[distrib].Split(':')[1]);
+        if (distrib != null) server.LauncherPackage = (distrib[0], distrib[1]);
         server.Start();
         Console.WriteLine(server.BaseUri);
         Thread.Sleep(Timeout.Infinite);
