@@ -55,12 +55,12 @@ internal class CaptchaHandler : DelegatingHandler {
                         throw new CloudflareCaptchaException("Unable to solve Captcha", GetCaptchaSitekey(response));
                     }
 
-                    // Workaround: if the target returned 405 (i.e., the POST that triggered the block),
+                    // Workaround: if the target returned 403 (i.e., the request that triggered the block),
                     // try repeating the request with the new cookies
-                    if (response.StatusCode == HttpStatusCode.MethodNotAllowed) {
-                        // Only a 405 response is sent again here. Other blocked responses are
-                        // returned as they are after the challenge is solved.
-                        _logger.LogWarning("Recovered from captcha - repeat POST request");
+                    if (response.StatusCode == HttpStatusCode.Forbidden) {
+                        // The blocked request is sent again here, now carrying the cookies from
+                        // the solved challenge.
+                        _logger.LogWarning("Recovered from captcha - repeat request");
 
                         // Remove old cookies from original headers if present
                         if (request.Headers != null && request.Headers.Contains("Cookie")) {

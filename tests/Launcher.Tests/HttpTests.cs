@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Eft.Launcher.Network.Http;
 using Eft.Launcher.Services.BackendService;
 using Microsoft.Extensions.DependencyInjection;
+using Moq;
 using StandIn;
 using Xunit;
 
@@ -97,6 +98,25 @@ namespace Launcher.Tests
 				// The browser's own client (the scheme handler's) gets the challenge page itself.
 				var browser = h.Provider.GetRequiredService<IHttpClientBuilder>().WithBaseAddress(h.Stand.BaseUri).WithoutCaptcha().Build();
 				Assert.Equal(HttpStatusCode.Forbidden, (await browser.GetAsync(StandInServer.SiteResourcesPath.TrimStart('/') + "a")).StatusCode);
+			}
+		}
+
+		[Fact]
+		public async Task AChallengeTheUserPassesSendsTheRequestAgain()
+		{
+			using (var stand = new StandInServerFixture())
+			{
+				stand.AddFile("a", System.Text.Encoding.UTF8.GetBytes("page"));
+				stand.Server.FrontChallengeSitekey = "site-key";
+				var solver = new Mock<ICaptchaHandler>();
+				solver.Setup(c => c.Handle(It.IsAny<HttpResponseMessage>(), It.IsAny<HttpClientHandler>()))
+					.Callback(() => stand.Server.FrontChallengeSitekey = null).ReturnsAsync(true);
+				// The GUI's challenge window is registered after the Core's services, as here.
+				using (var provider = new ServiceCollection().AddLauncherServices(null).AddSingleton(solver.Object).BuildLauncherServiceProvider())
+				{
+					var client = provider.GetRequiredService<IHttpClientBuilder>().WithBaseAddress(stand.BaseUri).Build();
+					Assert.Equal("page", await client.GetStringAsync(StandInServer.SiteResourcesPath.TrimStart('/') + "a"));
+				}
 			}
 		}
 	}
