@@ -25,9 +25,9 @@ internal class ETagMessageHandler : DelegatingHandler {
     }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) {
-        // The key depends only on the URI's hash code and uses its own prefix, so it does not
+        // The key depends only on the URI and uses its own prefix, so it does not
         // clash with CacheControlMessageHandler entries.
-        var key = String.Format("{0}_{1}", "ETagHandler", request.RequestUri.GetHashCode());
+        var key = request.GetCacheKey("ETagHandler");
 
         HttpResponseMessage cachedResponse = null;
         try {

@@ -119,5 +119,33 @@ namespace Launcher.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public async Task TheCacheControlCacheAnswersOnlyGetsOfTheSameUri()
+		{
+			using (var h = new LauncherHarness())
+			{
+				h.Server.Map("GET", "/cached", ctx => WriteCachedAsync(ctx, "got " + ctx.Request.Url.Query));
+				h.Server.Map("POST", "/cached", ctx => WriteCachedAsync(ctx, "posted"));
+				var client = h.Provider.GetRequiredService<IHttpClientBuilder>()
+					.AddCacheControl(h.Provider.GetRequiredService<IFileCache>())
+					.WithBaseAddress(h.Stand.BaseUri)
+					.Build();
+				Func<Task<string>> post = async () => await (await client.PostAsync("cached", new StringContent(""))).Content.ReadAsStringAsync();
+
+				Assert.Equal("posted", await post());
+				Assert.Equal("got ", await client.GetStringAsync("cached"));
+				Assert.Equal("posted", await post());
+				// Query values that differ only in letter case are different resources.
+				Assert.Equal("got ?v=A", await client.GetStringAsync("cached?v=A"));
+				Assert.Equal("got ?v=a", await client.GetStringAsync("cached?v=a"));
+			}
+		}
+
+		private static Task WriteCachedAsync(HttpListenerContext ctx, string text)
+		{
+			ctx.Response.AddHeader("Cache-Control", "max-age=60");
+			return StandInServer.WriteTextAsync(ctx, text);
+		}
 	}
 }

@@ -32,12 +32,12 @@ namespace Eft.Launcher.Base.Network.Http {
         }
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) {
-            // The key depends only on the URI's hash code, so requests with the same URI share one
-            // entry whatever their method or headers.
-            var key = string.Format("{0}_{1}", Caching, request.RequestUri.GetHashCode());
+            // The key depends only on the URI, so GETs of the same URI share one entry whatever
+            // their headers; other methods neither read nor store entries.
+            var key = request.GetCacheKey(Caching);
             try {
                 // Retrieve a cached version of the response
-                var cachedResponse = _cache.GetCachedHttpResponse(key);
+                var cachedResponse = request.IsCacheable() ? _cache.GetCachedHttpResponse(key) : null;
                 // A stored entry is returned without reaching the inner handler, so no network
                 // call is made while it lasts.
                 if (cachedResponse != null) {

@@ -2,6 +2,8 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Caching;
+using System.Security.Cryptography;
+using System.Text;
 namespace Eft.Launcher.Base.Network.Http;
 
 public static class HttpCacheExtensions
@@ -29,7 +31,7 @@ public static class HttpCacheExtensions
             return false;
         }
 
-        // A request counts as cacheable only when it has a URI to key the entry on.
+        // A request counts as cacheable only when it is a GET with a URI to key the entry on.
         if (!request.IsCacheable())
         {
             return false;
@@ -40,5 +42,12 @@ public static class HttpCacheExtensions
         return response.Headers.CacheControl is { MaxAge: { } maxAge } && maxAge != TimeSpan.Zero;
     }
 
-    public static bool IsCacheable(this HttpRequestMessage request) => request.RequestUri != null;
+    public static bool IsCacheable(this HttpRequestMessage request) => request.RequestUri != null && request.Method == HttpMethod.Get;
+
+    public static string GetCacheKey(this HttpRequestMessage request, string prefix)
+    {
+        // The whole URI is hashed, so distinct URIs get distinct keys that stay the same across runs.
+        using (var sha256 = SHA256.Create())
+            return prefix + "_" + BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(request.RequestUri.AbsoluteUri))).Replace("-", "");
+    }
 }
