@@ -254,6 +254,26 @@ namespace Launcher.Tests
 		}
 
 		[Fact]
+		public void BugReportDataListsTheGameLogsUnderLogs()
+		{
+			using (var h = new LauncherHarness())
+			{
+				var root = Path.Combine(h.Dir, "root");
+				Directory.CreateDirectory(Path.Combine(root, "Logs", "log_1"));
+				Mock.Get(h.Branch.GameService).Setup(g => g.CheckGameIsInstalled()).Returns(true);
+				h.Branch.SetGameRootDir(root);
+				try
+				{
+					Assert.Equal("log_1", (string)h.Branch.BugReportService.GetBugReportData()["Logs"].Single()["name"]);
+				}
+				finally
+				{
+					Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(h.Branch.GetGameUninstallSubKey(), false);
+				}
+			}
+		}
+
+		[Fact]
 		public async Task ClientLogsAreZippedAndSentToTheBranchLogsAddress()
 		{
 			using (var h = new LauncherHarness())

@@ -197,7 +197,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 				return new JObject
 				{
 					{
-						"Screenshots",
+						"Logs",
 						new JArray(from filesystemEntry in GetLatestGameLogs(TimeSpan.FromDays(3.0))
 						select _utils.GetFilesystemEntryAsJson(filesystemEntry))
 					},
@@ -212,7 +212,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 						select _utils.GetFilesystemEntryAsJson(filesystemEntry))
 					},
 					{
-						"Logs",
+						"Screenshots",
 						new JArray(from filesystemEntry in GetLatestScreenshots()
 						select _utils.GetFilesystemEntryAsJson(filesystemEntry))
 					}
