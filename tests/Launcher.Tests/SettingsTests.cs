@@ -220,5 +220,17 @@ namespace Launcher.Tests
 				Assert.Equal(Branch.DefaultBranchName, settings.SelectedBranch.Name);
 			}
 		}
+
+		[Fact]
+		public void SuspendedSelectionWithNoDefaultBranchFallsBackToTheFirst()
+		{
+			using (var sp = Build())
+			{
+				var settings = sp.GetRequiredService<ISettingsService>();
+				settings.ApplyGames(new[] { GameDto(Other, "beta", BranchDto(Other, "test"), BranchDto(Other, "beta", status: BranchParticipationStatus.Suspended)) });
+
+				Assert.Equal("test", settings.Games.Single().SelectedBranch.Name);
+			}
+		}
 	}
 }
