@@ -67,15 +67,17 @@ namespace PriteRix.WebSockets
             var subscription = new Subscription(typeof(TMessage), wsm => messageReceivedCallback((TMessage) wsm),
                 RemoveSubscription, subscriberName);
 
-            // The dictionary and lists have no lock, while messages are dispatched from pool
-            // threads.
-            if (!_subscriptions.TryGetValue(typeof(TMessage), out var ss))
+            // The dictionary and lists are locked, as messages are dispatched from pool threads.
+            lock (_subscriptions)
             {
-                ss = new List<Subscription>();
-                _subscriptions.Add(typeof(TMessage), ss);
-            }
+                if (!_subscriptions.TryGetValue(typeof(TMessage), out var ss))
+                {
+                    ss = new List<Subscription>();
+                    _subscriptions.Add(typeof(TMessage), ss);
+                }
 
-            ss.Add(subscription);
+                ss.Add(subscription);
+            }
 
             return subscription;
         }
@@ -88,7 +90,7 @@ namespace PriteRix.WebSockets
             var tcs = new TaskCompletionSource<TMessage>();
 
             // A waiter that registers after the failure fires at once with the stored exception.
-            using (_internalCts.Token.Register(() => tcs.SetException(_connectionFailedException)))
+            using (_internalCts.Token.Register(() => tcs.TrySetException(_connectionFailedException)))
             using (_cts.Token.Register(() => tcs.TrySetCanceled()))
             using (cancellationToken.Register(() => tcs.TrySetCanceled()))
             using (Subscribe<TMessage>(tcs.SetResult, $"{nameof(WebSocketChannel)}.{nameof(WaitForMessageAsync)}")) 
@@ -97,8 +99,9 @@ namespace PriteRix.WebSockets
         
         private void RemoveSubscription(Subscription subscription)
         {
-            if (_subscriptions.TryGetValue(subscription.MessageType, out var ss))
-                ss.Remove(subscription);
+            lock (_subscriptions)
+                if (_subscriptions.TryGetValue(subscription.MessageType, out var ss))
+                    ss.Remove(subscription);
         }
 
         private void HandleMessages()
@@ -278,11 +281,15 @@ namespace PriteRix.WebSockets
 
             // Matching is by exact runtime type, so subscribing to a base type or interface
             // receives nothing.
-            if (_subscriptions.TryGetValue(messageObject.GetType(), out var handlers))
+            Subscription[] handlers = null;
+            lock (_subscriptions)
+                if (_subscriptions.TryGetValue(messageObject.GetType(), out var ss))
+                    handlers = ss.ToArray();
+            if (handlers != null)
             {
-                // Copying lets a callback dispose its own subscription, as WaitForMessageAsync
-                // does, during dispatch.
-                foreach (var ws in handlers.ToArray())
+                // Copying under the lock lets a callback dispose its own subscription, as
+                // WaitForMessageAsync does, during dispatch.
+                foreach (var ws in handlers)
                     try
                     {
                         ws.Callback(messageObject);
