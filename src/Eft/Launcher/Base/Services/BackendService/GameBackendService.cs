@@ -66,9 +66,9 @@ namespace Eft.Launcher.Base.Services.BackendService
          ListOfServersResponseData listOfServersData;
          try
          {
-            // Any failure to fetch the list, including one rethrown by the wrapper, leaves an
-            // empty list so the fixed entries below are still returned.
-            listOfServersData = await _logger.WithExceptionsHandling("FORCEALIVE", RequestListOfServers);
+            // Any failure to fetch the list, including one rethrown by the wrapper, or an answer
+            // without data leaves an empty list so the fixed entries below are still returned.
+            listOfServersData = await _logger.WithExceptionsHandling("FORCEALIVE", RequestListOfServers) ?? new ListOfServersResponseData();
          }
          catch
          {
@@ -136,10 +136,10 @@ namespace Eft.Launcher.Base.Services.BackendService
                                                                              "GetSession",
                                                                              jsonContent
                                                                           );
-                                          // A response whose Session is empty or whitespace is
-                                          // turned into a failure here, so callers never receive a
-                                          // session without a token.
-                                          if (string.IsNullOrWhiteSpace(_gameSessionInfo.Session))
+                                          // A response without data or whose Session is empty or
+                                          // whitespace is turned into a failure here, so callers
+                                          // never receive a session without a token.
+                                          if (string.IsNullOrWhiteSpace(_gameSessionInfo?.Session))
                                           {
                                              throw new Exception("Game session cannot be null");
                                           }
