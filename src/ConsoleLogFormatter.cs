@@ -80,7 +80,7 @@ internal class ConsoleLogFormatter : ITextFormatter
 				output.WriteLine(exc.Message);
 				if (exc.StackTrace != null)
 				{
-					output.WriteLine("    " + exc.StackTrace.Replace(Environment.NewLine, "    " + Environment.NewLine));
+					output.WriteLine("    " + exc.StackTrace.Replace(Environment.NewLine, Environment.NewLine + "    "));
 				}
 				exc = exc.InnerException;
 			}
@@ -103,7 +103,7 @@ internal class ConsoleLogFormatter : ITextFormatter
 		bool flag2 = ConsoleLogFormatter.TryGetPropertyAsString("FilePath", logEvent, output.FormatProvider, out text6);
 		if (flag2)
 		{
-			text2 = text2.ReplaceFirst("{FilePath}", "\"" + text6);
+			text2 = text2.ReplaceFirst("{FilePath}", "\"" + text6 + "\"");
 		}
 		return text2;
 	}
