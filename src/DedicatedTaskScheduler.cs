@@ -129,12 +129,16 @@ internal class DedicatedTaskScheduler : TaskScheduler, IDisposable
 		catch (OperationCanceledException)
 		{
 		}
+		catch (ObjectDisposedException)
+		{
+		}
 	}
 
 	public void Dispose()
 	{
 		// Cancelling wakes the worker out of Wait, and its OperationCanceledException ends the
-		// thread; tasks still queued are not run.
+		// thread; a worker still running a task ends at its next Wait, on the disposed event. Tasks
+		// still queued are not run.
 		this.cancellationSource?.Cancel();
 		this.cancellationSource?.Dispose();
 		this.taskEnqueued.Dispose();

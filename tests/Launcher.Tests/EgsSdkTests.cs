@@ -166,6 +166,31 @@ namespace Launcher.Tests
 				await next.GetRequiredService<IEgsSdk>().InitializeAsync();
 		}
 
+		[Fact]
+		public void DisposingTheSchedulerWhileATaskRunsEndsItsThreadQuietly()
+		{
+			object unhandled = null;
+			UnhandledExceptionEventHandler onUnhandled = (s, e) => unhandled = e.ExceptionObject;
+			AppDomain.CurrentDomain.UnhandledException += onUnhandled;
+			using (var provider = this.BuildServices())
+			{
+				var factory = provider.GetRequiredService<TaskFactory>();
+				var started = new ManualResetEventSlim();
+				var release = new ManualResetEventSlim();
+				var running = factory.StartNew(() => { started.Set(); release.Wait(); });
+				started.Wait();
+
+				((IDisposable)factory.Scheduler).Dispose();
+				release.Set();
+
+				running.Wait();
+				// The worker goes back to its wait, on the disposed event; nothing there may go unhandled.
+				Thread.Sleep(500);
+			}
+			AppDomain.CurrentDomain.UnhandledException -= onUnhandled;
+			Assert.Null(unhandled);
+		}
+
 		private sealed class ListLoggerProvider : ILoggerProvider, ILogger
 		{
 			private readonly List<(string, string)> entries;
