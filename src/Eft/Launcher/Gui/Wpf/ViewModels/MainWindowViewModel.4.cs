@@ -152,11 +152,12 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
       {
         try
         {
-          // Failures while fetching the form data or showing the window are silently swallowed.
           await this.Dialogs.ShowFeedbackWindow(await branch.SiteCommunicationService.GetFeedbackFormData());
         }
-        catch
+        catch (Exception ex)
         {
+          this.Logger.LogError(ex, "Feedback failed", Array.Empty<object>());
+          await this.Dialogs.ShowException(ex);
         }
       }
     }
@@ -171,7 +172,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
       {
         // The recursive delete removes all contents along with the folder.
         Directory.Delete(this._settingsService.LauncherTempDir, true);
-        if (!recreateDirectory)
+        if (recreateDirectory)
           Directory.CreateDirectory(this._settingsService.LauncherTempDir);
       }
     }
