@@ -48,7 +48,7 @@ internal class HttpResourceHandler : ResourceHandler
             {
                 try
                 {
-                    var httpResponse = await _httpClient.GetAsync(request.Url);
+                    using var httpResponse = await _httpClient.GetAsync(request.Url);
                     var bytes = await httpResponse.Content.ReadAsByteArrayAsync();
                     Stream = new MemoryStream(bytes);
                     MimeType = httpResponse.Content.Headers.ContentType?.MediaType ?? "application/octet-stream";

@@ -164,7 +164,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 drive = Path.GetPathRoot(Extensions.WithoutLongPathPrefix(path));
 
                 foreach (var drives in DriveInfo.GetDrives())
-                    if (drives.IsReady && drives.Name == drive)
+                    if (drives.IsReady && string.Equals(drives.Name, drive, StringComparison.OrdinalIgnoreCase))
                         return drives.TotalFreeSpace;
             }
             catch (Exception exception)

@@ -160,7 +160,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 
                 try
                 {
-                    var pingSender = new Ping();
+                    using var pingSender = new Ping();
                     var reply      = pingSender.Send(ip, _settingsService.PingTimeout);
 
                     switch (reply.Status)
