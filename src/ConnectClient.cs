@@ -46,8 +46,11 @@ internal unsafe partial class ConnectClient : IEgsConnect
             ResultCodeExtensions.EnsureSuccess(ConnectNative.CopyIdToken(_handle, &idTokenOptions, &response),
                 "CopyIdTokenAsync");
 
-            // The token text is copied to a managed string before the stack buffers go away.
-            return Utf8Marshaller.PtrToString(response->JsonWebToken);
+            // The token text is copied to a managed string before the stack buffers go away and the
+            // token is released.
+            var jsonWebToken = Utf8Marshaller.PtrToString(response->JsonWebToken);
+            ConnectNative.IdTokenRelease(response);
+            return jsonWebToken;
         }, cancellationToken);
     }
 

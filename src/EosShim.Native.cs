@@ -393,6 +393,9 @@ internal static class EosSdkNative
         [DllImport(LibraryName, EntryPoint = "EOS_Connect_CopyIdToken", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
         internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyIdToken(void* handle, CopyIdTokenOptions* options, ConnectIdToken** outIdToken);
 
+        [DllImport(LibraryName, EntryPoint = "EOS_Connect_IdToken_Release", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
+        internal static unsafe extern void IdTokenRelease(ConnectIdToken* idToken);
+
         [DllImport(LibraryName, EntryPoint = "EOS_Connect_CreateUser", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
         internal static unsafe extern void CreateUser(void* handle, CreateUserOptions* options, void* clientData, CreateUserCallback completionDelegate);
 

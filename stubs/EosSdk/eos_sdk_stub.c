@@ -464,11 +464,17 @@ EXPORT EOS_EResult EOS_Connect_CopyIdToken(void *h, const UserOptions *o, Connec
 		snprintf(payload, sizeof payload, "{\"sub\":\"%s\"}", user->text);
 		ConnectIdToken *t = xcalloc(sizeof(ConnectIdToken));
 		t->ApiVersion = 1; t->ProductUserId = user; t->JsonWebToken = make_token(payload);
-		*out = t; /* the wrapper never releases it */
+		*out = t;
 		r = R_Success;
 	}
 	pthread_mutex_unlock(&lock);
 	return r;
+}
+
+EXPORT void EOS_Connect_IdToken_Release(ConnectIdToken *t)
+{
+	if (!t) return;
+	free((void *)t->JsonWebToken); free(t);
 }
 
 EXPORT void EOS_Connect_QueryExternalAccountMappings(void *h, const QueryMappingsOptions *o, void *cd, void (*cb)(const UserCallbackInfo *))
