@@ -29,6 +29,8 @@ internal class ChannelProvider : IChannelProvider
     private bool _isChannelMonitorTriggered;
 
     private bool _isDisposed;
+    // Threads blocked in WaitForLeaseChannel; Dispose waits until they have left the semaphore.
+    private int _blockedWaitersCount;
 
     public event Action OnChannelForLeaseAppeared
     {
@@ -117,7 +119,15 @@ internal class ChannelProvider : IChannelProvider
 
         while (true)
         {
-            _newChannelSemaphore.Wait(cancellationToken);
+            Interlocked.Increment(ref _blockedWaitersCount);
+            try
+            {
+                _newChannelSemaphore.Wait(cancellationToken);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _blockedWaitersCount);
+            }
             // WaitAsync or Wait may return after a release that raced with cancellation, so the
             // token is checked again.
             cancellationToken.ThrowIfCancellationRequested();
@@ -330,15 +340,17 @@ internal class ChannelProvider : IChannelProvider
 
     private void ReleaseSemaphoreWhileNotZero()
     {
-        // Releases until the count is above zero, then adds 10 more for waiters that are already
-        // blocked.
+        // Releases until the count is above zero, then adds 10 more plus one for every thread
+        // blocked in WaitForLeaseChannel, and waits until those threads have left the semaphore,
+        // which is disposed next.
         while (_newChannelSemaphore.CurrentCount == 0)
         {
             _newChannelSemaphore.Release();
         }
 
         // To unblock all threads that are waiting after we set _isDisposed to true
-        _newChannelSemaphore.Release(10);
+        _newChannelSemaphore.Release(10 + _blockedWaitersCount);
+        SpinWait.SpinUntil(() => _blockedWaitersCount == 0);
     }
 
     private void CheckIsDisposed()

@@ -35,8 +35,8 @@ internal class LeasableChannel : IChannel
 
 	public bool IsLeased => _ownershipFlag != 0 && Tenant != null;
 
-	// True between the flag drop in Dispose(reason) and the tenant reset, while the revoke handlers run.
-	public bool IsRevoking => _ownershipFlag == 0 && Tenant != null;
+	// True while Dispose(reason) resets the tenant, before the flag drops and the revoke handlers run.
+	public bool IsRevoking => _ownershipFlag == 2;
 
 	public bool IsImportant
 	{
@@ -131,7 +131,7 @@ internal class LeasableChannel : IChannel
 
 	public bool TryLease(object tenant, bool isImportant = false)
 	{
-		if (Interlocked.Exchange(ref _ownershipFlag, 1) == 0)
+		if (Interlocked.CompareExchange(ref _ownershipFlag, 1, 0) == 0)
 		{
 			IsImportant = isImportant;
 			Tenant = tenant;
@@ -146,13 +146,17 @@ internal class LeasableChannel : IChannel
 
 	public void Dispose(ChannelRevokationReason reason)
 	{
-		if (Interlocked.Exchange(ref _ownershipFlag, 0) != 0)
+		// The tenant is reset before the flag drops, so a handler or thread that leases the channel
+		// again keeps its tenant.
+		if (Interlocked.CompareExchange(ref _ownershipFlag, 2, 1) == 1)
 		{
-			_channelRevokedHandler?.Invoke(this, reason);
-
 			IsImportant = false;
 
 			Tenant = null;
+
+			Interlocked.Exchange(ref _ownershipFlag, 0);
+
+			_channelRevokedHandler?.Invoke(this, reason);
 		}
 	}
 

@@ -14,6 +14,7 @@ using Eft.Launcher.Services.SiteCommunicationService;
 using Eft.Launcher.Services.UpdateServices;
 using Jalmetra.Network.MultichannelDownloading;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Moq;
 using PriteRix.Downloading;
 using PriteRix.Services.BackendService;
@@ -42,6 +43,7 @@ namespace Launcher.Tests
 		private readonly ConcurrentQueue<string> _ranges = new ConcurrentQueue<string>();
 		private readonly Mock<IGameService> _gameService = new Mock<IGameService>();
 		private int _retryQuestions;
+		private Action _onDownloadError;
 
 		public DownloadTests()
 		{
@@ -57,7 +59,7 @@ namespace Launcher.Tests
 			// The branch's own services other than downloads are fakes; its update service answers the retry question once with yes.
 			var updateService = new Mock<IGameUpdateService>();
 			updateService.As<IDownloadManagementHandler>().Setup(h => h.OnDownloadError(It.IsAny<Exception>(), ref It.Ref<bool>.IsAny))
-				.Callback(new OnDownloadError((Exception e, ref bool retry) => retry = ++_retryQuestions == 1));
+				.Callback(new OnDownloadError((Exception e, ref bool retry) => { _onDownloadError?.Invoke(); retry = ++_retryQuestions == 1; }));
 			Fake<IGameUpdateServiceFactory>(services, f => f.CreateGameUpdateService(It.IsAny<Branch>()) == updateService.Object);
 			Fake<IGameServiceFactory>(services, f => f.CreateGameService(It.IsAny<Branch>()) == _gameService.Object);
 			Fake<IGameBackendServiceFactory>(services, f => f.CreateGameBackendService(It.IsAny<Branch>()) == Mock.Of<IGameBackendService>());
@@ -93,6 +95,14 @@ namespace Launcher.Tests
 
 		private IMultichannelDownloader Downloader(params Uri[] mirrors) =>
 			_services.GetRequiredService<IMultichannelDownloaderFactory>().Create(mirrors.Select(Channel).ToArray());
+
+		/// <summary>A channel provider over the given channels, built as the downloader factory builds it.</summary>
+		private IChannelProvider Provider(IChannelMonitor monitor, params ChannelSettings[] settings)
+		{
+			var context = new MultichannelDownloaderContext(0, _services.GetRequiredService<ILogger<DownloadTests>>());
+			var channels = settings.Select(c => _services.GetRequiredService<IChannelFactory>().CreateChannel(c, context)).ToArray();
+			return _services.GetRequiredService<IChannelProviderFactory>().Create(monitor, channels, context);
+		}
 
 		private byte[] AddFile(string name, int length)
 		{
@@ -208,6 +218,9 @@ namespace Launcher.Tests
 			var second = AddFile("dist/u2.bin", 2 * ChunkSize);
 			var branch = Branch();
 			var temp = _services.GetRequiredService<ISettingsService>().LauncherTempDir;
+			// Ready to play before anything was downloaded: the temp folder does not exist yet.
+			Assert.False(Directory.Exists(temp));
+			_gameService.Raise(g => g.OnGameStateChanged += null, branch, GameState.NotInstalled, GameState.ReadyToGame);
 			Func<string, JalmetraVersion> v = text => { JalmetraVersion.TryParse(text, out var version); return version; };
 			long done = 0, total = 0;
 
@@ -245,6 +258,82 @@ namespace Launcher.Tests
 
 			Assert.Equal(2, _retryQuestions);
 			Assert.False(File.Exists(destination));
+		}
+
+		[Fact]
+		public async Task PathIsDownloadedOnceWhileItsOwnerRetriesAndKeptWhenNotRedownloaded()
+		{
+			var destination = Path.Combine(_workDir, "late.bin");
+			var manager = Branch().DownloadManagementService;
+			var waiterStarted = new ManualResetEventSlim();
+			Task waiter = null, third = null;
+			byte[] data = null;
+			// The owner's first attempt fails (the mirror lacks the file). While the owner is asked whether to retry, the
+			// call that waited on that attempt has failed with it, the file appears and a third call comes.
+			_onDownloadError = () =>
+			{
+				waiterStarted.Wait(TimeSpan.FromSeconds(10));
+				Task.WhenAny(waiter).Wait(TimeSpan.FromSeconds(10));
+				data = AddFile("late.bin", ChunkSize / 2);
+				third = manager.DownloadFileAsync("late.bin", destination, null);
+				Task.WhenAny(third).Wait(TimeSpan.FromSeconds(10));
+			};
+			var owner = manager.DownloadFileAsync("late.bin", destination, null);
+			waiter = manager.DownloadFileAsync("late.bin", destination, null);
+			waiterStarted.Set();
+
+			await owner;
+			await Assert.ThrowsAnyAsync<MultichannelDownloaderException>(() => waiter);
+			Assert.Equal(data, File.ReadAllBytes(destination));
+			Assert.Single(_ranges);
+
+			// Not redownloading keeps the file that is there.
+			File.WriteAllText(destination, "kept");
+			await manager.DownloadFileAsync("late.bin", destination, null, false, false);
+			Assert.Equal("kept", File.ReadAllText(destination));
+			Assert.Single(_ranges);
+		}
+
+		[Fact]
+		public void DisposedProviderWakesEveryBlockedWaiter()
+		{
+			using var provider = Provider(Mock.Of<IChannelMonitor>(), Channel(_mirror.BaseUri));
+			Assert.True(provider.TryLeaseChannel(out _, "a.bin", this, false));
+			var failures = new ConcurrentQueue<Exception>();
+			var waiters = Enumerable.Range(0, 16).Select(_ => new Thread(() =>
+			{
+				try { provider.WaitForLeaseChannel(CancellationToken.None, "a.bin", this, false); }
+				catch (Exception e) { failures.Enqueue(e); }
+			}) { IsBackground = true }).ToArray();
+			foreach (var waiter in waiters)
+				waiter.Start();
+			SpinWait.SpinUntil(() => waiters.All(w => (w.ThreadState & ThreadState.WaitSleepJoin) != 0), TimeSpan.FromSeconds(10));
+			Thread.Sleep(200);
+
+			provider.Dispose();
+
+			Assert.True(waiters.All(w => w.Join(TimeSpan.FromSeconds(10))));
+			Assert.Equal(waiters.Length, failures.OfType<ObjectDisposedException>().Count());
+		}
+
+		[Fact]
+		public void SpareLeasedAgainFromItsOwnRevokeIsGivenBackWhenTheThresholdIsRestored()
+		{
+			var monitor = new Mock<IChannelMonitor>();
+			using var provider = Provider(monitor.Object, new ChannelSettings { Endpoint = Channel(_mirror.BaseUri).Endpoint, IsSpare = true });
+			Assert.True(provider.TryLeaseChannel(out var first, "a.bin", this, false));
+			// As a download session does, the freed channel is leased again from the revoke's own event.
+			ILeasedChannel second = null;
+			Action leaseAgain = null;
+			leaseAgain = () => { provider.OnChannelForLeaseAppeared -= leaseAgain; provider.TryLeaseChannel(out second, "a.bin", this, false); };
+			provider.OnChannelForLeaseAppeared += leaseAgain;
+			first.Dispose();
+			Assert.NotNull(second);
+
+			monitor.Raise(m => m.OnSpareNodeActivationThresholdRestored += null);
+
+			Assert.Equal(0, provider.LeasedChannelsCount);
+			Assert.Throws<ChannelLeaseRevokedException>(() => second.IsBusy);
 		}
 	}
 }

@@ -257,7 +257,8 @@ namespace PriteRix.Downloading
             // The wait sits outside the try so that a cancelled wait never reaches the finally and
             // never releases a slot it did not take. At most MaxRetries (3) downloads hold the
             // semaphore at once.
-            _parallelFileDownloadsSemaphore.Wait(cancellationToken);
+            await _parallelFileDownloadsSemaphore.WaitAsync(cancellationToken);
+            bool isClaimed = false;
             try
             {
                 // TryAdd with a null task claims the path. If another call already holds it, this
@@ -270,6 +271,7 @@ namespace PriteRix.Downloading
                     if (_activeDownloads.TryGetValue(destinationPath, out var otherDownloadTask))
                         await (otherDownloadTask ?? Task.Delay(100, cancellationToken));
                 }
+                isClaimed = true;
 
                 if (!redownloadIfExist && File.Exists(destinationPath))
                 {
@@ -322,14 +324,19 @@ namespace PriteRix.Downloading
             finally
             {
                 // Removing the claim in finally frees the path for waiting callers even when the
-                // download fails or is cancelled.
-                _activeDownloads.TryRemove(destinationPath, out _);
+                // download fails or is cancelled. A call that only waited leaves the owner's claim.
+                if (isClaimed)
+                    _activeDownloads.TryRemove(destinationPath, out _);
                 _parallelFileDownloadsSemaphore.Release();
             }
         }
 
         private void Cleanup()
         {
+            // The directory is created first so EnumerateFiles does not throw when it does not
+            // exist yet.
+            Directory.CreateDirectory(_settingsService.LauncherTempDir);
+
             // This deletes every file in the temp directory whose name starts with the game and
             // branch names, including ".temp" and ".mcd" files.
             var paths = Directory.EnumerateFiles(_settingsService.LauncherTempDir)
