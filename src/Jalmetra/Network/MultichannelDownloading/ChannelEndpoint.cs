@@ -17,7 +17,7 @@ namespace Jalmetra.Network.MultichannelDownloading
 
     public static ChannelEndpoint Parse(string value) => FromUri(new Uri(value, UriKind.Absolute));
 
-    public static ChannelEndpoint FromUri(Uri uri) => new ChannelEndpoint(uri.Scheme, uri.Host, (ushort)uri.Port);
+    public static ChannelEndpoint FromUri(Uri uri) => new ChannelEndpoint(uri.Scheme, uri.Host, (ushort)Math.Max(uri.Port, 0));
 
     /// <summary>
     /// Port 0 is left out of the text.

@@ -82,7 +82,7 @@ namespace PriteRix.Services.UpdateServices
                 }
             }
 
-            var elapsed = TimeSpan.FromTicks(Stopwatch.GetTimestamp() - startingTimestamp);
+            var elapsed = TimeSpan.FromSeconds((double)(Stopwatch.GetTimestamp() - startingTimestamp) / Stopwatch.Frequency);
             using (_logger.BeginScope(new Dictionary<string, object>{{"BrokenFiles", checkResult.BrokenFiles}}))
             {
                 _logger.Log(
