@@ -735,8 +735,6 @@ public static class EgsArgs
             .Where(s=> !string.IsNullOrEmpty(s))
             .Select(s => s.Trim('"', ' '))
             .Select(s => s.Split(['='], 2))
-            // A key given more than once keeps its last value.
-            .GroupBy(parts => parts[0].TrimStart('-').Trim(), (key, group) => group.Last())
             .ToDictionary(parts => parts[0].TrimStart('-').Trim(),
                     parts => parts.Length > 1 
                         ? parts[1].Trim('"', ' ') 
