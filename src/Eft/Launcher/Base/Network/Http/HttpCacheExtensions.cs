@@ -48,6 +48,6 @@ public static class HttpCacheExtensions
     {
         // The whole URI is hashed, so distinct URIs get distinct keys that stay the same across runs.
         using (var sha256 = SHA256.Create())
-            return prefix + "_" + BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(request.RequestUri.AbsoluteUri))).Replace("-", "");
+            return prefix + "_" + sha256.ComputeHash(Encoding.UTF8.GetBytes(request.RequestUri.AbsoluteUri)).ToHex();
     }
 }
