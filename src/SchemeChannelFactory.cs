@@ -8,7 +8,7 @@ internal class SchemeChannelFactory : Jalmetra.Network.MultichannelDownloading.I
 	}
 	public Jalmetra.Network.MultichannelDownloading.IChannel CreateChannel(Jalmetra.Network.MultichannelDownloading.ChannelSettings channelSettings, Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderContext context)
 	{
-		return new vo(channelSettings, context);
+		return new HttpMirrorChannel(channelSettings, context);
 	}
 
 	public SchemeChannelFactory()

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 /// a whole file a plain GET. A 404 makes the channel unable to serve that path; other failures
 /// count as errors, and after MaxErrors the channel serves nothing until ResetErrors.
 /// </summary>
-internal class vo : IChannel
+internal class HttpMirrorChannel : IChannel
 {
     private const int MaxErrors = 3;
     private const int RequestTimeoutMs = 30000;
@@ -34,7 +34,7 @@ internal class vo : IChannel
     public event Action<int> OnDataRead;
     public event Action OnDataReadingCompleted;
 
-    public vo(ChannelSettings settings, MultichannelDownloaderContext context)
+    public HttpMirrorChannel(ChannelSettings settings, MultichannelDownloaderContext context)
     {
         Endpoint = settings.Endpoint;
         IsSpare = settings.IsSpare;
