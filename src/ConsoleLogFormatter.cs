@@ -14,53 +14,50 @@ internal class ConsoleLogFormatter : ITextFormatter
 	public void Format(LogEvent logEvent, TextWriter output)
 	{
 		output.Write(logEvent.Timestamp.ToLocalTime().ToString("yyyy-MM-dd_HH:mm:ss.fff"));
-		char c = ' ';
-		output.Write(c);
-		string text;
+		output.Write(' ');
+		string level;
 		switch (logEvent.Level)
 		{
 		case LogEventLevel.Verbose:
-			text = Microsoft.Extensions.Logging.LogLevel.Trace.ToString().ToUpperInvariant();
+			level = Microsoft.Extensions.Logging.LogLevel.Trace.ToString().ToUpperInvariant();
 			break;
 		case LogEventLevel.Debug:
-			text = Microsoft.Extensions.Logging.LogLevel.Debug.ToString().ToUpperInvariant();
+			level = Microsoft.Extensions.Logging.LogLevel.Debug.ToString().ToUpperInvariant();
 			break;
 		case LogEventLevel.Information:
-			text = Microsoft.Extensions.Logging.LogLevel.Information.ToString().ToUpperInvariant();
+			level = Microsoft.Extensions.Logging.LogLevel.Information.ToString().ToUpperInvariant();
 			break;
 		case LogEventLevel.Warning:
-			text = Microsoft.Extensions.Logging.LogLevel.Warning.ToString().ToUpperInvariant();
+			level = Microsoft.Extensions.Logging.LogLevel.Warning.ToString().ToUpperInvariant();
 			break;
 		case LogEventLevel.Error:
-			text = Microsoft.Extensions.Logging.LogLevel.Error.ToString().ToUpperInvariant();
+			level = Microsoft.Extensions.Logging.LogLevel.Error.ToString().ToUpperInvariant();
 			break;
 		case LogEventLevel.Fatal:
-			text = Microsoft.Extensions.Logging.LogLevel.Critical.ToString().ToUpperInvariant();
+			level = Microsoft.Extensions.Logging.LogLevel.Critical.ToString().ToUpperInvariant();
 			break;
 		default:
 			// Levels outside the six named cases are mapped by their numeric value onto the
 			// Microsoft LogLevel enum.
-			text = ((Microsoft.Extensions.Logging.LogLevel)(int)logEvent.Level).ToString().ToUpperInvariant();
+			level = ((Microsoft.Extensions.Logging.LogLevel)logEvent.Level).ToString().ToUpperInvariant();
 			break;
 		}
-		string text2 = text;
 		// Tags longer than five letters are cut to four, so "INFORMATION" becomes "INFO",
 		// "WARNING" "WARN" and "CRITICAL" "CRIT". "TRACE", "DEBUG" and "ERROR" are exactly five
 		// and stay whole.
-		bool flag = text2.Length > 5;
-		if (flag)
+		if (level.Length > 5)
 		{
-			text2 = text2.Substring(0, 4);
+			level = level.Substring(0, 4);
 		}
 		// "V-INFO]" is already seven characters and gets no padding. A five-letter tag gives
 		// eight, e.g. "V-DEBUG]", so PadLeft never truncates.
-		output.Write(("V-" + text2 + "]").PadLeft(7));
+		output.Write(("V-" + level + "]").PadLeft(7));
 		output.Write(' ');
-		int num = 39;
 		// Continuation lines of the message are indented by this many spaces.
-		string text3 = ConsoleLogFormatter.RenderMessageWithPrefix(logEvent, output, num);
-		output.WriteLine(text3);
-		ConsoleLogFormatter.RenderException(logEvent.Exception, output);
+		int newLineOffset = 39;
+		string message = RenderMessageWithPrefix(logEvent, output, newLineOffset);
+		output.WriteLine(message);
+		RenderException(logEvent.Exception, output);
 	}
 
 	/// <summary>
@@ -90,22 +87,20 @@ internal class ConsoleLogFormatter : ITextFormatter
 
 	private static string RenderMessageWithPrefix(LogEvent logEvent, TextWriter output, int newLineOffset)
 	{
-		string text = logEvent.RenderMessage(null);
-		string text2 = ConsoleLogFormatter.Newlines.Replace(text, "").Replace("\r", "\\r").Replace(Environment.NewLine, Environment.NewLine + new string(' ', newLineOffset));
-		string text4;
+		string renderedMessage = logEvent.RenderMessage(null);
+		string message = Newlines.Replace(renderedMessage, "").Replace("\r", "\\r").Replace(Environment.NewLine, Environment.NewLine + new string(' ', newLineOffset));
+		string symbol;
 		// A "Symbol" property, when present, is prepended in square brackets.
-		bool flag = ConsoleLogFormatter.TryGetPropertyAsString("Symbol", logEvent, output.FormatProvider, out text4);
-		if (flag)
+		if (TryGetPropertyAsString("Symbol", logEvent, output.FormatProvider, out symbol))
 		{
-			text2 = "[" + text4 + "] " + text2;
+			message = "[" + symbol + "] " + message;
 		}
-		string text6;
-		bool flag2 = ConsoleLogFormatter.TryGetPropertyAsString("FilePath", logEvent, output.FormatProvider, out text6);
-		if (flag2)
+		string filePath;
+		if (TryGetPropertyAsString("FilePath", logEvent, output.FormatProvider, out filePath))
 		{
-			text2 = text2.ReplaceFirst("{FilePath}", "\"" + text6 + "\"");
+			message = message.ReplaceFirst("{FilePath}", "\"" + filePath + "\"");
 		}
-		return text2;
+		return message;
 	}
 
 	/// <summary>
@@ -115,24 +110,23 @@ internal class ConsoleLogFormatter : ITextFormatter
 	/// </summary>
 	private static bool TryGetPropertyAsString(string propName, LogEvent logEvent, IFormatProvider formatProvider, out string prop)
 	{
-		LogEventPropertyValue logEventPropertyValue;
-		bool flag = logEvent.Properties.TryGetValue(propName, out logEventPropertyValue);
-		bool flag2;
-		if (flag)
+		LogEventPropertyValue propertyValue;
+		bool found;
+		if (logEvent.Properties.TryGetValue(propName, out propertyValue))
 		{
 			using (StringWriter stringWriter = new StringWriter(formatProvider))
 			{
-				logEventPropertyValue.Render(stringWriter, null, null);
-				prop = stringWriter.ToString().Trim(new char[] { '"' });
-				flag2 = true;
+				propertyValue.Render(stringWriter, null, null);
+				prop = stringWriter.ToString().Trim('"');
+				found = true;
 			}
 		}
 		else
 		{
 			prop = null;
-			flag2 = false;
+			found = false;
 		}
-		return flag2;
+		return found;
 	}
 
 	private static readonly Regex Newlines = new Regex("^[ \\t]*\\r?\\n|\\r?\\n\\z", RegexOptions.Multiline | RegexOptions.CultureInvariant | RegexOptions.Compiled);
