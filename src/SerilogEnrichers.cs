@@ -52,10 +52,10 @@ internal class BranchEnricher : ILogEventEnricher
     public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
     {
         // When no branch is selected, neither property is added.
-        if (_settingsServiceLazy.Value.TryGetSelectedBranch(out var _currenBranch))
+        if (_settingsServiceLazy.Value.TryGetSelectedBranch(out var currentBranch))
         {
-            logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("ProductId", _currenBranch.Game.Name));
-            logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("Branch", _currenBranch.Name));
+            logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("ProductId", currentBranch.Game.Name));
+            logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("Branch", currentBranch.Name));
         }
     }
 }
