@@ -289,14 +289,14 @@ namespace PriteRix.WebSockets
             {
                 // Copying under the lock lets a callback dispose its own subscription, as
                 // WaitForMessageAsync does, during dispatch.
-                foreach (var ws in handlers)
+                foreach (var subscription in handlers)
                     try
                     {
-                        ws.Callback(messageObject);
+                        subscription.Callback(messageObject);
                     }
                     catch (Exception e)
                     {
-                        _logger.LogError(e, "WebSocket channel {WebSocketChannelName} encountered an exception during message callback for message of type {TypeName} by subscriber called \"{SubscriberName}\"", Name, ws.MessageType.Name, ws.SubscriberName);
+                        _logger.LogError(e, "WebSocket channel {WebSocketChannelName} encountered an exception during message callback for message of type {TypeName} by subscriber called \"{SubscriberName}\"", Name, subscription.MessageType.Name, subscription.SubscriberName);
                     }
             }
         }
