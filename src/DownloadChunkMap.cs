@@ -47,32 +47,32 @@ internal class DownloadChunkMap
 	}
 	private DownloadChunkMap(long fileSize, int chunkSize)
 	{
-		this.version = 1;
+		this.version = FormatVersion;
 		this.fileSize = fileSize;
 		this.chunkSize = chunkSize;
-		long num2;
+		long remainder;
 		// The last chunk holds the remainder. For example, a fileSize of 1000 with a chunkSize of
 		// 300 gives 3 full chunks plus one of 100, so 4 chunks, 1 flag byte and a MetadataSize of
 		// 42.
-		int num = (int)System.Math.DivRem(this.fileSize, (long)chunkSize, out num2);
-		int num3 = (int)num2;
-		int num4 = num + ((num3 > 0) ? 1 : 0);
-		this.metadataSize = 41 + DownloadChunkMap.GetFlagsByteCount(num4);
-		this.chunks = new ChunkEntry[num4];
-		for (int i = 0; i < num; i++)
+		int fullChunks = (int)System.Math.DivRem(this.fileSize, chunkSize, out remainder);
+		int lastChunkSize = (int)remainder;
+		int chunkCount = fullChunks + ((lastChunkSize > 0) ? 1 : 0);
+		this.metadataSize = HeaderSize + DownloadChunkMap.GetFlagsByteCount(chunkCount);
+		this.chunks = new ChunkEntry[chunkCount];
+		for (int i = 0; i < fullChunks; i++)
 		{
-			this.chunks[i] = new ChunkEntry(i, (long)i * (long)chunkSize, chunkSize, false);
+			this.chunks[i] = new ChunkEntry(i, (long)i * chunkSize, chunkSize, false);
 		}
-		if (num3 > 0)
+		if (lastChunkSize > 0)
 		{
-			this.chunks[num] = new ChunkEntry(num, (long)num * (long)chunkSize, num3, false);
+			this.chunks[fullChunks] = new ChunkEntry(fullChunks, (long)fullChunks * chunkSize, lastChunkSize, false);
 		}
-		this.RemainingChunks = num4;
+		this.RemainingChunks = chunkCount;
 	}
 	private DownloadChunkMap(System.IO.Stream destinationStream, long fileSize)
 	{
 		// The stream must hold at least the file data plus the signature before anything is read.
-		if (destinationStream.Length < fileSize + 32L)
+		if (destinationStream.Length < fileSize + SignatureSize)
 		{
 			throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("Destination file access error! (length < fileSize + sizeof(padding))");
 		}
@@ -80,68 +80,68 @@ internal class DownloadChunkMap
 		// The read position sits at the start of the trailing record, so the reads that follow
 		// pick up the fields in order.
 		destinationStream.Position = fileSize;
-		int num = (int)(destinationStream.Length - fileSize);
-		byte[] array = DownloadChunkMap.BufferPool.Rent(num);
+		int recordLength = (int)(destinationStream.Length - fileSize);
+		byte[] buffer = DownloadChunkMap.BufferPool.Rent(recordLength);
 		try
 		{
-			if (destinationStream.Read(array, 0, 32) != 32)
+			if (destinationStream.Read(buffer, 0, SignatureSize) != SignatureSize)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("Destination file access error!");
 			}
-			char[] array2 = DownloadChunkMap.TextEncoding.GetChars(array, 0, 32);
-			System.Array.Resize<char>(ref array2, DownloadChunkMap.SignatureChars.Length);
-			if (!array2.SequenceEqual(DownloadChunkMap.SignatureChars))
+			char[] signature = DownloadChunkMap.TextEncoding.GetChars(buffer, 0, SignatureSize);
+			System.Array.Resize(ref signature, DownloadChunkMap.SignatureChars.Length);
+			if (!signature.SequenceEqual(DownloadChunkMap.SignatureChars))
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("Destination file does not contain Multichannel info!");
 			}
 			this.version = (byte)destinationStream.ReadByte();
-			if (this.version != 1)
+			if (this.version != FormatVersion)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("Destination file was created by Jalmetra.Network.MultichannelDownloading.Unity of version {0} and that is very unlikely to be compatible with version {1}!");
 			}
 			// These four bytes are read so the stream stays aligned, but their value is never
 			// used.
-			int num2 = 33;
-			if (destinationStream.Read(array, num2, 4) != 4)
+			int offset = 33;
+			if (destinationStream.Read(buffer, offset, 4) != 4)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("There is not enough data to determine Multichannel info version!");
 			}
-			num2 += 4;
-			if (destinationStream.Read(array, num2, 4) != 4)
+			offset += 4;
+			if (destinationStream.Read(buffer, offset, 4) != 4)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("There is not enough data to determine Multichannel info chunk size!");
 			}
-			this.chunkSize = BitConverter.ToInt32(array, num2);
+			this.chunkSize = BitConverter.ToInt32(buffer, offset);
 			// A zero chunk size would make the DivRem below throw, so it is rejected here.
 			if (this.chunkSize <= 0)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("Wrong data format: chunk size can not be less than zero.");
 			}
-			long num4;
-			int num3 = (int)System.Math.DivRem(this.fileSize, (long)this.chunkSize, out num4);
-			int num5 = (int)num4;
-			int num6 = num3 + ((num5 > 0) ? 1 : 0);
-			int num7 = DownloadChunkMap.GetFlagsByteCount(num6);
-			this.metadataSize = 41 + num7;
+			long remainder;
+			int fullChunks = (int)System.Math.DivRem(this.fileSize, this.chunkSize, out remainder);
+			int lastChunkSize = (int)remainder;
+			int chunkCount = fullChunks + ((lastChunkSize > 0) ? 1 : 0);
+			int flagsByteCount = DownloadChunkMap.GetFlagsByteCount(chunkCount);
+			this.metadataSize = HeaderSize + flagsByteCount;
 			// The full length can only be checked once chunkSize is known, because the flag byte
 			// count depends on it.
-			if (destinationStream.Length < fileSize + (long)this.MetadataSize)
+			if (destinationStream.Length < fileSize + this.MetadataSize)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("Destination file does not contain full multichannel info!");
 			}
-			if (destinationStream.Read(array, 41, num7) != num7)
+			if (destinationStream.Read(buffer, HeaderSize, flagsByteCount) != flagsByteCount)
 			{
 				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderFilePostfixException("There is not enough data to read all multichannel downloading flags!");
 			}
-			this.chunks = new ChunkEntry[num6];
-			for (int i = 0; i < num6; i++)
+			this.chunks = new ChunkEntry[chunkCount];
+			for (int i = 0; i < chunkCount; i++)
 			{
 				// Every chunk is chunkSize long except a trailing partial one, which gets the
 				// remainder.
-				int num8 = (i < num3) ? this.chunkSize : num5;
-				bool flag2 = DownloadChunkMap.GetFlag(array, 41, i);
-				this.chunks[i] = new ChunkEntry(i, (long)i * (long)this.chunkSize, num8, flag2);
-				if (!flag2)
+				int size = (i < fullChunks) ? this.chunkSize : lastChunkSize;
+				bool isFilled = DownloadChunkMap.GetFlag(buffer, HeaderSize, i);
+				this.chunks[i] = new ChunkEntry(i, (long)i * this.chunkSize, size, isFilled);
+				if (!isFilled)
 				{
 					// RemainingChunks starts at zero and counts only the chunks whose flag is
 					// unset.
@@ -151,7 +151,7 @@ internal class DownloadChunkMap
 		}
 		finally
 		{
-			DownloadChunkMap.BufferPool.Return(array, false);
+			DownloadChunkMap.BufferPool.Return(buffer, false);
 		}
 	}
 	public static DownloadChunkMap Create(System.IO.Stream destinationStream, long fileSize, int chunkSize)
@@ -168,9 +168,7 @@ internal class DownloadChunkMap
 	}
 	public void TrimToFileSize(System.IO.Stream destinationStream)
 	{
-		System.IO.Stream stream = destinationStream;
-		long num = this.fileSize;
-		stream.Position = num;
+		destinationStream.Position = this.fileSize;
 		// This drops the trailing record and leaves only the downloaded data.
 		destinationStream.SetLength(this.fileSize);
 		destinationStream.Flush();
@@ -178,61 +176,61 @@ internal class DownloadChunkMap
 	public void MarkChunkDone(Jalmetra.Network.MultichannelDownloading.IChunk chunk, System.IO.Stream destinationStream)
 	{
 		this.chunks[chunk.Number].MarkCompleted();
-		this.RemainingChunks = this.RemainingChunks - 1;
+		this.RemainingChunks--;
 		// A flag byte is shared by eight chunks, so the whole byte is rebuilt from the in-memory
 		// state of all eight. For example, chunk 10 maps to byte 42, bit 2, and the byte covers
 		// chunks 8 to 15.
-		int num2 = 41 + chunk.Number / 8;
-		int num3 = chunk.Number % 8;
-		byte b = 0;
+		int flagsByteOffset = HeaderSize + chunk.Number / 8;
+		int bitIndex = chunk.Number % 8;
+		byte flags = 0;
 		for (int j = 0; j < 8; j++)
 		{
-			int num4 = chunk.Number + j - num3;
+			int chunkNumber = chunk.Number + j - bitIndex;
 			// The last flag byte may cover positions beyond the final chunk; those bits stay zero.
-			if (num4 < this.chunks.Length && this.chunks[num4].IsFilled)
+			if (chunkNumber < this.chunks.Length && this.chunks[chunkNumber].IsFilled)
 			{
-				b |= (byte)(1 << j);
+				flags |= (byte)(1 << j);
 			}
 		}
-		destinationStream.Position = this.fileSize + (long)num2;
-		destinationStream.WriteByte(b);
+		destinationStream.Position = this.fileSize + flagsByteOffset;
+		destinationStream.WriteByte(flags);
 		// The flush after each chunk keeps the flags on disk in step with finished chunks if the
 		// process stops.
 		destinationStream.Flush();
 	}
 	private void WriteMetadata(System.IO.Stream destinationStream)
 	{
-		byte[] array = DownloadChunkMap.BufferPool.Rent(this.MetadataSize);
+		byte[] buffer = DownloadChunkMap.BufferPool.Rent(this.MetadataSize);
 		try
 		{
 			// Rented arrays may hold old data, so they are cleared to keep the unused and flag
 			// bytes zero.
-			Array.Clear(array, 0, this.MetadataSize);
-			if (DownloadChunkMap.TextEncoding.GetBytes(DownloadChunkMap.SignatureChars, 0, DownloadChunkMap.SignatureChars.Length, array, 0) > 32)
+			Array.Clear(buffer, 0, this.MetadataSize);
+			if (DownloadChunkMap.TextEncoding.GetBytes(DownloadChunkMap.SignatureChars, 0, DownloadChunkMap.SignatureChars.Length, buffer, 0) > SignatureSize)
 			{
-				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderException(string.Format("Length of versioning identifier must be less than {0} and greater bytes!", 32));
+				throw new Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderException(string.Format("Length of versioning identifier must be less than {0} and greater bytes!", SignatureSize));
 			}
-			int position = 32;
-			array[position++] = 1;
+			int position = SignatureSize;
+			buffer[position++] = FormatVersion;
 			position += 4;
-			array[position++] = (byte)this.chunkSize;
-			array[position++] = (byte)(this.chunkSize >> 8);
-			array[position++] = (byte)(this.chunkSize >> 16);
-			array[position++] = (byte)(this.chunkSize >> 24);
-			long num = this.fileSize + (long)this.MetadataSize;
+			buffer[position++] = (byte)this.chunkSize;
+			buffer[position++] = (byte)(this.chunkSize >> 8);
+			buffer[position++] = (byte)(this.chunkSize >> 16);
+			buffer[position++] = (byte)(this.chunkSize >> 24);
+			long totalLength = this.fileSize + this.MetadataSize;
 			// The stream is resized to the file data plus the record, which makes room for the
 			// file even before any data arrives.
-			if (destinationStream.Length != num)
+			if (destinationStream.Length != totalLength)
 			{
-				destinationStream.SetLength(num);
+				destinationStream.SetLength(totalLength);
 			}
 			destinationStream.Position = this.fileSize;
-			destinationStream.Write(array, 0, this.MetadataSize);
+			destinationStream.Write(buffer, 0, this.MetadataSize);
 			destinationStream.Flush();
 		}
 		finally
 		{
-			DownloadChunkMap.BufferPool.Return(array, false);
+			DownloadChunkMap.BufferPool.Return(buffer, false);
 		}
 	}
 	private static int GetFlagsByteCount(int chunksCount)
@@ -242,14 +240,13 @@ internal class DownloadChunkMap
 	}
 	private static bool GetFlag(byte[] array, int offset, int flagNumber)
 	{
-		int num = offset + flagNumber / 8;
-		int num2 = flagNumber % 8;
-		return (array[num] & (int)(1 << num2)) != 0;
+		int byteIndex = offset + flagNumber / 8;
+		int bitIndex = flagNumber % 8;
+		return (array[byteIndex] & (1 << bitIndex)) != 0;
 	}
 	static DownloadChunkMap()
 	{
-		System.Buffers.ArrayPool<byte> shared = System.Buffers.ArrayPool<byte>.Shared;
-		DownloadChunkMap.BufferPool = shared;
+		DownloadChunkMap.BufferPool = System.Buffers.ArrayPool<byte>.Shared;
 		TextEncoding = System.Text.Encoding.UTF8;
 		// Exactly SignatureSize (32) bytes in UTF-8, the room the record keeps for it.
 		SignatureChars = "multichannel-downloading-bitmask".ToCharArray();
