@@ -20,13 +20,13 @@ internal class FileDownloadSession : IDisposable {
     private static int _lastId;
     private readonly string _relativeUrl;
     private readonly string _destinationFilePath;
-    private readonly DownloadHelper _exceptionHelper;
+    private readonly DownloadHelper _downloadHelper;
     private readonly int _defaultChunkSize;
     private readonly bool _tryUseMetadata;
     private readonly IChannelProvider _channelProvider;
     private readonly ILogger _logger;
     private Stream _outputStream;
-    private DownloadChunkMap _buffer;
+    private DownloadChunkMap _chunkMap;
     private ConcurrentQueue<IChunk> _chunksQueue;
     private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
     private readonly ProgressReporter _progressWatcher;
@@ -50,7 +50,7 @@ internal class FileDownloadSession : IDisposable {
     {
         _relativeUrl = relativeUri ?? throw new ArgumentNullException(nameof(relativeUri));
         _destinationFilePath = destinationFilePath;
-        _exceptionHelper = helper;
+        _downloadHelper = helper;
         _defaultChunkSize = defaultChunkSize;
         _tryUseMetadata = tryUseMetadata;
         _channelProvider = channelProvider ?? throw new ArgumentNullException(nameof(channelProvider));
@@ -91,13 +91,13 @@ internal class FileDownloadSession : IDisposable {
         this._logger.LogDebug("({ThreadId}) prepares the output stream for {RelativeUrl}", this.Id, this._relativeUrl);
         // The server-reported size is the default; metadata, when present and different, replaces
         // it.
-        var fileSize = await this._exceptionHelper.GetFileSizeAsync(
+        var fileSize = await this._downloadHelper.GetFileSizeAsync(
                 this._relativeUrl,
                 this._cancellationTokenSource.Token);
         MultichannelFileMetadata? metadata = null;
         if (this._tryUseMetadata)
         {
-            if (this._exceptionHelper.TryReadMetadata(
+            if (this._downloadHelper.TryReadMetadata(
                     this._relativeUrl,
                     this._defaultChunkSize,
                     fileSize,
@@ -136,20 +136,20 @@ internal class FileDownloadSession : IDisposable {
             {
                 // Reopening an existing file resumes from the chunk state saved in it; if that
                 // state can't be read, a fresh map is created and every chunk downloads again.
-                this._buffer = DownloadChunkMap.Open(this._outputStream, fileSize);
+                this._chunkMap = DownloadChunkMap.Open(this._outputStream, fileSize);
             }
             catch (MultichannelDownloaderFilePostfixException ex)
             {
                 this._logger.LogWarning(ex, "({ThreadId}) Couldn't extract chunks info from partially downloaded file. Re-creating ChunkBuffer", Id);
-                this._buffer = DownloadChunkMap.Create(this._outputStream, fileSize, this._defaultChunkSize);
+                this._chunkMap = DownloadChunkMap.Create(this._outputStream, fileSize, this._defaultChunkSize);
             }
         }
         else
-            this._buffer = DownloadChunkMap.Create(this._outputStream, fileSize, this._defaultChunkSize);
+            this._chunkMap = DownloadChunkMap.Create(this._outputStream, fileSize, this._defaultChunkSize);
 
         // The check runs only when metadata carries checksums; one checksum is expected per chunk,
         // so a different count means the chunk layout disagrees with the server.
-        if (metadata?.Checksums?.Length != null && metadata.Checksums.Length != this._buffer.Chunks.Count)
+        if (metadata?.Checksums?.Length != null && metadata.Checksums.Length != this._chunkMap.Chunks.Count)
         {
             this._logger.LogError(
                 "Calculated size({FileSize}) differs from the Content-Length provided by the server({ContentLength}) while master chunk has chunkSize {MasterChunkSize} and other chunks must have the size of {TargetChunkSize}. Chunk checksums count is {ChunkChecksumsCount} while initial chunks count is {ChunkChecksumsCount}({ThreadId})",
@@ -158,7 +158,7 @@ internal class FileDownloadSession : IDisposable {
                 metadata.ChunkSize,
                 _defaultChunkSize,
                 metadata.Checksums.Length,
-                this._buffer.Chunks.Count,
+                this._chunkMap.Chunks.Count,
                 this.Id);
             //we know for sure that something is wrong - it is definitely better to fail now, than to download a lot of garbage data.
             throw new MultichannelDownloadingException("Wrong number of checksums is reported by server", null);
@@ -173,7 +173,7 @@ internal class FileDownloadSession : IDisposable {
         var totallyCompletedBytes = 0L;
         int toDownloadChunksCount = 0;
         long toDownloadChunksSize = 0;
-        foreach (var chunk in _buffer.Chunks)
+        foreach (var chunk in _chunkMap.Chunks)
         {
             // Chunks already filled count toward progress at once and are not queued again.
             if (chunk.IsFilled)
@@ -216,9 +216,9 @@ internal class FileDownloadSession : IDisposable {
             toDownloadChunksSize.ToHumanReadableSize());
         // With no chunk left to fetch (an empty file, or a resumed one already complete) no worker
         // would ever finish the session, so it is finished here.
-        if (_buffer.RemainingChunks == 0)
+        if (_chunkMap.RemainingChunks == 0)
         {
-            _buffer.TrimToFileSize(_outputStream);
+            _chunkMap.TrimToFileSize(_outputStream);
             _progressWatcher.ReportProgress();
             _finishedEvent.Set();
             _unnecessaryWorkerShouldStopFlagEvent.Set();
@@ -343,8 +343,8 @@ internal class FileDownloadSession : IDisposable {
                     lock (_outputStream)
                     {
                         chunkToDownload.PourOut(_outputStream);
-                        _buffer.MarkChunkDone(chunkToDownload, _outputStream);
-                        allChunksDownloaded = _buffer.RemainingChunks == 0;
+                        _chunkMap.MarkChunkDone(chunkToDownload, _outputStream);
+                        allChunksDownloaded = _chunkMap.RemainingChunks == 0;
                     }
                 }
                 catch (ChunkChecksumException exception)
@@ -389,7 +389,7 @@ internal class FileDownloadSession : IDisposable {
                         {
                             // Only after the last chunk is written is the file trimmed to its
                             // payload size, which drops the chunk-state data stored past it.
-                            _buffer.TrimToFileSize(_outputStream);
+                            _chunkMap.TrimToFileSize(_outputStream);
                         }
                     }
                     catch (Exception ex)
@@ -412,7 +412,7 @@ internal class FileDownloadSession : IDisposable {
         }
         catch (Exception ex)
         {
-            var revocationReason = _exceptionHelper.ClassifyException(ex);
+            var revocationReason = _downloadHelper.ClassifyException(ex);
             DoChannelRevokation(channel, revocationReason);
             // Lower-severity reasons just drop this channel, and the remaining workers or future
             // leases carry on; UriIsRevoked and above fail the session.
@@ -652,9 +652,9 @@ namespace Jalmetra.Network.MultichannelDownloading {
     }
 }
 
-#if DRYIOC // Extensions1 bridges to DryIoc, which is not used (the container is Microsoft.Extensions.DependencyInjection); nothing calls it.
+#if DRYIOC // DryIocContainerExtensions bridges to DryIoc, which is not used (the container is Microsoft.Extensions.DependencyInjection); nothing calls it.
 namespace Eft.Launcher {
-    public static class Extensions1
+    public static class DryIocContainerExtensions
     {
         internal static void RegisterServiceDescriptor(this IContainer container, ServiceDescriptor descriptor)
         {
