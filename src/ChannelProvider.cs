@@ -246,13 +246,13 @@ internal class ChannelProvider : IChannelProvider
         {
             _logger.Log(reason.Severity, reason.Exception, "Channel has just been disposed. " + reason.MessageTemplate, reason.MessageArgs);
         }
-        int availableChannelsCount;
+        int stillLeasedCount;
 
         lock (this)
         {
             // The decrement happens even after disposal, but the semaphore release and the event
             // are then skipped, because the semaphore may already be disposed.
-            availableChannelsCount = --LeasedChannelsCount;
+            stillLeasedCount = --LeasedChannelsCount;
 
             if (_isDisposed)
                 return;
@@ -260,10 +260,10 @@ internal class ChannelProvider : IChannelProvider
 
         _newChannelSemaphore.Release();
 
-        // availableChannelsCount is really the count of leases still held after the decrement. For
+        // stillLeasedCount is the count of leases still held after the decrement. For
         // example, with a limit of 4 and 4 leases held, one revoke gives 3, and 3 < 4 fires the
         // event.
-        if (availableChannelsCount < _downloaderOptions.SimultaneouslyUsedChannelsLimit)
+        if (stillLeasedCount < _downloaderOptions.SimultaneouslyUsedChannelsLimit)
             _onChannelForLeaseAppeared?.Invoke();
     }
 
@@ -320,7 +320,7 @@ internal class ChannelProvider : IChannelProvider
 
             // This wakes every blocked waiter so it can throw ObjectDisposedException, and it
             // happens before the semaphore itself is disposed.
-            ReleaseSemaphoreWhileNotZero();
+            ReleaseAllWaiters();
 
             foreach (LeasableChannel channel in _mainChannels)
             {
@@ -338,7 +338,7 @@ internal class ChannelProvider : IChannelProvider
         }
     }
 
-    private void ReleaseSemaphoreWhileNotZero()
+    private void ReleaseAllWaiters()
     {
         // Releases until the count is above zero, then adds 10 more plus one for every thread
         // blocked in WaitForLeaseChannel, and waits until those threads have left the semaphore,

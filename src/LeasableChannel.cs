@@ -13,11 +13,11 @@ internal class LeasableChannel : IChannel
 {
 	// Fields and Properties
 
-	private Action<LeasableChannel> _busyTenantReleaseHandler;
+	private Action<LeasableChannel> _leasedHandler;
 	private Action<LeasableChannel, ChannelRevokationReason> _channelRevokedHandler;
 
 	private object _busyTenant;
-	private bool _isSpareTenantImportant;
+	private bool _isTenantImportant;
 
 	private readonly IChannel _rawChannel;
 
@@ -40,8 +40,8 @@ internal class LeasableChannel : IChannel
 
 	public bool IsImportant
 	{
-		get => _isSpareTenantImportant;
-		private set => _isSpareTenantImportant = value;
+		get => _isTenantImportant;
+		private set => _isTenantImportant = value;
 	}
 
 	public event Action OnDataReadingStarted
@@ -67,24 +67,24 @@ internal class LeasableChannel : IChannel
 		add
 		{
 			Action<LeasableChannel> oldEventHandler;
-			Action<LeasableChannel> newEventHandler = _busyTenantReleaseHandler;
+			Action<LeasableChannel> newEventHandler = _leasedHandler;
 			do
 			{
 				oldEventHandler = newEventHandler;
 				Action<LeasableChannel> combinedHandler = (Action<LeasableChannel>) Delegate.Combine(oldEventHandler, value);
-				newEventHandler = Interlocked.CompareExchange(ref _busyTenantReleaseHandler, combinedHandler,
+				newEventHandler = Interlocked.CompareExchange(ref _leasedHandler, combinedHandler,
 					oldEventHandler);
 			} while (newEventHandler != oldEventHandler);
 		}
 		remove
 		{
 			Action<LeasableChannel> oldEventHandler;
-			Action<LeasableChannel> newEventHandler = _busyTenantReleaseHandler;
+			Action<LeasableChannel> newEventHandler = _leasedHandler;
 			do
 			{
 				oldEventHandler = newEventHandler;
 				Action<LeasableChannel> combinedHandler = (Action<LeasableChannel>) Delegate.Remove(oldEventHandler, value);
-				newEventHandler = Interlocked.CompareExchange(ref _busyTenantReleaseHandler, combinedHandler,
+				newEventHandler = Interlocked.CompareExchange(ref _leasedHandler, combinedHandler,
 					oldEventHandler);
 			} while (newEventHandler != oldEventHandler);
 		}
@@ -136,7 +136,7 @@ internal class LeasableChannel : IChannel
 			IsImportant = isImportant;
 			Tenant = tenant;
 
-			_busyTenantReleaseHandler?.Invoke(this);
+			_leasedHandler?.Invoke(this);
 
 			return true;
 		}
