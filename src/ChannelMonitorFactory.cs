@@ -3,10 +3,6 @@ using Jalmetra.Network.MultichannelDownloading;
 
 class ChannelMonitorFactory : IChannelMonitorFactory
 {
-    /// <summary>
-    /// Each Create returns a new monitor whose metronome is already started. The caller must
-    /// dispose it.
-    /// </summary>
     private readonly MultichannelDownloaderOptions _options;
 
     public ChannelMonitorFactory(MultichannelDownloaderOptions options)
@@ -14,6 +10,10 @@ class ChannelMonitorFactory : IChannelMonitorFactory
         _options = options;
     }
 
+    /// <summary>
+    /// Each Create returns a new monitor whose metronome is already started. The caller must
+    /// dispose it.
+    /// </summary>
     public IChannelMonitor Create(IReadOnlyCollection<IChannel> channels, MultichannelDownloaderContext context)
     {
         return new SpareNodeMonitor(_options, channels, context);

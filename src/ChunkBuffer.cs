@@ -67,7 +67,7 @@ internal class ChunkBuffer : IChunk, IDisposable
             {
                 // Reads resume at BytesFilled, so each read appends to what is already in the
                 // buffer. The loop ends only when exactly Size bytes are filled, or it throws.
-                for (var bytesRead = 0;;)
+                for (;;)
                 {
                     var bytes = stream.Read(_temporaryBuffer, BytesFilled, Size - BytesFilled);
 

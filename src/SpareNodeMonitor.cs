@@ -35,7 +35,7 @@ class SpareNodeMonitor : IChannelMonitor
         _logger = context.ContextLogger;
 
         // Sensor averaging window is at least 5 s; the countdown below still uses the raw timeout.
-        var returnTimeTimeoutSec = Math.Max(_options.SpareNodeThresholdTimeoutSec, 5);
+        var sensorCoverageSec = Math.Max(_options.SpareNodeThresholdTimeoutSec, 5);
         
         _metronome = new Metronome(
             _metronomeInterval,
@@ -43,7 +43,7 @@ class SpareNodeMonitor : IChannelMonitor
             StringTable.grq(5027));
 
         Sensors = channels
-            .Select(c => new ChannelSensor(c, returnTimeTimeoutSec, _metronome))
+            .Select(c => new ChannelSensor(c, sensorCoverageSec, _metronome))
             .ToArray();
 
         // Positive values count down toward activation; negative values count up toward
@@ -63,7 +63,7 @@ class SpareNodeMonitor : IChannelMonitor
             var interrupt = true;
 
             var speed = 0;
-            var spareSpeed = 0;
+            var regularSpeed = 0;
             
             foreach (var sensor in Sensors)
             {
@@ -81,7 +81,7 @@ class SpareNodeMonitor : IChannelMonitor
                     {
                         // Only regular channels are summed here, so recovery is judged without the
                         // spare node's traffic.
-                        spareSpeed += sensor.Speed;
+                        regularSpeed += sensor.Speed;
                     }
                 }
                 else if (!sensor.Channel.IsSpare && sensor.Channel.CanDownloadFile(null))
@@ -150,7 +150,7 @@ class SpareNodeMonitor : IChannelMonitor
                 _logger.LogTrace("Increase countdown speed {Speed}. Countdown: {Countdown}.",
                     speed.ToHumanReadableSize(), _thresholdCountdown);
             }
-            else if (spareSpeed > _options.SpareNodeActivationThreshold)
+            else if (regularSpeed > _options.SpareNodeActivationThreshold)
             {
                 _thresholdCountdown++;
                 _logger.LogTrace("High speed {Speed}. Countdown: {Countdown}.", speed.ToHumanReadableSize(),
