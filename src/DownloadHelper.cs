@@ -174,7 +174,7 @@ internal class DownloadHelper
     /// </summary>
     public ChannelRevokationReason ClassifyException(Exception exception)
     {
-        if (exception is ChannelLeaseRevokedException lrEx)
+        if (exception is ChannelLeaseRevokedException)
             return new ChannelRevokationReason(LogLevel.Debug, "Channel lease was revoked");
 
         if (exception is ChannelFileNotFoundException fnfEx)
@@ -185,7 +185,7 @@ internal class DownloadHelper
             // Unwraps to the innermost exception, where the HTTP status of a WebException would
             // sit. A 503 from a busy server is logged at Trace only, and other channel failures at
             // Warning.
-            var ex = (Exception) cEx;
+            Exception ex = cEx;
             while (ex.InnerException != null)
                 ex = ex.InnerException;
             if (ex is WebException wEx && wEx.Response is HttpWebResponse response)

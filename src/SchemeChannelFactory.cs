@@ -4,15 +4,11 @@ internal class SchemeChannelFactory : Jalmetra.Network.MultichannelDownloading.I
 	{
 		// A scheme counts as supported only on an exact, case-sensitive match with an entry in
 		// supportedSchemes.
-		return !(System.Array.IndexOf<string>(supportedSchemes, channelSettings.Endpoint.Scheme) == -1);
+		return System.Array.IndexOf(supportedSchemes, channelSettings.Endpoint.Scheme) != -1;
 	}
 	public Jalmetra.Network.MultichannelDownloading.IChannel CreateChannel(Jalmetra.Network.MultichannelDownloading.ChannelSettings channelSettings, Jalmetra.Network.MultichannelDownloading.MultichannelDownloaderContext context)
 	{
 		return new vo(channelSettings, context);
-	}
-
-	public SchemeChannelFactory()
-	{
 	}
 
 	/// <summary>

@@ -112,7 +112,7 @@ namespace Jalmetra.Network.MultichannelDownloading
     public interface IMultichannelDownloaderFactory
     {
         event global::System.Action<IMultichannelDownloader> OnMultichannelDownloaderCreated;
-        global::Jalmetra.Network.MultichannelDownloading.IMultichannelDownloader Create(global::System.Collections.Generic.IReadOnlyCollection<ChannelSettings> сhannelSettings);
+        global::Jalmetra.Network.MultichannelDownloading.IMultichannelDownloader Create(global::System.Collections.Generic.IReadOnlyCollection<ChannelSettings> channelSettings);
     }
 }
 namespace Eft.Launcher
