@@ -16,12 +16,12 @@ internal class FastRsyncPatchAlgorithm : IPatchAlgorithm
     {
         // The same 4 MiB chunk size is used by both the delta reader and the applier.
         const int chunkSize = 4 * 1024 * 1024;
-        var rd = new Progress<ProgressReport>();
+        var progress = new Progress<ProgressReport>();
         // Progress<T> posts to the captured synchronization context, so callbacks may run on
         // another thread. A null onProgress is ignored.
-        rd.ProgressChanged += (sender, report) => onProgress?.Invoke(report.CurrentPosition, report.Total);
+        progress.ProgressChanged += (sender, report) => onProgress?.Invoke(report.CurrentPosition, report.Total);
         
-        var deltaReader = new BinaryDeltaReader(patchStream, rd, chunkSize);
+        var deltaReader = new BinaryDeltaReader(patchStream, progress, chunkSize);
         var deltaApplier = new DeltaApplier(chunkSize)
         {
             SkipHashCheck = false

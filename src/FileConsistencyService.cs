@@ -111,9 +111,9 @@ internal class FileConsistencyService : IConsistencyControlService {
                 var lastProgress = DateTime.MinValue;
                 var buffer = new byte[4096];
 
-                // This is the count of bytes remaining from the current position, not a position.
-                // Hashing starts wherever the stream currently stands.
-                var currentPosition = stream.Length - stream.Position;
+                // The count of bytes remaining from the current position: hashing starts wherever
+                // the stream currently stands.
+                var bytesToHash = stream.Length - stream.Position;
                 long totalBytesRead = 0;
                 int bytesRead;
                 // A do-while runs at least once, so an empty stream still reaches
@@ -127,16 +127,16 @@ internal class FileConsistencyService : IConsistencyControlService {
                     totalBytesRead += bytesRead;
 
                     if (onProgress != null) {
-                        var cur = DateTime.Now;
+                        var now = DateTime.Now;
                         // Progress fires at most once per 300 ms. The first block always reports,
                         // because lastProgress starts at DateTime.MinValue.
-                        if ((cur - lastProgress).TotalMilliseconds > OnProgressCooldown) {
-                            lastProgress = cur;
+                        if ((now - lastProgress).TotalMilliseconds > OnProgressCooldown) {
+                            lastProgress = now;
 
                             onProgress(totalBytesRead, stream.Length);
                         }
                     }
-                } while (bytesRead != 0 && totalBytesRead < currentPosition);
+                } while (bytesRead != 0 && totalBytesRead < bytesToHash);
 
                 md5.TransformFinalBlock(buffer, 0, 0);
 
@@ -145,7 +145,7 @@ internal class FileConsistencyService : IConsistencyControlService {
         } catch (System.Reflection.TargetInvocationException) {
             _logger.LogWarning(PriteRixResources.Warn_FallbackMD5);
             var fallBackMd5 = new MD5();
-            fallBackMd5.SetValueFromStream((stream));
+            fallBackMd5.SetValueFromStream(stream);
             hash = fallBackMd5.HashAsByteArray;
         }
 

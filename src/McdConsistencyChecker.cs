@@ -37,14 +37,14 @@ internal class McdConsistencyChecker : IMcdConsistencyChecker
 		var metadata = GetFileMetadata(metadataRelativeUri, channelSettings).Result;
 		using var file = File.OpenRead(downloadedFilePath);
 		var buffer = new byte[ChunkSize];
-		var bytesRead = 0;
-		var chunk = ChunkSize;
+		var offset = 0;
+		var bytesRead = ChunkSize;
 		var i = 0;
 		while (i < metadata.Checksums.Length)
 		{
-			chunk = file.Read(buffer, bytesRead, buffer.Length);
+			bytesRead = file.Read(buffer, offset, buffer.Length);
 			var checksum = metadata.Checksums[i];
-			if (!VerifyChunk(buffer, chunk, checksum))
+			if (!VerifyChunk(buffer, bytesRead, checksum))
 			{
 				yield return i;
 			}

@@ -18,28 +18,28 @@ namespace PriteRix.Updating.Algorithms
 
         public void ApplyPatch(Stream originalFileStream, Stream patchStream, Stream resultFileStream, Action<long, long> onProgress)
         {
-            Func<Stream> oldDataProvider = null;
+            Func<Stream> openPatch = null;
 
             if (patchStream is MemoryStream memoryStream)
             {
                 // Each call returns a new stream over the same copy of the written bytes, so the
                 // engine can open several independent readers.
                 var patchBytes = memoryStream.ToArray();
-                oldDataProvider = () => new MemoryStream(patchBytes, false);
+                openPatch = () => new MemoryStream(patchBytes, false);
             }
             else if (patchStream is FileStream fileStream)
             {
                 // Each call opens the file again, so every reader has its own handle and position.
-                oldDataProvider = () => new FileStream(fileStream.Name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                openPatch = () => new FileStream(fileStream.Name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             
             // Only MemoryStream and FileStream patch streams can be given a provider; any other
             // stream type throws.
-            if (oldDataProvider == null)
+            if (openPatch == null)
                 throw new NotSupportedException();
             
             
-            BsDiffEngine.Apply(originalFileStream, oldDataProvider, resultFileStream);
+            BsDiffEngine.Apply(originalFileStream, openPatch, resultFileStream);
         }
 
         public void CreatePatch(Stream oldFileStream, Stream newFileStream, Stream patchOutputStream)
