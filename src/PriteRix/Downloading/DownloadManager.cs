@@ -20,9 +20,9 @@ namespace PriteRix.Downloading
 {
     class DownloadManager : IDownloadManagementService
     {
-        private const int MaxRetries = 3;
+        private const int MaxParallelDownloads = 3;
         private const string BsgpExtension = ".bsgp";
-        private const string BsgsExtension = ".bsgu";
+        private const string BsguExtension = ".bsgu";
         private const string McdExtension = ".mcd";
 
         private readonly Branch _branch;
@@ -37,7 +37,7 @@ namespace PriteRix.Downloading
             = new ConcurrentDictionary<string, Task>();
         private readonly TimeSpan _progressInterval;
 
-        private readonly SemaphoreSlim _parallelFileDownloadsSemaphore = new SemaphoreSlim(MaxRetries);
+        private readonly SemaphoreSlim _parallelFileDownloadsSemaphore = new SemaphoreSlim(MaxParallelDownloads);
 
         public DownloadManager(Branch branch, IDownloadManagementHandler downloadManagementHandler,
             ISettingsService settingsService, IFileManager fileManager,
@@ -97,9 +97,9 @@ namespace PriteRix.Downloading
                     {
                         // For game "G", branch "B" and update 1.1 to 1.2, this gives
                         // "G.B.1.1-1.2.bsgu".
-                        var name = $"{_branch.Game.Name}.{_branch.Name}.{u.FromVersion}-{u.Version}{BsgsExtension}";
-                        var uri = Path.Combine(_settingsService.LauncherTempDir, name);
-                        return (u.DownloadUri, uri);
+                        var name = $"{_branch.Game.Name}.{_branch.Name}.{u.FromVersion}-{u.Version}{BsguExtension}";
+                        var path = Path.Combine(_settingsService.LauncherTempDir, name);
+                        return (u.DownloadUri, path);
                     })
                 .ToArray();
             return DownloadFilesAsync(downloadSpecification, onProgress,
@@ -221,7 +221,7 @@ namespace PriteRix.Downloading
 
             string extension = Path.GetExtension(destinationPath);
             
-            string s;
+            string pathHash;
             using (var sha1 = SHA1.Create())
             {
                 // The hash is taken from the destination path as passed, before separators are
@@ -234,7 +234,7 @@ namespace PriteRix.Downloading
                     builder.Append(b.ToString("X2"));
                 }
 
-                s = builder.ToString();
+                pathHash = builder.ToString();
             }
             Directory.CreateDirectory(_settingsService.LauncherTempDir);
 
@@ -247,7 +247,7 @@ namespace PriteRix.Downloading
             // The SHA1 keeps temp names of different destinations apart. For game "G", branch "B"
             // and destination "X.bsgp", this gives "<temp>\G.B.X.<40 hex chars>.bsgp.temp".
             string temporaryFilePath = Path.Combine(
-                                       _settingsService.LauncherTempDir, filename) + "." + s + extension +
+                                       _settingsService.LauncherTempDir, filename) + "." + pathHash + extension +
                                    ".temp";
 
             // Separators are normalised so '/' and '\' spellings of one path share an
@@ -255,7 +255,7 @@ namespace PriteRix.Downloading
             destinationPath = destinationPath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
             // The wait sits outside the try so that a cancelled wait never reaches the finally and
-            // never releases a slot it did not take. At most MaxRetries (3) downloads hold the
+            // never releases a slot it did not take. At most MaxParallelDownloads (3) downloads hold the
             // semaphore at once.
             await _parallelFileDownloadsSemaphore.WaitAsync(cancellationToken);
             bool isClaimed = false;
@@ -359,7 +359,7 @@ namespace PriteRix.Downloading
 
             foreach (string filePath in Directory.EnumerateFiles(_settingsService.LauncherTempDir)
                 .Where(IsCurrentGame)
-                .Where(fileName => fileName.EndsWith(BsgpExtension) || fileName.EndsWith(BsgsExtension)))
+                .Where(fileName => fileName.EndsWith(BsgpExtension) || fileName.EndsWith(BsguExtension)))
             {
                 // The last version in the name is used because update names hold both the source
                 // and target version. Files with no parsable version are kept.

@@ -93,7 +93,7 @@ namespace PriteRix.Services.UpdateServices
             
             if (!checkResult.IsSuccess)
             {
-                using var _2 = _logger.FileOnlyScope();
+                using var fileOnlyScope = _logger.FileOnlyScope();
                 // Only the first five broken paths go to this file-only entry. The full list is
                 // attached through the scope above.
                 _logger.LogWarning("Some of files are broken: {brokenFiles}", checkResult.BrokenFiles.Take(5).ToList());
