@@ -51,20 +51,20 @@ internal class FileConsistencyService : IConsistencyControlService {
     public void EnsureConsistencyByHash(IReadOnlyCollection<(Stream, string)> data, Action<long, long> onProgress,
         CancellationToken cancellationToken) {
         var streamProcessedSize = 0L;
-        var streamSize = 0L;
+        var totalSize = 0L;
         var dataProcessed = 0L;
 
         // The per-stream size passed in is ignored, and totals across all streams are reported.
         // Example: with lengths 100 and 50, being 30 bytes into the second reports (130, 150).
-        // streamSize is read when the callback runs, so setting it below is in time.
+        // totalSize is read when the callback runs, so setting it below is in time.
         var wrappedOnProgress = onProgress == null
             ? (Action<long, long>)null
             : (bytesProcessed, currentStreamSize) => {
                 streamProcessedSize = bytesProcessed;
-                onProgress(dataProcessed + streamProcessedSize, streamSize);
+                onProgress(dataProcessed + streamProcessedSize, totalSize);
             };
 
-        streamSize = data.Sum((d) => d.Item1.Length);
+        totalSize = data.Sum((d) => d.Item1.Length);
         foreach (var (stream, hash) in data) {
             EnsureConsistencyByHash(stream, hash, wrappedOnProgress, cancellationToken);
             dataProcessed += stream.Length;

@@ -10,10 +10,10 @@ namespace Eft.Launcher.Services.UpdateServices
     public JalmetraVersion Version { get; }
     public InstallationResult InstallationResult { get; }
 
-    public InstallationCompletedEventArgs(JalmetraVersion version, InstallationResult applyingResult)
+    public InstallationCompletedEventArgs(JalmetraVersion version, InstallationResult installationResult)
     {
       Version = version;
-      InstallationResult = applyingResult;
+      InstallationResult = installationResult;
     }
   }
 
@@ -24,7 +24,7 @@ namespace Eft.Launcher.Services.UpdateServices
   {
     public JalmetraVersion FromVersion { get; }
 
-    public UpdateCompletedEventArgs(JalmetraVersion fromVersion, JalmetraVersion version, InstallationResult applyingResult) : base(version, applyingResult)
+    public UpdateCompletedEventArgs(JalmetraVersion fromVersion, JalmetraVersion version, InstallationResult installationResult) : base(version, installationResult)
     {
       FromVersion = fromVersion;
     }
