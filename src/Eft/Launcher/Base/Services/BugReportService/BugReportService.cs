@@ -47,54 +47,54 @@ namespace Eft.Launcher.Base.Services.BugReportService
 		{
 			add
 			{
-				EventHandler eventHandler = _onSendingBugReportStartedHandler;
-				EventHandler eventHandler2;
+				EventHandler current = _onSendingBugReportStartedHandler;
+				EventHandler expected;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref _onSendingBugReportStartedHandler, value2, eventHandler2);
+					expected = current;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange(ref _onSendingBugReportStartedHandler, updated, expected);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != expected);
 			}
 			remove
 			{
-				EventHandler eventHandler = _onSendingBugReportStartedHandler;
-				EventHandler eventHandler2;
+				EventHandler current = _onSendingBugReportStartedHandler;
+				EventHandler expected;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref _onSendingBugReportStartedHandler, value2, eventHandler2);
+					expected = current;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange(ref _onSendingBugReportStartedHandler, updated, expected);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != expected);
 			}
 		}
 		public event EventHandler<BugReportSendingArgs> OnBugReportSendingCompleted
 		{
 			add
 			{
-				EventHandler<BugReportSendingArgs> eventHandler = _onBugReportSendingCompletedHandler;
-				EventHandler<BugReportSendingArgs> eventHandler2;
+				EventHandler<BugReportSendingArgs> current = _onBugReportSendingCompletedHandler;
+				EventHandler<BugReportSendingArgs> expected;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<BugReportSendingArgs> value2 = (EventHandler<BugReportSendingArgs>)Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref _onBugReportSendingCompletedHandler, value2, eventHandler2);
+					expected = current;
+					EventHandler<BugReportSendingArgs> updated = (EventHandler<BugReportSendingArgs>)Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange(ref _onBugReportSendingCompletedHandler, updated, expected);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != expected);
 			}
 			remove
 			{
-				EventHandler<BugReportSendingArgs> eventHandler = _onBugReportSendingCompletedHandler;
-				EventHandler<BugReportSendingArgs> eventHandler2;
+				EventHandler<BugReportSendingArgs> current = _onBugReportSendingCompletedHandler;
+				EventHandler<BugReportSendingArgs> expected;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<BugReportSendingArgs> value2 = (EventHandler<BugReportSendingArgs>)Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref _onBugReportSendingCompletedHandler, value2, eventHandler2);
+					expected = current;
+					EventHandler<BugReportSendingArgs> updated = (EventHandler<BugReportSendingArgs>)Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange(ref _onBugReportSendingCompletedHandler, updated, expected);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != expected);
 			}
 		}
 
@@ -102,27 +102,27 @@ namespace Eft.Launcher.Base.Services.BugReportService
 		{
 			add
 			{
-				EventHandler<BugReportSendingProgressArgs> eventHandler = _onSendingReportProgressHandler;
-				EventHandler<BugReportSendingProgressArgs> eventHandler2;
+				EventHandler<BugReportSendingProgressArgs> current = _onSendingReportProgressHandler;
+				EventHandler<BugReportSendingProgressArgs> expected;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<BugReportSendingProgressArgs> value2 = (EventHandler<BugReportSendingProgressArgs>)Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref _onSendingReportProgressHandler, value2, eventHandler2);
+					expected = current;
+					EventHandler<BugReportSendingProgressArgs> updated = (EventHandler<BugReportSendingProgressArgs>)Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange(ref _onSendingReportProgressHandler, updated, expected);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != expected);
 			}
 			remove
 			{
-				EventHandler<BugReportSendingProgressArgs> eventHandler = _onSendingReportProgressHandler;
-				EventHandler<BugReportSendingProgressArgs> eventHandler2;
+				EventHandler<BugReportSendingProgressArgs> current = _onSendingReportProgressHandler;
+				EventHandler<BugReportSendingProgressArgs> expected;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<BugReportSendingProgressArgs> value2 = (EventHandler<BugReportSendingProgressArgs>)Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref _onSendingReportProgressHandler, value2, eventHandler2);
+					expected = current;
+					EventHandler<BugReportSendingProgressArgs> updated = (EventHandler<BugReportSendingProgressArgs>)Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange(ref _onSendingReportProgressHandler, updated, expected);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != expected);
 			}
 		}
 
