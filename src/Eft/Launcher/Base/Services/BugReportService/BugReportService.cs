@@ -29,7 +29,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 		private readonly ISettingsService _settingsService;
 		private readonly ICompressionService _compressionService;
 		private readonly ISiteCommunicationService _siteCommunicationService;
-		private readonly IInformationCollectionService _statisticsService;
+		private readonly IInformationCollectionService _informationCollectionService;
 		private readonly IGameService _gameService;
 		private readonly IDialogService _dialogService;
 		private readonly Utils _utils;
@@ -126,7 +126,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 			}
 		}
 
-		public BugReportService(Branch branch, ILogger<BugReportService> logger, LogOptions logOptions, AppConfig appConfig, ISettingsService settingsService, ICompressionService compressionService, ISiteCommunicationService siteCommunicationService, IInformationCollectionService statisticsService, IGameService gameService, IDialogService dialogService, Utils utils, JsonSerializerSettings jsonSerializerSettings)
+		public BugReportService(Branch branch, ILogger<BugReportService> logger, LogOptions logOptions, AppConfig appConfig, ISettingsService settingsService, ICompressionService compressionService, ISiteCommunicationService siteCommunicationService, IInformationCollectionService informationCollectionService, IGameService gameService, IDialogService dialogService, Utils utils, JsonSerializerSettings jsonSerializerSettings)
 		{
 			_branch = branch;
 			_logger = logger;
@@ -135,7 +135,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 			_settingsService = settingsService;
 			_compressionService = compressionService;
 			_siteCommunicationService = siteCommunicationService;
-			_statisticsService = statisticsService;
+			_informationCollectionService = informationCollectionService;
 			_gameService = gameService;
 			_dialogService = dialogService;
 			_utils = utils;
@@ -144,12 +144,12 @@ namespace Eft.Launcher.Base.Services.BugReportService
 
 		public void OnAwake()
 		{
-			_gameService.OnGameClosedAsync += SendScreenshotsDirDataIfGameCrashedAsync;
+			_gameService.OnGameClosedAsync += SendBugReportIfGameCrashedAsync;
 		}
 
 		public void OnStop()
 		{
-			_gameService.OnGameClosedAsync -= SendScreenshotsDirDataIfGameCrashedAsync;
+			_gameService.OnGameClosedAsync -= SendBugReportIfGameCrashedAsync;
 		}
 
 		public void Dispose()
@@ -161,7 +161,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 		/// Subscribed in OnAwake and removed in OnStop. This runs after every game exit, whether
 		/// the exit was normal or not.
 		/// </summary>
-		private async Task SendScreenshotsDirDataIfGameCrashedAsync(ProcessLifecycleInformation processLifecycleInfo)
+		private async Task SendBugReportIfGameCrashedAsync(ProcessLifecycleInformation processLifecycleInfo)
 		{
 			// Exit codes 0 and 1 count as normal exits. Because of short-circuiting, the dialog is
 			// shown only for other codes, and any answer other than positive drops the report.
@@ -249,13 +249,13 @@ namespace Eft.Launcher.Base.Services.BugReportService
 				{
 					selectedTimeStamp = DateTime.UtcNow.ToUnixTimeStamp();
 				}
-				IReadOnlyCollection<ServerAvailabilityInfo> serversAvailabilityInfo = (collectServersAvailabilityInfo ? await _statisticsService.GetServersAvailabilityInfo(delegate(int progress)
+				IReadOnlyCollection<ServerAvailabilityInfo> serversAvailabilityInfo = (collectServersAvailabilityInfo ? await _informationCollectionService.GetServersAvailabilityInfo(delegate(int progress)
 				{
 					// Server checks fill the first 70% of the progress bar. For example, check
 					// progress 50 is reported as 35.
-					_onSendingReportProgressHandler?.Invoke(this, new BugReportSendingProgressArgs(BugReportSendingState.CollectingServerAvailabilityInfo, (int)((float)progress * 0.7f)));
+					_onSendingReportProgressHandler?.Invoke(this, new BugReportSendingProgressArgs(BugReportSendingState.CollectingServerAvailabilityInfo, (int)(progress * 0.7f)));
 				}) : null);
-				SystemInfo systemInfo = _statisticsService.GetSystemInfo();
+				SystemInfo systemInfo = _informationCollectionService.GetSystemInfo();
 				zipArchive = await PrepareBugReport(selectedFiles, serversAvailabilityInfo, systemInfo);
 				// Bug reports are checked against the bug report limit, and every other crash type
 				// against the crash limit. The check runs before upload, so an oversize archive is
@@ -269,7 +269,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 					// With server checks, the upload fills 70 to 100, so upload progress 50 is
 					// reported as 70 + 15 = 85. Without them, upload progress is reported
 					// unscaled.
-					_onSendingReportProgressHandler?.Invoke(this, new BugReportSendingProgressArgs(BugReportSendingState.SendingReport, collectServersAvailabilityInfo ? (70 + (int)((float)progress * 0.3f)) : progress));
+					_onSendingReportProgressHandler?.Invoke(this, new BugReportSendingProgressArgs(BugReportSendingState.SendingReport, collectServersAvailabilityInfo ? (70 + (int)(progress * 0.3f)) : progress));
 				});
 				_logger.LogInformation("BugReportSent");
 				success = true;
@@ -299,14 +299,14 @@ namespace Eft.Launcher.Base.Services.BugReportService
 			_logger.LogDebug("BugReportArchiving");
 			// The staging dir is named after the current UTC time down to milliseconds. A leftover
 			// dir with the same name is wiped first so old files cannot leak into the archive.
-			string text2 = Path.Combine(_settingsService.LauncherTempDir, string.Format("{0:yyyy-MM-dd_HH-mm-ss-fff}", DateTime.UtcNow));
-			if (Directory.Exists(text2))
+			string stagingDir = Path.Combine(_settingsService.LauncherTempDir, string.Format("{0:yyyy-MM-dd_HH-mm-ss-fff}", DateTime.UtcNow));
+			if (Directory.Exists(stagingDir))
 			{
-				Directory.Delete(text2, recursive: true);
+				Directory.Delete(stagingDir, recursive: true);
 			}
 			try
 			{
-				Directory.CreateDirectory(text2);
+				Directory.CreateDirectory(stagingDir);
 				if (selectedFilesystemEntries != null)
 				{
 					// A trailing backslash is trimmed because Path.GetFileName of a path ending in
@@ -318,12 +318,12 @@ namespace Eft.Launcher.Base.Services.BugReportService
 						{
 							// Directories are copied whole under their own name. Files with equal
 							// names overwrite each other in the flat staging dir.
-							_utils.CopyDir(item, Path.Combine(text2, Path.GetFileName(item)));
+							_utils.CopyDir(item, Path.Combine(stagingDir, Path.GetFileName(item)));
 						}
 						else
 						{
-							string text3 = Path.GetExtension(item)?.ToLowerInvariant();
-							if (text3 == "f1" || text3 == "nG0g")
+							string extension = Path.GetExtension(item)?.ToLowerInvariant();
+							if (extension == "f1" || extension == "nG0g")
 							{
 								try
 								{
@@ -332,7 +332,7 @@ namespace Eft.Launcher.Base.Services.BugReportService
 									// corrupt screenshot does not abort the report.
 									using (System.Drawing.Image image = System.Drawing.Image.FromFile(item))
 									{
-										string filename = Path.Combine(text2, Path.GetFileNameWithoutExtension(item) + ".jpg");
+										string filename = Path.Combine(stagingDir, Path.GetFileNameWithoutExtension(item) + ".jpg");
 										image.Save(filename, System.Drawing.Imaging.ImageFormat.Jpeg);
 									}
 									// This skips the plain copy below, so the image is not stored
@@ -342,39 +342,39 @@ namespace Eft.Launcher.Base.Services.BugReportService
 								catch (Exception ex)
 								{
 									_logger.LogWarning(ex, "ScreenshotIsCorruptedLog, OtherDataLogKey", item);
-									File.Copy(item, Path.Combine(text2, Path.GetFileName(item) ?? Path.GetRandomFileName()), overwrite: true);
+									File.Copy(item, Path.Combine(stagingDir, Path.GetFileName(item) ?? Path.GetRandomFileName()), overwrite: true);
 									continue;
 								}
 							}
-							File.Copy(item, Path.Combine(text2, Path.GetFileName(item) ?? Path.GetRandomFileName()), overwrite: true);
+							File.Copy(item, Path.Combine(stagingDir, Path.GetFileName(item) ?? Path.GetRandomFileName()), overwrite: true);
 						}
 					}
 				}
 				if (serversAvailabilityInfo != null)
 				{
-					File.WriteAllText(Path.Combine(text2, ".KCEkKQ=="), JsonConvert.SerializeObject(serversAvailabilityInfo, _jsonSerializerSettings));
+					File.WriteAllText(Path.Combine(stagingDir, ".KCEkKQ=="), JsonConvert.SerializeObject(serversAvailabilityInfo, _jsonSerializerSettings));
 				}
 				if (systemInfo != null)
 				{
-					File.WriteAllText(Path.Combine(text2, "gIiKGg=="), JsonConvert.SerializeObject(systemInfo, _jsonSerializerSettings));
+					File.WriteAllText(Path.Combine(stagingDir, "gIiKGg=="), JsonConvert.SerializeObject(systemInfo, _jsonSerializerSettings));
 				}
 				// The archive path is the staging path plus a suffix, which places it next to the
 				// staging dir rather than inside it. That way it survives the deletion in finally.
-				string text4 = text2 + "uIiKGg==";
-				await _compressionService.CreateZipFromDir(text2, text4, CancellationToken.None);
+				string zipArchive = stagingDir + "uIiKGg==";
+				await _compressionService.CreateZipFromDir(stagingDir, zipArchive, CancellationToken.None);
 				_logger.LogDebug("ArchivingComplete");
-				return text4;
+				return zipArchive;
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				_logger.Exception(ex3, "BugReportSendingError");
+				_logger.Exception(ex, "BugReportSendingError");
 				throw;
 			}
 			finally
 			{
 				// The staging dir is removed on success and on failure. Only the zip returned
 				// above outlives this method, and the caller owns deleting it.
-				Directory.Delete(text2, recursive: true);
+				Directory.Delete(stagingDir, recursive: true);
 			}
 		}
 
@@ -394,19 +394,19 @@ namespace Eft.Launcher.Base.Services.BugReportService
 				_logger.LogDebug("GameRootNotExist", _branch.GetGameRootDir());
 				yield break;
 			}
-			string text = Path.Combine(_branch.GetGameRootDir(), "ICg/IyklMiw1JjYkJTAnISI1IA==", "LyUgJCM=");
-			if (File.Exists(text))
+			string logFile = Path.Combine(_branch.GetGameRootDir(), "ICg/IyklMiw1JjYkJTAnISI1IA==", "LyUgJCM=");
+			if (File.Exists(logFile))
 			{
-				yield return text;
+				yield return logFile;
 			}
-			string text2 = Path.Combine(_branch.GetGameRootDir(), "Logs");
-			if (!Directory.Exists(text2))
+			string logsDir = Path.Combine(_branch.GetGameRootDir(), "Logs");
+			if (!Directory.Exists(logsDir))
 			{
 				yield break;
 			}
 			// Freshness compares local creation time with DateTime.Now. With a one-minute window,
 			// a dir created 61 seconds ago is excluded.
-			foreach (string item in from d in Directory.EnumerateDirectories(text2)
+			foreach (string item in from d in Directory.EnumerateDirectories(logsDir)
 				where DateTime.Now - new DirectoryInfo(d).CreationTime < freshness
 				select d)
 			{
@@ -460,9 +460,9 @@ namespace Eft.Launcher.Base.Services.BugReportService
 			}
 		}
 
-		private string UnescapeFilesystemEntryForGui(string f)
+		private string UnescapeFilesystemEntryForGui(string entry)
 		{
-			return _utils.UnescapeFilesystemEntryForGui(f).TrimEnd('\\');
+			return _utils.UnescapeFilesystemEntryForGui(entry).TrimEnd('\\');
 		}
 	}
 }
