@@ -88,7 +88,7 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
             {
                 using (FileStream file = File.OpenRead(bugReportArchive))
                 {
-                    Dictionary<string, string> dictionary = new Dictionary<string, string>
+                    Dictionary<string, string> formFields = new Dictionary<string, string>
                     {
                         {
                             StringEncryptor.GetStringFromHash(45892L),
@@ -103,29 +103,27 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
                             selectedTimeStamp.ToString()
                         }
                     };
-                    string stringFromHash2 = StringEncryptor.GetStringFromHash(45218L);
                     // The crash type is sent as its numeric enum value, while the fallback message
                     // above uses its name.
-                    int num2 = (int)crashType;
-                    dictionary.Add(stringFromHash2, num2.ToString());
-                    dictionary.Add(StringEncryptor.GetStringFromHash(45224L), this._settingsService.Language);
-                    dictionary.Add(StringEncryptor.GetStringFromHash(45201L), gameVersion.ToString());
-                    dictionary.Add(StringEncryptor.GetStringFromHash(45214L), exitCode.ToString());
-                    dictionary.Add(StringEncryptor.GetStringFromHash(45192L), suspectName);
+                    formFields.Add(StringEncryptor.GetStringFromHash(45218L), ((int)crashType).ToString());
+                    formFields.Add(StringEncryptor.GetStringFromHash(45224L), this._settingsService.Language);
+                    formFields.Add(StringEncryptor.GetStringFromHash(45201L), gameVersion.ToString());
+                    formFields.Add(StringEncryptor.GetStringFromHash(45214L), exitCode.ToString());
+                    formFields.Add(StringEncryptor.GetStringFromHash(45192L), suspectName);
                     // The send time is taken in UTC as a Unix timestamp at the moment the form is
                     // built.
-                    dictionary.Add(StringEncryptor.GetStringFromHash(45301L), Extensions.ToUnixTimeStamp(DateTime.UtcNow).ToString());
-                    foreach (KeyValuePair<string, string> keyValuePair in dictionary)
+                    formFields.Add(StringEncryptor.GetStringFromHash(45301L), Extensions.ToUnixTimeStamp(DateTime.UtcNow).ToString());
+                    foreach (KeyValuePair<string, string> field in formFields)
                     {
                         // A null value such as a missing suspectName is sent as an empty string
                         // rather than failing StringContent construction.
-                        StringContent content = new StringContent(keyValuePair.Value ?? string.Empty);
-                        multipartContent.Add(content, keyValuePair.Key);
+                        StringContent fieldContent = new StringContent(field.Value ?? string.Empty);
+                        multipartContent.Add(fieldContent, field.Key);
                     }
-                    StreamContent content2 = new StreamContent(file);
-                    multipartContent.Add(content2, StringEncryptor.GetStringFromHash(45311L), Path.GetFileName(bugReportArchive));
-                    JToken jtoken = await this.RequestAsync(StringEncryptor.GetStringFromHash(45283L), multipartContent, default(CancellationToken));
-                    return new BugReportSendingResult(jtoken.Value<int>(StringEncryptor.GetStringFromHash(45276L)), jtoken.Value<string>(StringEncryptor.GetStringFromHash(45261L)));
+                    StreamContent fileContent = new StreamContent(file);
+                    multipartContent.Add(fileContent, StringEncryptor.GetStringFromHash(45311L), Path.GetFileName(bugReportArchive));
+                    JToken data = await this.RequestAsync(StringEncryptor.GetStringFromHash(45283L), multipartContent, default(CancellationToken));
+                    return new BugReportSendingResult(data.Value<int>(StringEncryptor.GetStringFromHash(45276L)), data.Value<string>(StringEncryptor.GetStringFromHash(45261L)));
                 }
             }
         }
@@ -135,23 +133,23 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
             SystemInfo systemInfo = this._informationCollectionService.GetSystemInfo();
             if (systemInfo != null)
             {
-                string text;
+                string result;
                 // Hardware information is sent only when its checksum differs from the stored one;
                 // the stored checksum is updated and saved only after the server reports the
                 // expected result, so a failed send is retried on the next call.
                 if (systemInfo.Checksum != this._settingsService.SystemInfoChecksum)
                 {
                     this._logger.LogDebug(StringEncryptor.GetStringFromHash(45062L), Array.Empty<object>());
-                    string stringFromHash = StringEncryptor.GetStringFromHash(45180L);
-                    JToken item = JToken.FromObject(systemInfo, this._jsonSerializer);
-                    text = (await this.RequestAsync(StringEncryptor.GetStringFromHash(45159L), new JsonContent(new JObject
+                    string systemInfoKey = StringEncryptor.GetStringFromHash(45180L);
+                    JToken systemInfoJson = JToken.FromObject(systemInfo, this._jsonSerializer);
+                    result = (await this.RequestAsync(StringEncryptor.GetStringFromHash(45159L), new JsonContent(new JObject
                     {
                         {
-                            stringFromHash,
-                            item
+                            systemInfoKey,
+                            systemInfoJson
                         }
                     }), default(CancellationToken))).Value<string>(StringEncryptor.GetStringFromHash(45261L));
-                    if (text == StringEncryptor.GetStringFromHash(45122L))
+                    if (result == StringEncryptor.GetStringFromHash(45122L))
                     {
                         this._settingsService.SystemInfoChecksum = systemInfo.Checksum;
                         this._settingsService.Save();
@@ -159,7 +157,7 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
                     }
                     else
                     {
-                        this._logger.LogWarning(StringEncryptor.GetStringFromHash(45476L), new object[] { text });
+                        this._logger.LogWarning(StringEncryptor.GetStringFromHash(45476L), new object[] { result });
                     }
                 }
                 else
@@ -243,8 +241,8 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
             // Only the transition from zero to one in-flight request raises Busy, so overlapping
             // requests produce a single event; Interlocked keeps the count exact when callbacks
             // run on different threads.
-            int num = Interlocked.Increment(ref this._busyRequestsCounter);
-            if (num == 1)
+            int busyRequests = Interlocked.Increment(ref this._busyRequestsCounter);
+            if (busyRequests == 1)
             {
                 // The delegate is copied to a local before the null check so a handler removed on
                 // another thread between the check and the call cannot cause a null invocation.
@@ -262,8 +260,8 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
             // Only the drop back to zero raises Idle; if a request started through the builder
             // never reaches this callback, the count stays above zero and Idle is not raised
             // again.
-            int num = Interlocked.Decrement(ref this._busyRequestsCounter);
-            if (num == 0)
+            int busyRequests = Interlocked.Decrement(ref this._busyRequestsCounter);
+            if (busyRequests == 0)
             {
                 Action<SiteNetworkState> onNetworkStateChanged = this._onNetworkStateChanged;
                 if (onNetworkStateChanged != null)
