@@ -219,7 +219,7 @@ namespace Eft.Launcher.Base.Services.SiteCommunicationService
                     {
                         throw new WrongResponseHttpNetworkException(response, null);
                     }
-                    if (apiContent.Code != 0)
+                    if (apiContent.Code != SiteResponseCode.OK)
                     {
                         throw new ApiNetworkException(response, apiContent.Code, apiContent.Message, apiContent.Data, "", null);
                     }
