@@ -86,8 +86,8 @@ class HttpClientBuilder : IHttpClientBuilder
         // throws here.
         _baseAddress ??= _settingsService.AuthCenterUris[0];
 
-        var messageFactory = _serviceProvider.GetRequiredService<ILogger<ExtendedAddressesSwitcherHandler>>();
-        _handlerFunctions.Add(inner => new ExtendedAddressesSwitcherHandler(extendedAddressesSwitcher, messageFactory, inner));
+        var logger = _serviceProvider.GetRequiredService<ILogger<ExtendedAddressesSwitcherHandler>>();
+        _handlerFunctions.Add(inner => new ExtendedAddressesSwitcherHandler(extendedAddressesSwitcher, logger, inner));
         return this;
     }
 
@@ -98,8 +98,8 @@ class HttpClientBuilder : IHttpClientBuilder
         // with both extended-address calls, whichever runs first picks the address.
         _baseAddress ??= _settingsService.LauncherBackendUris[0];
 
-        var messageFactory = _serviceProvider.GetRequiredService<ILogger<ExtendedAddressesSwitcherHandler>>();
-        _handlerFunctions.Add(inner => new ExtendedAddressesSwitcherHandler(extendedAddressesSwitcher, messageFactory, inner));
+        var logger = _serviceProvider.GetRequiredService<ILogger<ExtendedAddressesSwitcherHandler>>();
+        _handlerFunctions.Add(inner => new ExtendedAddressesSwitcherHandler(extendedAddressesSwitcher, logger, inner));
         return this;
     }
 
