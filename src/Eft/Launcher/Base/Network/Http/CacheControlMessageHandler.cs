@@ -16,7 +16,7 @@ namespace Eft.Launcher.Base.Network.Http {
         /// <summary>
         /// Prefix of the local cache key
         /// </summary>
-        private const string Caching = "cacheControl";
+        private const string CacheKeyPrefix = "cacheControl";
         private readonly IFileCache _cache;
         private readonly ILogger _logger;
 
@@ -34,7 +34,7 @@ namespace Eft.Launcher.Base.Network.Http {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) {
             // The key depends only on the URI, so GETs of the same URI share one entry whatever
             // their headers; other methods neither read nor store entries.
-            var key = request.GetCacheKey(Caching);
+            var key = request.GetCacheKey(CacheKeyPrefix);
             try {
                 // Retrieve a cached version of the response
                 var cachedResponse = request.IsCacheable() ? _cache.GetCachedHttpResponse(key) : null;
