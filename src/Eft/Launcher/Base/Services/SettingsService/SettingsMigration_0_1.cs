@@ -15,11 +15,11 @@ namespace Eft.Launcher.Base.Services.SettingsService
         public void Migrate(JObject json)
         {
             var newSettings = new JObject();
-            var fromGameSettingsSettings = json["oldGameSettings"];
+            var oldGameSettings = json["oldGameSettings"];
 
             // Leading backslashes and question marks are stripped, so "\\?\C:\Game" becomes
             // "C:\Game"; a missing or null entry yields no profile list.
-            var activationPath = fromGameSettingsSettings?.Value<string>()?.TrimStart('\\', '?');
+            var activationPath = oldGameSettings?.Value<string>()?.TrimStart('\\', '?');
 
             if (activationPath != null)
             {
