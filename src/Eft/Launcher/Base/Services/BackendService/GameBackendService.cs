@@ -127,11 +127,11 @@ namespace Eft.Launcher.Base.Services.BackendService
             ["hardwareId"] = hardwareId,
             ["systemData"] = JObject.FromObject(systemInfo, _jsonSerializer)
          });
-         var gameSessionInfo = await _logger.WithExceptionsHandling(
+         return await _logger.WithExceptionsHandling(
                                        "GameSessionToken",
                                        async () =>
                                        {
-                                          var _gameSessionInfo = await SendRequest<GameSessionInfo>(
+                                          var sessionInfo = await SendRequest<GameSessionInfo>(
                                                                              HttpMethod.Post,
                                                                              "GetSession",
                                                                              jsonContent
@@ -139,14 +139,13 @@ namespace Eft.Launcher.Base.Services.BackendService
                                           // A response without data or whose Session is empty or
                                           // whitespace is turned into a failure here, so callers
                                           // never receive a session without a token.
-                                          if (string.IsNullOrWhiteSpace(_gameSessionInfo?.Session))
+                                          if (string.IsNullOrWhiteSpace(sessionInfo?.Session))
                                           {
                                              throw new Exception("Game session cannot be null");
                                           }
-                                          return _gameSessionInfo;
+                                          return sessionInfo;
                                        }
                                     );
-         return gameSessionInfo;
       }
 
       public async Task<QueueStatusResponseData> GetQueueStatus(string gameSession)
