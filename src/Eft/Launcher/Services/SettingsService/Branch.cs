@@ -48,57 +48,57 @@ namespace Eft.Launcher.Services.SettingsService
         public Game Game { get; }
 
 
-        [Tag("ForGUI", "ForSave")]
+        [Tag(TagAttribute.ForGUI, TagAttribute.ForSave)]
         [JsonProperty("name")]
         public string Name { get; private set; }
 
-        [Tag("ForGUI", "ForSave")]
+        [Tag(TagAttribute.ForGUI, TagAttribute.ForSave)]
         [JsonProperty("isDefault")]
         public bool IsDefault { get; private set; }
 
-        [Tag("ForGUI", "ForSave")]
+        [Tag(TagAttribute.ForGUI, TagAttribute.ForSave)]
         [JsonProperty("isActive")]
         public bool IsActive { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("siteUri")]
         public Uri SiteUri { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("status")]
         public BranchStatus BranchStatus { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("participantStatus")]
         public BranchParticipationStatus BranchParticipationStatus { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("feedbackBehavior")]
         public FeedbackBehavior FeedbackBehavior { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("gameState")]
         public GameState GameState => this.GameService.GameState;
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("gameUpdateState")]
         public GameUpdateState GameUpdateState => this.GameUpdateService.State;
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("gameVersion")]
         public JalmetraVersion GameVersion => this.GameService.GameVersion;
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("gameVersionToUpdate")]
         public JalmetraVersion VersionToUpdate => this.GameUpdateService.VersionToUpdate;
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("progress")]
         public Progress Progress => this.GameUpdateState == GameUpdateState.NoAction
             ? null
             : this.GameUpdateService.Progress;
 
-        [Tag("ForSave")]
+        [Tag(TagAttribute.ForSave)]
         [JsonProperty("isInInstallationProgress")]
         public bool IsInInstallationProgress { get; private set; }
 
