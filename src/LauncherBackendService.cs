@@ -148,7 +148,7 @@ internal partial class LauncherBackendService : ILauncherBackendService
     }
 
     /// <inheritdoc />
-    public Task<LauncherConfiguration> GetLauncerConfiguration()
+    public Task<LauncherConfiguration> GetLauncherConfiguration()
     {
         return _logger.WithExceptionsHandling(StringTable.grq(49434),
             () => Request<LauncherConfiguration>(HttpMethod.Get, HttpPaths.LauncherConfiguration));

@@ -78,7 +78,7 @@ namespace Launcher.Tests
 			var accountId = Server.AddAccount(Login, Password);
 
 			await _auth.LogIn(Login, Password, CancellationToken.None);
-			await _backend.GetLauncerConfiguration();
+			await _backend.GetLauncherConfiguration();
 
 			Assert.Equal("Bearer " + _auth.Token.AccessToken, LastSentToken());
 			Assert.Equal(Login, Server.TokenOwner(_auth.Token.AccessToken));
@@ -106,7 +106,7 @@ namespace Launcher.Tests
 			var first = _auth.Token;
 			Server.ExpireAccessTokens();
 
-			await _backend.GetLauncerConfiguration();
+			await _backend.GetLauncherConfiguration();
 
 			Assert.Equal(1, _refreshes);
 			Assert.NotEqual(first.AccessToken, _auth.Token.AccessToken);
@@ -114,7 +114,7 @@ namespace Launcher.Tests
 			Assert.Empty(_authorizationErrors);
 
 			Server.RevokeSessions();
-			await Assert.ThrowsAsync<AuthServiceTokenExpiredException>(() => _backend.GetLauncerConfiguration());
+			await Assert.ThrowsAsync<AuthServiceTokenExpiredException>(() => _backend.GetLauncherConfiguration());
 
 			Assert.Equal(JalmetraExceptionCode.AccessTokenExpired, Assert.Single(_authorizationErrors).JalmetraExceptionCode);
 			Assert.Null(_auth.Token);
@@ -194,7 +194,7 @@ namespace Launcher.Tests
 			var token = _auth.Token;
 
 			await _auth.LogOut();
-			await _backend.GetLauncerConfiguration();
+			await _backend.GetLauncherConfiguration();
 
 			Assert.Null(_auth.Token);
 			Assert.Null(LastSentToken());

@@ -18,7 +18,7 @@ namespace Eft.Launcher.Services.BackendService
 
         Task<LauncherDistribResponseData> GetLauncherDistrib(CancellationToken cancellationToken);
 
-        Task<LauncherConfiguration> GetLauncerConfiguration();
+        Task<LauncherConfiguration> GetLauncherConfiguration();
 
         Task SendAnalytics(JContainer json);
 
