@@ -34,7 +34,7 @@ internal unsafe class AuthClient : IEgsAuth
         {
             var credentials = new AuthNative.AuthCredentials
             {
-                ApiVersion3 = 3,
+                ApiVersion  = 3,
                 LoginType   = credentialType,
             };
 
@@ -56,7 +56,7 @@ internal unsafe class AuthClient : IEgsAuth
 
             var loginOptions = new AuthNative.LoginOptions
             {
-                ApiVersion6 = AuthNative.LoginApiVersion,
+                ApiVersion  = AuthNative.LoginApiVersion,
                 Credentials = &credentials,
                 ScopeFlags  = scopeFlags,
             };
@@ -77,7 +77,7 @@ internal unsafe class AuthClient : IEgsAuth
 
             var options = new AuthNative.CopyIdTokenOptions
             {
-                ApiVersion2 = AuthNative.CopyIdTokenApiVersion,
+                ApiVersion  = AuthNative.CopyIdTokenApiVersion,
                 AccountId   = EpicAccountIdNative.FromString(accountIdPtr),
             };
 

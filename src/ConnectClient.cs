@@ -38,7 +38,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
             var idTokenOptions = new ConnectNative.CopyIdTokenOptions
             {
                 LocalUserId = ProductUserIdNative.FromString(accountIdPtr),
-                ApiVersion7 = 1,
+                ApiVersion = ConnectNative.CopyIdTokenApiVersion,
             };
 
             // get the id token for a userId
@@ -64,7 +64,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
         {
             var createUserOptions = new ConnectNative.CreateUserOptions
             {
-                ApiVersion8      = 1,
+                ApiVersion       = ConnectNative.CreateUserApiVersion,
                 ContinuanceToken = continuanceToken.Token
             };
 
@@ -102,7 +102,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
             // valid only until the lambda returns.
             var creds = new ConnectNative.ConnectCredentials
             {
-                ApiVersion9  = 1,
+                ApiVersion   = 1,
                 ExternalType = credentialType,
             };
 
@@ -115,7 +115,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
             // carries its own version.
             var loginOptions = new ConnectNative.LoginOptions
             {
-                ApiVersion11 = 2,
+                ApiVersion   = ConnectNative.LoginApiVersion,
                 Credentials  = &creds,
             };
 
@@ -137,7 +137,7 @@ internal unsafe partial class ConnectClient : IEgsConnect
         {
             var options = new ConnectNative.QueryExternalAccountMappingsOptions
             {
-                ApiVersion12 = 1,
+                ApiVersion = ConnectNative.QueryExternalAccountMappingsApiVersion,
             };
 
             // A null localUserId leaves LocalUserId unset in the native options.
@@ -153,10 +153,10 @@ internal unsafe partial class ConnectClient : IEgsConnect
 
             // One pointer per external id, all pointing into the shared buffer filled below.
             byte** externalAccountIdPointers = stackalloc byte*[externalAccountIds.Count];
-            var externalIdsAsPointers     = externalAccountIds.GetUtf8BufferSize();
-            byte* externalAccountIdsBuffer = stackalloc byte[externalIdsAsPointers];
+            var externalAccountIdsLength  = externalAccountIds.GetUtf8BufferSize();
+            byte* externalAccountIdsBuffer = stackalloc byte[externalAccountIdsLength];
             Utf8Marshaller.FillUtf8Array(externalAccountIdPointers, externalAccountIdsBuffer,
-                externalIdsAsPointers, externalAccountIds);
+                externalAccountIdsLength, externalAccountIds);
 
             options.ExternalAccountIds     = externalAccountIdPointers;
             options.ExternalAccountIdCount = (uint) externalAccountIds.Count;

@@ -49,8 +49,8 @@ internal unsafe partial class EcomClient
         try
         {
             data->ResultCode.EnsureSuccess("EOS_Ecom_QueryOffers");
-            var offerCount = QueryOffersCallback(data->LocalUserId);
-            promise.SetResult(QueryOffersCallback(data->LocalUserId, offerCount));
+            var offerCount = GetOfferCount(data->LocalUserId);
+            promise.SetResult(CopyOffers(data->LocalUserId, offerCount));
         }
         catch (Exception e)
         {

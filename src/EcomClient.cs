@@ -51,7 +51,7 @@ internal unsafe partial class EcomClient : IEgsEcom
         return TaskWrapper.Unwrap(_taskFactory.StartNew(() =>
         {
             var options = new EcomNative.QueryOffersOptions();
-            options.ApiVersion19 = 1;
+            options.ApiVersion = EcomNative.QueryOffersApiVersion;
 
             var localUserIdLength = localUserId.GetUtf8BufferSize();
             // This stackalloc memory belongs to the lambda's frame and is gone when the lambda
@@ -82,11 +82,11 @@ internal unsafe partial class EcomClient : IEgsEcom
     /// Returns how many offers the last query cached for this user. The second overload uses this
     /// count to size its result.
     /// </summary>
-    private uint QueryOffersCallback(void* localUserId)
+    private uint GetOfferCount(void* localUserId)
     {
         var options = new EcomNative.GetOfferCountOptions
         {
-            ApiVersion17 = 1,
+            ApiVersion   = EcomNative.GetOfferCountApiVersion,
             LocalUserId  = localUserId,
         };
 
@@ -96,18 +96,17 @@ internal unsafe partial class EcomClient : IEgsEcom
     /// <summary>
     /// Copies each cached offer into a managed CatalogOffer. A count of zero yields an empty array.
     /// </summary>
-    private unsafe CatalogOffer[] QueryOffersCallback(void* localUserId, uint offerCount)
+    private unsafe CatalogOffer[] CopyOffers(void* localUserId, uint offerCount)
     {
         var catalogOffers = new CatalogOffer[offerCount];
         for (uint i = 0; i < offerCount; i++)
         {
             var     options = new EcomNative.CopyOfferByIndexOptions();
-            const int apiVersion = 3;
-            options.ApiVersion15 = apiVersion;
+            options.ApiVersion   = EcomNative.CopyOfferByIndexApiVersion;
             options.LocalUserId  = localUserId;
             options.OfferIndex   = i;
 
-            EcomNative.CatalogOffer2* offerPtr = null;
+            EcomNative.CatalogOffer* offerPtr = null;
             // A stale offer or an invalid price still produces a usable offer, so those codes are
             // accepted along with Success. Any other code throws.
             ResultCodeExtensions.Ensure(EcomNative.CopyOfferByIndex(
@@ -131,23 +130,23 @@ internal unsafe partial class EcomClient : IEgsEcom
             catalogOffers[i] = new CatalogOffer
             {
                 Items                   = catalogItems,
-                ServerIndex             = offerPtr->Flags,
-                CatalogNamespace        = Utf8Marshaller.PtrToString(offerPtr->Namespace),
+                ServerIndex             = offerPtr->ServerIndex,
+                CatalogNamespace        = Utf8Marshaller.PtrToString(offerPtr->CatalogNamespace),
                 Id                      = Utf8Marshaller.PtrToString(offerPtr->Id),
-                TitleText               = Utf8Marshaller.PtrToString(offerPtr->Title),
-                DescriptionText         = Utf8Marshaller.PtrToString(offerPtr->Description),
-                LongDescriptionText     = Utf8Marshaller.PtrToNullableString(offerPtr->LongDescription),
-                CurrencyCode            = Utf8Marshaller.PtrToString(offerPtr->Category2),
+                TitleText               = Utf8Marshaller.PtrToString(offerPtr->TitleText),
+                DescriptionText         = Utf8Marshaller.PtrToString(offerPtr->DescriptionText),
+                LongDescriptionText     = Utf8Marshaller.PtrToNullableString(offerPtr->LongDescriptionText),
+                CurrencyCode            = Utf8Marshaller.PtrToString(offerPtr->CurrencyCode),
                 PriceResult             = offerPtr->PriceResult,
-                DiscountPercentage      = offerPtr->DecimalPoint,
-                ExpirationTimestamp     = offerPtr->PriceValue,
-                PurchaseLimit           = offerPtr->Quantity,
-                AvailableForPurchase    = offerPtr->ItemCount,
-                OriginalPrice64         = offerPtr->ReleaseDate,
-                CurrentPrice64          = offerPtr->LastUpdate,
-                DecimalPoint            = offerPtr->SaleType,
-                ReleaseDateTimestamp    = offerPtr->DiscountPercent,
-                EffectiveDateTimestamp  = offerPtr->RemainingQuantity,
+                DiscountPercentage      = offerPtr->DiscountPercentage,
+                ExpirationTimestamp     = offerPtr->ExpirationTimestamp,
+                PurchaseLimit           = offerPtr->PurchaseLimit,
+                AvailableForPurchase    = offerPtr->AvailableForPurchase,
+                OriginalPrice64         = offerPtr->OriginalPrice64,
+                CurrentPrice64          = offerPtr->CurrentPrice64,
+                DecimalPoint            = offerPtr->DecimalPoint,
+                ReleaseDateTimestamp    = offerPtr->ReleaseDateTimestamp,
+                EffectiveDateTimestamp  = offerPtr->EffectiveDateTimestamp,
             };
 
             // Release only after every string has been copied to managed memory. Each copied offer
@@ -168,8 +167,8 @@ internal unsafe partial class EcomClient : IEgsEcom
     {
         var options = new EcomNative.GetOfferItemCountOptions
         {
-            ApiVersion18 = 1,
-            OfferHandle  = localUserId,
+            ApiVersion   = EcomNative.GetOfferItemCountApiVersion,
+            LocalUserId  = localUserId,
             OfferId      = offerId,
         };
 
@@ -186,33 +185,31 @@ internal unsafe partial class EcomClient : IEgsEcom
         uint offerItemsCount
     )
     {
-        const int minOfferItemApiVersion = 1;
-
         var catalogOfferItems = new CatalogItem[offerItemsCount];
         for (uint i = 0; i < offerItemsCount; i++)
         {
             var     options = new EcomNative.CopyOfferItemByIndexOptions();
-            options.ApiVersion16 = minOfferItemApiVersion;
-            options.OfferHandle  = localUserId;
+            options.ApiVersion   = EcomNative.CopyOfferItemByIndexApiVersion;
+            options.LocalUserId  = localUserId;
             options.OfferId      = offerId;
             options.ItemIndex    = i;
 
-            EcomNative.CatalogItem2* itemPtr = null;
+            EcomNative.CatalogItem* itemPtr = null;
             ResultCodeExtensions.EnsureSuccess(EcomNative.CopyOfferItemByIndex(_handle, &options, &itemPtr),
                 "CatalogCopyOfferItems");
 
             catalogOfferItems[i] = new CatalogItem
             {
-                CatalogNamespace        = Utf8Marshaller.PtrToString(itemPtr->Namespace),
+                CatalogNamespace        = Utf8Marshaller.PtrToString(itemPtr->CatalogNamespace),
                 Id                      = Utf8Marshaller.PtrToString(itemPtr->Id),
-                EntitlementName         = Utf8Marshaller.PtrToString(itemPtr->Title),
-                TitleText               = Utf8Marshaller.PtrToString(itemPtr->Description),
-                DescriptionText         = Utf8Marshaller.PtrToString(itemPtr->LongDescription),
-                LongDescriptionText     = Utf8Marshaller.PtrToNullableString(itemPtr->Technical),
-                TechnicalDetailsText    = Utf8Marshaller.PtrToNullableString(itemPtr->Developer),
-                DeveloperText           = Utf8Marshaller.PtrToString(itemPtr->Publisher),
+                EntitlementName         = Utf8Marshaller.PtrToString(itemPtr->EntitlementName),
+                TitleText               = Utf8Marshaller.PtrToString(itemPtr->TitleText),
+                DescriptionText         = Utf8Marshaller.PtrToString(itemPtr->DescriptionText),
+                LongDescriptionText     = Utf8Marshaller.PtrToNullableString(itemPtr->LongDescriptionText),
+                TechnicalDetailsText    = Utf8Marshaller.PtrToNullableString(itemPtr->TechnicalDetailsText),
+                DeveloperText           = Utf8Marshaller.PtrToString(itemPtr->DeveloperText),
                 ItemType                = itemPtr->ItemType,
-                EntitlementEndTimestamp = itemPtr->ReleaseTimestamp,
+                EntitlementEndTimestamp = itemPtr->EntitlementEndTimestamp,
             };
 
             // All item strings are already managed copies at this point, so the native item can be

@@ -113,8 +113,8 @@ internal class EgsPlatform : IEgsPlatform
 	}
 
 	[UsedImplicitly]
-	private void OnWorkItem(object t)
+	private void OnWorkItem(object state)
 	{
-		this.ExecuteTickWorkItem((CancellationToken)t);
+		this.ExecuteTickWorkItem((CancellationToken)state);
 	}
 }

@@ -46,7 +46,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
         _options = options.Value;
         _taskFactory = taskFactory;
         _logger = logger;
-        _loggingCallbackInstance = InitializeLogging;
+        _loggingCallbackInstance = OnLogMessage;
     }
 
     public void Stop()
@@ -68,7 +68,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
         // The options and strings are on the stack, so they are valid only during this call.
         SdkLifecycleNative.InitializeOptions* nativeOptions = stackalloc SdkLifecycleNative.InitializeOptions[1];
 
-        nativeOptions->ApiVersion23 = 4;
+        nativeOptions->ApiVersion = SdkLifecycleNative.InitializeApiVersion;
 
         var productNameSize = Utf8Sizing.GetUtf8BufferSize(_options.ProductName);
         byte* productName = stackalloc byte[productNameSize];
@@ -95,7 +95,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
         LoggingNative.SetCallback(_loggingCallbackInstance).EnsureSuccess("EGS_SetCallback");
     }
 
-    private unsafe void InitializeLogging(LoggingNative.EgsLogMessage* log)
+    private unsafe void OnLogMessage(LoggingNative.EgsLogMessage* log)
     {
         // Unknown levels map to Warning so they are not dropped.
         var logLevel = log->Level switch
@@ -129,7 +129,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
             // length of Create.
             PlatformNative.PlatformOptions* nativeOptions = stackalloc PlatformNative.PlatformOptions[1];
 
-            nativeOptions->ApiVersion27 = 14;
+            nativeOptions->ApiVersion = PlatformNative.CreateApiVersion;
 
             var productIdSize = Utf8Sizing.GetUtf8BufferSize(options.ProductId);
             byte* productId = stackalloc byte[productIdSize];
@@ -144,20 +144,19 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
             var clientIdSize = Utf8Sizing.GetUtf8BufferSize(options.ClientId);
             byte* clientId = stackalloc byte[clientIdSize];
             Utf8Sizing.WriteUtf8(options.ClientId, clientId, clientIdSize);
-            nativeOptions->RtcOptions.ClientId = clientId;
+            nativeOptions->ClientCredentials.ClientId = clientId;
 
             var clientSecretSize = Utf8Sizing.GetUtf8BufferSize(options.ClientSecret);
             byte* clientSecret = stackalloc byte[clientSecretSize];
             Utf8Sizing.WriteUtf8(options.ClientSecret, clientSecret, clientSecretSize);
-            nativeOptions->RtcOptions.ClientSecret = clientSecret;
+            nativeOptions->ClientCredentials.ClientSecret = clientSecret;
 
             nativeOptions->IsServer = options.IsServer ? 1 : 0;
 
             var deploymentIdSize = Utf8Sizing.GetUtf8BufferSize(options.DeploymentId);
             byte* deploymentId = stackalloc byte[deploymentIdSize];
             Utf8Sizing.WriteUtf8(options.DeploymentId, deploymentId, deploymentIdSize);
-            // The EncryptionKey field receives the deployment id.
-            nativeOptions->EncryptionKey = deploymentId;
+            nativeOptions->DeploymentId = deploymentId;
 
             nativeOptions->PlatformFlags = options.PlatformFlags;
 
@@ -190,11 +189,11 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    private IEgsPlatform InitPlatform(string pn)
+    private IEgsPlatform InitPlatform(string productName)
     {
         // First throws when no configured platform has this product name; the match is
         // case-sensitive. A product's platform is created once and then reused.
-        return _platforms.GetOrAdd(pn, n => InitPlatform(_options.Platforms.First(po => n.Equals(po.ProductName))));
+        return _platforms.GetOrAdd(productName, n => InitPlatform(_options.Platforms.First(po => n.Equals(po.ProductName))));
     }
 
     private void InitializeOnce()

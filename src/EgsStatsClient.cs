@@ -27,8 +27,8 @@ internal class EgsStatsClient : IEgsStats
 		this.taskFactory = taskFactory;
 		// Delegates are held in fields so the garbage collector keeps them alive while native code
 		// may still call them.
-		this.onIngestStatCallback = this.EOS_Stats_GetStatCount;
-		this.onQueryStatsComplete = this.EOS_Stats_GetStatCount;
+		this.onIngestStatCallback = this.OnIngestStatComplete;
+		this.onQueryStatsComplete = this.OnQueryStatsComplete;
 	}
 
 	[NotNull]
@@ -43,7 +43,7 @@ internal class EgsStatsClient : IEgsStats
 			// All option structs and strings are stackalloc'd inside this local function, so they
 			// stay valid only until the native call returns.
 			EosSdkNative.StatsNative.IngestStatOptions* opts = stackalloc EosSdkNative.StatsNative.IngestStatOptions[1];
-			opts->ApiVersion30 = 3;
+			opts->ApiVersion = EosSdkNative.StatsNative.IngestStatApiVersion;
 			if (localUserId != null)
 			{
 				int localUserIdByteCount = Utf8Sizing.GetUtf8BufferSize(localUserId);
@@ -81,12 +81,12 @@ internal class EgsStatsClient : IEgsStats
 			Utf8Sizing.WriteUtf8(targetUserId, targetUserIdStr, targetUserIdByteCount);
 			opts->TargetUserId = EosSdkNative.ProductUserIdNative.FromString(targetUserIdStr);
 
-			IngestResult pStr = AsyncPinner.Create(cancellationToken);
-			ResultCode submitted = EosSdkNative.StatsNative.IngestStat(this.handle, opts, (void*)pStr.Handle, this.onIngestStatCallback);
+			IngestResult ingestResult = AsyncPinner.Create(cancellationToken);
+			ResultCode submitted = EosSdkNative.StatsNative.IngestStat(this.handle, opts, (void*)ingestResult.Handle, this.onIngestStatCallback);
 			// A refused submission gets no callback, so the task is failed here.
 			if (submitted != ResultCode.Success)
-				AsyncPinner.FromClientData<IngestResult>((void*)pStr.Handle).SetException(new EgsSdkException(submitted, "EOS_Stats_IngestStat"));
-			return pStr;
+				AsyncPinner.FromClientData<IngestResult>((void*)ingestResult.Handle).SetException(new EgsSdkException(submitted, "EOS_Stats_IngestStat"));
+			return ingestResult;
 		}
 	}
 
@@ -99,7 +99,7 @@ internal class EgsStatsClient : IEgsStats
 		unsafe QueryResult<EgsStat[]> OnQueryStats()
 		{
 			EosSdkNative.StatsNative.QueryStatsOptions* opts = stackalloc EosSdkNative.StatsNative.QueryStatsOptions[1];
-			opts->ApiVersion31 = 3;
+			opts->ApiVersion = 3;
 			if (localUserId != null)
 			{
 				int localUserIdByteCount = Utf8Sizing.GetUtf8BufferSize(localUserId);
@@ -129,12 +129,12 @@ internal class EgsStatsClient : IEgsStats
 			Utf8Sizing.WriteUtf8(targetUserId, targetUserIdStr, targetUserIdByteCount);
 			opts->TargetUserId = EosSdkNative.ProductUserIdNative.FromString(targetUserIdStr);
 
-			QueryResult<EgsStat[]> pList = AsyncPinner.Create<EgsStat[]>(cancellationToken);
+			QueryResult<EgsStat[]> queryResult = AsyncPinner.Create<EgsStat[]>(cancellationToken);
 
-			EosSdkNative.StatsNative.QueryStats(this.handle, opts, (void*)pList.Handle,
+			EosSdkNative.StatsNative.QueryStats(this.handle, opts, (void*)queryResult.Handle,
 				this.onQueryStatsComplete);
 
-			return pList;
+			return queryResult;
 		}
 	}
 
@@ -143,7 +143,7 @@ internal class EgsStatsClient : IEgsStats
 	/// <summary>
 	/// Completes the ingest task; OperationWillRetry means the callback comes again.
 	/// </summary>
-	private unsafe void EOS_Stats_GetStatCount(EosSdkNative.StatsNative.IngestStatCallbackInfo* data)
+	private unsafe void OnIngestStatComplete(EosSdkNative.StatsNative.IngestStatCallbackInfo* data)
 	{
 		if (data->ResultCode == ResultCode.OperationWillRetry)
 			return;
@@ -158,7 +158,7 @@ internal class EgsStatsClient : IEgsStats
 	/// <summary>
 	/// Completes the query task with the stats the query cached for the target user.
 	/// </summary>
-	private unsafe void EOS_Stats_GetStatCount(EosSdkNative.StatsNative.QueryStatsCallbackInfo* data)
+	private unsafe void OnQueryStatsComplete(EosSdkNative.StatsNative.QueryStatsCallbackInfo* data)
 	{
 		if (data->ResultCode == ResultCode.OperationWillRetry)
 			return;
@@ -167,8 +167,8 @@ internal class EgsStatsClient : IEgsStats
 		try
 		{
 			data->ResultCode.EnsureSuccess("EOS_Stats_QueryStats");
-			uint statsCount = this.EOS_Stats_GetStatCount(data->TargetUserId);
-			result.SetResult(this.EOS_Stats_GetStatCount(statsCount, data->TargetUserId));
+			uint statsCount = this.GetStatsCount(data->TargetUserId);
+			result.SetResult(this.CopyStats(statsCount, data->TargetUserId));
 		}
 		catch (Exception e)
 		{
@@ -179,11 +179,11 @@ internal class EgsStatsClient : IEgsStats
 	/// <summary>
 	/// Counts the stats cached for the given user; used as the first step of the query callback.
 	/// </summary>
-	private unsafe uint EOS_Stats_GetStatCount(void* targetUserId)
+	private unsafe uint GetStatsCount(void* targetUserId)
 	{
 		EosSdkNative.StatsNative.GetStatsCountOptions* opts = stackalloc EosSdkNative.StatsNative.GetStatsCountOptions[1];
 		{
-			opts->ApiVersion29 = 1;
+			opts->ApiVersion = EosSdkNative.StatsNative.GetStatsCountApiVersion;
 			opts->LocalUserId = targetUserId;
 		}
 
@@ -195,17 +195,17 @@ internal class EgsStatsClient : IEgsStats
 	/// stops the loop.
 	/// </summary>
 	[NotNull]
-	private unsafe EgsStat[] EOS_Stats_GetStatCount(uint statsCount, void* targetUserId)
+	private unsafe EgsStat[] CopyStats(uint statsCount, void* targetUserId)
 	{
 		var stats = new EgsStat[statsCount];
 
 		EosSdkNative.StatsNative.CopyStatByIndexOptions* opts = stackalloc EosSdkNative.StatsNative.CopyStatByIndexOptions[1];
-		opts->ApiVersion28 = 1;
-		opts->StatsHandle = targetUserId;
+		opts->ApiVersion = EosSdkNative.StatsNative.CopyStatByIndexApiVersion;
+		opts->TargetUserId = targetUserId;
 
 		for (uint i = 0; i < statsCount; ++i)
 		{
-			EosSdkNative.StatsNative.Stat2* statPtr = null;
+			EosSdkNative.StatsNative.Stat* statPtr = null;
 			opts->StatIndex = i;
 			ResultCodeExtensions.EnsureSuccess(
 				EosSdkNative.StatsNative.CopyStatByIndex(this.handle, opts, &statPtr),

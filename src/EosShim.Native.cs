@@ -104,7 +104,7 @@ internal static class EosSdkNative
             /// The SDK reads this first field to decide which layout the rest of the struct has, so
             /// it must hold the version the fields below were written for.
             /// </summary>
-            public readonly Int32 ApiVersion35;
+            public readonly Int32 ApiVersion;
             public readonly unsafe Byte* AchievementId;
             public readonly unsafe Byte* UnlockedDisplayName;
             public readonly unsafe Byte* LockedDisplayName;
@@ -132,7 +132,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal readonly ref struct AchievementDefinitionStatThreshold
         {
-            public readonly Int32 ApiVersion36;
+            public readonly Int32 ApiVersion;
             public readonly unsafe Byte* Name;
             public readonly Int32 ThresholdValue;
         }
@@ -140,14 +140,14 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct CopyAchievementDefinitionV2ByIndexOptions
         {
-            public Int32 ApiVersion37;
+            public Int32 ApiVersion;
             public UInt32 Index;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct CopyPlayerAchievementByIndexOptions
         {
-            public Int32 ApiVersion38;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             public UInt32 Index;
             public unsafe void* TargetUserId;
@@ -156,20 +156,20 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct GetAchievementDefinitionCountOptions
         {
-            public Int32 ApiVersion39;
+            public Int32 ApiVersion;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct GetPlayerAchievementCountOptions
         {
-            public Int32 ApiVersion40;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal readonly ref struct PlayerAchievement
         {
-            public readonly Int32 ApiVersion41;
+            public readonly Int32 ApiVersion;
             public readonly unsafe Byte* AchievementId;
             /// <summary>
             /// Progress runs from 0.0 to 1.0, where 1.0 means fully unlocked; for example 0.25 is a
@@ -195,7 +195,7 @@ internal static class EosSdkNative
 
         internal readonly ref struct PlayerAchievementStatInfo
         {
-            public readonly Int32 ApiVersion42;
+            public readonly Int32 ApiVersion;
             public readonly unsafe Byte* Name;
             public readonly Int32 CurrentValue;
             public readonly Int32 ThresholdValue;
@@ -211,7 +211,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct QueryDefinitionsOptions
         {
-            public Int32 ApiVersion43;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             /// <summary>
             /// Deprecated members are kept only so that later fields and the struct size still line
@@ -237,7 +237,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct QueryPlayerAchievementsOptions
         {
-            public Int32 ApiVersion33;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             public unsafe void* TargetUserId;
         }
@@ -254,7 +254,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct UnlockAchievementsOptions
         {
-            public Int32 ApiVersion34;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             /// <summary>
             /// Array of AchievementsCount null-terminated UTF-8 id strings; the memory must stay
@@ -292,7 +292,7 @@ internal static class EosSdkNative
             /// Properties with auto-implemented backing fields still lay out in declaration order
             /// under Sequential, so these keep the same memory shape as plain fields.
             /// </summary>
-            public Int32 ApiVersion2 { get; set; }
+            public Int32 ApiVersion { get; set; }
 
             public unsafe void* AccountId { get; set; }
         }
@@ -300,7 +300,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         public struct IdToken
         {
-            public Int32 ApiVersion5 { get; set; }
+            public Int32 ApiVersion { get; set; }
 
             public unsafe Byte* JsonWebToken { get; set; }
 
@@ -316,7 +316,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct AuthCredentials
         {
-            public Int32 ApiVersion3;
+            public Int32 ApiVersion;
             /// <summary>
             /// Id and Token carry different meanings depending on LoginType; unused ones are left
             /// null.
@@ -334,7 +334,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct DeletePersistentAuthOptions
         {
-            public Int32 ApiVersion4;
+            public Int32 ApiVersion;
             public unsafe Byte* RefreshToken;
         }
 
@@ -372,7 +372,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct LoginOptions
         {
-            public Int32 ApiVersion6;
+            public Int32 ApiVersion;
             public unsafe AuthCredentials* Credentials;
             public Jalmetra.Egs.Sdk.Auth.AuthScopeFlags ScopeFlags;
             /// <summary>
@@ -415,7 +415,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct CopyIdTokenOptions
         {
-            public Int32 ApiVersion7 { get; set; }
+            public Int32 ApiVersion { get; set; }
 
             public unsafe void* LocalUserId { get; set; }
         }
@@ -423,7 +423,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct ConnectIdToken
         {
-            public Int32 ApiVersion10 { get; set; }
+            public Int32 ApiVersion { get; set; }
 
             public unsafe Byte* ProductUserId { get; set; }
 
@@ -450,7 +450,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct CreateUserOptions
         {
-            public Int32 ApiVersion8;
+            public Int32 ApiVersion;
             /// <summary>
             /// Takes the continuance token that a failed Connect login returned; creating a user
             /// without it fails.
@@ -461,7 +461,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct ConnectCredentials
         {
-            public Int32 ApiVersion9;
+            public Int32 ApiVersion;
             public unsafe Byte* Token;
             public Jalmetra.Egs.Sdk.ExternalCredentialType ExternalType;
         }
@@ -478,7 +478,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct LoginOptions
         {
-            public Int32 ApiVersion11;
+            public Int32 ApiVersion;
             public unsafe ConnectCredentials* Credentials;
             /// <summary>
             /// Left null on platforms that need no extra login information.
@@ -497,7 +497,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct QueryExternalAccountMappingsOptions
         {
-            public Int32 ApiVersion12;
+            public Int32 ApiVersion;
             public unsafe Byte* LocalUserId;
             public Jalmetra.Egs.Sdk.Connect.ExternalAccountType AccountIdType;
             /// <summary>
@@ -518,7 +518,7 @@ internal static class EosSdkNative
         internal const int StringBufferLength = 1024;
 
         [DllImport(LibraryName, EntryPoint = "EOS_ProductUserId_ToString", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode ProductUserIdToString(void* continuanceToken, Byte* outBuffer, Int32* inOutBufferLength);
+        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode ProductUserIdToString(void* productUserId, Byte* outBuffer, Int32* inOutBufferLength);
     }
 
     internal class EcomNative
@@ -532,16 +532,16 @@ internal static class EosSdkNative
         internal const int QueryOwnershipTokenApiVersion = 2;
 
         [DllImport(LibraryName, EntryPoint = "EOS_Ecom_CatalogOffer_Release", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern void CatalogOfferRelease(CatalogOffer2* catalogOffer);
+        internal static unsafe extern void CatalogOfferRelease(CatalogOffer* catalogOffer);
 
         [DllImport(LibraryName, EntryPoint = "EOS_Ecom_CatalogItem_Release", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern void CatalogItemRelease(CatalogItem2* catalogItem);
+        internal static unsafe extern void CatalogItemRelease(CatalogItem* catalogItem);
 
         [DllImport(LibraryName, EntryPoint = "EOS_Ecom_CopyOfferByIndex", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyOfferByIndex(void* ecomHandle, CopyOfferByIndexOptions* options, CatalogOffer2** outOffer);
+        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyOfferByIndex(void* ecomHandle, CopyOfferByIndexOptions* options, CatalogOffer** outOffer);
 
         [DllImport(LibraryName, EntryPoint = "EOS_Ecom_CopyOfferItemByIndex", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyOfferItemByIndex(void* ecomHandle, CopyOfferItemByIndexOptions* options, CatalogItem2** outItem);
+        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyOfferItemByIndex(void* ecomHandle, CopyOfferItemByIndexOptions* options, CatalogItem** outItem);
 
         /// <summary>
         /// The count reflects the offers cached by the last completed QueryOffers for that user;
@@ -572,18 +572,18 @@ internal static class EosSdkNative
         public unsafe delegate void QueryOwnershipTokenCallback(QueryOwnershipTokenCallbackInfo* data);
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
-        internal readonly ref struct CatalogOffer2
+        internal readonly ref struct CatalogOffer
         {
-            public readonly Int32 ApiVersion13;
-            public readonly Int32 Flags;
-            public readonly unsafe Byte* Namespace;
+            public readonly Int32 ApiVersion;
+            public readonly Int32 ServerIndex;
+            public readonly unsafe Byte* CatalogNamespace;
             public readonly unsafe Byte* Id;
-            public readonly unsafe Byte* Title;
-            public readonly unsafe Byte* Description;
-            public readonly unsafe Byte* LongDescription;
+            public readonly unsafe Byte* TitleText;
+            public readonly unsafe Byte* DescriptionText;
+            public readonly unsafe Byte* LongDescriptionText;
             [Obsolete]
-            public readonly unsafe Byte* TechnicalDetails;
-            public readonly unsafe Byte* Category2;
+            public readonly unsafe Byte* TechnicalDetailsText;
+            public readonly unsafe Byte* CurrencyCode;
             /// <summary>
             /// The price fields are meaningful only when this result is success; otherwise they
             /// should not be displayed.
@@ -592,45 +592,45 @@ internal static class EosSdkNative
             [Obsolete]
             public readonly UInt32 OriginalPrice;
             [Obsolete]
-            public readonly UInt32 DiscountedPrice;
-            /// <summary>
-            /// PriceValue is an integer in the smallest currency unit; DecimalPoint says where the
-            /// decimal point goes. For example PriceValue 1999 with DecimalPoint 2 displays as
-            /// 19.99.
-            /// </summary>
-            public readonly Byte DecimalPoint;
-            public readonly Int64 PriceValue;
+            public readonly UInt32 CurrentPrice;
+            public readonly Byte DiscountPercentage;
+            public readonly Int64 ExpirationTimestamp;
             [Obsolete]
-            public readonly UInt32 DiscountedPriceValue;
-            public readonly Int32 Quantity;
-            public readonly Int32 ItemCount;
-            public readonly UInt64 ReleaseDate;
-            public readonly UInt64 LastUpdate;
-            public readonly UInt32 SaleType;
-            public readonly Int64 DiscountPercent;
-            public readonly Int64 RemainingQuantity;
+            public readonly UInt32 PurchasedCount;
+            public readonly Int32 PurchaseLimit;
+            public readonly Int32 AvailableForPurchase;
+            /// <summary>
+            /// The 64-bit prices are integers in the smallest currency unit; DecimalPoint says where
+            /// the decimal point goes. For example CurrentPrice64 1999 with DecimalPoint 2 displays
+            /// as 19.99.
+            /// </summary>
+            public readonly UInt64 OriginalPrice64;
+            public readonly UInt64 CurrentPrice64;
+            public readonly UInt32 DecimalPoint;
+            public readonly Int64 ReleaseDateTimestamp;
+            public readonly Int64 EffectiveDateTimestamp;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
-        internal readonly ref struct CatalogItem2
+        internal readonly ref struct CatalogItem
         {
-            public readonly Int32 ApiVersion14;
-            public readonly unsafe Byte* Namespace;
+            public readonly Int32 ApiVersion;
+            public readonly unsafe Byte* CatalogNamespace;
             public readonly unsafe Byte* Id;
-            public readonly unsafe Byte* Title;
-            public readonly unsafe Byte* Description;
-            public readonly unsafe Byte* LongDescription;
-            public readonly unsafe Byte* Technical;
-            public readonly unsafe Byte* Developer;
-            public readonly unsafe Byte* Publisher;
+            public readonly unsafe Byte* EntitlementName;
+            public readonly unsafe Byte* TitleText;
+            public readonly unsafe Byte* DescriptionText;
+            public readonly unsafe Byte* LongDescriptionText;
+            public readonly unsafe Byte* TechnicalDetailsText;
+            public readonly unsafe Byte* DeveloperText;
             public readonly Jalmetra.Egs.Sdk.Ecom.EcomItemType ItemType;
-            public readonly Int64 ReleaseTimestamp;
+            public readonly Int64 EntitlementEndTimestamp;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct CopyOfferByIndexOptions
         {
-            public Int32 ApiVersion15;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             public UInt32 OfferIndex;
         }
@@ -638,12 +638,12 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct CopyOfferItemByIndexOptions
         {
-            public Int32 ApiVersion16;
+            public Int32 ApiVersion;
             /// <summary>
-            /// Either OfferHandle or OfferId identifies the offer; the item index runs from 0 to
-            /// the count returned by GetOfferItemCount minus 1.
+            /// OfferId identifies one of the offers cached for LocalUserId; the item index runs
+            /// from 0 to the count returned by GetOfferItemCount minus 1.
             /// </summary>
-            public unsafe void* OfferHandle;
+            public unsafe void* LocalUserId;
             public unsafe Byte* OfferId;
             public UInt32 ItemIndex;
         }
@@ -651,15 +651,15 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct GetOfferCountOptions
         {
-            public Int32 ApiVersion17;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct GetOfferItemCountOptions
         {
-            public Int32 ApiVersion18;
-            public unsafe void* OfferHandle;
+            public Int32 ApiVersion;
+            public unsafe void* LocalUserId;
             public unsafe Byte* OfferId;
         }
 
@@ -674,7 +674,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct QueryOffersOptions
         {
-            public Int32 ApiVersion19;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             /// <summary>
             /// Left null to use the catalog namespace of the platform's sandbox.
@@ -763,7 +763,7 @@ internal static class EosSdkNative
     /// </summary>
     internal class SdkLifecycleNative
     {
-        internal const int ApiVersion22 = 4;
+        internal const int InitializeApiVersion = 4;
 
         [DllImport(LibraryName, EntryPoint = "EOS_Initialize", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
         internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode Initialize(InitializeOptions* options);
@@ -774,7 +774,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct InitializeOptions
         {
-            public Int32 ApiVersion23;
+            public Int32 ApiVersion;
             /// <summary>
             /// Null memory functions let the SDK use its own allocator; if one is set, all three
             /// must be set so memory is freed by the same allocator that made it.
@@ -796,7 +796,7 @@ internal static class EosSdkNative
 
     internal class IntegratedPlatformNative
     {
-        internal const int ApiVersion24 = 1;
+        internal const int CreateIntegratedPlatformOptionsContainerApiVersion = 1;
 
         /// <summary>
         /// The container created here is owned by the caller and is expected to be released through
@@ -808,7 +808,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct IntegratedPlatformOptions
         {
-            public Int32 ApiVersion25;
+            public Int32 ApiVersion;
         }
     }
 
@@ -827,7 +827,7 @@ internal static class EosSdkNative
         /// crash.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "EOS_Logging_SetCallback", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static extern Jalmetra.Egs.Sdk.ResultCode SetCallback(LogCallback callbach);
+        internal static extern Jalmetra.Egs.Sdk.ResultCode SetCallback(LogCallback callback);
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal readonly ref struct EgsLogMessage
@@ -843,7 +843,7 @@ internal static class EosSdkNative
 
     internal class PlatformNative
     {
-        internal const int ApiVersion26 = 14;
+        internal const int CreateApiVersion = 14;
 
         [DllImport(LibraryName, EntryPoint = "EOS_Platform_Create", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
         internal static unsafe extern void* Create(PlatformOptions* options);
@@ -867,7 +867,7 @@ internal static class EosSdkNative
         internal static unsafe extern void Tick(void* platformHandle);
 
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
-        internal ref struct RtcOptions
+        internal ref struct ClientCredentials
         {
             public unsafe Byte* ClientId;
             public unsafe Byte* ClientSecret;
@@ -876,7 +876,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct PlatformOptions
         {
-            public Int32 ApiVersion27;
+            public Int32 ApiVersion;
             public unsafe void* Reserved;
             public unsafe Byte* ProductId;
             public unsafe Byte* SandboxId;
@@ -884,20 +884,20 @@ internal static class EosSdkNative
             /// Embedded by value, so its two pointer fields count toward the offset of every field
             /// that follows.
             /// </summary>
-            public RtcOptions RtcOptions;
+            public ClientCredentials ClientCredentials;
             /// <summary>
             /// Native boolean: nonzero creates the platform as a server, which changes which
             /// user-facing interfaces work.
             /// </summary>
             public Int32 IsServer;
-            public unsafe void* DeploymentId;
-            public unsafe void* ClientCredentials;
-            public unsafe void* ClientSecret;
             /// <summary>
             /// Encryption key is a null-terminated string that the SDK uses for its cache files; it
             /// is paired with CacheDirectory.
             /// </summary>
-            public unsafe Byte* EncryptionKey;
+            public unsafe void* EncryptionKey;
+            public unsafe void* OverrideCountryCode;
+            public unsafe void* OverrideLocaleCode;
+            public unsafe Byte* DeploymentId;
             public Jalmetra.Egs.Sdk.Platform.EgsPlatformFlags PlatformFlags;
             public unsafe Byte* CacheDirectory;
             /// <summary>
@@ -941,7 +941,7 @@ internal static class EosSdkNative
         internal const int StatApiVersion = 3;
 
         [DllImport(LibraryName, EntryPoint = "EOS_Stats_CopyStatByIndex", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyStatByIndex(void* statsHandle, CopyStatByIndexOptions* options, Stat2** outStat);
+        internal static unsafe extern Jalmetra.Egs.Sdk.ResultCode CopyStatByIndex(void* statsHandle, CopyStatByIndexOptions* options, Stat** outStat);
 
         [DllImport(LibraryName, EntryPoint = "EOS_Stats_GetStatsCount", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
         internal static unsafe extern UInt32 GetStatsCount(void* statsHandle, GetStatsCountOptions* options);
@@ -960,7 +960,7 @@ internal static class EosSdkNative
         /// Releases a stat copied by CopyStatByIndex; each copy must be released exactly once.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "EOS_Stats_Stat_Release", ExactSpelling = true, CallingConvention = CallingConventionToUse)]
-        internal static unsafe extern void StatRelease(Stat2* stat);
+        internal static unsafe extern void StatRelease(Stat* stat);
 
         /// <summary>
         /// IngestAmount is added to the stat on the server, not written over it.
@@ -980,14 +980,14 @@ internal static class EosSdkNative
 
         internal ref struct CopyStatByIndexOptions
         {
-            public Int32 ApiVersion28;
-            public unsafe void* StatsHandle;
+            public Int32 ApiVersion;
+            public unsafe void* TargetUserId;
             public UInt32 StatIndex;
         }
 
         internal ref struct GetStatsCountOptions
         {
-            public Int32 ApiVersion29;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
         }
 
@@ -1002,7 +1002,7 @@ internal static class EosSdkNative
         [StructLayout(LayoutKind.Sequential, Pack = 8)]
         internal ref struct IngestStatOptions
         {
-            public Int32 ApiVersion30;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             /// <summary>
             /// Points at StatsCount contiguous IngestData entries; the memory must stay fixed until
@@ -1023,7 +1023,7 @@ internal static class EosSdkNative
 
         internal ref struct QueryStatsOptions
         {
-            public Int32 ApiVersion31;
+            public Int32 ApiVersion;
             public unsafe void* LocalUserId;
             /// <summary>
             /// Start and end times are Unix seconds; -1 means no bound on that side.
@@ -1038,9 +1038,9 @@ internal static class EosSdkNative
             public unsafe void* TargetUserId;
         }
 
-        internal readonly ref struct Stat2
+        internal readonly ref struct Stat
         {
-            public readonly Int32 ApiVersion32;
+            public readonly Int32 ApiVersion;
             public readonly unsafe Byte* Name;
             public readonly Int64 StartTime;
             public readonly Int64 EndTime;
