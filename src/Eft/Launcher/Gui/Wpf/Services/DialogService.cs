@@ -51,8 +51,7 @@ namespace Eft.Launcher.Gui.Wpf.Services
 
         public async Task<DialogResult> ShowDialog(DialogWindowMessage message, Exception? exc, params string[] args)
         {
-            DialogResult dialogResult = await (await CreateDialog(message, exc, args)).ShowDialogAsync();
-            return dialogResult;
+            return await (await CreateDialog(message, exc, args)).ShowDialogAsync();
         }
 
         public Task<DialogResult> ShowDialog(DialogWindowMessage message, params string[] args)
@@ -72,8 +71,7 @@ namespace Eft.Launcher.Gui.Wpf.Services
                 {
                     Owner = Application.Current.MainWindow
                 }));
-                DialogResult result = await ((IDialogWindow)licenseAgreementWindow!).ShowDialogAsync();
-                return result;
+                return await ((IDialogWindow)licenseAgreementWindow!).ShowDialogAsync();
             }
             finally
             {
@@ -93,14 +91,14 @@ namespace Eft.Launcher.Gui.Wpf.Services
 
             codeActivationWindowTask = Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                bool? b = new CodeActivationWindow(serviceProvider)
+                bool? dialogResult = new CodeActivationWindow(serviceProvider)
                 {
                     Owner = Application.Current.MainWindow
                 }.ShowDialog();
                 // Cleared on the UI thread once the window closes, so the next call opens a fresh
                 // window rather than reusing a finished task.
                 codeActivationWindowTask = null;
-                return b;
+                return dialogResult;
             }).Task;
             return codeActivationWindowTask;
         }
@@ -112,8 +110,7 @@ namespace Eft.Launcher.Gui.Wpf.Services
             {
                 Owner = Application.Current.MainWindow
             }));
-            DialogResult dialogResult = await ((IDialogWindow)feedbackWindow!).ShowDialogAsync();
-            return dialogResult;
+            return await ((IDialogWindow)feedbackWindow!).ShowDialogAsync();
         }
 
         public async Task<DialogResult> ShowCaptchaWindow(HttpResponseMessage responseWithCaptcha, HttpClientHandler clientHandler)
@@ -123,8 +120,7 @@ namespace Eft.Launcher.Gui.Wpf.Services
             {
                 Owner = Application.Current.MainWindow
             }));
-            DialogResult result2 = await ((IDialogWindow)captchaWindow!).ShowDialogAsync();
-            return result2;
+            return await ((IDialogWindow)captchaWindow!).ShowDialogAsync();
         }
 
         public Task ShowException(Exception? exc)

@@ -42,9 +42,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
       }
       catch (Exception ex)
       {
-        Exception e1 = ex;
-        this.Logger.LogError(e1, "Update before close failed", Array.Empty<object>());
-        await this.Dialogs.ShowException(e1);
+        this.Logger.LogError(ex, "Update before close failed", Array.Empty<object>());
+        await this.Dialogs.ShowException(ex);
       }
     }
 
@@ -75,9 +74,8 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         }
         catch (Exception ex)
         {
-          Exception e = ex;
-          this.Logger.LogError(e, "Branch loading failed", Array.Empty<object>());
-          await this.Dialogs.ShowException(e);
+          this.Logger.LogError(ex, "Branch loading failed", Array.Empty<object>());
+          await this.Dialogs.ShowException(ex);
         }
       }
     }
@@ -97,10 +95,9 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
       }
       catch (Exception ex)
       {
-        Exception e = ex;
-        this.Logger.LogError(e, "Uninstall failed", new object[1]
+        this.Logger.LogError(ex, "Uninstall failed", new object[1]
         {
-          (object) branch?.Name
+          branch?.Name
         });
       }
     }
@@ -123,11 +120,10 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
       }
       catch (Exception ex)
       {
-        Exception e = ex;
-        this.Logger.Exception(e, "Fail on consistency checking done", Array.Empty<object>());
-        await this.Dialogs.ShowException(e);
+        this.Logger.Exception(ex, "Fail on consistency checking done", Array.Empty<object>());
+        await this.Dialogs.ShowException(ex);
         // After the error is shown, the window is closed.
-        this.Window2.Close();
+        this.WindowDelegate.Close();
       }
     }
 
@@ -146,7 +142,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
     private async Task SendFeedback()
     {
-      this.Window2.RestoreWindow();
+      this.WindowDelegate.RestoreWindow();
       Eft.Launcher.Services.SettingsService.Branch branch = this._settingsService.SelectedGame.SelectedBranch;
       if (branch.FeedbackBehavior == FeedbackBehavior.Required)
       {

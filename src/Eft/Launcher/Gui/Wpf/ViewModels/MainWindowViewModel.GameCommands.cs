@@ -17,7 +17,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         {
             // Work runs on a pool thread so the caller returns at once; failures are logged and
             // shown here because nothing awaits this callback.
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
@@ -29,32 +29,32 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                     if (_settingsService.TryGetSelectedBranch(out var branch))
                         branch.GameUpdateService.CheckConsistency(mode, false);
                 }
-                catch (Exception erq)
+                catch (Exception ex)
                 {
-                    Logger.LogError(erq, "Restart update checking failed");
-                    await Dialogs.ShowException(erq);
+                    Logger.LogError(ex, "Restart update checking failed");
+                    await Dialogs.ShowException(ex);
                 }
             });
         }
 
         private void CefAjaxCommandHandlerOnChangeGameLanguage(string gameName, IJavascriptCallback callback)
         {
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
                     _settingsService.ChangeGame(gameName);
                 }
-                catch (Exception erq)
+                catch (Exception ex)
                 {
-                    Logger.LogError(erq, "Changing game to {NewGameName} failed", gameName);
-                    await Dialogs.ShowException(erq);
+                    Logger.LogError(ex, "Changing game to {NewGameName} failed", gameName);
+                    await Dialogs.ShowException(ex);
                 }
                 finally
                 {
                     // The page is called back whether or not the game change succeeded, so it can
                     // refresh its state either way; the games are drawn again first.
-                    Window2.RedrawGames(false);
+                    WindowDelegate.RedrawGames(false);
                     if (callback.CanExecute)
                         await callback?.ExecuteAsync();
                 }
@@ -63,16 +63,16 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         private void ShowLicenseAgreement(string licenseText)
         {
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
                     await Dialogs.ShowLicenseAgreementWindow(licenseText);
                 }
-                catch (Exception erq)
+                catch (Exception ex)
                 {
-                    Logger.LogError(erq, StringTable.grq(34898));
-                    await Dialogs.ShowException(erq);
+                    Logger.LogError(ex, StringTable.grq(34898));
+                    await Dialogs.ShowException(ex);
                 }
             });
         }
@@ -80,7 +80,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         [UsedImplicitly]
         public void HandleClickOnPlayButton(string gameName)
         {
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
@@ -111,10 +111,10 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 catch (OperationCanceledException)
                 {
                 }
-                catch (Exception erq)
+                catch (Exception ex)
                 {
-                    Logger.LogError(erq, "Launch process failed");
-                    await Dialogs.ShowException(erq);
+                    Logger.LogError(ex, "Launch process failed");
+                    await Dialogs.ShowException(ex);
                 }
             });
         }
@@ -141,7 +141,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             branch.GameService.Init();
             await branch.GameUpdateService.InitAsync();
             if (redrawGames)
-                this.Window2.RedrawGames(false);
+                this.WindowDelegate.RedrawGames(false);
         }
     }
 }

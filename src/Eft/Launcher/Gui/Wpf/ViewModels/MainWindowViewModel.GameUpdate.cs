@@ -17,7 +17,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         /// </summary>
         private async void ShowGameStartCooldown()
         {
-            Window2.DrawMainButtonCountdown(
+            WindowDelegate.DrawMainButtonCountdown(
                 GameServiceExceptionCooldownLevels[System.Math.Min(GameServiceExceptionCooldownCounts,
                     GameServiceExceptionCooldownLevels.Length - 1)], true);
             // Incremented after drawing, so the first failure uses level 0.
@@ -32,7 +32,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         {
             // Runs on a pool thread so the caller returns at once. Every exception must be caught
             // inside, because nothing awaits this lambda.
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
@@ -44,21 +44,21 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                         token => System.Threading.Tasks.Task.Run(branch.GameUpdateService.CancelCurrentOperation),
                         "cancel update before start");
                 }
-                catch (System.OperationCanceledException e1)
+                catch (System.OperationCanceledException)
                 {
                 }
-                catch (System.Exception e1)
+                catch (System.Exception ex)
                 {
                     // Cancellation ends quietly above; any other failure is logged and shown.
-                    Logger.LogError(e1, "Failed to cancel updates");
-                    await Dialogs.ShowException(e1);
+                    Logger.LogError(ex, "Failed to cancel updates");
+                    await Dialogs.ShowException(ex);
                 }
             });
         }
 
         private void StartGameUpdate(string gameName)
         {
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
@@ -89,13 +89,13 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                         },
                         "update game if required");
                 }
-                catch (System.OperationCanceledException e1)
+                catch (System.OperationCanceledException)
                 {
                 }
-                catch (System.Exception e1)
+                catch (System.Exception ex)
                 {
-                    Logger.LogError(e1, "Failed to update game");
-                    await Dialogs.ShowException(e1);
+                    Logger.LogError(ex, "Failed to update game");
+                    await Dialogs.ShowException(ex);
                 }
             });
         }
@@ -117,37 +117,37 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
                         void ShowInstallationWindow()
                         {
-                            var m = new InstallationWindow(_distribVersionsProvider);
-                            m.Owner = Application.Current.MainWindow;
-                            var showDialog = m.ShowDialog();
+                            var installationWindow = new InstallationWindow(_serviceProvider);
+                            installationWindow.Owner = Application.Current.MainWindow;
+                            var dialogResult = installationWindow.ShowDialog();
                             // Closing or cancelling the dialog (null or false) skips the install.
-                            if (!showDialog.GetValueOrDefault())
+                            if (!dialogResult.GetValueOrDefault())
                                 return;
 
                             // The task returned below completes once the install is queued. The
                             // download runs past it, and its state changes release the token.
-                            ThreadPool.QueueUserWorkItem(async s =>
+                            ThreadPool.QueueUserWorkItem(async _ =>
                             {
                                 try
                                 {
                                     selectedBranch.GameUpdateService.OnStateChanged += OnStateChange;
-                                    await selectedBranch.GameUpdateService.DownloadAndInstallGame(m.InstallationPath,
-                                        m.DistribResponseData);
+                                    await selectedBranch.GameUpdateService.DownloadAndInstallGame(installationWindow.InstallationPath,
+                                        installationWindow.DistribResponseData);
                                 }
-                                catch (System.ComponentModel.Win32Exception w)
+                                catch (System.ComponentModel.Win32Exception)
                                 {
                                     // This exception is treated as a cancellation: it is logged as
                                     // a warning, not shown.
                                     Logger.LogWarning("Installation was canceled");
                                 }
-                                catch (System.OperationCanceledException w)
+                                catch (System.OperationCanceledException)
                                 {
                                     Logger.LogWarning("Installation was canceled");
                                 }
-                                catch (System.Exception er2)
+                                catch (System.Exception ex)
                                 {
-                                    Logger.LogError(er2, "Failed to update game");
-                                    await Dialogs.ShowException(er2);
+                                    Logger.LogError(ex, "Failed to update game");
+                                    await Dialogs.ShowException(ex);
                                 }
                                 finally
                                 {
@@ -160,12 +160,12 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                     },
                     "update game if required");
             }
-            catch (System.Exception er)
+            catch (System.Exception ex)
             {
                 // Install failures are handled inside the queued work; this handler only sees
                 // failures up to queuing it.
-                Logger.LogError(er, "Failed to open installation window");
-                await Dialogs.ShowException(er);
+                Logger.LogError(ex, "Failed to open installation window");
+                await Dialogs.ShowException(ex);
             }
         }
     }

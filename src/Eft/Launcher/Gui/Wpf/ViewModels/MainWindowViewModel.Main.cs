@@ -26,7 +26,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         private readonly ISettingsService _settingsService;
 
         // The install and matching windows build their own view models from the service provider.
-        private readonly IServiceProvider _distribVersionsProvider;
+        private readonly IServiceProvider _serviceProvider;
 
         private IProgressWindowDelegate? _bugReportProgressWindow;
 
@@ -34,7 +34,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             : base(serviceProvider)
         {
             _settingsService = serviceProvider.GetRequiredService<ISettingsService>();
-            _distribVersionsProvider = serviceProvider;
+            _serviceProvider = serviceProvider;
             Dialogs = serviceProvider.GetRequiredService<IDialogService>();
             Permissions = serviceProvider.GetRequiredService<IAccessService>();
             Authentication = serviceProvider.GetRequiredService<IAuthService>();
@@ -65,9 +65,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         private IAuthService Authentication { get; }
 
-        private IMainWindowDelegate Window2 { get; set; } = null!;
-
-        private IServiceProvider GameBackend => ServiceProvider;
+        private IMainWindowDelegate WindowDelegate { get; set; } = null!;
 
         /// <summary>
         /// Seconds the play button counts down after each failed start in a row.
@@ -78,13 +76,13 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         internal override async Task InitializeAsync(IWindowDelegate windowDelegate)
         {
-            Window2 = (IMainWindowDelegate)windowDelegate;
+            WindowDelegate = (IMainWindowDelegate)windowDelegate;
             await base.InitializeAsync(windowDelegate);
-            await Window2.LoadAsync(LocalPages.Main.ToString());
+            await WindowDelegate.LoadAsync(LocalPages.Main.ToString());
 
             try
             {
-                var profile = await _distribVersionsProvider.GetRequiredService<ILauncherBackendService>().GetUserProfile();
+                var profile = await _serviceProvider.GetRequiredService<ILauncherBackendService>().GetUserProfile();
                 foreach (var obsoleteBranch in _settingsService.ApplyGames(profile?.Games ?? new GameDto[0]))
                     UninstallBranch(obsoleteBranch);
             }
@@ -153,7 +151,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         /// </summary>
         private void OnGameUpdateStateChanged(Branch branch, GameUpdateState state)
         {
-            Window2.RedrawGames(false);
+            WindowDelegate.RedrawGames(false);
         }
 
         /// <summary>
@@ -218,12 +216,12 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         {
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (!ReferenceEquals(Application.Current.MainWindow, Window2))
+                if (!ReferenceEquals(Application.Current.MainWindow, WindowDelegate))
                     return;
                 var loginWindow = new LoginWindow(ServiceProvider, true);
                 loginWindow.Show();
                 Application.Current.MainWindow = loginWindow;
-                Window2.Close();
+                WindowDelegate.Close();
             }));
         }
 

@@ -155,7 +155,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 await ExecuteSingleQueueOperation(async (token) =>
                 {
                     var selectedBranch = _settingsService.SelectedGame.SelectedBranch;
-                    MatchingConfigurationWindow window = await MatchingConfigurationWindow.Create(GameBackend);
+                    MatchingConfigurationWindow window = await MatchingConfigurationWindow.Create(ServiceProvider);
                     var result = await window.ShowDialogAsync();
                     // The matching configuration is saved only when the dialog closes with a
                     // positive result.
