@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 /// </summary>
 internal class DedicatedTaskScheduler : TaskScheduler, IDisposable
 {
-	private readonly Thread staThread;
+	private readonly Thread workerThread;
 
 	private readonly LinkedList<Task> taskQueue = new LinkedList<Task>();
 
@@ -22,9 +22,9 @@ internal class DedicatedTaskScheduler : TaskScheduler, IDisposable
 
 	public DedicatedTaskScheduler()
 	{
-		staThread = new Thread(ThreadStart)
+		workerThread = new Thread(ThreadStart)
 			{Name = "StaThreadTaskScheduler", IsBackground = true};
-		staThread.Start();
+		workerThread.Start();
 	}
 
 	[SuppressMessage("ReSharper", "InconsistentlySynchronizedField")]
@@ -62,7 +62,7 @@ internal class DedicatedTaskScheduler : TaskScheduler, IDisposable
 	{
 		// Inlining is allowed only on the worker thread itself; a queued task runs inline only if
 		// it can still be pulled from the queue, so it never runs twice.
-		return Environment.CurrentManagedThreadId == staThread.ManagedThreadId
+		return Environment.CurrentManagedThreadId == workerThread.ManagedThreadId
 		       && (!taskWasPreviouslyQueued || this.TryDequeue(task))
 		       && this.TryExecuteTask(task);
 	}

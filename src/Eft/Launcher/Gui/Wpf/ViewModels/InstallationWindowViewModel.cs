@@ -90,7 +90,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         /// <summary>
         /// Async void: nothing awaits this, so every failure must be caught and shown here.
         /// </summary>
-        private async void SelectGameFolderInternal(object w)
+        private async void SelectGameFolderInternal(object state)
         {
             try
             {
@@ -163,9 +163,9 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 // of C:\ for C:\Games.
                 drive = Path.GetPathRoot(Extensions.WithoutLongPathPrefix(path));
 
-                foreach (var drives in DriveInfo.GetDrives())
-                    if (drives.IsReady && string.Equals(drives.Name, drive, StringComparison.OrdinalIgnoreCase))
-                        return drives.TotalFreeSpace;
+                foreach (var driveInfo in DriveInfo.GetDrives())
+                    if (driveInfo.IsReady && string.Equals(driveInfo.Name, drive, StringComparison.OrdinalIgnoreCase))
+                        return driveInfo.TotalFreeSpace;
             }
             catch (Exception exception)
             {

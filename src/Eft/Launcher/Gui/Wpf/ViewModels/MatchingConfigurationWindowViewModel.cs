@@ -30,7 +30,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         private readonly        IDialogService             _dialogService;
         private const           int                        PingDelayMs = 3000;
         private readonly        Timer                      _pingTimer;
-        private readonly        CancellationTokenSource    _cancellationToken;
+        private readonly        CancellationTokenSource    _cancellationTokenSource;
         private readonly        ParallelOptions            _parallelOptions;
         private                 IMatchingConfigurationWindowDelegate? _windowDelegate;
         private                 DatacenterDto[]?           _datacenters;
@@ -43,13 +43,13 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             // thread.
             _pingTimer          = new Timer(PingDelayMs);
             _pingTimer.Elapsed += PingTimerOnElapsed;
-            _cancellationToken  = new CancellationTokenSource();
+            _cancellationTokenSource = new CancellationTokenSource();
             // Cancelling the token unhooks the timer, so no new round of pings starts after the
             // window closes.
-            _cancellationToken.Token.Register(CancelledTokenHandler);
+            _cancellationTokenSource.Token.Register(CancelledTokenHandler);
             _parallelOptions    = new ParallelOptions
             {
-                CancellationToken      = _cancellationToken.Token,
+                CancellationToken      = _cancellationTokenSource.Token,
                 MaxDegreeOfParallelism = Environment.ProcessorCount
             };
         }
@@ -103,7 +103,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         /// This is async void. Everything is caught here, because an escaping exception would crash
         /// the process.
         /// </summary>
-        private async void UploadDatacenters(object? w)
+        private async void UploadDatacenters(object? state)
         {
             try
             {
@@ -135,7 +135,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             // SetPing is called from worker threads, in whatever order the pings finish.
             Parallel.ForEach(_datacenters!, _parallelOptions, dc =>
             {
-                var ping = GetMinPing(dc);
+                var ping = GetMaxPing(dc);
                 
                 _windowDelegate!.SetPing(dc.Name, ping);
             });
@@ -147,14 +147,14 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         /// results {40, -1, 75} give 75. An empty address list also gives -2, because All is true
         /// on an empty sequence.
         /// </summary>
-        private int GetMinPing(DatacenterDto datacenter)
+        private int GetMaxPing(DatacenterDto datacenter)
         {
-            var        ips        = new List<int>();
+            var        pings       = new List<int>();
             var        unreached   = new List<IPAddress>();
 
             Parallel.ForEach(datacenter.IpAddresses, _parallelOptions, ip =>
             {
-                // Each address adds exactly one entry to ips: a round-trip time in milliseconds,
+                // Each address adds exactly one entry to pings: a round-trip time in milliseconds,
                 // or -1 or -2.
                 var result = -1;
                 
@@ -195,9 +195,9 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
                 // List<T> is not thread-safe, so every add from a parallel iteration is done under
                 // the lock.
-                lock (ips)
+                lock (pings)
                 {
-                    ips.Add(result);
+                    pings.Add(result);
                 }
             });
             
@@ -207,26 +207,23 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
             }
             
             /* Return the maximum value */
-            if (ips.All(p => p == -2)) return -2;
-            if (ips.All(p => p < 0)) return -1;
+            if (pings.All(p => p == -2)) return -2;
+            if (pings.All(p => p < 0)) return -1;
             
-            return ips.Where(p => p >= 0).Max();
+            return pings.Where(p => p >= 0).Max();
         }
 
         protected override void OnClosing()
         {
             // Stopping the timer before cancelling keeps a tick from starting a new round of pings
             // during shutdown.
-            var cts   = _cancellationToken;
-            var timer = _pingTimer;
-            
-            timer.Stop();
-            cts.Cancel();
+            _pingTimer.Stop();
+            _cancellationTokenSource.Cancel();
             
             base.OnClosing();
         }
 
-        private void ApplyMatchingMatrix(string json)
+        private void ValidateMatchingMatrix(string json)
         {
             // This reads the values of the first property of the root object as datacenter names.
             // Example: {"sel":["EU","US"]} gives EU and US.
@@ -242,7 +239,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
                 // Negative results (-1, -2) are never greater than a positive MaxPingTime, so
                 // unreachable datacenters pass this check.
-                var ping = GetMinPing(dc);
+                var ping = GetMaxPing(dc);
 
                 if (ping > dc.MaxPingTime)
                     throw new JalmetraException(JalmetraExceptionCode.YouCannotSelectThisDatacenterBecauseItHasTooLongResponseTimeForYourRegion, datacenter);
@@ -264,7 +261,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                     await ExecuteSingleQueueOperation(async token =>
                     {
                         /* Validate matching matrix first */
-                        ApplyMatchingMatrix(json);
+                        ValidateMatchingMatrix(json);
                         
                         /* Apply matching matrix and close the window */
                         _windowDelegate!.MatchingConfiguration = json;
