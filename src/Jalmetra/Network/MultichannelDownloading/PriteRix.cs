@@ -29,7 +29,7 @@ internal class FileDownloadSession : IDisposable {
     private DownloadChunkMap _chunkMap;
     private ConcurrentQueue<IChunk> _chunksQueue;
     private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
-    private readonly ProgressReporter _progressWatcher;
+    private readonly ProgressReporter _progressReporter;
     private readonly ManualResetEventSlim _finishedEvent = new ManualResetEventSlim();
     private readonly ManualResetEventSlim _unnecessaryWorkerShouldStopFlagEvent = new ManualResetEventSlim();
     private int _runningWorkers;
@@ -56,7 +56,7 @@ internal class FileDownloadSession : IDisposable {
         _channelProvider = channelProvider ?? throw new ArgumentNullException(nameof(channelProvider));
         _logger = logger;
 
-        _progressWatcher = new ProgressReporter(onProgress, progressInterval);
+        _progressReporter = new ProgressReporter(onProgress, progressInterval);
     }
 
     public void Dispose()
@@ -70,7 +70,7 @@ internal class FileDownloadSession : IDisposable {
         // workers while the session shuts down.
         _channelProvider.OnChannelForLeaseAppeared -= OnChannelForLeaseAppearedHandler;
         _cancellationTokenSource.Cancel();
-        _progressWatcher.Dispose();
+        _progressReporter.Dispose();
         // Queued chunks that no worker has taken are released here; chunks held by running workers
         // are released by those workers.
         while (_chunksQueue?.TryDequeue(out var chunk) ?? false)
@@ -109,7 +109,7 @@ internal class FileDownloadSession : IDisposable {
                 fileSize = metadata.FleSize;
             }
         }
-        _progressWatcher.SetFileSize(fileSize);
+        _progressReporter.SetFileSize(fileSize);
         // The guard comes after the size lookups, so a second call still makes those requests
         // before it throws.
         if (this._outputStream != null)
@@ -178,7 +178,7 @@ internal class FileDownloadSession : IDisposable {
             // Chunks already filled count toward progress at once and are not queued again.
             if (chunk.IsFilled)
             {
-                _progressWatcher.AddBytes(chunk.ChunkSize);
+                _progressReporter.AddBytes(chunk.ChunkSize);
                 completedChunksNumber++;
                 totallyCompletedBytes += chunk.ChunkSize;
                 continue;
@@ -199,15 +199,15 @@ internal class FileDownloadSession : IDisposable {
                 }
                 
             }
-            var leasedChunk = new ChunkBuffer(chunk.ChunkIndex, chunk.Offset, chunk.ChunkSize, checksum);
-            _chunksQueue.Enqueue(leasedChunk);
+            var chunkBuffer = new ChunkBuffer(chunk.ChunkIndex, chunk.Offset, chunk.ChunkSize, checksum);
+            _chunksQueue.Enqueue(chunkBuffer);
             // Every chunk has to be registered before StartReporting; ProgressReporter throws once
             // its metronome has started.
-            _progressWatcher.AddChunk(leasedChunk);
+            _progressReporter.AddChunk(chunkBuffer);
             toDownloadChunksCount++;
             toDownloadChunksSize += chunk.ChunkSize;
         }
-        _progressWatcher.StartReporting();
+        _progressReporter.StartReporting();
         this._logger.LogDebug("({ThreadId}) has already completed {CompletedChunksCount} chunks ({TotallyCompletedBytes}), {ToDownloadChunksCount} chunks are left to download({ToDownloadChunksSize})",
             Id,
             completedChunksNumber,
@@ -219,7 +219,7 @@ internal class FileDownloadSession : IDisposable {
         if (_chunkMap.RemainingChunks == 0)
         {
             _chunkMap.TrimToFileSize(_outputStream);
-            _progressWatcher.ReportProgress();
+            _progressReporter.ReportProgress();
             _finishedEvent.Set();
             _unnecessaryWorkerShouldStopFlagEvent.Set();
             return;
@@ -399,8 +399,8 @@ internal class FileDownloadSession : IDisposable {
                     }
                     // Starting the metronome and reporting at once makes the caller see the final
                     // byte count without waiting a full interval.
-                    _progressWatcher.StartMetronome();
-                    _progressWatcher.ReportProgress();
+                    _progressReporter.StartMetronome();
+                    _progressReporter.ReportProgress();
                     _logger.LogDebug("All the chunks are downloaded ({ThreadId})", Id);
                     _unnecessaryWorkerShouldStopFlagEvent.Set();
                 }
