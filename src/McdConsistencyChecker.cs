@@ -61,8 +61,8 @@ internal class McdConsistencyChecker : IMcdConsistencyChecker
 		{
 			try
 			{
-				var relativeUri = new Uri(channel.Endpoint, metadataRelativeUri);
-				var metadataStream = await httpClient.GetStreamAsync(relativeUri).ConfigureAwait(false);
+				var metadataUri = new Uri(channel.Endpoint, metadataRelativeUri);
+				var metadataStream = await httpClient.GetStreamAsync(metadataUri).ConfigureAwait(false);
 				using var streamReader = new StreamReader(metadataStream, Encoding.UTF8, true, 8192, true);
 				using var jsonReader = new JsonTextReader(streamReader);
 				return new JsonSerializer().Deserialize<MultichannelFileMetadata>(jsonReader);
