@@ -18,19 +18,19 @@ namespace Eft.Launcher.Services.UpdateServices
             _calculator = new AverageValueCalculator(fileSize, 0);
         }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("bytesTransferred")]
         public double BytesTransferred { get; private set; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("fileSize")]
         public double FileSize { get; }
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("speed")]
         public int Speed => _calculator.CurrentSpeed;
 
-        [Tag("ForGUI")]
+        [Tag(TagAttribute.ForGUI)]
         [JsonProperty("secondsLeft")]
         public int SecondsLeft => _calculator.SecondsLeft;
 
