@@ -119,7 +119,7 @@ namespace PriteRix.Downloading
 
             using (var downloader = _multichannelDownloaderFactory
                 .Create(_settingsService.ChannelSettings))
-            using (var progressReportScheduler = new ProgressTracker(onProgress, downloadSpecification.Count, _progressInterval))
+            using (var progressTracker = new ProgressTracker(onProgress, downloadSpecification.Count, _progressInterval))
             {
                 // Nothing awaits this method, so every exception must be caught here. Sizes arrive
                 // while the downloads below are already running.
@@ -130,7 +130,7 @@ namespace PriteRix.Downloading
                     {
                         long fileSize = await downloader.GetFileSizeAsync(downloadInfo.DownloadUri, cancellationToken);
 
-                        progressReportScheduler.SetFileSize(i, fileSize);
+                        progressTracker.SetFileSize(i, fileSize);
                     }
                     catch (ObjectDisposedException)
                     {
@@ -144,7 +144,7 @@ namespace PriteRix.Downloading
                     }
                 }
 
-                progressReportScheduler.Start();
+                progressTracker.Start();
 
                 // This fails fast before any size requests are started.
                 cancellationToken.ThrowIfCancellationRequested();
@@ -155,7 +155,7 @@ namespace PriteRix.Downloading
                 {
                     var file = downloadSpecification[index];
                     Action<long, long> onProgressProxy =
-                        progressReportScheduler.GetProgressHandlerForIndex(index);
+                        progressTracker.GetProgressHandlerForIndex(index);
 
                     await DownloadFileAsync(file.DownloadUri, file.DestinationPath, downloader, onProgressProxy,
                         tryUseMetadata,
@@ -163,7 +163,7 @@ namespace PriteRix.Downloading
                         cancellationToken);
                 }
 
-                progressReportScheduler.Done();
+                progressTracker.Done();
 
                 // Paths are returned in the same order as the input.
                 return downloadSpecification
@@ -396,9 +396,9 @@ namespace PriteRix.Downloading
                 Cleanup();
         }
 
-        private bool IsCurrentGame(string f)
+        private bool IsCurrentGame(string filePath)
         {
-            return Path.GetFileName(f)
+            return Path.GetFileName(filePath)
                 .StartsWith(_branch.Game.Name + "." + _branch.Name + ".");
         }
     }    
