@@ -79,8 +79,8 @@ internal unsafe partial class EcomClient : IEgsEcom
     }
 
     /// <summary>
-    /// Returns how many offers the last query cached for this user. The second overload uses this
-    /// count to size its result.
+    /// Returns how many offers the last query cached for this user. CopyOffers uses this count to
+    /// size its result.
     /// </summary>
     private uint GetOfferCount(void* localUserId)
     {
