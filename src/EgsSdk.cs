@@ -34,7 +34,7 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
     /// </summary>
     private readonly LoggingNative.LogCallback _loggingCallbackInstance;
 
-    private bool _initializationStarted;
+    private bool _initialized;
 
     public IEgsPlatform this[string productName] => InitPlatform(productName);
 
@@ -211,11 +211,11 @@ internal class EgsSdk : IEgsSdk, IAsyncCleanup
     {
         // The flag is set only after both steps succeed, so a failed initialization is tried again
         // on the next call.
-        if (!_initializationStarted)
+        if (!_initialized)
         {
             InitializeSdk();
             InitializeLoggingVerbosity();
-            _initializationStarted = true;
+            _initialized = true;
         }
     }
 
