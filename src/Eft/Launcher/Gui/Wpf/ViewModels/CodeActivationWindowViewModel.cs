@@ -37,7 +37,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         public void Activate(string code)
         {
             LogJsDotNetCall(code);
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {

@@ -119,7 +119,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
         private void Run(Func<Task> action, string failure)
         {
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {

@@ -82,7 +82,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
 
                 await base.InitializeAsync(windowDelegate);
 
-                // Datacenters must be loaded before the page loads, because UploadDatacenters
+                // Datacenters must be loaded before the page loads, because RenderDatacenters
                 // reads _datacenters without a null check.
                 _datacenters = await _settingsService.SelectedGame.SelectedBranch.GameBackendService.GetDatacentersAsync(true);
                 
@@ -90,7 +90,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
                 
                 // Rendering and the first round of pings run off the calling thread, so
                 // InitializeAsync returns as soon as the page has loaded.
-                ThreadPool.QueueUserWorkItem(UploadDatacenters);
+                ThreadPool.QueueUserWorkItem(RenderDatacenters);
             }
             catch (Exception e)
             {
@@ -103,7 +103,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         /// This is async void. Everything is caught here, because an escaping exception would crash
         /// the process.
         /// </summary>
-        private async void UploadDatacenters(object? state)
+        private async void RenderDatacenters(object? state)
         {
             try
             {
@@ -254,7 +254,7 @@ namespace Eft.Launcher.Gui.Wpf.ViewModels
         {
             LogJsDotNetCall(json);
             
-            ThreadPool.QueueUserWorkItem(async w =>
+            ThreadPool.QueueUserWorkItem(async _ =>
             {
                 try
                 {
