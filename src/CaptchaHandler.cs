@@ -102,11 +102,11 @@ internal class CaptchaHandler : DelegatingHandler {
             // A 403 that is still here marks the request so that
             // CloudFlareCaptchaHandler.SuppressCaptcha logs it at Information level.
             request.Properties.Add(CloudFlareCaptchaHandler.SuppressCaptcha, LogLevel.Information);
-            var cfMitigated = GetCaptchaSitekey(response);
+            var sitekey = GetCaptchaSitekey(response);
             // The exception is thrown only when the 403 carries a sitekey header; a plain 403 is
             // returned unchanged.
-            if (cfMitigated != null) {
-                throw new CloudflareCaptchaException("CloudFlare returned a Captcha again after trying to solve it", cfMitigated);
+            if (sitekey != null) {
+                throw new CloudflareCaptchaException("CloudFlare returned a Captcha again after trying to solve it", sitekey);
             }
         }
 
