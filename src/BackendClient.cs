@@ -20,7 +20,7 @@ using Newtonsoft.Json.Linq;
 
 internal class BackendClient : IGameBackendService, IDisposable
 {
-	private static readonly string[] ExceptionUris =
+	private static readonly string[] BusyStatePaths =
 	{
 		"/launcher/datacenters/list"
 	};
@@ -220,13 +220,13 @@ internal class BackendClient : IGameBackendService, IDisposable
 
 	private async Task<JToken> GetData(HttpMethod method, string requestUri, HttpContent content = null, CancellationToken cancellationToken = default)
 	{
-		// Only paths starting with an ExceptionUris entry raise busy-state events; the finally
+		// Only paths starting with a BusyStatePaths entry raise busy-state events; the finally
 		// block always pairs true with false, even when the request throws or is cancelled.
-		var isExceptionUri = ExceptionUris.Any(r => requestUri.StartsWith(r));
+		var raisesBusyState = BusyStatePaths.Any(r => requestUri.StartsWith(r));
 
 		try
 		{
-			if (isExceptionUri)
+			if (raisesBusyState)
 				OnBusyStateChanged?.Invoke(true);
 
 			using var request = new HttpRequestMessage(method, requestUri)
@@ -246,7 +246,7 @@ internal class BackendClient : IGameBackendService, IDisposable
 		}
 		finally
 		{
-			if (isExceptionUri)
+			if (raisesBusyState)
 				OnBusyStateChanged?.Invoke(false);
 		}
 	}
