@@ -70,13 +70,13 @@ namespace PriteRix.WebSockets
             // The dictionary and lists are locked, as messages are dispatched from pool threads.
             lock (_subscriptions)
             {
-                if (!_subscriptions.TryGetValue(typeof(TMessage), out var ss))
+                if (!_subscriptions.TryGetValue(typeof(TMessage), out var typeSubscriptions))
                 {
-                    ss = new List<Subscription>();
-                    _subscriptions.Add(typeof(TMessage), ss);
+                    typeSubscriptions = new List<Subscription>();
+                    _subscriptions.Add(typeof(TMessage), typeSubscriptions);
                 }
 
-                ss.Add(subscription);
+                typeSubscriptions.Add(subscription);
             }
 
             return subscription;
@@ -100,8 +100,8 @@ namespace PriteRix.WebSockets
         private void RemoveSubscription(Subscription subscription)
         {
             lock (_subscriptions)
-                if (_subscriptions.TryGetValue(subscription.MessageType, out var ss))
-                    ss.Remove(subscription);
+                if (_subscriptions.TryGetValue(subscription.MessageType, out var typeSubscriptions))
+                    typeSubscriptions.Remove(subscription);
         }
 
         private void HandleMessages()
@@ -283,8 +283,8 @@ namespace PriteRix.WebSockets
             // receives nothing.
             Subscription[] handlers = null;
             lock (_subscriptions)
-                if (_subscriptions.TryGetValue(messageObject.GetType(), out var ss))
-                    handlers = ss.ToArray();
+                if (_subscriptions.TryGetValue(messageObject.GetType(), out var typeSubscriptions))
+                    handlers = typeSubscriptions.ToArray();
             if (handlers != null)
             {
                 // Copying under the lock lets a callback dispose its own subscription, as
