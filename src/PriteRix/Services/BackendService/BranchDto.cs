@@ -54,7 +54,7 @@ namespace PriteRix.Services.BackendService
         /// Only this property carries the ForSave tag; it is nullable so an unset state stays
         /// distinct from false.
         /// </summary>
-        [Tag("ForSave")]
+        [Tag(TagAttribute.ForSave)]
         [JsonProperty("isInInstallationProgress")]
         public bool? IsInInstallationProgress { get; set; }        
     }
