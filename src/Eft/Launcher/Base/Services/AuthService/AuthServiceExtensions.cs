@@ -10,8 +10,8 @@ namespace Eft.Launcher.Base.Services.AuthService
         public static IServiceCollection AddAuthService(this IServiceCollection services)
         {
             services.AddSingleton<Eft.Launcher.Services.AuthService.IAuthService, AuthServiceImplementation>()
-                    .AddSingleton<Eft.Launcher.Services.AuthService.IExternalAuthService, SteamExternalAuthService>()
-                    .AddSingleton<Eft.Launcher.Services.AuthService.IExternalAuthService, EgsExternalAuthService>()
+                    .AddSingleton<Eft.Launcher.Services.AuthService.IExternalAuthService, ExternalAuthServiceSecondary>()
+                    .AddSingleton<Eft.Launcher.Services.AuthService.IExternalAuthService, ExternalAuthServicePrimary>()
                     .AddSingleton<IExternalAuthServiceProvider, ExternalAuthServiceLocator>();
 
             return services;

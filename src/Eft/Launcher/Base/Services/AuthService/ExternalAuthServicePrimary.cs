@@ -20,14 +20,14 @@ namespace Eft.Launcher.Base.Services.AuthService
     /// with the exchange code of the command line, its id token signs in the product user (created on the first
     /// sign-in), and both tokens go to the auth center. The SDK is resolved and started on the first sign-in only.
     /// </summary>
-    public class EgsExternalAuthService : ExternalAuthServiceBase
+    public class ExternalAuthServicePrimary : ExternalAuthServiceBase
     {
         private readonly IServiceProvider _serviceProvider;
         private EgsSdkAuthData _authData;
 
         public override AuthServiceType AuthServiceType => AuthServiceType.EpicGameStore;
 
-        public EgsExternalAuthService(IServiceProvider serviceProvider, IAuthService authService,
+        public ExternalAuthServicePrimary(IServiceProvider serviceProvider, IAuthService authService,
             ISettingsService settingsService, IHttpClientBuilder httpClientBuilder, CookieContainer cookieContainer)
             : base(authService, settingsService, httpClientBuilder, cookieContainer)
         {

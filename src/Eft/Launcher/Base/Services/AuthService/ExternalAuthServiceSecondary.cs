@@ -13,13 +13,13 @@ namespace Eft.Launcher.Base.Services.AuthService
     /// Sign-in through the Steam client (<see cref="SteamArgs"/>): the auth center checks the client's session ticket,
     /// which also stands for the user's ownership (the backend asks the store). The client is asked on sign-in only.
     /// </summary>
-    public class SteamExternalAuthService : ExternalAuthServiceBase
+    public class ExternalAuthServiceSecondary : ExternalAuthServiceBase
     {
         private readonly ISteamSdk _steamSdk;
 
         public override AuthServiceType AuthServiceType => AuthServiceType.Steam;
 
-        public SteamExternalAuthService(ISteamSdk steamSdk, IAuthService authService,
+        public ExternalAuthServiceSecondary(ISteamSdk steamSdk, IAuthService authService,
             ISettingsService settingsService, IHttpClientBuilder httpClientBuilder, CookieContainer cookieContainer)
             : base(authService, settingsService, httpClientBuilder, cookieContainer)
         {
